@@ -1,0 +1,344 @@
+using System.Text.Json;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+using Microsoft.UI.Windowing;
+using WinRT.Interop;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Shapes;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Graphics;
+using Windows.Storage.Pickers;
+using LandeVio.Domain;
+using LandeVio.App.WinUI.Commands;
+using LandeVio.App.WinUI.Services;
+using LandeVio.Application.Barcodes;
+using LandeVio.Application.Finance;
+using SceneMood = LandeVio.Application.Scenes.SceneMoodKind;
+using LandeVio.Application.Scenes;
+using LandeVio.Application.Importing;
+using LandeVio.Domain.Finance;
+using LandeVio.Domain.Inventory;
+using LandeVio.Domain.Network;
+using LandeVio.Domain.Scenes;
+using LandeVio.Domain.Sales;
+using LandeVio.Domain.Security;
+using LandeVio.Domain.Store;
+using InProductUnit = LandeVio.Domain.Inventory.ProductUnit;
+using LandeVio.Domain.Docs;
+using LandeVio.Signage;
+using ProductCategory = LandeVio.Domain.Inventory.ProductCategory;
+using ProductMotionKind = LandeVio.Domain.Inventory.ProductMotionKind;
+using SaleRecord = LandeVio.Domain.Sales.SaleTransaction;
+using LandeVio.Application.Updates;
+using LandeVio.Application.Revision;
+using LandeVio.Domain.Revision;
+using LandeVio.Application.Diagnostics;
+using UpdateChannel = LandeVio.Domain.Updates.UpdateChannel;
+using UpdateManifest = LandeVio.Domain.Updates.UpdateManifest;
+using UpdatePackage = LandeVio.Domain.Updates.UpdatePackage;
+using ValidationIssue = LandeVio.Domain.ValidationIssue;
+using Windows.System;
+using Microsoft.UI;
+namespace LandeVio.App.WinUI;
+
+public sealed partial class MainWindow : Window
+{
+    private async void HandleCheckout(object sender, RoutedEventArgs e)
+    {
+        // This guard stops a second click from starting a parallel checkout while the first is
+        // still awaiting dialogs or storage. It is reset only in the finally block.
+        if (checkoutInFlight)
+        {
+            return;
+        }
+
+        if (currentLines.Count == 0)
+        {
+            ShowAction("Оплата не выполнена: чек пустой.");
+            return;
+        }
+
+        // The flag is set before the try block, so the finally block always clears it and
+        // re-enables the buttons, even when validation returns early or a call throws.
+        checkoutInFlight = true;
+        SetCheckoutButtonsEnabled(false);
+        try
+        {
+        if (!await ValidateReturnCartBeforeCheckoutAsync())
+        {
+            return;
+        }
+
+        var subtotal = currentLines.Aggregate(Money.Zero("TJS"), (sum, line) => sum + line.LineTotal);
+        // The discount is capped at the subtotal and dropped for an empty or non-positive
+        // subtotal. For example, a 50 discount on a 30 subtotal becomes 30, so the amount due is
+        // 0.
+        Discount? appliedDiscount = currentDiscount is null || subtotal.Amount <= 0
+            ? null
+            : currentDiscount with { Amount = Math.Min(currentDiscount.Amount, subtotal.Amount) };
+        // This is clamped at zero so a discount can never produce a negative amount due.
+        var dueAmount = Math.Max(0, subtotal.Amount - (appliedDiscount?.Amount ?? 0));
+        // When loan sales are off, the full amount is taken as paid and no dialog is shown. A null
+        // plan means the cashier cancelled the dialog.
+        var paymentPlan = loanSalesEnabled
+            ? await ShowSalePaymentDialogAsync(dueAmount)
+            : SalePaymentPlan.Paid(Money.Somoni(dueAmount));
+        if (paymentPlan is null)
+        {
+            ShowAction("Оплата отменена.");
+            return;
+        }
+
+        var transaction = saleService.Checkout(
+            storeId,
+            currentUser.Id,
+            sessionId,
+            currentLines.ToList(),
+            appliedDiscount,
+            paymentPlan.PaidNow,
+            DateTimeOffset.UtcNow,
+            paymentPlan.RemainingDebt.Amount > 0);
+        // Lines taken from the sales floor are captured before the cart is cleared, because they
+        // are needed afterwards to reload saved sales and top up the floor.
+        var movedLines = transaction.Lines.Where(line => line.StockLocation == StockLocation.Витрина).ToList();
+        // Only network-compatible lines produce stock movements. Each movement is stamped with the
+        // transaction id so the journal can tie stock changes to this sale.
+        var movements = currentLines
+            .Where(line => line.IsNetworkCompatible)
+            .SelectMany(line => inventoryService.SaleStock(line.ProductId, (decimal)line.Quantity, saleLocation))
+            .Select(movement => movement with { DocumentId = transaction.Id } )
+            .ToList();
+        var auditEvent = AddAudit(AuditAction.Checkout, "SaleTransaction", transaction.Id, new { total = transaction.Total.Amount, lines = transaction.Lines.Count });
+        var cartAuditEvents = currentCartAuditEvents.Append(auditEvent).ToList();
+        // The sale, its movements and the cart audit trail are recorded in one journal call,
+        // before any debt record is written.
+        await salesJournal.RecordSaleAsync(transaction, movements, cartAuditEvents);
+        // A debt account is created only when something remains unpaid. A fully paid sale leaves
+        // the debt list untouched.
+        if (paymentPlan.RemainingDebt.Amount > 0)
+        {
+            var debt = new CustomerDebtAccount(
+                Guid.NewGuid(),
+                storeId,
+                transaction.Id,
+                paymentPlan.CustomerId,
+                paymentPlan.DebtorName,
+                paymentPlan.DebtorPhone,
+                transaction.Total,
+                paymentPlan.PaidNow,
+                paymentPlan.RemainingDebt,
+                DateTimeOffset.UtcNow,
+                UserId: currentUser.Id);
+            await operationalStore.UpsertCustomerDebtAsync(debt);
+            customerDebts.Add(debt);
+            // The amount paid up front is logged as the first payment against the new debt. The
+            // debt list is then reloaded from the store so the local copy matches what storage
+            // holds after the payment.
+            if (paymentPlan.PaidNow.Amount > 0)
+            {
+                await operationalStore.AddCustomerDebtPaymentAsync(new CustomerDebtPayment(
+                    Guid.NewGuid(),
+                    storeId,
+                    debt.Id,
+                    paymentPlan.PaidNow,
+                    DateTimeOffset.UtcNow,
+                    currentUser.Id,
+                    "Оплачено при частичной продаже"));
+                var refreshedDebts = await operationalStore.ListCustomerDebtsAsync(storeId);
+                customerDebts = refreshedDebts.ToList();
+            }
+        }
+        PlaySuccessAnimation(paymentPlan.RemainingDebt.Amount > 0 ? "Продано в долг" : "Оплачено");
+
+        completedSales.Add(transaction);
+        // Cart state is cleared only after the sale and any debt have been saved. If an exception
+        // occurs earlier, the cart is kept so the cashier can retry.
+        currentLines.Clear();
+        currentLineMovements.Clear();
+        currentCartAuditEvents.Clear();
+        currentDiscount = null;
+        // After a sale that took goods from the sales floor, the in-memory sale list is replaced
+        // with the persisted one before checking floor stock.
+        if (movedLines.Count > 0)
+        {
+            var savedSales = await salesJournal.LoadSalesAsync(storeId);
+            completedSales.Clear();
+            completedSales.AddRange(savedSales);
+            await EnsureReturnedStockOnSalesFloorAsync(movedLines);
+        }
+
+        RefreshAll();
+        ShowAction(paymentPlan.RemainingDebt.Amount > 0
+            ? $"Чек сохранен: оплачено {paymentPlan.PaidNow.Amount:0.00} TJS, долг {paymentPlan.RemainingDebt.Amount:0.00} TJS · {paymentPlan.DebtorName}."
+            : $"Чек оплачен: {transaction.Total.Amount:0.00} {transaction.Total.Currency}, позиций {transaction.Lines.Count}.");
+        }
+        catch (Exception ex)
+        {
+            ShowAction($"Оплата не выполнена: {ex.Message}");
+        }
+        finally
+        {
+            checkoutInFlight = false;
+            SetCheckoutButtonsEnabled(true);
+        }
+    }
+    private async Task<FlexibleImportCommitResult> ApplyFlexibleRowsAsync(IReadOnlyList<ImportReviewRow> rows, bool moveToSalesFloor, string? sourceFileName)
+    {
+        // Nothing is written when no row is ready, and no backup is taken in that case.
+        var plan = inventoryImportService.BuildImportCommitPlan(rows);
+        if (plan.ReadyRows == 0)
+        {
+            return new FlexibleImportCommitResult(0, 0, 0, plan.InvalidRows, 0, 0);
+        }
+
+        // A local backup is taken before the first write so the import can be undone from it.
+        await CreateLocalBackupAsync("before-import");
+
+        var importedProducts = new HashSet<Guid>();
+        var importedSuppliers = new HashSet<Guid>();
+        // Product ids are snapshotted before the loop, so any id that is present afterwards but
+        // not here counts as a created product.
+        var productsBeforeImport = products.Select(product => product.Id).ToHashSet();
+        var productResolution = new ImportProductResolutionIndex(products);
+        var importedLots = 0;
+        foreach (var row in rows.Where(row => row.IsReady))
+        {
+            inventoryImportService.TryParseImportDecimal(row.AmountText, out var amount);
+            inventoryImportService.TryParseImportDecimal(row.SalePriceText, out var salePrice);
+            inventoryImportService.TryParseImportDecimal(row.PurchasePriceText, out var purchasePrice);
+            var expiration = row.ExpirationValue;
+            var supplier = FindOrCreateSupplier(DefaultIfEmpty(row.SupplierName, "Excel импорт"));
+            importedSuppliers.Add(supplier.Id);
+            var product = ResolveImportedProduct(row, salePrice, productResolution);
+            importedProducts.Add(product.Id);
+            // The existing catalog item id is reused when this supplier already lists the product,
+            // so re-importing the same file updates the entry instead of adding a duplicate.
+            var supplierItem = new SupplierCatalogItem(
+                supplierItems.FindIndex(x => x.SupplierId == supplier.Id && x.ProductId == product.Id) is var supplierItemIndex && supplierItemIndex >= 0 ? supplierItems[supplierItemIndex].Id : Guid.NewGuid(),
+                storeId,
+                supplier.Id,
+                product.Id,
+                product.NameRu,
+                Money.Somoni(decimal.Round(Math.Max(0, purchasePrice), 2)),
+                true);
+            if (supplierItemIndex >= 0)
+            {
+                supplierItems[supplierItemIndex] = supplierItem;
+            }
+            else
+            {
+                supplierItems.Add(supplierItem);
+            }
+            // The row amount is converted to base units by the package factor. A zero or negative
+            // result adds no lot and no transfer.
+            var incomingBase = amount * ImportPackageFactor(row);
+            if (incomingBase > 0)
+            {
+                // When no batch number is given, one is built from the local time plus a running
+                // counter, which keeps lots from the same minute distinct.
+                lots.Add(new InventoryLot(Guid.NewGuid(), storeId, product.Id, DefaultIfEmpty(row.BatchNumber, $"IMP-{DateTimeOffset.Now:MMddHHmm}-{importedLots + 1}"), expiration, incomingBase, Money.Somoni(decimal.Round(Math.Max(0, purchasePrice), 2)), DateTimeOffset.UtcNow));
+                importedLots++;
+                if (moveToSalesFloor)
+                {
+                    var now = DateTimeOffset.UtcNow;
+                    // The transfer is created as Pending, so the stock is not on the sales floor
+                    // until the transfer is completed.
+                    var salesFloorTransfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, StockLocation.Склад, StockLocation.Витрина, incomingBase, TransferStatus.Pending, now, currentUser.Id, now);
+                    await operationalStore.UpsertTransferAsync(salesFloorTransfer);
+                    transfers.Add(salesFloorTransfer);
+                }
+            }
+        }
+
+        // Updated products are the imported products that existed before the import. All the other
+        // imported products were created by this run.
+        var updatedProducts = importedProducts.Count(productsBeforeImport.Contains);
+        if (importedProducts.Count > 0)
+        {
+            // A single audit entry summarises the whole import and is keyed to the first imported
+            // product.
+            AddAudit(AuditAction.PriceChanged, "Product", importedProducts.First(), new
+            {
+                sourceFileName,
+                totalRows = rows.Count,
+                readyRows = plan.ReadyRows,
+                invalidRows = plan.InvalidRows,
+                updatedProducts,
+                createdProducts = importedProducts.Count - updatedProducts,
+                products = importedProducts.Count,
+                lots = importedLots,
+                suppliers = importedSuppliers.Count
+            });
+        }
+
+        await PersistReferenceDataChangeAsync();
+        return new FlexibleImportCommitResult(importedProducts.Count, importedSuppliers.Count, importedLots, plan.InvalidRows, updatedProducts, importedProducts.Count - updatedProducts);
+    }
+    private async Task<SupplierCatalogImportCommitResult> ApplyFlexibleSupplierCatalogRowsAsync(LandeVio.Domain.Inventory.Supplier supplier, IReadOnlyList<ImportReviewRow> rows, string? sourceFileName)
+    {
+        var readyRows = rows.Where(row => row.IsReady).ToList();
+        // Invalid rows are counted, not reported individually. When no row is ready, the method
+        // returns before anything is persisted.
+        var invalidRows = rows.Count - readyRows.Count;
+        if (readyRows.Count == 0)
+        {
+            return new SupplierCatalogImportCommitResult(0, invalidRows, 0);
+        }
+
+        var importedProductIds = new HashSet<Guid>();
+        var productsBeforeSupplierCatalogImport = products.Select(product => product.Id).ToHashSet();
+        var createdProducts = 0;
+        foreach (var row in readyRows)
+        {
+            inventoryImportService.TryParseImportDecimal(row.PurchasePriceText, out var purchasePrice);
+            var created = false;
+            // An existing product is preferred. A new one is created only when no match is found,
+            // and the out flag tells which path was taken.
+            var product = FindMatchingProductForCatalogImport(row) ?? CreateProductFromCatalogImportRow(row, supplier, out created);
+            if (created)
+            {
+                createdProducts++;
+            }
+            importedProductIds.Add(product.Id);
+            var normalizedPurchasePrice = Money.Somoni(decimal.Round(Math.Max(0, purchasePrice), 2));
+            var isNewProduct = productsBeforeSupplierCatalogImport.Contains(product.Id);
+            var existingIndex = supplierItems.FindIndex(item => item.SupplierId == supplier.Id && item.ProductId == product.Id);
+            var supplierItem = new SupplierCatalogItem(
+                existingIndex >= 0 ? supplierItems[existingIndex].Id : Guid.NewGuid(),
+                storeId,
+                supplier.Id,
+                product.Id,
+                PreferredText(row.SourceName, product.NameRu, fallback: product.NameTj),
+                normalizedPurchasePrice);
+
+            if (existingIndex >= 0)
+            {
+                supplierItems[existingIndex] = supplierItem;
+            }
+            else
+            {
+                supplierItems.Add(supplierItem);
+            }
+
+            // The conflict policy controls whether an existing price history may be overwritten.
+            inventoryService.SetSupplierPrice(product.Id, normalizedPurchasePrice, isNewProduct ? CatalogConflictPolicy.OnlyIfNoHistory : CatalogConflictPolicy.AlwaysOverwrite);
+        }
+
+        AddAudit(AuditAction.PriceChanged, "SupplierCatalog", supplier.Id, new
+        {
+            sourceFileName,
+            totalRows = rows.Count,
+            readyRows = readyRows.Count,
+            invalidRows,
+            products = importedProductIds.Count,
+            updatedProducts = importedProductIds.Count - createdProducts,
+            createdProducts,
+            items = importedProductIds.Count
+        });
+        await PersistReferenceDataChangeAsync();
+        return new SupplierCatalogImportCommitResult(importedProductIds.Count, invalidRows, importedProductIds.Count - createdProducts);
+    }
+}

@@ -1,0 +1,12 @@
+namespace LandeVio.Application.Importing;
+
+/// <summary>
+/// How an imported row was linked to an existing product, or NewProduct when nothing matched.
+/// </summary>
+public enum ImportMatchKind
+{
+    NewProduct,
+    Barcode,
+    ExactName,
+    FuzzyName
+}

@@ -1,0 +1,12 @@
+namespace LandeVio.Application.Recommendations;
+
+/// <summary>
+/// Ordered from least to most urgent.
+/// </summary>
+public enum InsightSeverity
+{
+    Info,
+    Suggestion,
+    Warning,
+    Critical
+}

@@ -1,0 +1,10 @@
+using LandeVio.Domain.Catalog;
+
+namespace LandeVio.Domain.Reports;
+
+/// <summary>Строка отчёта по движениям.</summary>
+public sealed record InventoryMovementReport(
+    Guid ProductId,
+    string ProductNameRu,
+    decimal QuantityBase,
+    InventoryMovementReason Reason);
