@@ -1,5 +1,4 @@
 using LandeVio.Application.Billing;
-using LandeVio.Application.Persistence.Localization;
 
 namespace LandeVio.Application;
 

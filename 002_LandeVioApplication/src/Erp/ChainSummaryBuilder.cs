@@ -17,20 +17,20 @@ public static class ChainSummaryBuilder
 
         // Totals sum the unsorted input, but Stores returns the sorted list.
         return new ChainSummaryDto(
-            StoresCount: stores.Count,
+            StoreCount: stores.Count,
             PeriodDays: periodDays,
-            RevenueToday: stores.Sum(s => s.RevenueToday),
-            RevenuePeriod: stores.Sum(s => s.RevenuePeriod),
-            ReceiptsCount: stores.Sum(s => s.ReceiptsCount),
-            LowStockCount: stores.Sum(s => s.LowStockCount),
-            ExpiringSoonCount: stores.Sum(s => s.ExpiringSoonCount),
-            StaffCount: stores.Sum(s => s.StaffCount),
-            TopStoreId: top?.StoreId,
-            TopStoreName: top?.Name,
-            TopStoreRevenue: top?.RevenuePeriod ?? 0m,
-            WeakestStoreId: weak?.StoreId,
-            WeakestStoreName: weak?.Name,
-            WeakestStoreRevenue: weak?.RevenuePeriod ?? 0m,
+            TotalRevenueToday: stores.Sum(s => s.RevenueToday),
+            TotalRevenuePeriod: stores.Sum(s => s.RevenuePeriod),
+            TotalReceipts: stores.Sum(s => s.ReceiptsCount),
+            ChainLowStockCount: stores.Sum(s => s.LowStockCount),
+            ChainExpiringSoonCount: stores.Sum(s => s.ExpiringSoonCount),
+            TotalStaff: stores.Sum(s => s.StaffCount),
+            BestStoreId: top?.StoreId,
+            BestStoreName: top?.Name,
+            BestStoreRevenue: top?.RevenuePeriod ?? 0m,
+            WorstStoreId: weak?.StoreId,
+            WorstStoreName: weak?.Name,
+            WorstStoreRevenue: weak?.RevenuePeriod ?? 0m,
             Stores: ordered);
     }
 }

@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LandeVio.Domain.Ai;
-using LandeVio.Domain.Aggregates;
-using LandeVio.Domain.Events;
 
 namespace LandeVio.Application.Mobile;
 

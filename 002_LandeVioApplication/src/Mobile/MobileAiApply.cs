@@ -1,7 +1,3 @@
-using LandeVio.Domain.Aggregates;
-using LandeVio.Domain.Entities;
-using LandeVio.Domain.Enums;
-using LandeVio.Domain.ValueObjects;
 
 namespace LandeVio.Application.Mobile;
 

@@ -1,3 +1,5 @@
+using LandeVio.Application.Purchasing;
+
 namespace LandeVio.Application.Mobile;
 
 /// <summary>
@@ -10,7 +12,9 @@ public sealed record MobileGoodsReceiptLine(
     DateOnly? ExpirationDate,
     decimal QuantityBase,
     decimal UnitCost,
-    decimal SalePrice);
+    decimal SalePrice,
+    bool Received = false,
+    decimal? ReceivedQuantity = null);
 
 /// <summary>
 /// Optional costs, discount, payment and ReceiptId default to null, and CreatePayable defaults to
@@ -28,7 +32,12 @@ public sealed record MobileGoodsReceiptRequest(
     decimal? TransportCost = null,
     decimal? ExtraCost = null,
     decimal? SupplierDiscountPercent = null,
-    decimal? PaidAmount = null);
+    decimal? PaidAmount = null,
+    bool ApplyLandedCost = false,
+    decimal? TotalFreight = null,
+    decimal? TotalCustoms = null,
+    decimal? TotalOtherCosts = null,
+    PurchaseInvoiceLandedCost.Distribution? FreightDistribution = null);
 
 public sealed record MobileGoodsReceiptResult(
     Guid InvoiceId,

@@ -1,4 +1,3 @@
-using LandeVio.Application.NetworkDatabase;
 using LandeVio.Application.Purchasing;
 using LandeVio.Domain;
 using LandeVio.Domain.Inventory;
@@ -179,7 +178,7 @@ public static class MobileSnapshotOperations
 
             // Blank lot numbers share the batch "-", so they merge with other unbatched lots of
             // the same product and date.
-            var batch = string.IsNullOrWhiteSpace(line.LotNumber) ? "-" : line.LotNumber.Trim()!;
+            var batch = string.IsNullOrWhiteSpace(line.BatchNumber) ? "-" : line.BatchNumber.Trim()!;
             // MaxValue stands in for "no expiry" only to be turned back into null on the invoice
             // line.
             var expirationDate = line.ExpirationDate ?? DateOnly.MaxValue;
@@ -225,7 +224,8 @@ public static class MobileSnapshotOperations
                     batch,
                     line.ExpirationDate,
                     line.QuantityBase,
-                    unitCost));
+                    unitCost,
+                    nowUtc));
             }
         }
 
@@ -278,7 +278,7 @@ public static class MobileSnapshotOperations
                         .ToList()
                 };
 
-                var batch = invoiceLine.LotNumber;
+                var batch = invoiceLine.BatchNumber;
                 adjustedUnitCosts[$"{invoiceLine.ProductId}|{batch}|{invoiceLine.ExpirationDate}"] = adjusted;
             }
 

@@ -1,8 +1,4 @@
 using System.Security.Cryptography;
-using LandeVio.Application.Imports;
-using LandeVio.Domain.Master;
-using LandeVio.Domain.Operations;
-using LandeVio.Domain.Offers;
 
 namespace LandeVio.Application.Suppliers;
 

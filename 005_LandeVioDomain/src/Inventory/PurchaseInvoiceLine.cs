@@ -1,7 +1,8 @@
 namespace LandeVio.Domain.Inventory;
 
 /// <summary>
-/// QuantityBase is in the product's base unit; CostShare and FinalUnitCost may be omitted.
+/// QuantityBase is in the product's base unit; CostShare and FinalUnitCost may be omitted. Received
+/// and Difference are set only when the received quantity was checked.
 /// </summary>
 public sealed record PurchaseInvoiceLine(
     Guid Id,
@@ -12,4 +13,6 @@ public sealed record PurchaseInvoiceLine(
     Money UnitCost,
     Money SalePrice,
     decimal? CostShare = null,
-    decimal? FinalUnitCost = null);
+    decimal? FinalUnitCost = null,
+    decimal? Received = null,
+    decimal? Difference = null);

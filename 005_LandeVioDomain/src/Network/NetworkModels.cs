@@ -4,7 +4,7 @@ namespace LandeVio.Domain.Network;
 /// Offline is the zero value, so an unset or default status reads as Offline.
 /// </summary>
 public enum SyncConnectionStatus { Offline, Syncing, Healthy, ConflictReview }
-public enum TransferStatus { Requested, Accepted, Completed, Cancelled }
+public enum TransferStatus { Requested, Accepted, Completed, Cancelled, Confirmed }
 public sealed record StoreSyncHealth(Guid StoreId, DateTimeOffset? LastOnlineAtUtc, DateTimeOffset? LastSyncAtUtc, int PendingOperationCount, SyncConnectionStatus Status, string? Alert);
 public sealed record TransferLine(Guid ProductId, decimal QuantityBase, Guid? DestinationLotId);
 /// <summary>

@@ -1,5 +1,3 @@
-using LandeVio.Domain.Catalog;
-
 namespace LandeVio.Domain.Reports;
 
 /// <summary>Строка отчёта по движениям.</summary>

@@ -1,0 +1,8 @@
+namespace LandeVio.Domain.Inventory;
+
+public sealed record Supplier(
+    Guid Id,
+    Guid StoreId,
+    string Name,
+    string? Phone = null,
+    string? ContactPerson = null);

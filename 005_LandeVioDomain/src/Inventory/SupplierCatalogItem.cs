@@ -1,0 +1,14 @@
+namespace LandeVio.Domain.Inventory;
+
+/// <summary>A supplier's price for one product of the store.</summary>
+public sealed record SupplierCatalogItem(
+    Guid Id,
+    Guid StoreId,
+    Guid SupplierId,
+    Guid ProductId,
+    string ProductNameRu,
+    Money PurchasePrice,
+    bool IsActive)
+{
+    public DateTimeOffset? UpdatedAt { get; init; }
+}
