@@ -11,14 +11,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using LandeVio.Application.Inventory;
-using LandeVio.Domain.Accounts;
-using LandeVio.Domain.Documents;
-using LandeVio.Domain.Equipment;
 using LandeVio.Domain.Inventory;
-using LandeVio.Domain.Products;
 using LandeVio.Domain.Sales;
-using LandeVio.Domain.Stores;
 using AppWord = DocumentFormat.OpenXml.Wordprocessing;
 
 

@@ -12,7 +12,6 @@ using QRCoder;
 using LandeVio.Application;
 using LandeVio.Domain;
 using LandeVio.Domain.Network;
-using LandeVio.Domain.Products;
 using LandeVio.Domain.Sales;
 using LandeVio.Infrastructure.Sqlite;
 using LandeVio.Infrastructure.Http;

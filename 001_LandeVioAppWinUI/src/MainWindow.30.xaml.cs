@@ -23,7 +23,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using QRCoder;
-using LandeVio.App.WinUI.Scanner;
 using Microsoft.Win32;
 
 namespace LandeVio.App.WinUI;

@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using LandeVio.Application.Importing;
-using LandeVio.App.WinUI.ViewModel;
 using LandeVio.Domain.Customers;
 using LandeVio.Domain.Finance;
 using LandeVio.Domain.Inventory;

@@ -11,21 +11,11 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using LandeVio.AI;
-using LandeVio.App.WinUI.Models;
 using LandeVio.Application.Analytics;
-using LandeVio.Application.Auth;
-using LandeVio.Application.Returns;
 using LandeVio.Application.Sales;
 using LandeVio.Application;
 using LandeVio.Domain;
-using LandeVio.Domain.Analytics;
-using LandeVio.Domain.Audit;
-using LandeVio.Domain.Devices;
 using LandeVio.Domain.Inventory;
-using LandeVio.Domain.Operations;
-using LandeVio.Domain.Users;
-using LandeVio.Infrastructure.Http.Sync;
 
 namespace LandeVio.App.WinUI;
 

@@ -8,13 +8,11 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Storage;
-using LandeVio.Application.Cloud;
 using LandeVio.Application.Suppliers;
 using LandeVio.Domain;
 using LandeVio.Domain.Inventory;
 using LandeVio.Domain.Sales;
 using LandeVio.Domain.Security;
-using LandeVio.Domain.StoreAnalytics;
 using LandeVio.Infrastructure.Http;
 using LandeVio.Infrastructure.Sqlite;
 

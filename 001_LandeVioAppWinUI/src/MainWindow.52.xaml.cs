@@ -9,13 +9,7 @@ using Microsoft.Win32;
 using QRCoder;
 using LandeVio.Application.Importing;
 using LandeVio.Application.ProductPresentation;
-using LandeVio.Application.Reporting;
-using LandeVio.Application.Warehouse;
-using LandeVio.App.Licensing;
-using LandeVio.App.Network;
 using LandeVio.Domain.Inventory;
-using LandeVio.Domain.Movements;
-using LandeVio.Domain.Purchasing;
 using LandeVio.Domain.Sales;
 using LandeVio.Infrastructure.Sqlite;
 using Windows.ApplicationModel.DataTransfer;
@@ -23,7 +17,6 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
-using LandeVio.App.Ui;
 
 namespace LandeVio.App.WinUI;
 
