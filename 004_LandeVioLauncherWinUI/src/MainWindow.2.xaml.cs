@@ -159,7 +159,10 @@ public sealed partial class MainWindow
         await InstallOrOpenUpdateAsync(target, version, latestRelease.DownloadUrl);
     });
 
-    private async Task AutoCheckForUpdatesAsync()
+    /// <summary>
+    /// Verbose (the settings' check button) also reports "no update" and errors in the status bar.
+    /// </summary>
+    private async Task AutoCheckForUpdatesAsync(bool verbose = false)
     {
         try
         {
@@ -171,16 +174,22 @@ public sealed partial class MainWindow
             latestRelease = release;
             var version = DisplayVersion(release);
             if (!IsNewerVersion(version, CurrentLauncherVersion()))
+            {
+                if (verbose)
+                    SetStatus("LANDEVIO уже обновлен.");
                 return;
+            }
 
             ReleaseText.Text = $"Версия: {version}\n" +
                                $"{(release.IsRequired ? "Обязательное обновление" : "Рекомендуемое обновление")}\n" +
                                release.ReleaseNotes;
             await EnsureUpdatePackageAsync(release, version);
         }
-        catch
+        catch (Exception error)
         {
             // Updates must not disrupt cash register service. The user can retry manually.
+            if (verbose)
+                SetStatus("Не удалось проверить обновление: " + error.Message);
         }
     }
 
@@ -434,6 +443,7 @@ public sealed partial class MainWindow
                            $"robocopy \"{packageRoot}\" \"{CanonicalInstallDir}\" /E /NFL /NDL /NJH /NJS /NC /NS /R:3 /W:1 >nul\n" +
                            $"if %errorlevel% GEQ 8 goto :undo\n" +
                            $"move /y \"{pendingStatePath}\" \"{InstallStatePath}\" >nul\n" +
+                           $"echo {version}> \"{Path.Combine(LandeVioRoot, "open-landevio-after-update.flag")}\"\n" +
                            $"rmdir /s /q \"{packageRoot}\" 2>nul\n" +
                            $"for /d %%D in (\"{LandeVioRoot}\\previous-*\") do if /i not \"%%~fD\"==\"{previousDir}\" rmdir /s /q \"%%D\" 2>nul\n" +
                            $"if exist \"{launcherExe}\" (\n" +
@@ -668,7 +678,7 @@ public sealed partial class MainWindow
         return null;
     }
 
-    private static string BuildSignatureUrl(string downloadUrl)
+    internal static string BuildSignatureUrl(string downloadUrl)
     {
         var queryStart = downloadUrl.IndexOf('?');
         return queryStart < 0
@@ -745,7 +755,7 @@ public sealed partial class MainWindow
         UpdateProgressBar.Value = Math.Clamp(percent, 0, 100);
     }
 
-    private static string DisplayVersion(AppReleaseDto release)
+    internal static string DisplayVersion(AppReleaseDto release)
     {
         var rawVersion = release.Version?.Trim() ?? string.Empty;
         // Takes the first run of 2 to 4 dotted numbers. Example: "v2.4.1-beta" gives "2.4.1". Text
@@ -783,7 +793,7 @@ public sealed partial class MainWindow
     /// A candidate that cannot be parsed is never newer. A current version that cannot be parsed
     /// makes any parsable candidate newer.
     /// </summary>
-    private static bool IsNewerVersion(string candidate, string current)
+    internal static bool IsNewerVersion(string candidate, string current)
     {
         if (!Version.TryParse(NormalizeVersion(candidate), out var candidateVersion))
             return false;

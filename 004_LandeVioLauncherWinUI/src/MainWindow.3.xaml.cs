@@ -5,9 +5,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Shapes;
-using LandeVio.Domain.Entities;
-using LandeVio.Domain.Models.CloudSync;
 using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
@@ -149,8 +146,8 @@ namespace LandeVio.Launcher.WinUI
             {
                 yield return Path.Combine(current.FullName, "LandeVio.App.WinUI.exe");
                 yield return Path.Combine(current.FullName, "LandeVio.App.WinUI", "LandeVio.App.WinUI.exe");
-                yield return Path.Combine(current.FullName, "src", "LandeVio.App.WinUI", "bin", "Debug", "net9.0-windows10.0.19041.0", "LandeVio.App.WinUI.exe");
-                yield return Path.Combine(current.FullName, "src", "LandeVio.App.WinUI", "bin", "Release", "net9.0-windows10.0.19041.0", "LandeVio.App.WinUI.exe");
+                yield return Path.Combine(current.FullName, "src", "LandeVio.App.WinUI", "bin", "Debug", "net10.0-windows10.0.19041.0", "LandeVio.App.WinUI.exe");
+                yield return Path.Combine(current.FullName, "src", "LandeVio.App.WinUI", "bin", "Release", "net10.0-windows10.0.19041.0", "LandeVio.App.WinUI.exe");
                 current = current.Parent;
             }
         }
@@ -190,8 +187,8 @@ namespace LandeVio.Launcher.WinUI
             {
                 yield return Path.Combine(current.FullName, "LandeVio.Erp.WinUI.exe");
                 yield return Path.Combine(current.FullName, "LandeVio.Erp.WinUI", "LandeVio.Erp.WinUI.exe");
-                yield return Path.Combine(current.FullName, "src", "LandeVio.Erp.WinUI", "bin", "Debug", "net9.0-windows10.0.19041.0", "LandeVio.Erp.WinUI.exe");
-                yield return Path.Combine(current.FullName, "src", "LandeVio.Erp.WinUI", "bin", "Release", "net9.0-windows10.0.19041.0", "LandeVio.Erp.WinUI.exe");
+                yield return Path.Combine(current.FullName, "src", "LandeVio.Erp.WinUI", "bin", "Debug", "net10.0-windows10.0.19041.0", "LandeVio.Erp.WinUI.exe");
+                yield return Path.Combine(current.FullName, "src", "LandeVio.Erp.WinUI", "bin", "Release", "net10.0-windows10.0.19041.0", "LandeVio.Erp.WinUI.exe");
                 current = current.Parent;
             }
         }

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         InitializeComponent();
         Title = "LANDEVIO by MELVIVIK - Launcher " + CurrentLauncherVersion();
         LauncherVersionText.Text = "Версия: " + CurrentLauncherVersion();
-        PaymentInstructionsText.Text = "Оплатите в Dushanbe City Bank на номер 900000000. После оплаты звоните +992000000000 для установки и настройки.";
+        PaymentInstructionsText.Text = $"Оплатите в Dushanbe City Bank на номер {CommercialBillingRules.PaymentNumber}. После оплаты звоните {CommercialBillingRules.SetupPhone} для установки и настройки.";
         AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "landevio.ico"));
         ConfigureWindowSizing();
         CleanupOldUpdateFolders();
@@ -187,6 +187,7 @@ public sealed partial class MainWindow : Window
     {
         ContentDialog dialog = new()
         {
+            XamlRoot = Content.XamlRoot,
             Title = "Доступ к настройкам",
             PrimaryButtonText = "Открыть",
             CloseButtonText = "Отмена",
@@ -251,6 +252,7 @@ public sealed partial class MainWindow : Window
         Button openDataButton = (Button)panel.Children[8];
         ContentDialog dialog = new()
         {
+            XamlRoot = Content.XamlRoot,
             Title = "Настройки launcher",
             Content = panel,
             CloseButtonText = "Закрыть",
@@ -334,6 +336,7 @@ public sealed partial class MainWindow : Window
 
         ContentDialog dialog = new()
         {
+            XamlRoot = Content.XamlRoot,
             Title = "Персонал будет зарегистрирован после регистрации",
             Content = new StackPanel
             {
@@ -527,7 +530,7 @@ public sealed partial class MainWindow : Window
     /// Payer name and phone are required so the payment can be confirmed by hand; whitespace-only
     /// values count as missing.
     /// </summary>
-    private async Task SubmitManualPaymentRequestAsync(Guid id, PlanChoice plan, string payerName, string payerPhone, string? referenceNote, int addStoreSlots = 0)
+    private async Task SubmitManualPaymentRequestAsync(Guid id, PlanChoice plan, string payerName, string payerPhone, string referenceNote, int addStoreSlots = 0)
     {
         if (string.IsNullOrWhiteSpace(payerName) || string.IsNullOrWhiteSpace(payerPhone))
         {
@@ -548,8 +551,8 @@ public sealed partial class MainWindow : Window
             $"Тариф: {plan.Display}\n" +
             $"Сумма: {result.Request.Amount:0.##} {result.Request.Currency}\n" +
             $"Статус: {ManualPaymentStatusLabel(result.Request.Status)}\n" +
-            $"Оплата: Dushanbe City Bank 900000000\n" +
-            $"Установка: +992000000000";
+            $"Оплата: Dushanbe City Bank {CommercialBillingRules.PaymentNumber}\n" +
+            $"Установка: {CommercialBillingRules.SetupPhone}";
 
         SetStatus(result.Message);
     }

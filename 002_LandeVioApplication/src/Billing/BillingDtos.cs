@@ -29,4 +29,4 @@ public sealed record RegisterBusinessResult(
 /// DeviceId and Fingerprint are optional and default to empty strings.
 /// </summary>
 public sealed record LauncherLoginRequest(string OwnerEmail, string Password, string DeviceName, string DeviceId = "", string Fingerprint = "");
-public sealed record LauncherLoginResult(Guid BusinessId, Guid StoreId, string OwnerName, LicenseResponse License, SubscriptionDto Subscription, string Message, string AccessToken = "");
+public sealed record LauncherLoginResult(Guid BusinessId, Guid StoreId, string OwnerName, LicenseResponse? License, SubscriptionDto? Subscription, string Message, string AccessToken = "");

@@ -57,7 +57,7 @@ namespace LandeVio.Launcher.WinUI
                 var panel = new StackPanel { Spacing = 10, Width = 420 };
                 panel.Children.Add(new TextBlock
                 {
-                    Text = "Оплатите выбранный тариф в Dushanbe City Bank на номер 000000000. После оплаты отправьте заявку и звоните +10000000000.",
+                    Text = $"Оплатите выбранный тариф в Dushanbe City Bank на номер {CommercialBillingRules.PaymentNumber}. После оплаты отправьте заявку и звоните {CommercialBillingRules.SetupPhone}.",
                     TextWrapping = TextWrapping.Wrap
                 });
                 panel.Children.Add(planBox);
@@ -125,7 +125,7 @@ namespace LandeVio.Launcher.WinUI
                 return false;
             }
 
-            if (VerifyLauncherPassword(passwordBox.Password))
+            if (LauncherPasswordMatches(passwordBox.Password))
             {
                 return true;
             }
@@ -134,23 +134,6 @@ namespace LandeVio.Launcher.WinUI
                 ? "Настройки не открыты: неверный пароль администратора."
                 : "Настройки не открыты: неверный пароль. Если его еще не меняли, используйте admin123.");
             return false;
-        }
-
-        private async void ShowAgreement_Click(object sender, RoutedEventArgs e)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = "Пользовательское соглашение LANDEVIO",
-                Content = new ScrollViewer
-                {
-                    MaxHeight = 460,
-                    Content = new TextBlock { Text = AgreementText, TextWrapping = TextWrapping.Wrap }
-                },
-                CloseButtonText = "Закрыть",
-                DefaultButton = ContentDialogButton.Close,
-                XamlRoot = this.Content.XamlRoot
-            };
-            await dialog.ShowAsync();
         }
 
         private async Task ShowDeviceLimitDialogAsync(DeviceLimitException ex)
@@ -194,7 +177,7 @@ namespace LandeVio.Launcher.WinUI
             await dialog.ShowAsync();
         }
 
-        private async Task ShowLauncherSettingsDialogAsync()
+        private async Task ChangeLauncherPasswordAsync()
         {
             var cashierBox = new CheckBox { Content = "Включить режим кассира", IsChecked = cashierLauncherMode };
             var currentPasswordBox = new PasswordBox { Header = "Текущий пароль для смены" };
@@ -241,7 +224,7 @@ namespace LandeVio.Launcher.WinUI
             bool changePassword = !string.IsNullOrWhiteSpace(newPasswordBox.Password) || !string.IsNullOrWhiteSpace(repeatPasswordBox.Password);
             if (changePassword)
             {
-                if (!VerifyLauncherPassword(currentPasswordBox.Password))
+                if (!LauncherPasswordMatches(currentPasswordBox.Password))
                 {
                     SetStatus("Пароль launcher не изменен: текущий пароль неверный.");
                     return;
