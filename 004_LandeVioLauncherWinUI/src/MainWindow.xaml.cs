@@ -260,7 +260,9 @@ public sealed partial class MainWindow : Window
         };
 
         // Each handler hides the dialog first, because only one ContentDialog can be open at a
-        // time and several actions open further dialogs.
+        // time and several actions open further dialogs; those wait until it has closed.
+        var closed = new TaskCompletionSource();
+        dialog.Closed += (_, _) => closed.TrySetResult();
         extendPlanButton.Click += async (_, _) =>
         {
             dialog.Hide();
@@ -286,6 +288,7 @@ public sealed partial class MainWindow : Window
         cashierModeButton.Click += async (_, _) =>
         {
             dialog.Hide();
+            await closed.Task;
             if (cashierLauncherMode)
             {
                 if (!await RequireLauncherPasswordAsync())
@@ -309,6 +312,7 @@ public sealed partial class MainWindow : Window
         changePasswordButton.Click += async (_, _) =>
         {
             dialog.Hide();
+            await closed.Task;
             await ChangeLauncherPasswordAsync();
         };
         // UseShellExecute opens the folder in the system file browser instead of trying to run it
