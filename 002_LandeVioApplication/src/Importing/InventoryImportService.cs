@@ -133,8 +133,8 @@ public sealed partial class InventoryImportService
     }
 
     /// <summary>
-    /// The fourth count includes rows forced to be new. The fifth counts only ready rows that found
-    /// no catalogue match on their own.
+    /// The fourth count includes rows forced to be new. The fifth counts ready rows that update a
+    /// matched catalogue product.
     /// </summary>
     public ImportCommitPlan BuildImportCommitPlan(IEnumerable<ImportReviewRow> rows)
     {
@@ -144,7 +144,7 @@ public sealed partial class InventoryImportService
             list.Count(x => x.IsReady),
             list.Count(x => !x.IsReady),
             list.Count(x => x.IsReady && (x.ForceCreateNewProduct || !x.MatchedProductId.HasValue)),
-            list.Count(x => x.IsReady && !x.ForceCreateNewProduct && !x.MatchedProductId.HasValue));
+            list.Count(x => x.IsReady && !x.ForceCreateNewProduct && x.MatchedProductId.HasValue));
     }
 
     public bool HasPositiveQuantity(ImportReviewRow row)
