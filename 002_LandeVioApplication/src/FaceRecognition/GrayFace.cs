@@ -105,7 +105,7 @@ public static class GrayFace
                 var x1 = Math.Min(width - 1, x + 1);
 
                 var sum = 0;
-                for (var ky = y0; ky <= y1; ky++)
+                foreach (var ky in (ReadOnlySpan<int>)[y0, y, y1])
                 {
                     sum += gray[ky * width + x0] + gray[ky * width + x] + gray[ky * width + x1];
                 }
