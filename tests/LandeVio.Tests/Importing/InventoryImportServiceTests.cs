@@ -125,6 +125,23 @@ public sealed class InventoryImportServiceTests
         Assert.Contains(result.Warnings, w => w.Message == "Не найдена колонка с названием товара.");
     }
 
+    [Fact]
+    public void An_edited_row_is_checked_again_and_keeps_a_manual_match()
+    {
+        var milk = T.Product("Молоко");
+        var typo = new ImportReviewRow { SourceName = "a", Name = "Молоко", AmountText = "две", Status = "Проверьте: количество · поставщик: А" };
+        var forced = new ImportReviewRow { Name = "Молоко", AmountText = "много", ForceCreateNewProduct = true };
+
+        Assert.Equal("Проверьте: количество", InventoryImportService.DescribeNotReadyRows([typo, forced, typo]));
+        typo.AmountText = "2";
+        _service.RefreshRowStatuses([typo, forced], [milk]);
+
+        Assert.Equal((true, milk.Id, 2m), (typo.IsReady, typo.MatchedProductId, typo.QuantityValue));
+        Assert.Equal((false, (Guid?)null, "Проверьте: количество"), (forced.IsReady, forced.MatchedProductId, forced.Status));
+        Assert.Equal((true, 30), (_service.TryParsePackageCount("Бинт №30", out var count), count));
+        Assert.False(_service.HasPositiveQuantity(forced));
+    }
+
     [Theory]
     [InlineData("1 200,50 сом", 1200.50)]
     [InlineData("1.234,56", 1234.56)]

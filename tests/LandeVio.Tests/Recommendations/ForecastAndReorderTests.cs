@@ -142,6 +142,43 @@ public sealed class ForecastAndReorderTests
     }
 
     [Theory]
+    [InlineData("margin", InsightCategory.Pricing, 1216.67)]
+    [InlineData("supplier", InsightCategory.Supplier, 1000)]
+    [InlineData("weekday", InsightCategory.Sales, 233.6)]
+    [InlineData("cashier", InsightCategory.Staff, 12166.67)]
+    [InlineData("lost", InsightCategory.LostSales, 600)]
+    [InlineData("slow", InsightCategory.SlowMover, 1800)]
+    public void BusinessInsights_rules_estimate_what_each_finding_is_worth(string rule, InsightCategory category, double impact)
+    {
+        var none = new InsightsInputs(T.Today, 30, 0, 0, [], [], [], [], [], [], 0, []);
+        var inputs = rule switch
+        {
+            "margin" => none with { Products = [new(Guid.NewGuid(), "Соль", 1000, 900, 100, 0, 0, 0)] },
+            "supplier" => none with { SupplierDeltas = [new(Guid.NewGuid(), "Сахар", 12, 10, "Б", 500)] },
+            "weekday" => none with { Weekdays = [new(1, 100, 5), new(2, 100, 5), new(3, 100, 5), new(4, 100, 5), new(5, 20, 5)] },
+            "cashier" => none with { Cashiers = [new(Guid.NewGuid(), "Али", 100, 50), new(Guid.NewGuid(), "Вали", 100, 30), new(Guid.NewGuid(), "Новый", 9, 1)] },
+            "lost" => none with { Stockouts = [new(Guid.NewGuid(), "Хлеб", 3, 10, 20)] },
+            _ => none with { Products = [new(Guid.NewGuid(), "Гвозди", 0, 0, 60, 300, 3000, 5)] },
+        };
+
+        var insight = Assert.Single(BusinessInsights.Generate(inputs));
+
+        Assert.Equal((category, impact), (insight.Category, insight.EstimatedImpactTjs));
+    }
+
+    [Fact]
+    public void BusinessInsights_values_a_traffic_decline_at_the_windows_conversion_and_receipt()
+    {
+        int[] perDay = [100, 100, 100, 60, 61, 61];
+        var visitors = perDay.Select((count, i) => new VisitorHourPoint(new DateTimeOffset(T.Today.AddDays(i - 5).ToDateTime(new TimeOnly(7, 0)), TimeSpan.Zero), count)).ToList();
+        var inputs = new InsightsInputs(T.Today, 6, 5000, 0, [], [], [], [], [], [new WeekdayRevenue(1, 5000, 100)], 0, [], VisitorHours: visitors);
+
+        var traffic = Assert.Single(BusinessInsights.Generate(inputs), i => i.Title == "Поток посетителей снижается");
+
+        Assert.Equal((1224.07, InsightSeverity.Warning), (traffic.EstimatedImpactTjs, traffic.Severity));
+    }
+
+    [Theory]
     [InlineData(null, 0, true, 1)]
     [InlineData(6.9, 6, true, 7)]
     [InlineData(12.0, 12, false, 7)]
