@@ -6,7 +6,7 @@ public sealed class FaceRecognitionTests
 {
     private const int Width = 160, Height = 140;
 
-    internal static byte[] Frame(Func<int, int, int> pixel)
+    private static byte[] Frame(Func<int, int, int> pixel)
     {
         var frame = new byte[Width * Height];
         for (var y = 0; y < Height; y++)
@@ -15,7 +15,7 @@ public sealed class FaceRecognitionTests
         return frame;
     }
 
-    internal static float[] Descriptor(byte[] frame) => LbphModel.ComputeDescriptor(GrayFace.ExtractFace(frame, Width, Height, 30, 20, 100, 100));
+    private static float[] Descriptor(byte[] frame) => LbphModel.ComputeDescriptor(GrayFace.ExtractFace(frame, Width, Height, 30, 20, 100, 100));
 
     private static readonly byte[] Stripes = Frame((x, y) => y / 4 % 2 == 0 ? 40 : 200);
     private static readonly byte[] Checks = Frame((x, y) => (x / 5 + y / 5) % 2 == 0 ? 30 : 220);

@@ -10,7 +10,7 @@ public sealed class ForecastAndReorderTests
         => Enumerable.Range(0, days).Select(i => new DailySalesPoint(T.Today.AddDays(i - days + 1), units(i))).ToArray();
 
     private static DemandForecastResult Forecast(double velocity, int? daysSinceLastSale = 0)
-        => new(velocity, [1, 1, 1, 1, 1, 1, 1], TrendDirection.Flat, ForecastConfidence.High, 60, 0, null, daysSinceLastSale);
+        => new(velocity, [1, 1, 1, 1, 1, 1, 1], TrendDirection.Flat, ForecastConfidence.High, 60, 0, null!, daysSinceLastSale);
 
     [Fact]
     public void DemandForecast_smooths_a_steady_history_with_full_confidence()
