@@ -838,9 +838,6 @@ public sealed partial class InventoryImportService
     }
 
     /// <summary>
-    /// The weights favour name (4) and quantity (3). A header with only name and quantity scores 7.
-    /// </summary>
-    /// <summary>
     /// The header score as a share of the best possible score (every scored column found), from
     /// 0 to 1.
     /// </summary>
@@ -850,6 +847,9 @@ public sealed partial class InventoryImportService
         return best == 0 ? 0m : decimal.Round((decimal)score / best, 2);
     }
 
+    /// <summary>
+    /// The weights favour name (4) and quantity (3). A header with only name and quantity scores 7.
+    /// </summary>
     private static int HeaderScore(IReadOnlyDictionary<ImportColumnRole, int?> columns)
     {
         var score = 0;
