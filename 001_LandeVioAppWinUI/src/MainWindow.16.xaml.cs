@@ -146,9 +146,9 @@ public sealed partial class MainWindow : Window
         foreach (var line in sale.Lines)
         {
             if (line.ProductId != productId) continue;
-            // Line kinds other than RegularSale and CustomerReturn are ignored.
-            if (line.Kind == SaleLineKind.RegularSale) sold += line.QuantityBase;
-            else if (line.Kind == SaleLineKind.CustomerReturn) sold -= line.QuantityBase;
+            // Line kinds other than Sale and Return are ignored.
+            if (line.Kind == SaleLineKind.Sale) sold += line.QuantityBase;
+            else if (line.Kind == SaleLineKind.Return) sold -= line.QuantityBase;
         }
         return sold;
     }
@@ -160,9 +160,9 @@ public sealed partial class MainWindow : Window
         foreach (var line in sale.Lines)
         {
             if (line.ProductId != productId) continue;
-            // Every line kind except CustomerReturn counts as sold here, whereas
-            // NetCustomerSoldBase counts only RegularSale lines.
-            sold += line.Kind == SaleLineKind.CustomerReturn ? -line.QuantityBase : line.QuantityBase;
+            // Every line kind except Return counts as sold here, whereas
+            // NetCustomerSoldBase counts only Sale lines.
+            sold += line.Kind == SaleLineKind.Return ? -line.QuantityBase : line.QuantityBase;
         }
         return sold;
     }
@@ -172,17 +172,17 @@ public sealed partial class MainWindow : Window
         decimal moved = 0m;
         foreach (var transfer in transfers)
         {
-            if (transfer.Status != TransferStatus.Accepted || transfer.ProductId != productId) continue;
-            if (transfer.ToLocation == StockLocation.StoreFloor) moved += transfer.QuantityBase;
-            if (transfer.FromLocation == StockLocation.StoreFloor) moved -= transfer.QuantityBase;
+            if (transfer.Status != TransferStatus.Confirmed || transfer.ProductId != productId) continue;
+            if (transfer.ToLocation == StockLocation.Floor) moved += transfer.QuantityBase;
+            if (transfer.FromLocation == StockLocation.Floor) moved -= transfer.QuantityBase;
         }
-        // Floor stock is accepted transfers into the store floor minus those out of it, minus net
+        // Floor stock is confirmed transfers onto the sales floor minus those out of it, minus net
         // sales, clamped to 0..TotalStock: 10 in, 3 out, 4 sold gives 3; 10 in, 12 sold gives 0.
         // Math.Clamp throws if TotalStock is below zero.
         return Math.Clamp(moved - NetSold(productId), 0m, TotalStock(productId));
     }
 
-    private static string LocationName(StockLocation location) => location == StockLocation.StoreFloor ? "Витрина" : "Склад";
+    private static string LocationName(StockLocation location) => location == StockLocation.Floor ? "Витрина" : "Склад";
 
     private void RefreshDashboardRows()
     {

@@ -715,7 +715,7 @@ public sealed partial class MainWindow : Window
             var purchaseMeasurement = ImportMeasurementName(row, purchaseFactor);
             // The name is overwritten only for rows matched to an existing item, and a blank name
             // keeps the old one.
-            var updatedBase = row.MatchKind != ImportMatchKind.NewItem ? DefaultIfEmpty(row.Name, existingProduct.NameRu) : existingProduct.NameRu;
+            var updatedBase = row.MatchKind != ImportMatchKind.NewProduct ? DefaultIfEmpty(row.Name, existingProduct.NameRu) : existingProduct.NameRu;
             var updatedProduct = existingProduct with
             {
                 NameRu = updatedBase,

@@ -420,7 +420,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
 
         internal bool bkz(LandeVio.Application.Importing.ImportColumnRole role)
         {
-            return role != LandeVio.Application.Importing.ImportColumnRole.None;
+            return role != LandeVio.Application.Importing.ImportColumnRole.Ignore;
         }
 
         internal LandeVio.Application.Importing.ImportColumnRole bla(LandeVio.Application.Importing.ImportColumnRole role)
@@ -506,7 +506,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
 
         internal bool bmp(LandeVio.Domain.Sales.SaleLine l)
         {
-            return l.Kind == LandeVio.Domain.SaleLineKind.Product;
+            return l.Kind == LandeVio.Domain.SaleLineKind.Sale;
         }
 
         internal IEnumerable<LandeVio.Domain.Sales.SaleLine> bmq(LandeVio.Domain.Sales.SaleTransaction sale)
@@ -757,7 +757,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // RefreshRowStatus then works out IsReady again from the new text against the current
             // product list.
             row.MatchedProductId = null;
-            row.MatchKind = LandeVio.Application.Importing.ImportMatchKind.None;
+            row.MatchKind = LandeVio.Application.Importing.ImportMatchKind.NewProduct;
             bnz.inventoryImportService.RefreshRowStatus(row, (System.Collections.Generic.IReadOnlyList<LandeVio.Domain.Inventory.Product>)bnz.products);
             summaryText.Text = $"Готовых строк: {rows.Count((LandeVio.Application.Importing.ImportReviewRow x) => x.IsReady)} из {rows.Count}.";
         }

@@ -702,9 +702,9 @@ public sealed partial class MainWindow : Window
         {
             Guid id = x.Id;
             Guid? sourceSaleLineId = line.SourceSaleLineId;
-            // Only the Main line that the selected line was derived from matches. A line without
+            // Only the Sale line that the selected line was derived from matches. A line without
             // SourceSaleLineId never matches anything.
-            return sourceSaleLineId.HasValue && id == sourceSaleLineId.GetValueOrDefault() && x.Kind == LandeVio.Domain.SaleLineKind.Main;
+            return sourceSaleLineId.HasValue && id == sourceSaleLineId.GetValueOrDefault() && x.Kind == LandeVio.Domain.SaleLineKind.Sale;
         }
     }
 

@@ -80,7 +80,7 @@ public sealed partial class MainWindow
                                   : products.FirstOrDefault(p => string.Equals(p.NameRu, dtoLine.ProductName, StringComparison.OrdinalIgnoreCase))
                                     ?? products.FirstOrDefault(p => string.Equals(p.Sku, dtoLine.ProductName, StringComparison.OrdinalIgnoreCase)));
 
-                var kind = product is not null ? ResolvePhoneSaleUnit(product, dtoLine) : UnitKind.BaseUnit;
+                var kind = product is not null ? ResolvePhoneSaleUnit(product, dtoLine) : UnitKind.Piece;
                 // A positive QuantityBase from the phone wins. Otherwise quantity times the unit
                 // factor is used, for example 2 packs × 12 = 24. An unknown product uses factor 1.
                 var quantityBase = dtoLine.QuantityBase > 0m

@@ -44,22 +44,22 @@ public sealed partial class MainWindow : Window
         {
             [ImportColumnRole.ProductName] = "Название товара",
             [ImportColumnRole.Barcode] = "Штрихкод",
-            [ImportColumnRole.SalePriceTjs] = "Цена продажи POS",
-            [ImportColumnRole.PurchasePriceTjs] = "Закупочная / оригинальная цена",
+            [ImportColumnRole.SalePrice] = "Цена продажи POS",
+            [ImportColumnRole.PurchasePrice] = "Закупочная / оригинальная цена",
             [ImportColumnRole.ExpirationDate] = "Срок годности",
             [ImportColumnRole.Quantity] = "Количество",
-            [ImportColumnRole.SupplierName] = "Поставщик",
-            [ImportColumnRole.BatchNumber] = "Партия / серия",
-            [ImportColumnRole.MeasurementUnit] = "Единица / измерение",
+            [ImportColumnRole.Supplier] = "Поставщик",
+            [ImportColumnRole.Batch] = "Партия / серия",
+            [ImportColumnRole.Measurement] = "Единица / измерение",
             [ImportColumnRole.Manufacturer] = "Производитель",
-            [ImportColumnRole.CategoryName] = "Категория"
+            [ImportColumnRole.Category] = "Категория"
         };
         var roles = new[]
         {
             ImportColumnRole.ProductName, ImportColumnRole.Quantity, ImportColumnRole.ExpirationDate,
-            ImportColumnRole.SalePriceTjs, ImportColumnRole.PurchasePriceTjs, ImportColumnRole.MeasurementUnit,
-            ImportColumnRole.SupplierName, ImportColumnRole.Barcode, ImportColumnRole.BatchNumber,
-            ImportColumnRole.Manufacturer, ImportColumnRole.CategoryName
+            ImportColumnRole.SalePrice, ImportColumnRole.PurchasePrice, ImportColumnRole.Measurement,
+            ImportColumnRole.Supplier, ImportColumnRole.Barcode, ImportColumnRole.Batch,
+            ImportColumnRole.Manufacturer, ImportColumnRole.Category
         };
         // The first option has a null column index and means "do not import". It is also the
         // fallback selection for any role whose detected column is not among the choices.
@@ -100,10 +100,10 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot
         };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
-        // Columns is rebuilt from scratch with every role except Unknown set to null. A role that
+        // Columns is rebuilt from scratch with every role except Ignore set to null. A role that
         // has no combo box ends up unmapped instead of keeping its detected index.
         var columns = Enum.GetValues<ImportColumnRole>()
-            .Where(role => role != ImportColumnRole.Unknown)
+            .Where(role => role != ImportColumnRole.Ignore)
             .ToDictionary(role => role, _ => (int?)null);
         foreach (var (role, box) in comboBoxes)
         {
