@@ -16,7 +16,7 @@ public sealed class FinanceTests
         var lots = new[] { T.Lot(milk, 10, cost: 2m), T.Lot(milk, 30, cost: 3m) };
         SaleTransaction Sale(DateTimeOffset at, decimal quantity) => new(Guid.NewGuid(), T.Store, Guid.NewGuid(), Guid.NewGuid(), at,
             [new SaleLine(Guid.NewGuid(), milk.Id, milk.NameRu, UnitKind.Piece, quantity, quantity, Money.Somoni(5m), SaleLineKind.Stock)],
-            Money.Somoni(quantity * 5), Money.Somoni(0), null, Money.Somoni(quantity * 5), Money.Somoni(quantity * 5));
+            Money.Somoni(quantity * 5), null, Money.Somoni(quantity * 5), Money.Somoni(quantity * 5));
         FinanceEntry Entry(FinanceEntryKind kind, decimal amount, DateTimeOffset at) => new(Guid.NewGuid(), T.Store, kind, "Прочее", Money.Somoni(amount), null, at, null);
         var from = T.Now.AddDays(-1);
 
