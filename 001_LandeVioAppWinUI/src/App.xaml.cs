@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml;
 
 namespace LandeVio.App.WinUI;
 
-public partial class App : Application
+public partial class App : Microsoft.UI.Xaml.Application
 {
     public App()
     {

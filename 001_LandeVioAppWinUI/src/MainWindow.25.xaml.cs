@@ -43,17 +43,6 @@ public sealed partial class MainWindow : Window
         RefreshProductCatalog();
     }
 
-    private async void ToggleFavorite_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as Button)?.Tag is not ProductRow row) return;
-        // The flag is flipped and shown before saving, so the star responds at once. A failed save
-        // is only reported.
-        row.IsFavorite = !row.IsFavorite;
-        RefreshProductCatalog();
-        try { await operationalStore.SaveProductAsync(row.Product, CancellationToken.None); }
-        catch (Exception ex) { ShowAction("Не удалось сохранить избранное: " + ex.Message); }
-    }
-
     private async void PickProductImage_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.Tag is not ProductRow row) return;

@@ -176,18 +176,6 @@ public sealed partial class MainWindow : Window
             ? LoginPasswordReveal.Text
             : LoginPasswordBox.Password;
 
-    private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = "Parol-ro farometi kor (Reset Password)",
-            Content = "Admin-i dastgoh parol-ro har kas muqarrar mekunad. Ba admini siston murojie narsun ya dar fon-i siston settingsHost-ro kushta pas ba ajba'ekhon bingarsun (The application administrator or local database settings host administrator can override and reset your password account proxy files).",
-            PrimaryButtonText = "Bastan (Close)",
-            XamlRoot = Content.XamlRoot
-        };
-        await dialog.ShowAsync();
-    }
-
     internal static string SearchNormalize(string? value)
     {
         // Null and empty both give "", which SearchMatches treats as matching everything.

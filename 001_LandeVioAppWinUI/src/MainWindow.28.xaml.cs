@@ -245,10 +245,5 @@ namespace LandeVio.App.WinUI
 
         private sealed record RecoSummary(int Positions, double TotalCost, int Stockout, int Dead, int NearExpiry, int TrendingUp);
 
-        private sealed partial record RecoResult(
-            IReadOnlyList<RecoOrderGroup> ReorderGroups,
-            RecoSummary Summary,
-            IReadOnlyList<LandeVio.Application.Recommendations.InsightRecommendation> Insights,
-            LandeVio.Application.Recommendations.RecommendationSummaryResult AiSummary);
     }
 }

@@ -27,7 +27,7 @@ using Microsoft.Win32;
 
 namespace LandeVio.App.WinUI;
 
-public sealed partial class MainWindow : Window, IComponentConnector
+public sealed partial class MainWindow : Window
 {
     private sealed partial class ck
     {

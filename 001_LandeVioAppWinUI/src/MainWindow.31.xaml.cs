@@ -611,21 +611,6 @@ public sealed partial class MainWindow : Window
         return picked;
     }
 
-    /// <summary>
-    /// Each entry pairs a fixed offer with a quantity that can be changed.
-    /// </summary>
-    private sealed class MarketplaceOfferEntry
-    {
-        public MarketplaceOfferDto Offer { get; }
-        public decimal Quantity { get; set; }
-
-        public MarketplaceOfferEntry(MarketplaceOfferDto offer, decimal quantity)
-        {
-            Offer = offer;
-            Quantity = quantity;
-        }
-    }
-
     private async Task EditSupplierContactsAsync()
     {
         // Both checks are needed: the ready flag alone does not guarantee a link object. The

@@ -27,6 +27,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using Path = System.IO.Path;
 using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;

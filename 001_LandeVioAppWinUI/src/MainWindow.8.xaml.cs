@@ -297,44 +297,6 @@ public sealed partial class MainWindow : Window
         _ => "LandeVioMutedTextBrush",
     };
 
-    async System.Threading.Tasks.Task ResolveErpTransferAsync(TransferDto transfer, bool accept, Button acceptButton, Button rejectButton)
-    {
-        // Buttons stay disabled after success because the reload rebuilds the cards; they are
-        // re-enabled only on paths where the card stays on screen.
-        acceptButton.IsEnabled = false;
-        rejectButton.IsEnabled = false;
-        try
-        {
-            if (!await EnsureErpAuthAsync())
-            {
-                ShowAlert("Нужен вход на сервер, чтобы обработать перемещение.");
-                acceptButton.IsEnabled = true;
-                rejectButton.IsEnabled = true;
-                return;
-            }
-            if (accept)
-                await syncClient.AcceptTransferAsync(transfer.Id, deviceId);
-            else
-                await syncClient.RejectTransferAsync(transfer.Id, deviceId);
-            PlaySuccessAnimation(accept ? "Перемещение принято" : "Перемещение отклонено");
-            // The list is reloaded so the resolved transfer loses its buttons and the tab badge
-            // count drops.
-            await LoadErpTransfersAsync();
-        }
-        catch (ApiRuleException ex)
-        {
-            ShowAlert(ex.Message);
-            acceptButton.IsEnabled = true;
-            rejectButton.IsEnabled = true;
-        }
-        catch (System.Exception ex)
-        {
-            ShowAlert("Не удалось обработать перемещение: " + ex.Message);
-            acceptButton.IsEnabled = true;
-            rejectButton.IsEnabled = true;
-        }
-    }
-
     async System.Threading.Tasks.Task ShowAddStoreDialogAsync()
     {
         var body = new StackPanel { Spacing = 8 };

@@ -23,6 +23,7 @@ using Windows.UI.Popups;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Border = Microsoft.UI.Xaml.Controls.Border;
 using UISize = Windows.Foundation.Size;
 using LandeVio.Application.Analytics;
 using LandeVio.Application.Sales;
