@@ -11,6 +11,7 @@ using Windows.Storage.Streams;
 using QRCoder;
 using LandeVio.Application;
 using LandeVio.Domain;
+using LandeVio.Domain.Inventory;
 using LandeVio.Domain.Network;
 using LandeVio.Domain.Sales;
 using LandeVio.Infrastructure.Sqlite;
