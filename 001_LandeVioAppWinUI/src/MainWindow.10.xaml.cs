@@ -205,12 +205,12 @@ public sealed partial class MainWindow
         // Positions count only rows with packs above zero, but the total sums every kept row. Flag
         // counts overlap, so one item can count under several flags.
         var summary = new RecoSummary(
-            PositionsForOrder: suggestions.Count(s => s.SuggestedQtyPacks > 0),
-            EstimatedTotal: suggestions.Sum(s => s.EstimatedCost),
-            Critical: suggestions.Count(s => s.Flags.Contains(ReorderFlag.Critical)),
-            Attention: suggestions.Count(s => s.Flags.Contains(ReorderFlag.Attention)),
-            Overstock: suggestions.Count(s => s.Flags.Contains(ReorderFlag.Overstock)),
-            Dead: suggestions.Count(s => s.Flags.Contains(ReorderFlag.Dead)));
+            Positions: suggestions.Count(s => s.SuggestedQtyPacks > 0),
+            TotalCost: suggestions.Sum(s => s.EstimatedCost),
+            Stockout: suggestions.Count(s => s.Flags.Contains(ReorderFlag.StockoutImminent)),
+            Dead: suggestions.Count(s => s.Flags.Contains(ReorderFlag.Dead)),
+            NearExpiry: suggestions.Count(s => s.Flags.Contains(ReorderFlag.NearExpiry)),
+            TrendingUp: suggestions.Count(s => s.Flags.Contains(ReorderFlag.TrendingUp)));
 
         // Insights take the full sales list, not the 90-day window used for reordering.
         var insights = BusinessInsights.Generate(

@@ -29,6 +29,7 @@ public sealed partial class MainWindow
         IReadOnlyList<VisitorHourPoint> visitorHours)
     {
         const int windowDays = 30;
+        string ProductNameFor(Guid productId) => products.FirstOrDefault(p => p.Id == productId)?.NameRu ?? "Товар";
         // The window includes asOf itself, e.g. asOf on day 30 gives from = day 1, which is 30
         // calendar days.
         var from = asOf.AddDays(-(windowDays - 1));
@@ -102,8 +103,8 @@ public sealed partial class MainWindow
 
         // --- Сроки годности: партии с остатком, скорое — первыми ---
         var nearExpiryCutoff = asOf.AddDays(60);
-        // Takes at most the 200 earliest-expiring lots that still have stock. The day count is
-        // negative for lots that have already expired.
+        // Takes at most the 200 earliest-expiring lots that still have stock, already expired
+        // ones included.
         var nearExpiry = lots
             .Where(l => l.ExpirationDate is not null && l.QuantityBase > 0)
             .OrderBy(l => l.ExpirationDate!.Value)
@@ -111,8 +112,10 @@ public sealed partial class MainWindow
             .Select(l => new NearExpiryItem(
                 l.ProductId,
                 products.FirstOrDefault(p => p.Id == l.ProductId)?.NameRu ?? l.ProductId.ToString("D"),
-                l.QuantityBase,
-                l.ExpirationDate!.Value.DayNumber - asOf.DayNumber))
+                l.BatchNumber ?? "—",
+                l.ExpirationDate!.Value,
+                (double)l.QuantityBase,
+                (double)l.UnitCost.Amount))
             .ToList();
 
         // --- Средний чек кассира (продажи за окно) ---
@@ -120,9 +123,9 @@ public sealed partial class MainWindow
             .GroupBy(t => t.CashierId)
             .Select(g => new CashierBasket(
                 g.Key,
-                users.FirstOrDefault(u => u.Id == g.Key)?.DisplayNameRu,
-                g.Sum(t => (double)t.Total.Amount),
-                g.Count()))
+                users.FirstOrDefault(u => u.Id == g.Key)?.DisplayName ?? "Кассир",
+                g.Count(),
+                g.Average(t => (double)t.Total.Amount)))
             .ToList();
 
         // The key is the DayOfWeek number, with Sunday as 0.
@@ -203,7 +206,7 @@ public sealed partial class MainWindow
             overdue30,
             Currency: "TJS",
             Stockouts: null,
-            Categories: null,
+            CategoryRevenues: null,
             VisitorHours: visitorHours.Count > 0 ? visitorHours : null,
             ReceiptHours: receiptHours);
     }

@@ -22,7 +22,7 @@ public sealed partial class MainWindow
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var icon = new TextBlock { Text = action.Kind == SummaryActionKind.ReorderDraft ? "🛒" : "💡", FontSize = 18, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) };
+        var icon = new TextBlock { Text = action.Kind == SummaryActionKind.Reorder ? "🛒" : "💡", FontSize = 18, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) };
         Grid.SetColumn(icon, 0);
         row.Children.Add(icon);
 
@@ -204,17 +204,17 @@ public sealed partial class MainWindow
             {
                 var supplierId = group.Key;
                 if (suppliers.All(s => s.Id != supplierId)) continue;
-                // Lines take RecommendedOrderQty. The SuggestedQtyBase check above only decides
-                // which rows take part.
-                var lines = group.Select(r => new PurchaseInvoiceLine(r.VariantId, r.RecommendedOrderQty, r.EstimatedUnitCost)).ToList();
+                // Lines take the suggested base quantity at the supplier's unit price; the sale
+                // price is the product's current one.
+                var lines = group.Select(r => new PurchaseInvoiceLine(Guid.NewGuid(), r.ProductId, string.Empty, null, (decimal)r.SuggestedQtyBase, Money.Somoni((decimal)r.UnitPrice), products.FirstOrDefault(p => p.Id == r.ProductId)?.SalePrice ?? Money.Somoni(0m))).ToList();
                 // The suffix is the 1-based count of invoices created in this click. Several
                 // suppliers handled within the same second still get distinct numbers, for example
                 // "...-1" and "...-2". The number uses local time, and the creation timestamp is
                 // UTC.
-                var invoice = new PurchaseInvoice(Guid.NewGuid(), storeId, supplierId, $"AI-{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{createdOrders + 1}", DateOnly.FromDateTime(DateTime.Today), DateTimeOffset.UtcNow, lines);
+                var invoice = new PurchaseInvoice(Guid.NewGuid(), storeId, supplierId.Value, $"AI-{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{createdOrders + 1}", DateOnly.FromDateTime(DateTime.Today), DateTimeOffset.UtcNow, lines);
                 purchaseInvoices.Add(invoice);
                 createdOrders++; totalPositions += lines.Count;
-                var sum = lines.Sum(l => l.Quantity * l.UnitCost);
+                var sum = lines.Sum(l => l.QuantityBase * l.UnitCost.Amount);
                 AddAudit(AuditAction.Create, nameof(PurchaseInvoice), invoice.Id, new { invoice.Number, SupplierId = supplierId, Posted = true, Lines = lines.Count, Total = sum });
             }
             // When every supplier was skipped, this returns before saving or refreshing. The
@@ -289,11 +289,11 @@ public sealed partial class MainWindow
     /// </summary>
     private static string FlagLabel(ReorderFlag flag) => flag switch
     {
-        ReorderFlag.Stockout => "Скоро закончится",
-        ReorderFlag.DeadStock => "Неликвид",
+        ReorderFlag.StockoutImminent => "Скоро закончится",
+        ReorderFlag.Dead => "Неликвид",
         ReorderFlag.NearExpiry => "Истекает срок",
         ReorderFlag.TrendingUp => "Рост спроса",
-        ReorderFlag.ExpirySellWindowLimited => "Ограничено сроком",
+        ReorderFlag.ExpiryCapped => "Ограничено сроком",
         _ => flag.ToString()
     };
 }

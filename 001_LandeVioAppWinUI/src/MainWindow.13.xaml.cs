@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
     /// Starts at -1, which keeps "not yet counted" apart from a real count of zero.
     /// </summary>
     private volatile int faceEnrolledCount = -1;
-    private readonly List<(CheckBox Check, ReorderSuggestion Suggestion)> recoOrderChecks = new();
+    private readonly List<(CheckBox Check, ReorderSuggestion Item)> recoOrderChecks = new();
     private readonly Guid cashierId = Guid.Parse("aaaaaaaa-aaaa-aaaa-aaaa-aaaaaaaaaaaa");
     private readonly Guid sessionId = Guid.NewGuid();
     private readonly SaleService saleService = new(new UnitConversionService());

@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
 
         // Each POS feature checkbox is wired on both Checked and Unchecked to one handler, so the
         // handler runs on every toggle in either direction and must read the current state itself.
-        ResetDatabaseButton.Click += ResetDatabase_Click;
+        ResetDatabaseButton.Click += ClearRecordsButton_Click;
         DiscountFeatureCheckBox.Checked += PosFeatureSetting_Changed;
         DiscountFeatureCheckBox.Unchecked += PosFeatureSetting_Changed;
         OwnerWithdrawalFeatureCheckBox.Checked += PosFeatureSetting_Changed;
@@ -268,13 +268,13 @@ public sealed partial class MainWindow : Window
         {
             Action(LoginSubmit_Click),
             forgotPassword,
-            Action(ChangeAdminPassword_Click),
+            Action((_, _) => ChangeAdminPassword()),
             Action(GenerateAiPairingKey_Click),
             Action(OpenErpNetwork_Click),
             Action(AddStoreFromSettings_Click),
             Action(Diagnostics_Click),
             Action(BackupRestore_Click),
-            Action(Users_Click),
+            Action(OpenUsers),
             Action(RefreshCashierAdmin_Click),
             Action(RefreshCashierAdmin_Click),
             Action(AcceptCustomerDebtPayment_Click),

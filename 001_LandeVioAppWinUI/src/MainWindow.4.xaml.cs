@@ -89,7 +89,7 @@ public sealed partial class MainWindow
         var addBtn = new Button { Content = "＋ Добавить магазин / склад" };
         // The returned task is discarded, so the click handler does not wait for the dialog. An
         // exception inside it is not observed here.
-        addBtn.Click += (_, _) => ShowAddStoreDialogAsync();
+        addBtn.Click += (_, _) => AddStoreChainAsync();
         actions.Children.Add(addBtn);
         var refreshBtn = new Button { Content = "Обновить" };
         // Fire-and-forget reload. Repeated clicks can start overlapping loads, because nothing

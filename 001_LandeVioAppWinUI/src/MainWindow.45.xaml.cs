@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
         ShowAction($"Коррекция сохранена: {updatedProduct.NameRu}, партия {updatedLot.BatchNumber ?? "—"}, остаток {updatedLot.QuantityBase:0.###}.");
     }
 
-    private async Task ReloadErpReplenishmentAsync()
+    private async Task LoadReplenishmentAsync()
     {
         if (erpReplenishStatus is null || erpReplenishResults is null || erpReplenishApplyButton is null || erpWarehouseCombo is null)
             return;

@@ -175,7 +175,19 @@ Safe(() => errorText.Visibility = Visibility.Visible);
 }
 };
 if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-// The dialog only collects input; after confirmation the chain is reloaded.
+// The store is created from the dialog's input; after that the chain is reloaded.
+var typeTag = (typeCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "store";
+try
+{
+var created = await syncClient.CreateStoreAsync(new LandeVio.Application.Erp.CreateStoreRequest(null, null, nameBox.Text.Trim(), typeTag == "warehouse" ? LandeVio.Domain.Network.StoreNodeKind.Warehouse : LandeVio.Domain.Network.StoreNodeKind.Store, typeTag), CancellationToken.None);
+PlaySuccessAnimation(typeTag == "warehouse" ? "Склад создан" : "Магазин создан");
+ShowAction($"Создано: {created.Name}. Обновляю сеть…");
+}
+catch (Exception ex)
+{
+ShowAction("Не удалось создать: " + ex.Message);
+return;
+}
 await LoadChainAsync();
 }
 }

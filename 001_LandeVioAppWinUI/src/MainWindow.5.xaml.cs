@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
         var disableItem = new MenuFlyoutItem { Text = "Отключить" };
         // The handler captures the store id and name at build time. After enabling or disabling,
         // the grid must be rebuilt for the cards to reflect the change.
-        disableItem.Click += (_, _) => _ = ToggleStoreStateAsync(store.StoreId, store.Name, enable: false);
+        disableItem.Click += (_, _) => _ = SetStoreStateAsync(false, store.StoreId, store.Name);
         flyout.Items.Add(disableItem);
         menuButton.Flyout = flyout;
         Grid.SetColumn(menuButton, 2);
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
             Content = "＋ Сотрудник",
             Padding = new Thickness(8, 4, 8, 4)
         };
-        createEmployeeButton.Click += (_, _) => ShowCreateEmployeeDialogAsync(store.StoreId, store.Name, warehouse);
+        createEmployeeButton.Click += (_, _) => ShowAddStaffDialogAsync(store.StoreId, store.Name, warehouse);
         buttons.Children.Add(createEmployeeButton);
         card.Children.Add(buttons);
 
@@ -358,7 +358,7 @@ public sealed partial class MainWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        button.Click += (_, _) => ShowAddStoreDialogAsync();
+        button.Click += (_, _) => AddStoreChainAsync();
         return new Border { Child = button };
     }
 
@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
             Padding = new Thickness(8, 4, 8, 4)
         };
         // Disabled entries come from StoreDto, so the id is read from Id rather than StoreId.
-        enableButton.Click += (_, _) => _ = ToggleStoreStateAsync(store.Id, store.Name, enable: true);
+        enableButton.Click += (_, _) => _ = SetStoreStateAsync(true, store.Id, store.Name);
 
         var inner = new StackPanel { Spacing = 8 };
         inner.Children.Add(card);

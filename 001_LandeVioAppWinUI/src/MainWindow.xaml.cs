@@ -312,5 +312,9 @@ public sealed partial class MainWindow : Window
     private string supplierItemFilter = "";
     private DesktopScannerBridge? scannerBridge;
     private bool checkoutInFlight;
-    private const string ResetDatabasePassword = "RESET_DATABASE_PASSWORD_PLACEHOLDER";
+    /// <summary>
+    /// The reset password is set on this machine (LANDEVIO_RESET_PASSWORD). With none set, no typed
+    /// password matches and the database is never cleared.
+    /// </summary>
+    private static string? ResetDatabasePassword => Environment.GetEnvironmentVariable("LANDEVIO_RESET_PASSWORD") is { Length: > 0 } password ? password : null;
 }
