@@ -96,6 +96,9 @@ public sealed partial class MainWindow
         // here disables the button while one runs.
         refreshBtn.Click += (_, _) => LoadChainAsync();
         actions.Children.Add(refreshBtn);
+        var erpAppBtn = new Button { Content = "LANDEVIO ERP" };
+        erpAppBtn.Click += (_, _) => LaunchErpApp();
+        actions.Children.Add(erpAppBtn);
         Microsoft.UI.Xaml.Controls.Grid.SetColumn(actions, 1);
         tabStrip.Children.Add(actions);
         Microsoft.UI.Xaml.Controls.Grid.SetRow(tabStrip, 1);
