@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window {
         }
 
         MonthlySalesRows.Clear();
-        var monthlyMetrics = MonthlySalesMetrics(12).ToList();
+        var monthlyMetrics = BuildMonthlySalesMetrics(12).ToList();
         // DefaultIfEmpty(0) keeps Max from throwing on an empty list; a zero maximum is then
         // handed to Percent.
         decimal maxMonthlyRevenue = monthlyMetrics.Select(x => x.Revenue).DefaultIfEmpty(0).Max();

@@ -393,7 +393,7 @@ public sealed partial class MainWindow : Window
         root.Children.Add(grid);
 
         dialog.Content = new ScrollViewer { Width = 340, Height = 430, Content = root };
-        dialog.Opening += (_, _) => PreparePopupForScanner(dialog);
+        dialog.Opened += (_, _) => PreparePopupForScanner(dialog);
         dialog.Loaded += delegate
         {
             PreparePopupForScanner(dialog);
@@ -430,7 +430,7 @@ public sealed partial class MainWindow : Window
                 }
             }
         };
-        dialog.Opening += (_, _) => PreparePopupForScanner(dialog);
+        dialog.Opened += (_, _) => PreparePopupForScanner(dialog);
         // Invalid or non-positive input cancels the close, so the dialog stays open.
         dialog.PrimaryButtonClick += (_, args) =>
         {

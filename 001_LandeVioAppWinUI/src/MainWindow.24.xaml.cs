@@ -550,12 +550,12 @@ public sealed partial class MainWindow : Window
 
         switch (tag)
         {
-            case "pos": ScanBox?.Focus(FocusState.Programmatic); break;
+            case "pos": ScanBox?.Focus(FocusState.Programmatic); _ = LoadCustomersAsync(); break;
             case "products": RefreshProductCatalog(); break;
             case "sales": RefreshSalesHistory(); break;
             case "inventory": _ = LoadTransfersAsync(); break;
             case "suppliers": _ = RefreshMarketplaceSuggestionsAsync(); break;
-            case "analytics": _ = LoadFinanceAsync(); break;
+            case "analytics": _ = LoadFinanceAsync(); _ = LoadCustomersAsync(); break;
             case "cameras": InitCamerasPanel(); break;
             case "recommendations": InitRecommendationsPanel(); break;
             case "erp": InitErpPanel(); break;

@@ -520,12 +520,12 @@ public sealed partial class MainWindow : Window
     private async void AcceptCustomerDebtPayment_Click(object sender, RoutedEventArgs e)
     {
         var selectedDebt = (CustomerDebtList.SelectedItem as CustomerDebtRow)?.Debt;
-        await AcceptCustomerDebtPaymentAsync(selectedDebt);
+        await PayCustomerDebtAsync(selectedDebt);
     }
 
     private async void OpenCustomerDebtPaymentFromPos_Click(object sender, RoutedEventArgs e)
     {
-        await AcceptCustomerDebtPaymentAsync(null);
+        await PayCustomerDebtAsync(null);
     }
 
     private async void PaySupplierDebt_Click(object sender, RoutedEventArgs e)
@@ -541,66 +541,6 @@ public sealed partial class MainWindow : Window
             return;
         }
         await PaySupplierPayableAsync(selected.Payable, selected.SupplierText, selected.InvoiceText);
-    }
-
-    private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
-    {
-        try
-        {
-            var debt = selectedDebt ?? await PickCustomerDebtAsync();
-            if (debt is null) return;
-            var customerName = customers.FirstOrDefault(x => x.Id == debt.CustomerId)?.Name;
-            var (amount, accepted, comment, paymentMethod) = await PromptCustomerDebtPaymentAsync(debt, customerName);
-            if (!accepted) return;
-            AccountPaymentResult payment;
-            // The GroupKey prefix picks the payment route. "supplier:" takes the supplier Guid
-            // from the text after the prefix. "employee:" uses GroupId. Anything else needs a
-            // linked customer.
-            if (debt.GroupKey.StartsWith("supplier:", StringComparison.OrdinalIgnoreCase))
-            {
-                if (!Guid.TryParse(debt.GroupKey["supplier:".Length..], out var supplierId))
-                    throw new InvalidOperationException("Не удалось определить поставщика для оплаты долга.");
-                payment = await saleService.PaySupplierDebtAsync(storeId, supplierId, amount, comment, currentUser.Id, paymentMethod, CancellationToken.None);
-            }
-            else if (debt.GroupKey.StartsWith("employee:", StringComparison.OrdinalIgnoreCase))
-            {
-                if (debt.GroupId is not { } employeeId)
-                    throw new InvalidOperationException("Не удалось определить сотрудника для выдачи.");
-                payment = await saleService.IssueToEmployeeAsync(storeId, employeeId, amount, comment, currentUser.Id, paymentMethod, CancellationToken.None);
-            }
-            else
-            {
-                if (debt.CustomerId is null)
-                    throw new InvalidOperationException("Не удалось определить клиента для оплаты долга без привязки к карточке.");
-                payment = await saleService.PayCustomerDebtAsync(storeId, debt.CustomerId.Value, amount, comment, currentUser.Id, paymentMethod, CancellationToken.None);
-            }
-            // The open cart is reset once the payment has gone through.
-            cart = new Cart([], null);
-            currentLines.Clear();
-            currentDiscount = null;
-            currentLineMovements.Clear();
-            currentCartAuditEvents.Clear();
-            // Finance and customers are reloaded before the message is built, because the "closed"
-            // check sums the refreshed remaining amounts of this GroupKey.
-            await LoadFinanceAsync();
-            await LoadCustomersAsync();
-            var allocationText = debt.GroupKey.StartsWith("supplier:", StringComparison.OrdinalIgnoreCase)
-                ? customerDebts.Where(x => x.GroupKey == debt.GroupKey).Sum(x => x.RemainingAmount.Amount) == 0
-                    ? "Долг поставщику закрыт; сообщение отправлено в рабочий чат."
-                    : "Оплата распределена по открытым накладным поставщика; сообщение отправлено в рабочий чат."
-                : debt.GroupKey.StartsWith("employee:", StringComparison.OrdinalIgnoreCase)
-                    ? customerDebts.Where(x => x.GroupKey == debt.GroupKey).Sum(x => x.RemainingAmount.Amount) == 0
-                        ? "Долг сотрудника закрыт выдачей; сообщение отправлено в рабочий чат."
-                        : "Выдача распределена по долговым чекам сотрудника; сообщение отправлено в рабочий чат."
-                : customerDebts.Where(x => x.GroupKey == debt.GroupKey).Sum(x => x.RemainingAmount.Amount) == 0
-                    ? "Долг клиента закрыт одним взносом; сообщение отправлено в рабочий чат."
-                    : "Оплата распределена по открытым чекам; сообщение отправлено в рабочий чат.";
-            ShowAction($"Долг погашен на {amount:0.00} TJS. Клиент: {customerName ?? "не выбран"}. Чек {debt.SaleAtRateId:N}. {allocationText}");
-        }
-        catch (Exception ex)
-        {
-            ShowAction("Оплата долга не проведена: " + ex.Message);
-        }
     }
 
     private async Task PaySupplierPayableAsync(SupplierPayable payable, string supplierText, string invoiceText)

@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
             {
                 string? errorMessage = null;
                 if (!TryParseDecimalInput(amountBox.Text, out var parsedAmount)
-                    || !TryParseOperationDate(dateBox, out _, out errorMessage))
+                    || !TryParseOperationDate(dateBox, out var _, out errorMessage))
                 {
                     // Because of short-circuiting, a bad amount skips date parsing and leaves
                     // errorMessage null, which shows the generic text. Only a date failure can

@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         // When loan sales are off, the full amount is taken as paid and no dialog is shown. A null
         // plan means the cashier cancelled the dialog.
         var paymentPlan = loanSalesEnabled
-            ? await ShowSalePaymentDialogAsync(dueAmount)
+            ? await AskSalePaymentPlanAsync(dueAmount)
             : SalePaymentPlan.Paid(Money.Somoni(dueAmount));
         if (paymentPlan is null)
         {

@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var quantity = await ShowReturnQuantityDialogAsync(selected);
+        var quantity = await AskReturnQuantityAsync(selected);
         if (quantity.HasValue && quantity.Value > 0)
         {
             AddReturnFromHistory(selected.Sale, selected.Line, quantity.Value);

@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
             Text = remaining.ToString("0.###", CultureInfo.InvariantCulture),
             Width = 280
         };
-        quantityBox.Loaded += (_, _) => SelectTextBoxText(quantityBox);
+        quantityBox.Loaded += (_, _) => FocusAndSelectAll(quantityBox);
 
         var dialog = new ContentDialog
         {
