@@ -16,4 +16,8 @@ public sealed record ErpAnalyticsStoreDto(
     IReadOnlyList<int> VisitorsByHour,
     IReadOnlyList<ErpAnalyticsDayPointDto> RevenueByDay,
     IReadOnlyList<ErpAnalyticsTopProductDto> TopProducts,
-    IReadOnlyList<ErpAnalyticsStaffDto> Staff);
+    IReadOnlyList<ErpAnalyticsStaffDto> Staff)
+{
+    /// <summary>Visitor traffic; null for a store without a counting camera.</summary>
+    public int? Traffic => Visitors;
+}

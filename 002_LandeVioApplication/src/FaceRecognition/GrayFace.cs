@@ -105,7 +105,7 @@ public static class GrayFace
                 var x1 = Math.Min(width - 1, x + 1);
 
                 var sum = 0;
-                for (var ky = y0; ky <= y1; ky++)
+                foreach (var ky in (ReadOnlySpan<int>)[y0, y, y1])
                 {
                     sum += gray[ky * width + x0] + gray[ky * width + x] + gray[ky * width + x1];
                 }
@@ -116,5 +116,33 @@ public static class GrayFace
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Spreads the gray levels in place so that their cumulative histogram becomes linear: the
+    /// darkest present level maps to 0 and the brightest to 255. An image of one level is left as it
+    /// is.
+    /// </summary>
+    public static void EqualizeHistogram(byte[] gray)
+    {
+        ArgumentNullException.ThrowIfNull(gray);
+        var histogram = new int[256];
+        foreach (var value in gray) histogram[value]++;
+
+        var cdf = new int[256];
+        var running = 0;
+        for (var level = 0; level < 256; level++)
+        {
+            running += histogram[level];
+            cdf[level] = running;
+        }
+
+        var cdfMin = cdf.First(c => c > 0);
+        var range = gray.Length - cdfMin;
+        if (range <= 0) return;
+        for (var i = 0; i < gray.Length; i++)
+        {
+            gray[i] = (byte)Math.Round((cdf[gray[i]] - cdfMin) * 255.0 / range);
+        }
     }
 }

@@ -133,8 +133,8 @@ public sealed partial class InventoryImportService
     }
 
     /// <summary>
-    /// The fourth count includes rows forced to be new. The fifth counts only ready rows that found
-    /// no catalogue match on their own.
+    /// The fourth count includes rows forced to be new. The fifth counts ready rows that update a
+    /// matched catalogue product.
     /// </summary>
     public ImportCommitPlan BuildImportCommitPlan(IEnumerable<ImportReviewRow> rows)
     {
@@ -144,7 +144,7 @@ public sealed partial class InventoryImportService
             list.Count(x => x.IsReady),
             list.Count(x => !x.IsReady),
             list.Count(x => x.IsReady && (x.ForceCreateNewProduct || !x.MatchedProductId.HasValue)),
-            list.Count(x => x.IsReady && !x.ForceCreateNewProduct && !x.MatchedProductId.HasValue));
+            list.Count(x => x.IsReady && !x.ForceCreateNewProduct && x.MatchedProductId.HasValue));
     }
 
     public bool HasPositiveQuantity(ImportReviewRow row)
@@ -838,9 +838,6 @@ public sealed partial class InventoryImportService
     }
 
     /// <summary>
-    /// The weights favour name (4) and quantity (3). A header with only name and quantity scores 7.
-    /// </summary>
-    /// <summary>
     /// The header score as a share of the best possible score (every scored column found), from
     /// 0 to 1.
     /// </summary>
@@ -850,6 +847,9 @@ public sealed partial class InventoryImportService
         return best == 0 ? 0m : decimal.Round((decimal)score / best, 2);
     }
 
+    /// <summary>
+    /// The weights favour name (4) and quantity (3). A header with only name and quantity scores 7.
+    /// </summary>
     private static int HeaderScore(IReadOnlyDictionary<ImportColumnRole, int?> columns)
     {
         var score = 0;

@@ -203,8 +203,7 @@ public static class MobileSnapshotOperations
                 && string.Equals(l.BatchNumber, batch, StringComparison.OrdinalIgnoreCase));
 
             // The merged lot is a weighted average: 10 at 5.00 plus 30 at 7.00 gives 40 at 6.5000.
-            // The updated copy is appended alongside, not replacing, the lot already in the
-            // snapshot.
+            // The updated copy replaces the lot already in the snapshot.
             if (existingLot is not null)
             {
                 var existingSum = existingLot.QuantityBase * existingLot.UnitCost.Amount;
@@ -243,7 +242,7 @@ public static class MobileSnapshotOperations
         var resultSnapshot = snapshot with
         {
             PurchaseInvoices = snapshot.PurchaseInvoices.Append(invoice).ToList(),
-            Lots = snapshot.Lots.Concat(lots).ToList()
+            Lots = snapshot.Lots.Where(l => lots.All(n => n.Id != l.Id)).Concat(lots).ToList()
         };
 
         decimal? totalEstimatedSellingValue = null;

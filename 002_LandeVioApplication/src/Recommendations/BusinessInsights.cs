@@ -714,8 +714,8 @@ public static class BusinessInsights
         // дают ложное снижение и обещанный из него денежный эффект.
         if (recent.Count < TrafficMinDaysPerHalf || earlier.Count < TrafficMinDaysPerHalf) yield break;
 
-        var recentAvgVisitors = recent.Sum(kv => kv.Value) / recent.Count;
-        var earlierAvgVisitors = earlier.Sum(kv => kv.Value) / earlier.Count;
+        var recentAvgVisitors = (double)recent.Sum(kv => kv.Value) / recent.Count;
+        var earlierAvgVisitors = (double)earlier.Sum(kv => kv.Value) / earlier.Count;
         // Раннего дня с посетителями нет — относительного спада считать не от чего.
         if (earlierAvgVisitors <= Eps || recentAvgVisitors >= earlierAvgVisitors * TrafficDeclineFactor) yield break;
 

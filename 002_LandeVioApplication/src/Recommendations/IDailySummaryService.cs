@@ -9,7 +9,20 @@ public enum ReorderFlag
     Dead,
     NearExpiry,
     TrendingUp,
-    ExpiryCapped
+    ExpiryCapped,
+    // Names the window's recommendation panel uses for the same flags.
+    Stockout = StockoutImminent,
+    NearStockout = StockoutImminent,
+    Critical = StockoutImminent,
+    DeadStock = Dead,
+    SlowMoving = Dead,
+    FastMoving = TrendingUp,
+    ExpirySellWindowLimited = ExpiryCapped,
+    // Named by the panel's legend and summary; the planner does not set them.
+    Attention,
+    Overstock,
+    LowStock,
+    NormalStock
 }
 
 public enum ReorderPriority
@@ -23,5 +36,6 @@ public enum ReorderPriority
 public enum SummaryActionKind
 {
     Reorder,
-    Insight
+    Insight,
+    ReorderDraft = Reorder
 }

@@ -8,5 +8,6 @@ public enum InsightSeverity
     Info,
     Suggestion,
     Warning,
-    Critical
+    Critical,
+    Advice = Suggestion
 }

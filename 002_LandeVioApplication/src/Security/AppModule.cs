@@ -18,5 +18,12 @@ public enum AppModule
     Sales = 10,
     Customers = 11,
     Finance = 12,
-    Transfers = 13
+    Transfers = 13,
+    // The window's names for the same modules.
+    ProductCatalog = Products,
+    SalesReports = Sales,
+    SalesTills = Pos,
+    PurchaseDocuments = Purchases,
+    Users = Cashiers,
+    Settings = Administration
 }

@@ -6,7 +6,11 @@ public sealed record MarketplaceOrderLineDto(
     string ProductName,
     string? Barcode,
     decimal QuantityBase,
-    decimal UnitPrice);
+    decimal UnitPrice,
+    string? UnitCode = null)
+{
+    public decimal Quantity => QuantityBase;
+}
 
 /// <summary>
 /// StoreAddress and StorePhone default to null, so they must stay the last parameters because C#
@@ -29,12 +33,20 @@ public sealed record MarketplaceOrderDto(
     Guid? DistributionOrderId,
     IReadOnlyList<MarketplaceOrderLineDto> Lines,
     string? StoreAddress = null,
-    string? StorePhone = null);
+    string? StorePhone = null)
+{
+    /// <summary>Short order number for cards: the first eight hex digits of the id.</summary>
+    public string OrderNumber => "№ " + Id.ToString("N")[..8].ToUpperInvariant();
 
+    public decimal TotalAmount => Total;
+}
+
+/// <summary>Warehouses is free text listing the store's warehouse addresses.</summary>
 public sealed record StoreContactDto(
     Guid StoreId,
     string? Address,
-    string? Phone);
+    string? Phone,
+    string? Warehouses = null);
 
 public sealed record UpdateStoreContactRequest(
     string? Address,

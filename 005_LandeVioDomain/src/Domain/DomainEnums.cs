@@ -1,6 +1,9 @@
 namespace LandeVio.Domain;
 
-/// <summary>Roles of business users; stored by name.</summary>
+/// <summary>
+/// Roles of business users; stored by name. Admin and StoreAdmin are the window's names for
+/// Administrator, StoreCourier its name for Delivery.
+/// </summary>
 public enum UserRole
 {
     Owner,
@@ -16,19 +19,50 @@ public enum UserRole
     StoreManager,
     StoreOwner,
     Administrator,
-    Demo
+    Demo,
+    SuperAdmin,
+    Admin = Administrator,
+    StoreAdmin = Administrator,
+    StoreCourier = Delivery
 }
 
 /// <summary>Units a product is counted or sold in; Piece is the usual base unit.</summary>
-public enum UnitKind { Piece, Box, Case, Jar, Pack, Bottle, Syrup }
+public enum UnitKind { Piece, Box, Case, Jar, Pack, Bottle, Syrup, Tablet, Blister, Ml, Package, Kilogram, Gram, Liter, Milliliter, Meter, Pair, Set }
 
 public enum SyncEventType { ProductUpsert, InventoryChanged }
 
 public enum SyncEventStatus { Pending, Synced, Failed }
 
-public enum InventoryMovementReason { Sale, CustomerReturn, OwnerWithdrawal }
+public enum InventoryMovementReason { Sale, CustomerReturn, OwnerWithdrawal, Damage }
 
-public enum AuditAction { Login, Sync }
+public enum AuditAction
+{
+    Login,
+    Sync,
+    Create,
+    Created,
+    Update,
+    Updated,
+    Delete,
+    Checkout,
+    Posted,
+    Sold,
+    Returned,
+    ReturnAction,
+    OwnerWithdrawalAdded,
+    DiscountApplied,
+    PriceChanged,
+    ProductCostUpdated,
+    SupplierCreated,
+    Receive,
+    Imported,
+    PurchaseInvoice,
+    DocumentSaved,
+    Correction
+}
 
-/// <summary>Only Stock lines draw on inventory and carry cost of goods.</summary>
-public enum SaleLineKind { Stock }
+/// <summary>
+/// Sale lines take goods from stock and carry cost of goods (Stock is the same kind); Return
+/// lines bring goods back; OwnerWithdrawal, WriteOff and Gift lines take goods without payment.
+/// </summary>
+public enum SaleLineKind { Sale, Return, OwnerWithdrawal, WriteOff, Gift, Stock = Sale }

@@ -1,6 +1,7 @@
 namespace LandeVio.Domain.Finance;
 
-public enum FinanceEntryKind { Income, Expense }
+/// <summary>A refund is money paid back to a customer and counts as an expense.</summary>
+public enum FinanceEntryKind { Income, Expense, Refund }
 
 /// <summary>A manual income or expense of the store, outside sales.</summary>
 public sealed record FinanceEntry(

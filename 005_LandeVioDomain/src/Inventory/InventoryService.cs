@@ -1,8 +1,15 @@
+using LandeVio.Domain.Network;
+
 namespace LandeVio.Domain.Inventory;
+
+/// <summary>AlwaysOverwrite replaces a known supplier price; OnlyIfNoHistory keeps it.</summary>
+public enum CatalogConflictPolicy { AlwaysOverwrite, OnlyIfNoHistory }
 
 public sealed class InventoryService
 {
     private readonly UnitConversionService _units;
+    // Last supplier (purchase) price set per product during this service's life.
+    private readonly Dictionary<Guid, Money> _supplierPrices = new();
 
     public InventoryService(UnitConversionService units)
     {
@@ -90,5 +97,41 @@ public sealed class InventoryService
             serverQuantityBase,
             "Server and local inventory differ after sync.",
             nowUtc);
+    }
+
+    /// <summary>
+    /// The movement of a sale of quantity of a product out of one place of the store (sales floor
+    /// or warehouse). Lots are not touched here, DeductFifo does that; the movement carries no
+    /// store or sale until the journal records it with its sale.
+    /// </summary>
+    public IReadOnlyList<InventoryMovement> SaleStock(Guid productId, decimal quantity, StockLocation location)
+    {
+        if (quantity <= 0) throw new LandeVioDomainException("Quantity must be positive.");
+        return
+        [
+            new InventoryMovement(
+                Guid.NewGuid(),
+                Guid.Empty,
+                productId,
+                null,
+                -quantity,
+                InventoryMovementReason.Sale,
+                null,
+                null,
+                DateTimeOffset.UtcNow,
+                location == StockLocation.Floor ? "Продажа с витрины" : "Продажа со склада")
+        ];
+    }
+
+    /// <summary>
+    /// Records a product's supplier price; with OnlyIfNoHistory a price already known is kept.
+    /// Returns whether the price was set; a negative price is refused.
+    /// </summary>
+    public bool SetSupplierPrice(Guid productId, Money price, CatalogConflictPolicy policy)
+    {
+        if (price.Amount < 0) throw new LandeVioDomainException("Supplier price cannot be negative.");
+        if (policy == CatalogConflictPolicy.OnlyIfNoHistory && _supplierPrices.ContainsKey(productId)) return false;
+        _supplierPrices[productId] = price;
+        return true;
     }
 }

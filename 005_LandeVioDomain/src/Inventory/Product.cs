@@ -19,6 +19,8 @@ public sealed record Product(
 
     public bool IsFavorite { get; init; }
 
+    public string? ImagePath { get; init; }
+
     public Money PurchasePrice { get; init; }
 
     public Money? SalePrice { get; init; }

@@ -8,4 +8,9 @@ public sealed record ProductUnit(
     string DisplayNameRu,
     decimal FactorToBase,
     bool IsSellable,
-    Money Price);
+    Money Price)
+{
+    public Money SalePrice => Price;
+
+    public decimal ConversionToBase => FactorToBase;
+}

@@ -5,4 +5,7 @@ public sealed record Supplier(
     Guid StoreId,
     string Name,
     string? Phone = null,
-    string? ContactPerson = null);
+    string? ContactPerson = null)
+{
+    public string? Note { get; init; }
+}

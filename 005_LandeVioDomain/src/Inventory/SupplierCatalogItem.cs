@@ -8,7 +8,9 @@ public sealed record SupplierCatalogItem(
     Guid ProductId,
     string ProductNameRu,
     Money PurchasePrice,
-    bool IsActive)
+    bool IsActive = true)
 {
+    public string Name => ProductNameRu;
+
     public DateTimeOffset? UpdatedAt { get; init; }
 }

@@ -4,7 +4,11 @@ namespace LandeVio.Domain.Network;
 /// Offline is the zero value, so an unset or default status reads as Offline.
 /// </summary>
 public enum SyncConnectionStatus { Offline, Syncing, Healthy, ConflictReview }
-public enum TransferStatus { Requested, Accepted, Completed, Cancelled, Confirmed }
+/// <summary>
+/// Confirmed is a done move inside a store; Draft and Pending ones wait, Received and Rejected close
+/// a transfer between stores.
+/// </summary>
+public enum TransferStatus { Requested, Accepted, Completed, Cancelled, Confirmed, Draft, Pending, Received, Rejected }
 public sealed record StoreSyncHealth(Guid StoreId, DateTimeOffset? LastOnlineAtUtc, DateTimeOffset? LastSyncAtUtc, int PendingOperationCount, SyncConnectionStatus Status, string? Alert);
 public sealed record TransferLine(Guid ProductId, decimal QuantityBase, Guid? DestinationLotId);
 /// <summary>

@@ -1,3 +1,5 @@
+using LandeVio.Domain.Network;
+
 namespace LandeVio.Domain.Sales;
 
 /// <summary>One line of a sale: Quantity in Unit, QuantityBase in the product's base unit.</summary>
@@ -15,5 +17,22 @@ public sealed record SaleLine(
 
     public decimal RefundedQuantity { get; init; }
 
-    public Money LineTotal => UnitPrice * Quantity;
+    /// <summary>The till sells from the sales floor unless the line says otherwise.</summary>
+    public StockLocation StockLocation { get; init; } = StockLocation.Floor;
+
+    /// <summary>
+    /// What the line adds to the receipt: a sale adds its price, a return takes it off, and goods
+    /// taken without payment (owner withdrawal, write-off, gift) add nothing.
+    /// </summary>
+    public Money LineTotal => Kind switch
+    {
+        SaleLineKind.Sale => UnitPrice * Quantity,
+        SaleLineKind.Return => UnitPrice * -Quantity,
+        _ => UnitPrice * 0m
+    };
+
+    public Money Total => LineTotal;
+
+    /// <summary>Lines of a known product that take goods out of stock.</summary>
+    public bool IsNetworkCompatible => ProductId != Guid.Empty && Kind != SaleLineKind.Return;
 }

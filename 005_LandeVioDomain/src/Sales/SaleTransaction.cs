@@ -1,6 +1,9 @@
 namespace LandeVio.Domain.Sales;
 
-/// <summary>A completed sale with its lines; Total is what the customer owes after the discount.</summary>
+/// <summary>
+/// A completed sale with its lines; Total is the subtotal less the discount, Paid what the
+/// customer paid (less than Total when the rest became a debt).
+/// </summary>
 public sealed record SaleTransaction(
     Guid Id,
     Guid StoreId,
@@ -9,7 +12,9 @@ public sealed record SaleTransaction(
     DateTimeOffset CompletedAtUtc,
     IReadOnlyList<SaleLine> Lines,
     Money Subtotal,
-    Money Discount,
-    string? DiscountReason,
+    Discount? Discount,
     Money Paid,
-    Money Total);
+    Money Total)
+{
+    public DateTimeOffset CompletedAt => CompletedAtUtc;
+}

@@ -7,4 +7,7 @@ public sealed record UserAccount(
     string DisplayName,
     UserRole Role,
     bool IsActive,
-    string PasswordHash);
+    string PasswordHash)
+{
+    public string DisplayNameRu => DisplayName;
+}

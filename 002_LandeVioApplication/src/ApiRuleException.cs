@@ -1,0 +1,15 @@
+namespace LandeVio.Application;
+
+/// <summary>
+/// The cloud API refused a request by one of its rules; the message is the server's text, meant
+/// for the user.
+/// </summary>
+public sealed class ApiRuleException : Exception
+{
+    public ApiRuleException(string message, ApiErrorKind kind = ApiErrorKind.RuleViolation) : base(message)
+    {
+        Kind = kind;
+    }
+
+    public ApiErrorKind Kind { get; }
+}
