@@ -150,6 +150,18 @@ internal sealed class DesktopScannerBridge : IAsyncDisposable
     private async Task<(int Status, string Body)> HandleAsync(NetworkStream stream, CancellationToken token)
     {
         var (method, target, headers, body) = await ReadRequestAsync(stream, token);
+        try
+        {
+            return await RouteAsync(method, target, headers, body);
+        }
+        catch (JsonException)
+        {
+            return (400, "{\"error\":\"json\"}");
+        }
+    }
+
+    private async Task<(int Status, string Body)> RouteAsync(string method, string target, Dictionary<string, string> headers, byte[] body)
+    {
         var path = target.Split('?')[0].TrimEnd('/').ToLowerInvariant();
         var query = target.Contains('?') ? target[(target.IndexOf('?') + 1)..] : string.Empty;
         var given = headers.TryGetValue("x-landevio-token", out var header)
@@ -185,43 +197,68 @@ internal sealed class DesktopScannerBridge : IAsyncDisposable
         }
     }
 
+    /// <summary>Reads one request: the head, then a body of Content-Length bytes or in chunks.</summary>
     private static async Task<(string Method, string Target, Dictionary<string, string> Headers, byte[] Body)> ReadRequestAsync(NetworkStream stream, CancellationToken token)
     {
-        var buffer = new List<byte>();
+        var pending = new List<byte>();
         var chunk = new byte[4096];
-        int headerEnd;
-        while ((headerEnd = IndexOfHeaderEnd(buffer)) < 0)
+        async Task More()
         {
             var read = await stream.ReadAsync(chunk, token);
-            if (read == 0 || buffer.Count > 64 * 1024) throw new IOException("Запрос оборван.");
-            buffer.AddRange(chunk.AsSpan(0, read).ToArray());
+            if (read == 0 || pending.Count > MaxBodyBytes) throw new IOException("Запрос оборван.");
+            pending.AddRange(chunk.AsSpan(0, read).ToArray());
         }
 
-        var lines = Encoding.ASCII.GetString(buffer.GetRange(0, headerEnd).ToArray()).Split("\r\n");
-        var start = lines[0].Split(' ');
-        var headers = lines.Skip(1)
-            .Select(x => x.Split(':', 2))
-            .Where(x => x.Length == 2)
-            .GroupBy(x => x[0].Trim().ToLowerInvariant())
-            .ToDictionary(x => x.Key, x => x.First()[1].Trim());
-        var length = headers.TryGetValue("content-length", out var text) && int.TryParse(text, out var parsed) ? parsed : 0;
-        if (length < 0 || length > MaxBodyBytes) throw new IOException("Слишком большой запрос.");
-        var body = buffer.Skip(headerEnd + 4).ToList();
-        while (body.Count < length)
+        async Task<string> Line()
         {
-            var read = await stream.ReadAsync(chunk, token);
-            if (read == 0) throw new IOException("Запрос оборван.");
-            body.AddRange(chunk.AsSpan(0, read).ToArray());
+            int end;
+            while ((end = IndexOfLineEnd(pending)) < 0) await More();
+            var line = Encoding.ASCII.GetString(pending.GetRange(0, end).ToArray());
+            pending.RemoveRange(0, end + 2);
+            return line;
         }
 
-        return (start[0].ToUpperInvariant(), start.Length > 1 ? start[1] : "/", headers, body.Take(length).ToArray());
+        async Task<byte[]> Take(int count)
+        {
+            while (pending.Count < count) await More();
+            var bytes = pending.GetRange(0, count).ToArray();
+            pending.RemoveRange(0, count);
+            return bytes;
+        }
+
+        var start = (await Line()).Split(' ');
+        var headers = new Dictionary<string, string>();
+        for (var line = await Line(); line.Length > 0; line = await Line())
+        {
+            var parts = line.Split(':', 2);
+            if (parts.Length == 2) headers.TryAdd(parts[0].Trim().ToLowerInvariant(), parts[1].Trim());
+        }
+
+        var body = new List<byte>();
+        if (headers.TryGetValue("transfer-encoding", out var encoding) && encoding.Contains("chunked", StringComparison.OrdinalIgnoreCase))
+        {
+            for (var size = Convert.ToInt32((await Line()).Split(';')[0].Trim(), 16); size > 0; size = Convert.ToInt32((await Line()).Split(';')[0].Trim(), 16))
+            {
+                if (body.Count + size > MaxBodyBytes) throw new IOException("Слишком большой запрос.");
+                body.AddRange(await Take(size));
+                await Line();
+            }
+        }
+        else
+        {
+            var length = headers.TryGetValue("content-length", out var text) && int.TryParse(text, out var parsed) ? parsed : 0;
+            if (length < 0 || length > MaxBodyBytes) throw new IOException("Слишком большой запрос.");
+            body.AddRange(await Take(length));
+        }
+
+        return (start[0].ToUpperInvariant(), start.Length > 1 ? start[1] : "/", headers, body.ToArray());
     }
 
-    private static int IndexOfHeaderEnd(List<byte> buffer)
+    private static int IndexOfLineEnd(List<byte> buffer)
     {
-        for (var i = 0; i + 3 < buffer.Count; i++)
+        for (var i = 0; i + 1 < buffer.Count; i++)
         {
-            if (buffer[i] == '\r' && buffer[i + 1] == '\n' && buffer[i + 2] == '\r' && buffer[i + 3] == '\n') return i;
+            if (buffer[i] == '\r' && buffer[i + 1] == '\n') return i;
         }
 
         return -1;
