@@ -163,11 +163,11 @@ public sealed partial class MainWindow
     {
         // Minus 89 days gives a 90-day window that includes asOf itself.
         var reorderFrom = asOf.AddDays(-89);
-        // Only Regular lines count. Quantities are summed per product per local calendar day. Days
+        // Only Sale lines count. Quantities are summed per product per local calendar day. Days
         // with no sales get no point, and products with no sales in the window have no entry at
         // all.
         var daily = sales
-            .SelectMany(t => t.Lines.Where(l => l.Kind == SaleLineKind.Regular)
+            .SelectMany(t => t.Lines.Where(l => l.Kind == SaleLineKind.Sale)
                 .Select(l => (l.ProductId, Day: DateOnly.FromDateTime(t.CompletedAtUtc.LocalDateTime), Qty: l.QuantityBase)))
             .Where(x => x.Day >= reorderFrom)
             .GroupBy(x => x.ProductId)

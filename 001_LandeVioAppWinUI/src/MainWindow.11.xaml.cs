@@ -37,7 +37,7 @@ public sealed partial class MainWindow
 
         // --- Агрегат продаж по товарам за окно ---
         var salesByProduct = windowSales
-            .SelectMany(t => t.Lines.Where(l => l.Kind == SaleLineKind.Product)
+            .SelectMany(t => t.Lines.Where(l => l.Kind == SaleLineKind.Sale)
                 .Select(l => (t.CompletedAtUtc, l)))
             .GroupBy(x => x.l.ProductId)
             .ToDictionary(g => g.Key, g => (

@@ -109,36 +109,6 @@ public sealed partial class MainWindow : Window
     private decimal TotalStock(Guid productId) =>
         lots.Where(l => l.ProductId == productId).Sum(l => l.QuantityBase);
 
-    private void RefreshExpiryReminderRows()
-    {
-        ExpiringSoonRows.Clear();
-        var today = DateOnly.FromDateTime(DateTime.Today);
-        foreach (var row in products.Select(product =>
-            {
-                var nextLot = lots
-                    .Where(l => l.ProductId == product.Id && l.QuantityBase > 0m && l.ExpirationDate != null)
-                    .OrderBy(l => l.ExpirationDate)
-                    .FirstOrDefault();
-                // Products with no dated lot still in stock get no reminder.
-                if (nextLot?.ExpirationDate is not { } date) return null;
-                return new ExpiryReminderRow(
-                    product,
-                    $"{product.Sku} - {product.NameRu}",
-                    FormatExpirationDate(date),
-                    FormatStockBreakdown(product, nextLot.QuantityBase),
-                    FormatExpiryRemaining(date, today));
-            })
-            .Where(row => row is not null)
-            .Select(row => row!)
-            .OrderBy(x => ExpirySortOrder(x.FormattedDate))
-            .ThenBy(x => x.Sku)
-            .Take(6)
-            .ToList())
-            ExpiringSoonRows.Add(row);
-        if (ExpiryReminderPanel != null)
-            ExpiryReminderPanel.Visibility = ExpiringSoonRows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-    }
-
     private decimal NetCustomerSoldBase(Guid productId)
     {
         decimal sold = 0m;
@@ -146,9 +116,9 @@ public sealed partial class MainWindow : Window
         foreach (var line in sale.Lines)
         {
             if (line.ProductId != productId) continue;
-            // Line kinds other than RegularSale and CustomerReturn are ignored.
-            if (line.Kind == SaleLineKind.RegularSale) sold += line.QuantityBase;
-            else if (line.Kind == SaleLineKind.CustomerReturn) sold -= line.QuantityBase;
+            // Line kinds other than Sale and Return are ignored.
+            if (line.Kind == SaleLineKind.Sale) sold += line.QuantityBase;
+            else if (line.Kind == SaleLineKind.Return) sold -= line.QuantityBase;
         }
         return sold;
     }
@@ -160,9 +130,9 @@ public sealed partial class MainWindow : Window
         foreach (var line in sale.Lines)
         {
             if (line.ProductId != productId) continue;
-            // Every line kind except CustomerReturn counts as sold here, whereas
-            // NetCustomerSoldBase counts only RegularSale lines.
-            sold += line.Kind == SaleLineKind.CustomerReturn ? -line.QuantityBase : line.QuantityBase;
+            // Every line kind except Return counts as sold here, whereas
+            // NetCustomerSoldBase counts only Sale lines.
+            sold += line.Kind == SaleLineKind.Return ? -line.QuantityBase : line.QuantityBase;
         }
         return sold;
     }
@@ -172,17 +142,17 @@ public sealed partial class MainWindow : Window
         decimal moved = 0m;
         foreach (var transfer in transfers)
         {
-            if (transfer.Status != TransferStatus.Accepted || transfer.ProductId != productId) continue;
-            if (transfer.ToLocation == StockLocation.StoreFloor) moved += transfer.QuantityBase;
-            if (transfer.FromLocation == StockLocation.StoreFloor) moved -= transfer.QuantityBase;
+            if (transfer.Status != TransferStatus.Confirmed || transfer.ProductId != productId) continue;
+            if (transfer.ToLocation == StockLocation.Floor) moved += transfer.QuantityBase;
+            if (transfer.FromLocation == StockLocation.Floor) moved -= transfer.QuantityBase;
         }
-        // Floor stock is accepted transfers into the store floor minus those out of it, minus net
+        // Floor stock is confirmed transfers onto the sales floor minus those out of it, minus net
         // sales, clamped to 0..TotalStock: 10 in, 3 out, 4 sold gives 3; 10 in, 12 sold gives 0.
         // Math.Clamp throws if TotalStock is below zero.
         return Math.Clamp(moved - NetSold(productId), 0m, TotalStock(productId));
     }
 
-    private static string LocationName(StockLocation location) => location == StockLocation.StoreFloor ? "Витрина" : "Склад";
+    private static string LocationName(StockLocation location) => location == StockLocation.Floor ? "Витрина" : "Склад";
 
     private void RefreshDashboardRows()
     {

@@ -107,8 +107,8 @@ public sealed partial class MainWindow : Window {
                 SpecialOperationRows.Add($"{sale.CompletedAtUtc:dd.MM HH:mm} · скидка · {sale.Discount.Amount:0.00} TJS · {sale.Discount.Reason} · кассир {CashierLabel(sale.CashierId)}");
             }
 
-            foreach (SaleLine line in sale.Lines.Where(x => x.Kind is SaleLineKind.ReturnToStock or SaleLineKind.OwnerTakesToBackstock)) {
-                string operationKind = line.Kind == SaleLineKind.OwnerTakesToBackstock ? "взято владельцем" : "возврат";
+            foreach (SaleLine line in sale.Lines.Where(x => x.Kind is SaleLineKind.Return or SaleLineKind.OwnerWithdrawal)) {
+                string operationKind = line.Kind == SaleLineKind.OwnerWithdrawal ? "взято владельцем" : "возврат";
                 SpecialOperationRows.Add($"{sale.CompletedAtUtc:dd.MM HH:mm} · {operationKind} · {line.ProductNameRu} · {line.Quantity:0.###} {SaleLineUnitDisplay(line)} · кассир {CashierLabel(sale.CashierId)}");
             }
         }

@@ -550,10 +550,10 @@ public sealed partial class MainWindow : Window
                 storeId,
                 product.Id,
                 product.NameRu,
-                StockLocation.BackOffice,
-                StockLocation.SalesFloor,
+                StockLocation.Warehouse,
+                StockLocation.Floor,
                 moveQuantity,
-                TransferStatus.Completed,
+                TransferStatus.Confirmed,
                 now,
                 currentUser.Id,
                 now);

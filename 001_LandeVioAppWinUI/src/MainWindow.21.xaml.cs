@@ -354,7 +354,7 @@ public sealed partial class MainWindow : Window
                     continue;
                 }
 
-                var supplier = new Supplier(Guid.Empty, storeId, name, string.IsNullOrWhiteSpace(newSupplierNotesBox.Text) ? null : newSupplierNotesBox.Text.Trim(), new Money(decimal.Zero, "TJS"));
+                var supplier = new Supplier(Guid.Empty, storeId, name) { Note = string.IsNullOrWhiteSpace(newSupplierNotesBox.Text) ? null : newSupplierNotesBox.Text.Trim() };
                 await operationalStore.SaveSupplierAsync(supplier);
                 // Reload and look the supplier up by name rather than returning the local
                 // instance, which still carries Guid.Empty. This can be null if the reload lacks
@@ -489,7 +489,7 @@ public sealed partial class MainWindow : Window
     }
 
     private decimal ProductSoldQuantity(Guid productId)
-        => completedSales.SelectMany(x => x.Lines).Where(x => x.ProductId == productId && x.Kind == SaleLineKind.Product).Sum(x => x.Quantity);
+        => completedSales.SelectMany(x => x.Lines).Where(x => x.ProductId == productId && x.Kind == SaleLineKind.Sale).Sum(x => x.Quantity);
 
     /// <summary>
     /// No batch or a past date both give 0 days.

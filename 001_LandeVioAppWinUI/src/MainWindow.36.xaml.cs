@@ -293,8 +293,8 @@ public sealed partial class MainWindow
         {
             // Index 1 means shelf, and any other index, including none, means backroom. This
             // mapping depends on the item order "Склад", "Витрина".
-            var from = fromBox.SelectedIndex == 1 ? StockLocation.Shelf : StockLocation.Backroom;
-            var to = toBox.SelectedIndex == 1 ? StockLocation.Shelf : StockLocation.Backroom;
+            var from = fromBox.SelectedIndex == 1 ? StockLocation.Floor : StockLocation.Warehouse;
+            var to = toBox.SelectedIndex == 1 ? StockLocation.Floor : StockLocation.Warehouse;
             var now = DateTimeOffset.UtcNow;
             // A new transfer starts as Draft, and its creation and update times are the same
             // instant.

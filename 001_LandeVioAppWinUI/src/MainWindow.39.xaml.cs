@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             paymentPlan.RemainingDebt.Amount > 0);
         // Lines taken from the sales floor are captured before the cart is cleared, because they
         // are needed afterwards to reload saved sales and top up the floor.
-        var movedLines = transaction.Lines.Where(line => line.StockLocation == StockLocation.Витрина).ToList();
+        var movedLines = transaction.Lines.Where(line => line.StockLocation == StockLocation.Floor).ToList();
         // Only network-compatible lines produce stock movements. Each movement is stamped with the
         // transaction id so the journal can tie stock changes to this sale.
         var movements = currentLines
@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
                     var now = DateTimeOffset.UtcNow;
                     // The transfer is created as Pending, so the stock is not on the sales floor
                     // until the transfer is completed.
-                    var salesFloorTransfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, StockLocation.Склад, StockLocation.Витрина, incomingBase, TransferStatus.Pending, now, currentUser.Id, now);
+                    var salesFloorTransfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, StockLocation.Warehouse, StockLocation.Floor, incomingBase, TransferStatus.Pending, now, currentUser.Id, now);
                     await operationalStore.UpsertTransferAsync(salesFloorTransfer);
                     transfers.Add(salesFloorTransfer);
                 }

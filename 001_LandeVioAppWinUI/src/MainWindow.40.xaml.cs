@@ -233,8 +233,8 @@ public sealed partial class MainWindow
                     storeId,
                     product.Id,
                     product.NameRu,
-                    StockLocation.Reserve,
-                    StockLocation.SalesFloor,
+                    StockLocation.Warehouse,
+                    StockLocation.Floor,
                     retailUnits,
                     TransferStatus.Confirmed,
                     DateTimeOffset.UtcNow,
@@ -355,7 +355,7 @@ public sealed partial class MainWindow
             target.Clear();
             // The product selected in the other list is left out, so the same item cannot be
             // picked twice from a fresh search.
-            foreach (var item in searchIndex.SearchProducts(search, include: candidate => selectedProductId is null || candidate.Id != selectedProductId.Value))
+            foreach (var item in SearchProducts(search, include: candidate => selectedProductId is null || candidate.Id != selectedProductId.Value))
             {
                 target.Add(item);
             }

@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
                     // Created already completed, moving the full received quantity from warehouse
                     // to showcase.
                     var urgentTransfer = new StockTransfer(Guid.NewGuid(), storeId, line.Product.Id, line.Product.NameRu,
-                        StockLocation.Warehouse, StockLocation.Showcase, line.QuantityBase, TransferStatus.Completed,
+                        StockLocation.Warehouse, StockLocation.Floor, line.QuantityBase, TransferStatus.Confirmed,
                         DateTimeOffset.UtcNow, currentUser.Id, DateTimeOffset.UtcNow);
                     await operationalStore.UpsertTransferAsync(urgentTransfer);
                     transfers.Add(urgentTransfer);

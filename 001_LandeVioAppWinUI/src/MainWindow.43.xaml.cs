@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
             return;
 
         selectedProduct = product;
-        await ShowAddItemDialogAsync(product, SaleLineKind.Product);
+        await ShowAddItemDialogAsync(product, SaleLineKind.Sale);
     }
 
     private async void ExportAsPdf(object sender, RoutedEventArgs e)

@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
                 product.Id,
                 product.NameRu,
                 StockLocation.Warehouse,
-                StockLocation.Store,
+                StockLocation.Floor,
                 moved,
                 TransferStatus.Confirmed,
                 now,

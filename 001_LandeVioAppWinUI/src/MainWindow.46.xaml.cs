@@ -20,24 +20,6 @@ namespace LandeVio.App.WinUI;
 
 public sealed partial class MainWindow
 {
-    private async Task<FlexibleImportParseResult> ParseFlexibleExcelAsync(StorageFile file)
-    {
-        // The extension is lowercased, so ".XLSX" is accepted. Any other extension throws.
-        var ext = Path.GetExtension(file.Name).ToLowerInvariant();
-        if (ext == ".xlsx")
-        {
-            await using (var stream = await file.OpenStreamForReadAsync())
-                return ParseFlexibleExcel(stream, file.Name);
-        }
-
-        if (ext == ".csv")
-        {
-            var content = await FileIO.ReadTextAsync(file);
-            return ParseFlexibleGridRows(ReadCsvGrid(content), file.Name);
-        }
-
-        throw new InvalidOperationException("Поддерживаются файлы .xlsx и .csv.");
-    }
 
     private async Task<PhoneSaleAck> ProcessPhoneSaleAsync(PhoneSaleDto sale)
     {
@@ -78,7 +60,7 @@ public sealed partial class MainWindow
                                   : products.FirstOrDefault(p => string.Equals(p.NameRu, dtoLine.ProductName, StringComparison.OrdinalIgnoreCase))
                                     ?? products.FirstOrDefault(p => string.Equals(p.Sku, dtoLine.ProductName, StringComparison.OrdinalIgnoreCase)));
 
-                var kind = product is not null ? ResolvePhoneSaleUnit(product, dtoLine) : UnitKind.BaseUnit;
+                var kind = product is not null ? ResolvePhoneSaleUnit(product, dtoLine) : UnitKind.Piece;
                 // A positive QuantityBase from the phone wins. Otherwise quantity times the unit
                 // factor is used, for example 2 packs × 12 = 24. An unknown product uses factor 1.
                 var quantityBase = dtoLine.QuantityBase > 0m

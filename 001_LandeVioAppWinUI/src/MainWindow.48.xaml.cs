@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Only product lines can be returned; other line kinds never appear in the dialog.
-        var lines = summary.Sale.Lines.Where(l => l.Kind == SaleLineKind.Product).ToList();
+        var lines = summary.Sale.Lines.Where(l => l.Kind == SaleLineKind.Sale).ToList();
         if (lines.Count == 0)
         {
             ShowAction("В этом чеке нет позиций для возврата.");
@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         var rows = completedSales
             .OrderByDescending(sale => sale.CompletedAtUtc)
             .SelectMany(sale => sale.Lines
-                .Where(line => line.Kind == SaleLineKind.Product)
+                .Where(line => line.Kind == SaleLineKind.Sale)
                 .Select(line => new SaleHistoryRow(sale, line, RefundableRemaining(line))))
             .Where(row => row.RemainingQuantity > 0)
             .ToList();

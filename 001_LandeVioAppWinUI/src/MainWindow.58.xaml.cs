@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
             {
                 var remoteUpdated = await syncClient.UpdateUserAsync(selected.Id, new UpdateStoreUserRequest(
                     activeBox.IsChecked == true,
-                    Password: updatedPassword));
+                    NewPassword: updatedPassword));
                 updated = ToLocalUser(remoteUpdated) with { PasswordHash = updatedPassword is null ? selected.PasswordHash : PasswordHasher.Hash(updatedPassword) };
             }
             else

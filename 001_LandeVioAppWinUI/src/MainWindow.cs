@@ -14,7 +14,7 @@ public partial class MainWindow
     /// empty, because offers[0] supplies the minimum order total for the whole order.
     /// </summary>
     private async Task ConfirmMarketplaceOrderAsync(
-        SupplierDto supplier,
+        MarketplaceSupplierDto supplier,
         IReadOnlyList<SupplierCatalogOfferDto> offers)
     {
         // With exactly one offer, the quantity starts at 1 so the order can be sent at once. With
