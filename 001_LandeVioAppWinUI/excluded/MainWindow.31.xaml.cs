@@ -272,4 +272,196 @@ public sealed partial class MainWindow : Window
 
         await dialog.ShowAsync();
     }
+
+    private async void EnrollFaceData_Click(object sender, RoutedEventArgs e)
+    {
+        // Only active accounts of the current store are listed, and the signed-in user is left
+        // out. The list is sorted by Username, although the box shows DisplayName.
+        var employees = (await _accessRepository.ListUsersAsync(CancellationToken.None))
+            .Where(u => u.StoreId == storeId && u.IsActive)
+            .Where(u => u.Id != currentUser.Id)
+            .OrderBy(u => u.Username)
+            .ToList();
+        // With no one to pick, the dialog never opens.
+        if (employees.Count == 0)
+        {
+            ShowAction("Нет активных сотрудников этого магазина для записи лица.");
+            return;
+        }
+
+        var employeeBox = new ComboBox
+        {
+            Header = "Сотрудник",
+            ItemsSource = employees,
+            DisplayMemberPath = nameof(UserAccount.DisplayName),
+            SelectedValuePath = nameof(UserAccount.Id),
+            SelectedIndex = 0,
+            MinWidth = 320
+        };
+        // This is a one-time snapshot of stored templates taken when the dialog opens. After that
+        // it is kept current only through the local edits on enrollment and deletion.
+        var enrolledNow = (await FaceStore.ListFaceTemplatesAsync(CancellationToken.None)).ToList();
+        var enrollmentState = new TextBlock { Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextMutedBrush"] };
+
+        // The target is 10 samples. The same literal appears in UpdateProgress and OnCompleted, so
+        // all three must change together.
+        var progressBar = new ProgressBar { Minimum = 0, Maximum = 10, Value = 0 };
+        var progressText = new TextBlock { Text = "0/10" };
+        var guidance = new TextBlock
+        {
+            Text = "Нажмите кнопку, затем смотрите в камеру." +
+                   (_faceRecognition.Status.Available ? string.Empty : "\nМодели распознавания не найдены — данные сохранятся, вход по лицу заработает после переустановки без антивируса."),
+            TextWrapping = TextWrapping.WrapWholeWords,
+            Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextSecondaryBrush"]
+        };
+
+        var content = new StackPanel
+        {
+            Spacing = 12,
+            Children = { employeeBox, enrollmentState, new TextBlock { Text = "Записано образцов:", Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextSecondaryBrush"] }, progressText, progressBar, guidance }
+        };
+
+        var dialog = CreateMagicDialog(
+            "Записать лицо",
+            content,
+            p: "Записать",
+            s: "Удалить запись",
+            c: "Закрыть");
+
+        void RefreshState()
+        {
+            // With no selection, Delete is disabled so there is nothing to remove.
+            if (employeeBox.SelectedIndex < 0)
+            {
+                enrollmentState.Text = string.Empty;
+                dialog.IsSecondaryButtonEnabled = false;
+                return;
+            }
+
+            // The index is used directly because the box's ItemsSource is this same list in the
+            // same order.
+            var selected = employees[employeeBox.SelectedIndex];
+            var record = enrolledNow.FirstOrDefault(r => r.UserId == selected.Id);
+            if (record is null)
+            {
+                enrollmentState.Text = "Лицо ещё не записано.";
+                dialog.IsSecondaryButtonEnabled = false;
+                return;
+            }
+
+            enrollmentState.Text =
+                $"Лицо записано {record.UpdatedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm} " +
+                $"({record.Templates.Descriptors.Count} образцов). Повторная запись заменит данные.";
+            dialog.IsSecondaryButtonEnabled = true;
+        }
+        RefreshState();
+        employeeBox.SelectionChanged += (_, _) => RefreshState();
+
+        dialog.PrimaryButtonClick += (s, args) =>
+        {
+            // The dialog always stays open on Record. Capture runs after this handler returns, and
+            // progress is shown in this same dialog.
+            args.Cancel = true;
+            // This guard blocks a second capture while one is still stored in faceEnrollment.
+            // Clicking Record again during a capture does nothing until OnCompleted runs or the
+            // dialog closes.
+            if (employeeBox.SelectedIndex < 0 || faceEnrollment is not null)
+            {
+                return;
+            }
+
+            var selected = employees[employeeBox.SelectedIndex];
+            // The callbacks below change UI controls directly. The capture is given this window's
+            // DispatcherQueue.
+            var capture = new FaceEnrollmentCapture(selected.Id, selected.DisplayName, DispatcherQueue);
+            void UpdateProgress(int captured, string text)
+            {
+                progressBar.Value = captured;
+                progressText.Text = $"{captured}/{10}";
+                guidance.Text = text;
+            }
+
+            capture.OnProgress = UpdateProgress;
+            capture.OnCompleted = () =>
+            {
+                progressBar.Value = 10;
+                progressText.Text = $"{10}/{10}";
+                guidance.Text = $"Готово! Лицо сотрудника «{capture.DisplayName}» записано.";
+                dialog.IsPrimaryButtonEnabled = true;
+                employeeBox.IsEnabled = true;
+                dialog.IsSecondaryButtonEnabled = true;
+                // The local snapshot is patched instead of reloaded from FaceStore. Any older
+                // record for the same user is dropped first, so the list holds at most one entry
+                // per user. RefreshState then shows the new date and sample count.
+                enrolledNow = enrolledNow.Where(r => r.UserId != capture.UserId)
+                    .Append(new FaceTemplateRecord(
+                        capture.UserId,
+                        capture.DisplayName,
+                        new PersonTemplates(capture.UserId, capture.Samples),
+                        DateTimeOffset.UtcNow))
+                    .ToList();
+                RefreshState();
+                ShowAction($"Лицо записано: {capture.DisplayName}.");
+            };
+            // Re-enabling Record and the employee box lets staff retry or pick someone else after
+            // a failure.
+            capture.OnFailed = message =>
+            {
+                guidance.Text = message;
+                dialog.IsPrimaryButtonEnabled = true;
+                employeeBox.IsEnabled = true;
+            };
+
+            progressBar.Value = 0;
+            progressText.Text = $"0/{10}";
+            guidance.Text = "Смотрите в камеру…";
+            dialog.IsPrimaryButtonEnabled = false;
+            dialog.IsSecondaryButtonEnabled = false;
+            employeeBox.IsEnabled = false;
+            // Storing the capture in the field is the last step, after the buttons and the
+            // employee box are locked. The Closed handler reads this field to cancel a capture
+            // that is still running.
+            faceEnrollment = capture;
+        };
+
+        dialog.SecondaryButtonClick += async (s, args) =>
+        {
+            args.Cancel = true; // диалог не закрывается — удаление асинхронно
+            if (employeeBox.SelectedIndex < 0)
+            {
+                return;
+            }
+
+            var selected = employees[employeeBox.SelectedIndex];
+            try
+            {
+                await FaceStore.DeleteFaceTemplatesAsync(selected.Id, CancellationToken.None);
+                // The flag is set only after the delete succeeds. A failed delete leaves both the
+                // flag and the snapshot unchanged.
+                faceTemplatesDirty = true;
+                enrolledNow = enrolledNow.Where(r => r.UserId != selected.Id).ToList();
+                RefreshState();
+                guidance.Text = $"Данные лица сотрудника «{selected.DisplayName}» удалены.";
+                ShowAction($"Данные лица удалены: {selected.DisplayName}.");
+            }
+            catch (Exception ex)
+            {
+                guidance.Text = $"Не удалось удалить данные лица: {ex.Message}";
+            }
+        };
+
+        dialog.Closed += (s, args) =>
+        {
+            // Диалог закрыли (Esc / Close / свайп) во время записи — съёмка должна
+            // остановиться, иначе будет тихо записано лицо без подтверждения.
+            var active = faceEnrollment;
+            if (active is not null)
+            {
+                active.Cancelled = true;
+                faceEnrollment = null;
+            }
+        };
+
+        await dialog.ShowAsync();
+    }
 }

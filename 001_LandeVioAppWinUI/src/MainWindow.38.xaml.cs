@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
                                 resetPending = false;
                             }
                             failures = 0;
-                            var visitors = await DecodeAndFeedAsync(frame, counter, frameBuffer);
+                            var visitors = await Pack90PercentInPlaceAsync(frame, frameBuffer, counter);
                             if (visitors > 0)
                             {
                                 lock (visitorHourGate)

@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window
         // Both the decode and detect wrappers await with ConfigureAwait(false), so their
         // continuations do not return to the caller's context.
         return await Task.Run(() =>
-            FaceCaptureService.DecodeGrayFrameAsync(jpeg, grayFrame))
+            DecodeJpegToGrayAsync(jpeg, grayFrame))
             .ConfigureAwait(false);
     }
 
@@ -388,7 +388,7 @@ public sealed partial class MainWindow : Window
         };
         enrollButton.Click += async (_, _) =>
         {
-            try { await ShowFaceEnrollmentDialogAsync(); }
+            try { await OpenFaceEnrollmentAsync(); }
             catch (Exception ex) { ShowAction($"Не удалось открыть запись лица: {ex.Message}"); }
         };
 
