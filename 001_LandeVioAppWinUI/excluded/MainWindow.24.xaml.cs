@@ -107,4 +107,104 @@ public sealed partial class MainWindow : Window
         catch { }
         await ShowConfirmAsync("Диагностика", string.Join("\n", lines), "Понятно", null);
     }
+
+    // Returns true when the window may actually close.
+    private async Task<bool> HandleSafeCloseAsync()
+    {
+        // A backup is taken before any prompt, so even a cancelled close leaves a "shutdown" copy;
+        // CreateLocalBackupAsync reports its own failures and never throws.
+        await CreateLocalBackupAsync("shutdown");
+        var insights = await storeEventStore.GetLocalInsightsAsync(storeId, null, RecoInsightsWindowDays, CancellationToken.None);
+        var dayOpen = status.Status == CurrentSaleStatus.Success
+            && !userLoggedIn
+            && (!requireCashierStart || cashierSessionResult is CashierSessionActionResult.Success);
+        // Only the ended (non-active) server record of this device's session is passed to the
+        // report; while the session is still active this stays null.
+        var endedSession = currentCashierSessionId is null
+            ? null
+            : (await syncClient.GetCashierSessionsAsync(storeId, 1))
+                .FirstOrDefault(x => x.Id == currentCashierSessionId.Value && x.Status != CashierSessionStatus.Active);
+        var report = ShiftClosingReport.Build(
+            ClosingAuthorityName ?? currentUser.DisplayName,
+            currentUser.Role,
+            cashierSession?.CashierName,
+            currentCashierSessionId is null ? "OWNER-DAY" : currentCashierSessionId.Value[..8],
+            dayOpen,
+            endedSession,
+            completedSales,
+            insights,
+            lastKnownPendingSyncCount,
+            string.IsNullOrWhiteSpace(ErpError) ? 0 : 1);
+        var confirmed = await ShowConfirmAsync(
+            "Безопасное завершение: " + report.Title,
+            report,
+            "Завершить и закрыть",
+            "Остаться",
+            ShiftClosingReport.ThemeAccent(report.Theme));
+        if (!confirmed) return false;
+        // Closing is refused when the account status cannot be confirmed, so a shift is never
+        // closed with an unknown license state.
+        if (!await RefreshAccountAlertAsync())
+        {
+            ShowAction("Закрытие остановлено: статус лицензии не подтвержден. Проверьте сеть и не закрывайте смену с неизвестным статусом.");
+            return false;
+        }
+        if (ErpAccessBlocked)
+        {
+            ShowAction("Закрытие остановлено: лицензия Владельца недоступна.");
+            return false;
+        }
+        // Pending management alerts are drained here; a blocking one locks the store and stops the
+        // close.
+        if (DispatchManualAlert(await managementAlertClient.DrainAsync(CancellationToken.None))?.Blocking == true)
+        {
+            LockStoreAfterLicenseStop(ErpAlert);
+            ShowAction("Закрытие остановлено: " + ErpAlert.Title);
+            return false;
+        }
+        // With events still queued, one sync is attempted; if anything remains pending afterwards
+        // the close is refused outright.
+        if (await syncClient.GetPendingEventCountAsync() > 0)
+        {
+            if (!await EnsureAuthenticatedForSyncAsync(false)) return false;
+            var sync = await syncClient.SyncOutboxAsync();
+            // The catalog is reloaded only when the sync actually moved events in either
+            // direction.
+            if (sync.SentEvents > 0 || sync.PulledEvents > 0)
+                await RefreshServerCatalogAsync("закрытие смены", clearSearch: false);
+            if (await syncClient.GetPendingEventCountAsync() > 0)
+            {
+                ShowAction("Не закрыто: " + (sync.ErrorMessage ?? "есть несинхронизированные события"));
+                return false;
+            }
+            // Reached only once the queue is empty; the operator still confirms on a copy of the
+            // report marked NeedsAttention.
+            var partial = report with { Status = ShiftClosingStatus.NeedsAttention };
+            if (!await ShowConfirmAsync("Есть несинхронизированные данные", partial, "Закрыть без ожидания", "Отмена", Colors.DarkOrange))
+                return false;
+        }
+        if (!await managementAlertClient.VerifyNoCriticalAlertAsync(CancellationToken.None))
+        {
+            LockStoreAfterLicenseStop(ErpAlert);
+            ShowAction("Закрытие остановлено: " + ErpAlert.Title);
+            return false;
+        }
+        // A final sync runs on every close path, including when nothing was pending before.
+        if (!await EnsureAuthenticatedForSyncAsync(false)) return false;
+        var finalSync = await syncClient.SyncOutboxAsync();
+        // A sync conflict always blocks the close; the conflicted report stays on screen after the
+        // dialog.
+        if (finalSync.State == SyncState.Conflict)
+        {
+            var conflicted = report with { Status = ShiftClosingStatus.HasErrors };
+            await ShowConfirmAsync("Синхронизация остановлена", conflicted, "Понятно", null);
+            closePromptActive = false;
+            overlayGate.TryClose(OverlayGate.Stage);
+            ShowDecision(conflicted, "OK");
+            return false;
+        }
+        // dailyOnly makes this a no-op when a "closed" backup already exists for today.
+        await CreateLocalBackupAsync("closed", dailyOnly: true);
+        return true;
+    }
 }

@@ -47,6 +47,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using LandeVio.Launcher.WinUI;
 
 namespace LandeVio.App.WinUI;
 

@@ -363,7 +363,7 @@ public sealed partial class MainWindow : Window
         if (user.UserName.Equals(userName, StringComparison.OrdinalIgnoreCase)
             && user.Role == role
             && user.IsActive
-            && !AlphaPasswordRepair.IsLegacy(user.PasswordHash)
+            && !PasswordHasher.NeedsRehash(user.PasswordHash)
             && !string.IsNullOrWhiteSpace(user.PasswordHash))
         {
             return false;

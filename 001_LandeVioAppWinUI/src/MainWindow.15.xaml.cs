@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
         try
         {
             await localStore.InitializeAsync();
-            await CreateLocalBackupAsync("startup-daily", force: true);
+            await CreateLocalBackupAsync("startup-daily", dailyOnly: true);
             try { await salesJournal.PruneSyncedOutboxAsync(storeId, DateTimeOffset.UtcNow.AddDays(-30)); } catch { }
             var snapshot = await localStore.LoadReferenceDataAsync(storeId);
             var sales = await salesJournal.LoadSalesAsync(storeId);

@@ -33,7 +33,7 @@ namespace LandeVio.App.WinUI
         private static readonly TimeSpan MaxAutoFlushBackoff = TimeSpan.FromMinutes(10);
         private static readonly TimeSpan ReferencePullInterval = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan PoisonOutboxAge = TimeSpan.FromHours(24);
-        private static readonly (string Key, string Glyph, string Label, AppModule? Module)[] NavCatalog =
+        private static readonly (string Tag, string Glyph, string Label, AppModule? Module)[] NavCatalog =
         {
             ("dashboard", "\uE80F", "Главная", null),
             ("products", "\uE719", "Товары", AppModule.ProductCatalog),

@@ -112,7 +112,7 @@ public sealed partial class MainWindow
         ShowAction($"Итог показан: к оплате {Math.Max(0, toPay):0.00} TJS.");
     }
 
-    private async Task RunSyncNowInternalAsync()
+    private async Task StartCashierWorkSessionAsync()
     {
         var pendingSummaryData = await localStore.GetPendingSyncSummaryAsync(storeId, CancellationToken.None);
         var alphaMode = AlphaMode.IsEnabled;
@@ -212,7 +212,7 @@ public sealed partial class MainWindow
         ShowAction(toggled.IsFavorite ? $"«{toggled.NameRu}» добавлен в избранное." : $"«{toggled.NameRu}» убран из избранного.");
     }
 
-    private async Task ShowLoginDialogAsync()
+    private async Task TryLoginSyncAsync()
     {
         var userBox = new TextBox { Header = "Пользователь" };
         var passwordBox = new PasswordBox { Header = "Пароль" };

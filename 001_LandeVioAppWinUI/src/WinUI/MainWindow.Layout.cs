@@ -202,8 +202,10 @@ public sealed partial class MainWindow
         StockLocationList.ItemTemplate = RowTemplate(Orientation.Horizontal, "NameText", "TotalText", "WarehouseText", "FloorText");
         TransferList.ItemsSource = TransferRows;
         TransferList.ItemTemplate = RowTemplate(Orientation.Horizontal, "DateText", "ProductName", "RouteText", "QuantityText", "StatusText");
+        var moveToFloor = A(17, "В торговый зал");
+        FollowSelection(StockLocationList, item => (item as StockLocationRow)?.Product, moveToFloor);
         InventoryPanel.Children.Add(Scroll(
-            Row(EnterStockButton, CsvImportButton, InventoryCorrectionButton, InventoryMeasurementsButton, TransferAddButton, A(17, "В торговый зал")),
+            Row(EnterStockButton, CsvImportButton, InventoryCorrectionButton, InventoryMeasurementsButton, TransferAddButton, moveToFloor),
             Heading("Партии"), InventoryList, Heading("Склад и торговый зал"), StockLocationList, Heading("Перемещения"), TransferList));
 
         // Поставщики
