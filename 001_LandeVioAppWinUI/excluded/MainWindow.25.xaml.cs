@@ -90,4 +90,53 @@ public sealed partial class MainWindow : Window
             ShowAction("Оплата долга не проведена: " + ex.Message);
         }
     }
+
+    private async void AddCustomer_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var name = await PromptTextAsync("Клиент", "Имя клиента", "");
+            if (name is null) return;
+            var customer = new Customer(Guid.NewGuid(), name);
+            await operationalStore.SaveCustomerAsync(customer, CancellationToken.None);
+            customers.Add(customer);
+            RefreshCustomerRows();
+            ShowAction("Клиент сохранен.");
+        }
+        catch (Exception ex)
+        {
+            ShowAction("Клиент не сохранен: " + ex.Message);
+        }
+    }
+
+    private async void AddFinanceEntry_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var title = await PromptTextAsync("Финансы", "Название", "Прочие расходы");
+            if (title is null) return;
+            var amountText = await PromptTextAsync("Финансы", "Сумма TJS", "0");
+            if (amountText is null) return;
+            // Spaces are removed and the invariant culture is used, so "1 250.50" and "1,250.50"
+            // both parse as 1250.50. Zero and negative amounts are rejected.
+            if (!decimal.TryParse(amountText.Replace(" ", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
+                throw new InvalidOperationException("Сумма должна быть больше нуля.");
+            // Only a title equal to "Возврат" (trimmed, case-insensitive) is recorded as a refund.
+            // Every other title is an expense.
+            var kind = string.Equals(title.Trim(), "Возврат", StringComparison.CurrentCultureIgnoreCase) ? FinanceEntryKind.Refund : FinanceEntryKind.Expense;
+            var entry = new FinanceEntry(Guid.NewGuid(), storeId, kind, title, new Money(amount));
+            await operationalStore.SaveFinanceEntryAsync(entry, CancellationToken.None);
+            financeEntries.Add(entry);
+            var now = DateTimeOffset.Now;
+            var from = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, now.Offset);
+            // These bounds keep the local offset. DateTimeOffset compares instants, so they select
+            // the same entries as the UTC bounds in LoadFinanceAsync.
+            RefreshFinanceRows(from, from.AddMonths(1).AddTicks(-1));
+            ShowAction("Финансовая запись сохранена.");
+        }
+        catch (Exception ex)
+        {
+            ShowAction("Запись не сохранена: " + ex.Message);
+        }
+    }
 }

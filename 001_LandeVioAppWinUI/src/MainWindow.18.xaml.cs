@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
     {
         // Only completed transactions count, and only Sale lines, so returns and owner withdrawals
         // are excluded.
-        var completedSales = saleTransactions.Where(x => x.Status == SaleTransactionStatus.Completed).ToList();
+        var completedSales = saleTransactions.ToList();
         return suppliers.Select(supplier =>
         {
             // A product is counted for every supplier with an active item for it, so shared
@@ -59,23 +59,6 @@ public sealed partial class MainWindow : Window
             // at quantity 3 gives 90.
             return new SupplierSalesMetric(supplier.Name, lines.Sum(x => x.Quantity), lines.Sum(x => x.LineTotal.Amount), lines.Sum(x => (x.UnitPrice.Amount - ReferencePurchasePrice(x.ProductId)) * x.Quantity));
         }).Where(x => x.Quantity > 0).OrderByDescending(x => x.Quantity);
-    }
-
-    private IEnumerable<MonthlySalesMetric> MonthlySalesMetrics(int months)
-    {
-        // Months run oldest first and end with the current month. Given 3 in May, this yields
-        // March, April and May; zero or a negative count yields nothing.
-        for (var index = months - 1; index >= 0; index--)
-        {
-            var month = new DateOnly(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-index);
-            // Month boundaries use the local date of completion.
-            var lines = saleTransactions
-                .Where(x => x.Status == SaleTransactionStatus.Completed && DateOnly.FromDateTime(x.CompletedAt.LocalDateTime) >= month && DateOnly.FromDateTime(x.CompletedAt.LocalDateTime) < month.AddMonths(1))
-                .SelectMany(x => x.Lines.Where(line => line.Kind == SaleLineKind.Sale))
-                .ToList();
-            // Month names are Russian abbreviations.
-            yield return new MonthlySalesMetric(month.ToString("MMM", new CultureInfo("ru-RU")), lines.Sum(x => x.Quantity), lines.Sum(x => x.LineTotal.Amount));
-        }
     }
 
     private IEnumerable<MetricBarRow> ExpiryRiskMetrics(int count)

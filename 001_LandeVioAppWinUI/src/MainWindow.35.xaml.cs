@@ -106,13 +106,10 @@ public sealed partial class MainWindow : Window
         if (debt is null) return;
 
         // The debtor name comes from the first source that gives one: the displayed debt row, then
-        // a customer matched by id, member id, OTP or phone, then the name stored on the debt.
+        // a customer matched by id or phone, then the name stored on the debt.
         var debtorName = CustomerDebtRows.FirstOrDefault(row => row.Id == debt.Id)?.DebtorText
             ?? customers.FirstOrDefault(customer =>
-                    (debt.DebtorCustomerId.HasValue && customer.Id == debt.DebtorCustomerId.Value)
-                    || (!string.IsNullOrWhiteSpace(debt.DebtorAudMemberId) && string.Equals(customer.AudMemberId, debt.DebtorAudMemberId, StringComparison.OrdinalIgnoreCase))
-                    || (!string.IsNullOrWhiteSpace(debt.OtpCode) && string.Equals(customer.Otp, debt.OtpCode, StringComparison.OrdinalIgnoreCase))
-                    || (debt.Otp.HasValue && customer.Otp == debt.Otp.Value.ToString())
+                    (debt.CustomerId.HasValue && customer.Id == debt.CustomerId.Value)
                     || CustomerHasPhone(customer, debt.DebtorPhone))?.Name
             ?? debt.DebtorName;
 

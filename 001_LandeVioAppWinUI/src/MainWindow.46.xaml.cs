@@ -121,8 +121,9 @@ public sealed partial class MainWindow
                             kind,
                             dtoLine.Quantity,
                             InventoryMovementReason.Sale,
-                            createdByUserId: currentUser.Id,
-                            createdAtUtc: now);
+                            saleId: null,
+                            userId: currentUser.Id,
+                            nowUtc: now);
                         // The lots list is replaced only after a successful deduction, so a failed
                         // line leaves earlier deductions intact.
                         lots = deduction.UpdatedLots.ToList();

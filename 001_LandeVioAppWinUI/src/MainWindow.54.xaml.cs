@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
             ItemsSource = unitChoices,
             DisplayMemberPath = "DisplayName",
             SelectionMode = ListViewSelectionMode.Single,
-            SelectedIndex = Math.Max(0, unitChoices.ToList().FindIndex(choice => choice.Unit == product.Unit)),
+            SelectedIndex = Math.Max(0, unitChoices.ToList().FindIndex(choice => choice.Unit == product.BaseUnit)),
             Height = Math.Min(280, 52 * unitChoices.Count + 20)
         };
 

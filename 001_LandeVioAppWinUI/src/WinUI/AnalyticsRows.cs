@@ -19,13 +19,7 @@ public sealed record ProductSalesMetric(string Name, decimal Quantity, decimal R
 public sealed record SupplierSalesMetric(string Name, decimal Quantity, decimal Revenue, decimal Profit);
 
 /// <summary>Sales of one month: revenue, estimated profit and the number of receipts.</summary>
-public sealed record MonthlySalesMetric(string Label, decimal Revenue, decimal Profit, int ReceiptCount)
-{
-    public MonthlySalesMetric(string label, decimal quantity, decimal revenue)
-        : this(label, revenue, 0m, 0) => Quantity = quantity;
-
-    public decimal Quantity { get; init; }
-}
+public sealed record MonthlySalesMetric(string Label, decimal Revenue, decimal Profit, int ReceiptCount);
 
 /// <summary>One line of an exported report; Metric is the same value as Label.</summary>
 public sealed record ReportExportRow(string Section, string Label, string Value, string Detail)

@@ -16,7 +16,7 @@ namespace LandeVio.App.WinUI;
 public sealed partial class MainWindow
 {
     /// <summary>The till sells from the sales floor.</summary>
-    private readonly StockLocation saleLocation = StockLocation.Витрина;
+    private readonly StockLocation saleLocation = StockLocation.Floor;
 
     /// <summary>The completed sales under the name the analytics read them by.</summary>
     private List<SaleTransaction> saleTransactions => completedSales;
@@ -30,6 +30,10 @@ public sealed partial class MainWindow
     private void TransactionSummary_Click(object sender, RoutedEventArgs e) => ShowSaleTotal_Click(sender, e);
 
     private void ExportPdfReport_Click(object sender, RoutedEventArgs e) => ExportAsPdf(sender, e);
+
+    private void AddFinanceEntry_Click(object sender, RoutedEventArgs e) => AddFinanceEntryAsync();
+
+    private void AddCustomer_Click(object sender, RoutedEventArgs e) => AddCustomerAsync();
 
     private static bool TryCreateSalePaymentPlan(decimal totalDue, int mode, string paidText, CustomerPaymentChoice? customer, string debtorName, string debtorPhone, out SalePaymentPlan? plan, out string? error)
         => SalePaymentPlan.TryCreate(totalDue, mode, paidText, customer?.CustomerId, debtorName, debtorPhone, out plan, out error);

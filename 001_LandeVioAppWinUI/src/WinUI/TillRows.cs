@@ -98,6 +98,9 @@ public sealed class SaleSummaryRow
     public string TotalText => $"{Sale.Total.Amount:0.00} {Sale.Total.Currency}";
 }
 
+/// <summary>A receipt of the history is completed, or returned once nothing of it is left to return.</summary>
+public enum SaleStatus { Completed, Returned }
+
 /// <summary>One sold line of a past receipt with what can still be returned of it.</summary>
 public sealed class SaleHistoryRow
 {
