@@ -13,7 +13,7 @@ public static class RoleAccess
 {
     public static IReadOnlySet<AppModule> VisibleModules(UserRole role) => role switch
     {
-        UserRole.Owner or UserRole.Admin or UserRole.Administrator => Enum.GetValues<AppModule>().ToHashSet(),
+        UserRole.Owner or UserRole.Admin => Enum.GetValues<AppModule>().ToHashSet(),
         UserRole.Manager => Enum.GetValues<AppModule>().Where(module => module != AppModule.Settings).ToHashSet(),
         UserRole.Warehouse => new HashSet<AppModule> { AppModule.ProductCatalog, AppModule.Inventory, AppModule.Suppliers, AppModule.PurchaseDocuments },
         UserRole.Cashier => new HashSet<AppModule> { AppModule.SalesTills },
@@ -21,8 +21,8 @@ public static class RoleAccess
     };
 
     public static bool CanEditInventoryDirectly(UserRole role)
-        => role is UserRole.Owner or UserRole.Admin or UserRole.Administrator or UserRole.Manager or UserRole.Warehouse;
+        => role is UserRole.Owner or UserRole.Admin or UserRole.Manager or UserRole.Warehouse;
 
     public static bool CanChangeInventoryThroughTransaction(UserRole role)
-        => role is UserRole.Owner or UserRole.Admin or UserRole.Administrator or UserRole.Manager or UserRole.Cashier;
+        => role is UserRole.Owner or UserRole.Admin or UserRole.Manager or UserRole.Cashier;
 }
