@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
 {
     private async void RefreshCashierAdmin_Click(object sender, RoutedEventArgs e)
     {
-        if (currentUser.Role is not (UserRole.Owner or UserRole.Admin))
+        if (currentUser.Role is not (UserRole.SuperAdmin or UserRole.StoreAdmin))
         {
             ShowAction("Аналитика кассиров доступна администратору.");
             return;
