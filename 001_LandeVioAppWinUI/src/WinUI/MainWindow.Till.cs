@@ -65,10 +65,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>A scanner types into whatever has focus: the search suggestions close while a dialog is open.</summary>
-    private void PreparePopupForScanner(ContentDialog dialog)
-    {
-        if (dialog.XamlRoot is not null) ScanBox.IsSuggestionListOpen = false;
-    }
+    private void PreparePopupForScanner(ContentDialog dialog) => ScanBox.IsSuggestionListOpen = false;
 
     private static SolidColorBrush PaletteBrush(byte red, byte green, byte blue) => new(ColorHelper.FromArgb(255, red, green, blue));
 
