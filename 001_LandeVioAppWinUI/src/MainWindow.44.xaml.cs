@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
             {
                 var pairing = await syncClient.CreateAiPairingCodeAsync(storeId, CancellationToken.None);
                 codeText.Text = pairing.Code;
-                expiresAt = pairing.ExpiresAt;
+                expiresAt = pairing.ExpiresAtUtc;
                 countdown.Start();
             }
             catch (Exception ex)
