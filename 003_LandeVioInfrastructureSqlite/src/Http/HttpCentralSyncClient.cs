@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using LandeVio.Application;
 using LandeVio.Application.AiOnboarding;
 using LandeVio.Application.Billing;
@@ -28,9 +27,9 @@ public sealed record ServerAccountStatus(string Status, DateTimeOffset? PaidUnti
 public sealed class HttpCentralSyncClient : ICentralSyncClient
 {
     /// <summary>
-    /// Web defaults; enums are read from either names or numbers.
+    /// Web defaults (camelCase names, enums as numbers), as the owner app sends and reads the same API.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient http;
     private string? accessToken;
 
