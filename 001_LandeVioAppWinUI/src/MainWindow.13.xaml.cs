@@ -40,7 +40,6 @@ using LandeVio.Domain.Security;
 using LandeVio.Domain.Sync;
 using LandeVio.Infrastructure.Http;
 using LandeVio.Infrastructure.Sqlite;
-using CenterServerDeviceDto = LandeVio.Application.Abstractions.ServerDeviceDto;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Storage;
