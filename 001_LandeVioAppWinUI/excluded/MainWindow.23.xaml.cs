@@ -700,4 +700,365 @@ public sealed partial class MainWindow : Window
         password = dialogContent.NewPassword.Password;
         ShowMessage("Пароль изменён", "Новый пароль действует на всех активных удалённых сессиях; ярлык 10 обновится, когда нужный Windows-пользователь войдёт на керем.");
     }
+
+    /// <summary>
+    /// Guesses column roles from cell contents alone, for sheets whose headers cannot be matched.
+    /// Only the first 40 rows are scored. Each non-blank cell counts toward exactly one kind,
+    /// checked in this order: date, then number, then text longer than two characters.
+    /// </summary>
+    private static FlexibleImportColumns InferColumnsFromValues(List<List<string>> grid)
+    {
+        // A ragged grid is scored up to its widest row. An empty grid gives zero columns, and
+        // every role then comes back null through MaxIndex.
+        var maxColumns = Math.Max(grid.Select(x => x.Count).DefaultIfEmpty(0).Max(), 0);
+        var sample = grid.Take(40).ToList();
+        var nameScores = new decimal[maxColumns];
+        var numericScores = new decimal[maxColumns];
+        var expirationScores = new decimal[maxColumns];
+        var fractionalScores = new decimal[maxColumns];
+
+        for (var column = 0; column < maxColumns; column++)
+        {
+            foreach (var row in sample)
+            {
+                var value = GridValue(row, column);
+                if (string.IsNullOrWhiteSpace(value)) continue;
+                // Dates are tested before numbers on purpose. Date serials parse as decimals too,
+                // and without this order a date column would compete with the quantity and price
+                // columns.
+                if (TryParseImportDate(value, out _))
+                {
+                    expirationScores[column]++;
+                }
+                else if (TryParseImportDecimal(value, out var number))
+                {
+                    numericScores[column]++;
+                    // A fractional value suggests a price rather than a count. This tally decides
+                    // which numeric column is taken first below.
+                    if (number != Math.Truncate(number)) fractionalScores[column]++;
+                }
+                else if (value.Length > 2)
+                {
+                    // Longer texts weigh double (more than 8 characters scores 2, 3 to 8 scores
+                    // 1), so a column of product names beats a column of short codes or units.
+                    nameScores[column] += value.Length > 8 ? 2 : 1;
+                }
+            }
+        }
+
+        var nameColumn = MaxIndex(nameScores);
+        var expirationColumn = MaxIndex(expirationScores);
+        // Numeric columns other than the chosen name and date columns, ordered by how many
+        // fractional values they hold and then by position. For example, if column 2 has 30
+        // fractional cells and column 4 has none, column 2 comes first.
+        var numericColumns = Enumerable.Range(0, maxColumns)
+            .Where(x => x != nameColumn && x != expirationColumn)
+            .Where(x => numericScores[x] > 0)
+            .OrderByDescending(x => fractionalScores[x])
+            .ThenBy(x => x)
+            .ToList();
+        // Only name, date and the first two numeric columns are inferred. The other roles stay
+        // null for the reviewer to fill in. When there are no numeric columns, ElementAtOrDefault
+        // yields 0, not null.
+        return new FlexibleImportColumns(
+            nameColumn,
+            null,
+            numericColumns.ElementAtOrDefault(0),
+            null,
+            expirationColumn,
+            numericColumns.Count > 1 ? numericColumns[1] : null,
+            null,
+            null,
+            null);
+    }
+
+    /// <summary>
+    /// Ranks a candidate header mapping. The name column counts double because a row cannot be
+    /// imported without a name. Each other recognised role adds 1, so the highest possible score is
+    /// 7.
+    /// </summary>
+    private static int HeaderScore(FlexibleImportColumns columns)
+    {
+        var score = 0;
+        if (columns.Name is not null) score += 2;
+        if (columns.Amount is not null) score++;
+        if (columns.SalePrice is not null) score++;
+        if (columns.PurchasePrice is not null) score++;
+        if (columns.Expiration is not null) score++;
+        if (columns.Supplier is not null) score++;
+        return score;
+    }
+
+    /// <summary>
+    /// Shows the parsed rows for review before anything is written to stock. Returns the reviewed
+    /// rows when the user confirms and null when they cancel. Blank supplier, unit and batch fields
+    /// are filled with defaults, so the reviewer sees exactly what will be saved.
+    /// </summary>
+    private async Task<List<FlexibleImportReviewRow>?> ShowImportReviewDialogAsync(
+        List<FlexibleImportReviewRow> parsedRows,
+        IReadOnlyList<string> warnings)
+    {
+        // Records are copied with "with", so the caller's list is not changed. The ListView and
+        // the summary both work on this copied list.
+        var rows = parsedRows.Select(x => x with
+        {
+            SupplierName = string.IsNullOrWhiteSpace(x.SupplierName) ? "Excel импорт" : x.SupplierName,
+            Measurement = string.IsNullOrWhiteSpace(x.Measurement) ? "Штука" : x.Measurement,
+            BatchNumber = string.IsNullOrWhiteSpace(x.BatchNumber) ? $"IMP-{DateTimeOffset.Now:MMddHHmm}-{Guid.NewGuid().ToString("N")[..4].ToUpperInvariant()}" : x.BatchNumber
+        }).ToList();
+        var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var list = new ListView
+        {
+            SelectionMode = ListViewSelectionMode.None,
+            ItemsSource = rows,
+            ItemTemplate = CreateImportReviewTemplate(),
+            Height = 360
+        };
+
+        void RefreshSummary()
+        {
+            summary.Text = BuildImportReviewSummary(rows, warnings);
+        }
+
+        RefreshSummary();
+        var dialog = CreateDialog("Проверка Excel импорта", new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                new TextBlock { Text = "Проверьте сопоставленные колонки перед записью в склад.", Opacity = 0.76 },
+                summary,
+                list
+            }
+        }, 820, 540);
+        dialog.PrimaryButtonText = "Записать";
+        dialog.SecondaryButtonText = "Отмена";
+        dialog.DefaultButton = ContentDialogButton.Primary;
+        // While any row still fails validation, the click is cancelled so the dialog stays open,
+        // and the summary is refreshed to show how many rows still need fixing.
+        dialog.PrimaryButtonClick += (_, args) =>
+        {
+            if (rows.Any(x => !IsImportRowReady(x)))
+            {
+                args.Cancel = true;
+                RefreshSummary();
+            }
+        };
+
+        return await dialog.ShowAsync() == ContentDialogResult.Primary ? rows : null;
+    }
+
+    /// <summary>
+    /// Writes the reviewed rows into suppliers, products, supplier catalog items and inventory
+    /// lots. Rows that are not ready are skipped silently. Every ready row adds exactly one new
+    /// lot, even when its product already existed.
+    /// </summary>
+    private async Task<FlexibleImportCommitResult> CommitFlexibleImportRowsAsync(
+        IReadOnlyList<FlexibleImportReviewRow> rows,
+        string sourceFileName)
+    {
+        var touchedProducts = new HashSet<Guid>();
+        var touchedSuppliers = new HashSet<Guid>();
+        var addedLots = 0;
+
+        foreach (var row in rows.Where(IsImportRowReady))
+        {
+            // For a ready row the amount always parses and is positive. Empty sale or purchase
+            // prices leave these values at 0.
+            TryParseImportDecimal(row.AmountText, out var amount);
+            TryParseImportDecimal(row.SalePriceText, out var salePrice);
+            TryParseImportDecimal(row.PurchasePriceText, out var purchasePrice);
+            // A blank or unreadable expiry gives null, which the display treats as having no
+            // expiry date.
+            DateOnly? expiration = TryParseImportDate(row.ExpirationText, out var parsedExpiration) ? parsedExpiration : null;
+
+            var supplier = FindOrCreateSupplier(DefaultIfEmpty(row.SupplierName, "Excel импорт"));
+            touchedSuppliers.Add(supplier.Id);
+            var existingProduct = FindProduct(row.Name, row.Barcode);
+            // The catalog price comes from the first usable source: the sheet's sale price when it
+            // is above 0, then, for a new product, the purchase price, and for an existing product
+            // its current sell price. An existing product's price is never reset to 0 by an empty
+            // cell.
+            var catalogPrice = salePrice > 0 ? salePrice : existingProduct is null ? purchasePrice : PrimarySellPrice(existingProduct);
+            var product = FindOrCreateProductFromSupplierItem(
+                row.Name.Trim(),
+                NullIfWhiteSpace(row.Barcode),
+                DefaultIfEmpty(row.Measurement, "Штука"),
+                Money.Somoni(decimal.Round(catalogPrice, 2)),
+                supplier.Name);
+            touchedProducts.Add(product.Id);
+
+            // There is at most one catalog item per supplier and product pair. An existing item
+            // keeps its Id and gets the latest purchase price, and a new pair is added.
+            var itemIndex = supplierItems.FindIndex(x => x.SupplierId == supplier.Id && x.ProductId == product.Id);
+            var item = new SupplierCatalogItem(
+                itemIndex >= 0 ? supplierItems[itemIndex].Id : Guid.NewGuid(),
+                storeId,
+                supplier.Id,
+                product.Id,
+                product.NameRu,
+                Money.Somoni(decimal.Round(purchasePrice, 2)),
+                true);
+            if (itemIndex >= 0) supplierItems[itemIndex] = item; else supplierItems.Add(item);
+
+            lots.Add(new InventoryLot(
+                Guid.NewGuid(),
+                storeId,
+                product.Id,
+                DefaultIfEmpty(row.BatchNumber, $"IMP-{DateTimeOffset.Now:MMddHHmm}-{addedLots + 1}"),
+                expiration,
+                amount,
+                Money.Somoni(decimal.Round(purchasePrice, 2)),
+                DateTimeOffset.UtcNow));
+            addedLots++;
+        }
+
+        // A single audit entry covers the whole import. It is attached to the first product
+        // touched, and the counts are stored in its payload. An import that writes nothing leaves
+        // no audit entry.
+        if (touchedProducts.Count > 0)
+        {
+            AddAudit(AuditAction.ProductCostUpdated, "Product", touchedProducts.First(), new
+            {
+                SourceFile = sourceFileName,
+                Products = touchedProducts.Count,
+                Lots = addedLots,
+                Suppliers = touchedSuppliers.Count
+            });
+        }
+
+        // Changes are saved even when no row was ready. The last three result fields are always 0
+        // in this path.
+        await PersistReferenceDataChangeAsync();
+        return new FlexibleImportCommitResult(touchedProducts.Count, touchedSuppliers.Count, addedLots, 0, 0, 0);
+    }
+
+    /// <summary>
+    /// The summary shows at most three warnings to keep the dialog short.
+    /// </summary>
+    private static string BuildImportReviewSummary(IEnumerable<FlexibleImportReviewRow> rows, IReadOnlyList<string> warnings)
+    {
+        var list = rows.ToList();
+        var ready = list.Count(IsImportRowReady);
+        var problems = list.Count - ready;
+        var summary = $"Найдено строк: {list.Count}. Готово: {ready}. Нужно исправить: {problems}.";
+        if (warnings.Count > 0) summary += " Предупреждения: " + string.Join("; ", warnings.Take(3));
+        return summary;
+    }
+
+    /// <summary>
+    /// Name and a positive amount are required. Expiry and the two prices may be blank, but if they
+    /// are filled in they must parse.
+    /// </summary>
+    private static string BuildImportRowStatus(FlexibleImportReviewRow row)
+    {
+        var problems = new List<string>();
+        if (string.IsNullOrWhiteSpace(row.Name)) problems.Add("нет названия");
+        if (!TryParseImportDecimal(row.AmountText, out var amount) || amount <= 0) problems.Add("количество");
+        if (!string.IsNullOrWhiteSpace(row.ExpirationText) && !TryParseImportDate(row.ExpirationText, out _)) problems.Add("срок");
+        if (!string.IsNullOrWhiteSpace(row.SalePriceText) && !TryParseImportDecimal(row.SalePriceText, out _)) problems.Add("цена POS");
+        if (!string.IsNullOrWhiteSpace(row.PurchasePriceText) && !TryParseImportDecimal(row.PurchasePriceText, out _)) problems.Add("ориг. цена");
+        return problems.Count == 0 ? "Готово" : "Проверьте: " + string.Join(", ", problems);
+    }
+
+    /// <summary>
+    /// Readiness is decided by the exact status text. If the "Готово" string in
+    /// BuildImportRowStatus changes, this comparison must change with it.
+    /// </summary>
+    private static bool IsImportRowReady(FlexibleImportReviewRow row)
+    {
+        return string.Equals(BuildImportRowStatus(row), "Готово", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Sets the counted stock of one product on the server. The server works out the adjustment
+    /// itself. The product list is reloaded from the server first, and the dialog does not open if
+    /// that fails, so the choice is never made from stale data.
+    /// </summary>
+    private async void InventoryCorrection_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CanChangeStock(session.CurrentUser.Role)) { ShowMessage("Недостаточно прав", "Корректировка остатков доступна только администратору и инвентаризатору."); return; }
+        var remoteProducts = await api.ListProductsAsync();
+        if (!remoteProducts.Success)
+        {
+            ShowMessage("Корректировка недоступна", FormatSyncMessage(remoteProducts.Error));
+            return;
+        }
+        products = remoteProducts.Items.Select(ToLocalProduct).ToList();
+        await InventorySyncController.MergeProductsAsync(products, remoteProducts.Items);
+        await CachePullAsync();
+        LoadReferenceData();
+        var productSearch = new TextBox { Header = "Поиск товара", Text = searchBox.Text };
+        var productList = new ListView
+        {
+            SelectionMode = ListViewSelectionMode.Single,
+            MaxHeight = 180,
+            ItemsSource = products.Take(50).ToList(),
+            ItemTemplate = CreateProductTemplate()
+        };
+        productSearch.TextChanged += (_, _) => productList.ItemsSource = SearchProducts(productSearch.Text).Take(50).ToList();
+        var heading = new TextBlock { Text = "Выберите товар", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+        var group = new StackPanel { Spacing = 10, Children = { productSearch, productList } };
+        var productSection = CreateAccordion("Товар", "Начните вводить название, штрихкод или артикул", group, isExpanded: true);
+        var amountSection = CreateAccordion("Текущий остаток", "In POS вычислит корректировку по партиям с ближайшими сроками");
+        var dialog = CreateDialog("Корректировка остатка", new StackPanel
+        {
+            Width = 620,
+            Spacing = 10,
+            Children = { heading, productSection, amountSection }
+        }, 660, 500);
+        dialog.PrimaryButtonText = "Сохранить";
+        dialog.CloseButtonText = "Отмена";
+
+        string? selectedProductCode = null;
+        productList.SelectionChanged += (_, _) =>
+        {
+            if (productList.SelectedItem is Product selectedProduct)
+            {
+                selectedProductCode = SelectableProductCode(selectedProduct);
+                heading.Text = selectedProduct.NameRu;
+                // The correction controls are created only after a product is selected. The Tag
+                // read after the dialog closes exists only in that case, which the null check on
+                // selectedProductCode below guarantees.
+                amountSection.Content = CreateInventoryCorrectionControls();
+                productSection.IsExpanded = false;
+            }
+        };
+
+        var result = await dialog.ShowAsync();
+        if (result != ContentDialogResult.Primary || selectedProductCode is null) return;
+
+        var controls = (InventoryCorrectionControls)((StackPanel)amountSection.Content).Tag;
+        // A NumberBox reports an empty field as NaN, not 0.
+        if (double.IsNaN(controls.CountedBox.Value)) { ShowMessage("Некорректное количество", "Укажите фактический остаток."); return; }
+        var counted = (decimal)controls.CountedBox.Value;
+
+        var reason = controls.ReasonCombo.SelectedItem as ComboBoxItem;
+        var note = controls.NoteBox.Text.Trim();
+        // A note is required only for the "Other" reason. Any other tag, or no selection at all,
+        // is sent as StockTaking or Other depending on its tag.
+        if (reason?.Tag?.ToString() == "Other" && string.IsNullOrWhiteSpace(note))
+        {
+            ShowMessage("Нет примечания", "Для варианта «Другое» обязательно укажите примечание.");
+            return;
+        }
+
+        var response = await api.AdjustInventoryAsync(new InventoryAdjustmentRequest(
+            storeId,
+            selectedProductCode,
+            decimal.Round(counted, 3),
+            reason?.Tag?.ToString() == "StockTaking" ? InventoryAdjustmentReason.StockTaking : InventoryAdjustmentReason.Other,
+            string.IsNullOrWhiteSpace(note) ? null : note.Trim(),
+            session.CurrentUser.Id,
+            IsGuid(session.CurrentHostId) ? session.CurrentHostId : null));
+        if (response.Success)
+        {
+            ShowMessage("Остаток обновлён", $"Новый остаток: {response.Item!.AvailableQuantity:0.###}. Изменение записано в общий журнал аудита.");
+            await RefreshDataAsync();
+            StockPage_Loaded(this, new RoutedEventArgs());
+            return;
+        }
+
+        ShowMessage("Не удалось обновить остаток", FormatSyncMessage(response.Error));
+    }
 }

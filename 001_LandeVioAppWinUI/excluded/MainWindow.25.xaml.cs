@@ -139,4 +139,55 @@ public sealed partial class MainWindow : Window
             ShowAction("Запись не сохранена: " + ex.Message);
         }
     }
+
+    private async void EditProductMeasurements_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as Button)?.Tag is not ProductRow row) return;
+        var dialog = new MeasurementUpdateWindow(row.Measurements.Select(m => m.ToText()));
+        dialog.Activate();
+        // The measurement window is not modal, so the method waits for its Closed event. A null
+        // ValuesText means the user closed it without saving.
+        var closed = new TaskCompletionSource<bool>();
+        dialog.Closed += (_, _) => closed.TrySetResult(true);
+        await closed.Task;
+        if (dialog.ValuesText is null) return;
+
+        var values = ParseMeasureOptions(dialog.ValuesText);
+        if (values.Length == 0) { ShowAction("Укажите хотя бы одно значение."); return; }
+        // The first value becomes the product's primary measurement, written invariantly without
+        // trailing zeros, for example 1.50 becomes "1.5".
+        var primary = values[0].ToString("0.########", CultureInfo.InvariantCulture);
+        var updated = row.Product with { Measurement = primary, UpdatedAtUtc = DateTimeOffset.UtcNow };
+        await operationalStore.SaveProductAsync(updated, CancellationToken.None);
+        var index = products.FindIndex(p => p.Id == updated.Id);
+        if (index >= 0) products[index] = updated;
+
+        var newRows = new List<ProductMeasurementRow>();
+        for (var i = 0; i < values.Length; i++)
+        {
+            // Row 0 is the default measurement and is saved with a null Id. Every further value
+            // gets a fresh Guid.
+            var measurement = new ProductMeasurementRow
+            {
+                Id = i == 0 ? null : Guid.NewGuid(),
+                ProductId = updated.Id,
+                MeasurementType = updated.Unit,
+                Value = values[i],
+                IsDefault = i == 0,
+            };
+            await operationalStore.SaveProductMeasurementAsync(measurement, CancellationToken.None);
+            newRows.Add(measurement);
+        }
+        products = products.Select(p => p.Id == updated.Id ? updated : p).ToList();
+        // All earlier measurement rows for this product are replaced in memory by the newly saved
+        // set.
+        var remaining = measurementCatalogRows.Where(r => r.ProductId != updated.Id).ToList();
+        remaining.AddRange(newRows);
+        measurementCatalogRows = remaining;
+        RefreshProductCatalog();
+        RefreshSalesLookup();
+        RefreshMeasurementListings();
+        if (catalogOverlay.Visibility == Visibility.Visible) RefreshCatalogProducts();
+        ShowAction("Параметры товара обновлены.");
+    }
 }

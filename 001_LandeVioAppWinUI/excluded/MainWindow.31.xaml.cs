@@ -464,4 +464,100 @@ public sealed partial class MainWindow : Window
 
         await dialog.ShowAsync();
     }
+
+    private async Task EditSupplierContactsAsync()
+    {
+        // Both checks are needed: the ready flag alone does not guarantee a link object. The
+        // dialog is prefilled from that link.
+        if (!_supplierLinkReady || _supplierLink is null)
+        {
+            ShowAction("Привязка к маркетплейсу ещё не готова.");
+            return;
+        }
+
+        var errorText = new TextBlock
+        {
+            Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["DangerPrimaryBrush"],
+            Visibility = Visibility.Collapsed
+        };
+        // Null address or phone values show as empty boxes.
+        var addressBox = new TextBox
+        {
+            Header = "Адрес магазина (как покупатели находят вас)",
+            Text = _supplierLink.StoreAddress ?? string.Empty,
+            PlaceholderText = "ул. ..., Дангара"
+        };
+        var phoneBox = new TextBox
+        {
+            Header = "Телефон для звонков и WhatsApp",
+            Text = _supplierLink.StorePhone ?? string.Empty,
+            PlaceholderText = "+992 91 000 00 00"
+        };
+        var content = new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                addressBox, phoneBox, errorText,
+                new TextBlock
+                {
+                    Text = "По этим данным покупатели видят, где вы находитесь, куда к вам заехать и по какому номеру связаться.",
+                    TextWrapping = TextWrapping.WrapWholeWords,
+                    Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextMutedBrush"]
+                }
+            }
+        };
+
+        var dialog = CreateMagicDialog("Контакты магазина для покупателей", content);
+        var saved = false;
+        dialog.PrimaryButtonClick += async (s, args) =>
+        {
+            errorText.Visibility = Visibility.Collapsed;
+            // Both fields are required. Whitespace-only input counts as empty.
+            if (string.IsNullOrWhiteSpace(addressBox.Text) || string.IsNullOrWhiteSpace(phoneBox.Text))
+            {
+                errorText.Text = "Заполните и адрес, и телефон.";
+                errorText.Visibility = Visibility.Visible;
+                args.Cancel = true;
+                return;
+            }
+
+            // The deferral holds the dialog open until the server answers. A failure can then
+            // cancel the close and show the error inline.
+            var deferral = args.GetDeferral();
+            try
+            {
+                await syncClient.UpdateStoreContactAsync(
+                    storeId,
+                    new UpdateStoreContactRequest(addressBox.Text.Trim(), phoneBox.Text.Trim()),
+                    CancellationToken.None);
+                // saved is set only on success and read after the dialog closes. That is why the
+                // confirmation never appears after Cancel or an error.
+                saved = true;
+            }
+            catch (ApiRuleException ex)
+            {
+                errorText.Text = ex.Message;
+                errorText.Visibility = Visibility.Visible;
+                args.Cancel = true;
+            }
+            catch (Exception ex)
+            {
+                errorText.Text = "Не удалось сохранить контакты: " + ex.Message;
+                errorText.Visibility = Visibility.Visible;
+                args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
+            }
+        };
+
+        await dialog.ShowAsync();
+        // The toast is shown only after the dialog has closed.
+        if (saved)
+        {
+            ShowAction("Контакты обновлены. Покупатели видят новый адрес и телефон.");
+        }
+    }
 }

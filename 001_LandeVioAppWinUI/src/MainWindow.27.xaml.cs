@@ -193,23 +193,23 @@ public sealed partial class MainWindow : Window
 
         // CreatePurchaseInvoice_Click is also attached to a nameless action button in
         // CreateActionButtons, so it has two entry points.
-        PurchaseInvoiceButton.Click += CreatePurchaseInvoice_Click;
+        PurchaseInvoiceButton.Click += async (_, _) => await CreatePurchaseInvoiceAsync();
         PurchaseInvoiceImportButton.Click += ImportIncomingPurchaseInvoice_Click;
         SupplierItemSearchBox.TextChanged += SupplierItemSearch_TextChanged;
-        SupplierItemAddButton.Click += AddSupplierItem_Click;
+        SupplierItemAddButton.Click += AddSupplierProductAsync;
         SupplierInvoiceImportButton.Click += ImportSupplierInvoice_Click;
         SupplierItemEditButton.Click += EditSupplierItem_Click;
         SupplierItemRemoveButton.Click += RemoveSupplierItem_Click;
         SupplierList.SelectionChanged += SupplierList_SelectionChanged;
         MarketplaceButton.Click += OpenMarketplace_Click;
         SupplierInfoButton.Click += SupplierInfo_Click;
-        SupplierAddButton.Click += AddSupplier_Click;
+        SupplierAddButton.Click += AddSupplierAsync;
 
         InventoryList.SelectionChanged += InventoryList_SelectionChanged;
         EnterStockButton.Click += EnterStock_Click;
-        TransferAddButton.Click += AddTransfer_Click;
-        CsvImportButton.Click += CsvImport_Click;
-        InventoryCorrectionButton.Click += InventoryCorrection_Click;
+        TransferAddButton.Click += AddTransferAsync;
+        CsvImportButton.Click += MigrateInventoryBrandButton_Click;
+        InventoryCorrectionButton.Click += EditInventory_Click;
         InventoryMeasurementsButton.Click += EditInventoryMeasurements_Click;
 
         PosDebtPaymentButton.Click += OpenCustomerDebtPaymentFromPos_Click;
@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Window
             Action(RefreshCashierAdmin_Click),
             Action(AcceptCustomerDebtPayment_Click),
             Action(DeleteFinanceEntry_Click),
-            Action(CompareProducts_Click),
+            Action((_, _) => CompareProducts()),
             Action(ExportPdfReport_Click),
             Action(ExportExcelReport_Click),
             Action(PaySupplierDebt_Click),
@@ -299,9 +299,9 @@ public sealed partial class MainWindow : Window
             Action(ReturnFromHistory_Click),
             Action(ToggleFavorite_Click),
             Action(PickProductImage_Click),
-            Action(EditProductMeasurements_Click),
+            Action(ShowMeasurements_Click),
             Action(NewSale_Click),
-            Action(CreatePurchaseInvoice_Click),
+            Action(async (_, _) => await CreatePurchaseInvoiceAsync()),
             Action(AddProduct_Click),
             Action(GoToReports_Click),
             Action(GoToTransfers_Click),

@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
             if (formattingExpiryText)
                 return;
             formattingExpiryText = true;
-            expiryBox.Text = FormatDisplayDateInput(expiryBox.Text);
+            expiryBox.Text = FormatExpiryDateInput(expiryBox.Text);
             // Reformatting replaces the text, so the caret is put back at the end to let typing
             // continue naturally.
             expiryBox.SelectionStart = expiryBox.Text.Length;

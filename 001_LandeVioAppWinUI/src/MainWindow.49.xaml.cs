@@ -49,7 +49,7 @@ CancellationToken.None);
 // A null map from the dialog means the user cancelled.
 if (parseResult.DetectedMap.RequiresMapping)
 {
-var chosenMap = await ShowImportColumnMappingDialogAsync(parseResult);
+var chosenMap = await ChooseImportColumnsAsync(parseResult);
 if (chosenMap is null)
 {
 ShowAction("Импорт накладной отменен.");
@@ -67,11 +67,11 @@ ShowAction("Импорт не выполнен: не найдено строк �
 return;
 }
 
-var reviewOutcome = await ShowImportReviewDialogAsync(
+var reviewOutcome = await ReviewImportBeforeCommitAsync(
 parseResult.Rows,
 parseResult.Warnings,
 mode == SupplierImportMode.IncomingSupply ? supplier : null,
-showMoveToSalesFloor: mode == SupplierImportMode.IncomingSupply);
+requireIncomingSupply: mode == SupplierImportMode.IncomingSupply);
 if (reviewOutcome is null || reviewOutcome.Rows.Count == 0)
 {
 ShowAction("Импорт отменен.");
@@ -101,10 +101,10 @@ return;
 // mode even if set.
 var whIsIncoming = mode == SupplierImportMode.IncomingSupply && reviewOutcome.MoveToSalesFloor;
 var catalogResult = catalogRows.Count > 0
-? await CommitSupplierCatalogImportRowsAsync(catalogRows, supplier, file.Name)
+? await CommitReferenceImportRowsAsync(supplier, catalogRows, file.Name)
 : new SupplierCatalogImportCommitResult(0, 0, 0);
 var result = warehouseRows.Count > 0
-? await CommitSupplierInvoiceImportRowsAsync(warehouseRows, supplier, file.Name, whIsIncoming)
+? await CommitInvoiceImportRowsAsync(supplier, warehouseRows, whIsIncoming, file.Name)
 : new SupplierInvoiceImportCommitResult(0, 0, 0, 0, reviewedRows.Count - readyRows.Count);
 PlaySuccessAnimation(warehouseRows.Count > 0 ? "Накладная импортирована" : "Прайс импортирован");
 RefreshAll(null);

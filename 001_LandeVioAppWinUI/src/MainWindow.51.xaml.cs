@@ -321,7 +321,7 @@ public sealed partial class MainWindow
         var toSave = rows.ToList();
         // An indeterminate checkbox state counts as "keep in the warehouse".
         var placeOnSale = placeOnSaleBox.IsChecked ?? false;
-        var commitResult = await CommitFlexibleImportRowsAsync(toSave, "Внести остатки", placeOnSale);
+        var commitResult = await ApplyFlexibleRowsAsync(toSave, placeOnSale, "Внести остатки");
         // Photos are attached after the commit, using the same row instances as keys into
         // rowPhotos.
         await AttachEnterStockPhotosAsync(toSave, rowPhotos);

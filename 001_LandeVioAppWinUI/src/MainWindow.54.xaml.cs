@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
 
         // Picked stays null when the dialog is closed with the close button or Escape.
         if (picked is not null)
-            await ShowMarketplaceOrderComposeDialogAsync(picked);
+            await ShowMarketplaceOrderDialogAsync(picked);
     }
 
     private async Task<LandeVio.Domain.UnitKind?> PromptUnitChoiceAsync(

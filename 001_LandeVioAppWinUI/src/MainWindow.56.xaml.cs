@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
         }
         else if (result == ContentDialogResult.Secondary)
         {
-            await ReturnToSupplierAsync(supplier);
+            await ShowSupplierReturnLotsAsync(supplier);
         }
     }
 

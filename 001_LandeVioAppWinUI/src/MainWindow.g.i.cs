@@ -59,7 +59,7 @@ namespace LandeVio.App.WinUI
                 var parsed = await inventoryImportService.ParseInventoryImportAsync(stream, file.Name, products, suppliers);
                 if (parsed.DetectedMap.RequiresMapping)
                 {
-                    var mapping = await ShowImportColumnMappingDialogAsync(parsed);
+                    var mapping = await ChooseImportColumnsAsync(parsed);
                     if (mapping is null)
                     {
                         ShowAction("Импорт отменен.");
@@ -75,14 +75,14 @@ namespace LandeVio.App.WinUI
                     return;
                 }
 
-                var reviewed = await ShowImportReviewDialogAsync(parsed.Rows, parsed.Warnings);
+                var reviewed = await ReviewImportBeforeCommitAsync(parsed.Rows, parsed.Warnings, null, false);
                 if (reviewed is null || reviewed.Rows.Count == 0)
                 {
                     ShowAction("Импорт отменен.");
                     return;
                 }
 
-                var result = await CommitFlexibleImportRowsAsync(reviewed.Rows, file.Name);
+                var result = await ApplyFlexibleRowsAsync(reviewed.Rows, reviewed.MoveToSalesFloor, file.Name);
                 PlaySuccessAnimation("Excel импортирован");
                 RefreshAll();
                 ShowAction($"Импорт завершен: товаров {result.ProductsTouched} (новых {result.CreatedProducts}, обновлено {result.UpdatedProducts}), партий {result.LotsAdded}, поставщиков {result.SuppliersTouched}. Пропущено строк: {result.SkippedRows}.");

@@ -187,7 +187,8 @@ public sealed partial class MainWindow
         var productImage = A(32, "Фото");
         var productMeasurements = A(33, "Единицы измерения");
         FollowSelection(ProductCatalogList, item => (item as ProductRow)?.Product, productFavorite);
-        FollowSelection(ProductCatalogList, item => item, productImage, productMeasurements);
+        FollowSelection(ProductCatalogList, item => item, productImage);
+        FollowSelection(ProductCatalogList, item => (item as ProductRow)?.Product, productMeasurements);
         ProductsPanel.Children.Add(Scroll(ProductSearchBox, Row(productFavorite, productImage, productMeasurements), ProductCatalogList));
 
         // Склад
