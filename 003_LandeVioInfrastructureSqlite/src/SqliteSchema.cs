@@ -350,6 +350,46 @@ public static class SqliteSchema
             sightings integer not null default 0,
             primary key(user_id, day)
         );
+        """,
+
+        "alter table products add column purchase_price text;",
+        "alter table products add column purchase_currency text;",
+        "alter table products add column sale_price text;",
+        "alter table products add column sale_currency text;",
+        "alter table products add column target_markup_percent text not null default '0';",
+        "alter table suppliers add column note text;",
+        "alter table customers add column is_active integer not null default 1;",
+        "alter table sales add column discount_user_id text;",
+        "alter table sale_lines add column stock_location text not null default 'Floor';",
+
+        """
+        create table if not exists sync_checkpoints(
+            store_id text primary key,
+            last_pulled_at_utc text not null,
+            server_time_utc text not null
+        );
+        """,
+
+        """
+        create table if not exists product_measurements(
+            id text,
+            product_id text not null,
+            measurement_type text not null,
+            value text not null,
+            is_default integer not null
+        );
+        """,
+
+        """
+        create table if not exists return_requests(
+            id text primary key,
+            store_id text not null,
+            user_id text not null,
+            sale_id text not null,
+            reason text not null,
+            status text not null,
+            created_at_utc text not null
+        );
         """
     ];
 }
