@@ -241,7 +241,7 @@ public sealed class SqliteOperationalStore
             r => new StockTransfer(r.Id(0), r.Id(1), r.Id(2), r.GetString(3), r.Kind<StockLocation>(4), r.Kind<StockLocation>(5), r.Amount(6), r.Kind<TransferStatus>(7), r.Time(8), r.NullableId(9), r.NullableTime(10)),
             cancellationToken, ("$store", storeId));
 
-    // Products, measurements and suppliers
+    // Products and suppliers
 
     public async Task SaveProductAsync(Product product, CancellationToken cancellationToken = default)
     {
@@ -249,18 +249,6 @@ public sealed class SqliteOperationalStore
         await using var transaction = connection.BeginTransaction();
         await WriteProductAsync(connection, product, cancellationToken);
         await transaction.CommitAsync(cancellationToken);
-    }
-
-    /// <summary>The default measurement starts the product's set again: its earlier rows are dropped.</summary>
-    public async Task SaveProductMeasurementAsync(ProductMeasurementRow measurement, CancellationToken cancellationToken = default)
-    {
-        await using var connection = await SqliteRows.OpenAsync(_connectionString, cancellationToken);
-        await connection.ExecuteAsync(
-            """
-            delete from product_measurements where ($default = 1 and product_id = $product) or id = $id;
-            insert into product_measurements(id, product_id, measurement_type, value, is_default) values($id, $product, $type, $value, $default);
-            """,
-            cancellationToken, ("$id", measurement.Id), ("$product", measurement.ProductId), ("$type", measurement.MeasurementType), ("$value", measurement.Value), ("$default", measurement.IsDefault));
     }
 
     /// <summary>A supplier still without an id (Guid.Empty) is given one here.</summary>

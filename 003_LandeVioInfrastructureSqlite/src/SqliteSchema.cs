@@ -371,16 +371,6 @@ public static class SqliteSchema
         """,
 
         """
-        create table if not exists product_measurements(
-            id text,
-            product_id text not null,
-            measurement_type text not null,
-            value text not null,
-            is_default integer not null
-        );
-        """,
-
-        """
         create table if not exists return_requests(
             id text primary key,
             store_id text not null,

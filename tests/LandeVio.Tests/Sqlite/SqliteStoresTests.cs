@@ -103,7 +103,7 @@ public sealed class SqliteStoresTests : IDisposable
     }
 
     [Fact]
-    public async Task Product_presentation_edits_and_suppliers_reach_the_reference_lists()
+    public async Task Product_edits_presentation_and_new_suppliers_reach_the_reference_lists()
     {
         var milk = T.Product("Молоко");
         await _local.SaveReferenceDataAsync(T.Snapshot([milk]));
@@ -118,12 +118,6 @@ public sealed class SqliteStoresTests : IDisposable
         await _local.SetProductPresentationAsync(milk.Id, true, "C:/img/milk.png");
         product = Assert.Single((await _local.LoadReferenceDataAsync(T.Store)).Products);
         Assert.Equal((true, "C:/img/milk.png"), (product.IsFavorite, product.ImagePath));
-
-        // The default value starts the product's measurement set again.
-        await _ops.SaveProductMeasurementAsync(new ProductMeasurementRow { ProductId = milk.Id, Value = 1m, IsDefault = true });
-        await _ops.SaveProductMeasurementAsync(new ProductMeasurementRow { Id = Guid.NewGuid(), ProductId = milk.Id, Value = 0.5m });
-        await _ops.SaveProductMeasurementAsync(new ProductMeasurementRow { ProductId = milk.Id, Value = 2m, IsDefault = true });
-        Assert.Equal(1, Count("product_measurements"));
     }
 
     [Fact]
