@@ -40,13 +40,13 @@ using LandeVio.Domain.Security;
 using LandeVio.Domain.Sync;
 using LandeVio.Infrastructure.Http;
 using LandeVio.Infrastructure.Sqlite;
-using CenterServerDeviceDto = LandeVio.Application.Abstractions.ServerDeviceDto;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using LandeVio.Launcher.WinUI;
 
 namespace LandeVio.App.WinUI;
 
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
     /// Starts at -1, which keeps "not yet counted" apart from a real count of zero.
     /// </summary>
     private volatile int faceEnrolledCount = -1;
-    private readonly List<(CheckBox Check, ReorderSuggestion Suggestion)> recoOrderChecks = new();
+    private readonly List<(CheckBox Check, ReorderSuggestion Item)> recoOrderChecks = new();
     private readonly Guid cashierId = Guid.Parse("aaaaaaaa-aaaa-aaaa-aaaa-aaaaaaaaaaaa");
     private readonly Guid sessionId = Guid.NewGuid();
     private readonly SaleService saleService = new(new UnitConversionService());

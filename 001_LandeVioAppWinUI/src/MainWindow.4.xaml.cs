@@ -89,13 +89,16 @@ public sealed partial class MainWindow
         var addBtn = new Button { Content = "＋ Добавить магазин / склад" };
         // The returned task is discarded, so the click handler does not wait for the dialog. An
         // exception inside it is not observed here.
-        addBtn.Click += (_, _) => ShowAddStoreDialogAsync();
+        addBtn.Click += (_, _) => AddStoreChainAsync();
         actions.Children.Add(addBtn);
         var refreshBtn = new Button { Content = "Обновить" };
         // Fire-and-forget reload. Repeated clicks can start overlapping loads, because nothing
         // here disables the button while one runs.
         refreshBtn.Click += (_, _) => LoadChainAsync();
         actions.Children.Add(refreshBtn);
+        var erpAppBtn = new Button { Content = "LANDEVIO ERP" };
+        erpAppBtn.Click += (_, _) => LaunchErpApp();
+        actions.Children.Add(erpAppBtn);
         Microsoft.UI.Xaml.Controls.Grid.SetColumn(actions, 1);
         tabStrip.Children.Add(actions);
         Microsoft.UI.Xaml.Controls.Grid.SetRow(tabStrip, 1);

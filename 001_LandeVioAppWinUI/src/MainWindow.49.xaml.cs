@@ -49,7 +49,7 @@ CancellationToken.None);
 // A null map from the dialog means the user cancelled.
 if (parseResult.DetectedMap.RequiresMapping)
 {
-var chosenMap = await ShowImportColumnMappingDialogAsync(parseResult);
+var chosenMap = await ChooseImportColumnsAsync(parseResult);
 if (chosenMap is null)
 {
 ShowAction("Импорт накладной отменен.");
@@ -67,11 +67,11 @@ ShowAction("Импорт не выполнен: не найдено строк �
 return;
 }
 
-var reviewOutcome = await ShowImportReviewDialogAsync(
+var reviewOutcome = await ReviewImportBeforeCommitAsync(
 parseResult.Rows,
 parseResult.Warnings,
 mode == SupplierImportMode.IncomingSupply ? supplier : null,
-showMoveToSalesFloor: mode == SupplierImportMode.IncomingSupply);
+requireIncomingSupply: mode == SupplierImportMode.IncomingSupply);
 if (reviewOutcome is null || reviewOutcome.Rows.Count == 0)
 {
 ShowAction("Импорт отменен.");
@@ -101,10 +101,10 @@ return;
 // mode even if set.
 var whIsIncoming = mode == SupplierImportMode.IncomingSupply && reviewOutcome.MoveToSalesFloor;
 var catalogResult = catalogRows.Count > 0
-? await CommitSupplierCatalogImportRowsAsync(catalogRows, supplier, file.Name)
+? await CommitReferenceImportRowsAsync(supplier, catalogRows, file.Name)
 : new SupplierCatalogImportCommitResult(0, 0, 0);
 var result = warehouseRows.Count > 0
-? await CommitSupplierInvoiceImportRowsAsync(warehouseRows, supplier, file.Name, whIsIncoming)
+? await CommitInvoiceImportRowsAsync(supplier, warehouseRows, whIsIncoming, file.Name)
 : new SupplierInvoiceImportCommitResult(0, 0, 0, 0, reviewedRows.Count - readyRows.Count);
 PlaySuccessAnimation(warehouseRows.Count > 0 ? "Накладная импортирована" : "Прайс импортирован");
 RefreshAll(null);
@@ -175,7 +175,19 @@ Safe(() => errorText.Visibility = Visibility.Visible);
 }
 };
 if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-// The dialog only collects input; after confirmation the chain is reloaded.
+// The store is created from the dialog's input; after that the chain is reloaded.
+var typeTag = (typeCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "store";
+try
+{
+var created = await syncClient.CreateStoreAsync(new LandeVio.Application.Erp.CreateStoreRequest(null, null, nameBox.Text.Trim(), typeTag == "warehouse" ? LandeVio.Domain.Network.StoreNodeKind.Warehouse : LandeVio.Domain.Network.StoreNodeKind.Store, typeTag), CancellationToken.None);
+PlaySuccessAnimation(typeTag == "warehouse" ? "Склад создан" : "Магазин создан");
+ShowAction($"Создано: {created.Name}. Обновляю сеть…");
+}
+catch (Exception ex)
+{
+ShowAction("Не удалось создать: " + ex.Message);
+return;
+}
 await LoadChainAsync();
 }
 }
