@@ -22,7 +22,6 @@ using LandeVio.Domain.Inventory;
 using LandeVio.Domain.Sales;
 using LandeVio.Domain.Security;
 using OpenXmlCellValue = DocumentFormat.OpenXml.Spreadsheet.CellValue;
-using MelvivikLicense = LandeVio.Domain.Licensing.License;
 using LandeVio.Infrastructure.Http;
 using LandeVio.Infrastructure.Sqlite;
 using Windows.ApplicationModel.DataTransfer;

@@ -18,7 +18,6 @@ using LandeVio.Application.Sales;
 using LandeVio.Application.Suppliers;
 using LandeVio.Domain.Customers;
 using LandeVio.Domain.Inventory;
-using QrPurchaseInfrastructure = LandeVio.Infrastructure.Sqlite.Persistence.QrPurchase;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,7 +31,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
-using VncDisplayHost = LandeVio.App.WinUI.VncDisplay;
 using WinRT.Interop;
 
 namespace LandeVio.App.WinUI;
