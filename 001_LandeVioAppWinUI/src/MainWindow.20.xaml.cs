@@ -356,7 +356,7 @@ public sealed partial class MainWindow : Window
         if (!RequireDirectInventoryEdit()) return;
         // Catalog import falls back to the picker only when no supplier is selected; incoming
         // supply always asks.
-        var supplier = SelectedSupplier() ?? await ShowSupplierPickerDialogAsync();
+        var supplier = SelectedSupplier() ?? await SelectInvoiceSupplierAsync();
         if (supplier is null)
         {
             ShowAction("Импорт накладной отменен: сначала выберите или добавьте поставщика.");
@@ -368,7 +368,7 @@ public sealed partial class MainWindow : Window
     private async void ImportIncomingPurchaseInvoice_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit()) return;
-        var supplier = await ShowSupplierPickerDialogAsync();
+        var supplier = await SelectInvoiceSupplierAsync();
         if (supplier is null)
         {
             ShowAction("Импорт поставки отменен: сначала выберите поставщика.");

@@ -271,157 +271,6 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Reopens the dialog after each validation message. Only Close (or Escape) returns null.
-    /// </summary>
-    private async Task<Supplier?> ShowSupplierPickerDialogAsync()
-    {
-        while (true)
-        {
-            var comboBox = new ComboBox
-            {
-                ItemsSource = suppliers,
-                DisplayMemberPath = "Name",
-                MinWidth = 360,
-                HorizontalAlignment = HorizontalAlignment.Stretch
-            };
-
-            var newSupplierNameBox = new TextBox { PlaceholderText = "название нового поставщика или компании" };
-            var newSupplierNotesBox = new TextBox { PlaceholderText = "телефон, условия поставки, комментарий" };
-            var expander = new Expander
-            {
-                Header = "Добавить нового поставщика",
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                IsExpanded = suppliers.Count == 0,
-                Content = new StackPanel
-                {
-                    Spacing = 6,
-                    Children =
-                    {
-                        new TextBlock { Text = "Если компании нет в списке, заполните данные и нажмите “Создать”." , TextWrapping = TextWrapping.Wrap },
-                        new TextBlock { Text = "Название компании", FontSize = 12 },
-                        newSupplierNameBox,
-                        new TextBlock { Text = "Телефон / заметки", FontSize = 12 },
-                        newSupplierNotesBox
-                    }
-                }
-            };
-
-            var dialog = new ContentDialog
-            {
-                XamlRoot = Content.XamlRoot,
-                Title = "В какую компанию накладная?",
-                PrimaryButtonText = "Выбрать",
-                SecondaryButtonText = "Создать",
-                CloseButtonText = "Отмена",
-                DefaultButton = ContentDialogButton.Primary,
-                Content = new StackPanel
-                {
-                    Spacing = 12,
-                    Children =
-                    {
-                        new TextBlock { Text = "Выберите существующего поставщика или сразу добавьте новый.", TextWrapping = TextWrapping.Wrap },
-                        comboBox,
-                        expander
-                    }
-                }
-            };
-
-            var dialogResult = await dialog.ShowAsync();
-
-            if (dialogResult == ContentDialogResult.Primary)
-            {
-                if (comboBox.SelectedItem is not Supplier selected)
-                {
-                    ShowAction("Выберите компанию из списка или создайте нового поставщика.");
-                    continue;
-                }
-
-                return selected;
-            }
-
-            if (dialogResult == ContentDialogResult.Secondary)
-            {
-                var name = newSupplierNameBox.Text?.Trim();
-                if (string.IsNullOrWhiteSpace(name))
-                {
-                    ShowAction("Введите название новой компании.");
-                    continue;
-                }
-
-                if (suppliers.Any(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
-                {
-                    ShowAction("Такая компания уже есть в списке поставщиков.");
-                    continue;
-                }
-
-                var supplier = new Supplier(Guid.Empty, storeId, name) { Note = string.IsNullOrWhiteSpace(newSupplierNotesBox.Text) ? null : newSupplierNotesBox.Text.Trim() };
-                await operationalStore.SaveSupplierAsync(supplier);
-                // Reload and look the supplier up by name rather than returning the local
-                // instance, which still carries Guid.Empty. This can be null if the reload lacks
-                // it, and the caller treats null as cancelled.
-                await LoadRuntimeProductionStateAsync();
-                ResetCatalogFilterToAll();
-                return suppliers.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            }
-
-            return null;
-        }
-    }
-
-    private async Task<SupplierPayable?> ShowSupplierInvoicePaymentStateDialogAsync(Supplier supplier, Money invoiceTotal)
-    {
-        // Paid now is limited to 0 through the invoice total and defaults to full payment.
-        var paidNowBox = new NumberBox
-        {
-            Header = "Сколько оплачено сейчас?",
-            Value = (double)invoiceTotal.Amount,
-            Minimum = 0,
-            Maximum = (double)invoiceTotal.Amount,
-            SmallChange = 1,
-            LargeChange = 10,
-            SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
-            MinWidth = 220
-        };
-        var note = new TextBox { Header = "Комментарий или документ оплаты", PlaceholderText = "например: оплатил сегодня наличными / долг по накладной" };
-        var status = new TextBlock { Foreground = new SolidColorBrush(Microsoft.UI.Colors.IndianRed), TextWrapping = TextWrapping.Wrap };
-
-        void UpdateStatus() =>
-            status.Text = paidNowBox.Value >= (double)invoiceTotal.Amount
-                ? "Полная оплата сейчас: накладная пойдет в раздел «Оплачено»."
-                : "Частичная/нулевая оплата: накладная сохранится как долг, остаток появится в долгах поставщика.";
-
-        paidNowBox.ValueChanged += (_, _) => UpdateStatus();
-        UpdateStatus();
-
-        var dialog = new ContentDialog
-        {
-            XamlRoot = Content.XamlRoot,
-            Title = "Оплата поставщику",
-            PrimaryButtonText = "Сохранить оплату",
-            CloseButtonText = "Отмена",
-            DefaultButton = ContentDialogButton.Primary,
-            Content = new StackPanel
-            {
-                Spacing = 12,
-                Children =
-                {
-                    new TextBlock { Text = $"Компания: {supplier.Name}. Сумма накладной: {invoiceTotal}", TextWrapping = TextWrapping.Wrap },
-                    new TextBlock { Text = "Укажите, оплачена ли накладная полностью сразу. Если нет, приложение добавит явный долг по накладной.", TextWrapping = TextWrapping.Wrap },
-                    paidNowBox,
-                    note,
-                    status
-                }
-            }
-        };
-
-        // Paid only when paid now reaches the total. For example, total 500 and paid 200 gives
-        // Unpaid with 300 owed. Cancel returns null.
-        return await dialog.ShowAsync() == ContentDialogResult.Primary
-            ? new SupplierPayable(Guid.Empty, storeId, supplier.Id, Guid.Empty, "DEBT", invoiceTotal, new Money((decimal)paidNowBox.Value, invoiceTotal.Currency), DateTimeOffset.UtcNow, paidNowBox.Value >= (double)invoiceTotal.Amount ? InvoicePaymentStatus.Paid : InvoicePaymentStatus.Unpaid, string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim())
-            : null;
-    }
-
-    /// <summary>
     /// The payable is always stored open for the full amount first. A positive initial payment is
     /// then recorded as both a supplier payment and an expense, and zero stops after the payable.
     /// </summary>
@@ -486,6 +335,24 @@ public sealed partial class MainWindow : Window
         AddMetricRow("Закупочная цена", $"{firstPurchase:0.00} TJS", $"{secondPurchase:0.00} TJS", firstPurchase, secondPurchase, BetterLower(first.NameRu, second.NameRu, firstPurchase, secondPurchase), $"Поставщики: {firstSupplier} / {secondSupplier}.");
         AddMetricRow("Цена POS", $"{firstSale:0.00} TJS", $"{secondSale:0.00} TJS", firstSale, secondSale, BetterHigher(first.NameRu, second.NameRu, firstSale, secondSale), "Показывает текущую цену продажи в кассе.");
         AddMetricRow("Маржа", $"{firstMargin:0.00} TJS", $"{secondMargin:0.00} TJS", firstMargin, secondMargin, BetterHigher(first.NameRu, second.NameRu, firstMargin, secondMargin), "Разница между POS ценой и справочной закупочной ценой.");
+
+        void AddMetricRow(string metric, string firstValue, string secondValue, decimal firstMetric, decimal secondMetric, string winner, string recommendation)
+        {
+            // Both bars are scaled against the larger absolute value; for example, 30 and -120 are
+            // both measured against 120. When both are zero the bars are 0, which avoids a
+            // division by zero.
+            var maxMetric = Math.Max(Math.Abs(firstMetric), Math.Abs(secondMetric));
+            CompareMetricRows.Add(new ComparisonMetricRow(
+                metric,
+                ShortProductName(first.NameRu),
+                ShortProductName(second.NameRu),
+                firstValue,
+                secondValue,
+                $"Лучше: {winner}",
+                maxMetric <= 0m ? 0 : Percent(Math.Abs(firstMetric), maxMetric),
+                maxMetric <= 0m ? 0 : Percent(Math.Abs(secondMetric), maxMetric),
+                recommendation));
+        }
     }
 
     private decimal ProductSoldQuantity(Guid productId)

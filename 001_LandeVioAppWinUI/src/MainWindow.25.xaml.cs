@@ -52,9 +52,8 @@ public sealed partial class MainWindow : Window
             if (file is null) return;
             var storedPath = CopyProductImage(row.Product.Id, file.Path);
             if (storedPath is null) { ShowAction("Не удалось подготовить изображение товара."); return; }
-            // Setting an image clears the product's video. The store is saved first, so a failed
-            // save leaves the in-memory list unchanged.
-            var updated = row.Product with { ImagePath = storedPath, VideoPath = null, UpdatedAtUtc = DateTimeOffset.UtcNow };
+            // The store is saved first, so a failed save leaves the in-memory list unchanged.
+            var updated = row.Product with { ImagePath = storedPath };
             await operationalStore.SaveProductAsync(updated, CancellationToken.None);
             var index = products.FindIndex(p => p.Id == updated.Id);
             if (index >= 0) products[index] = updated;
@@ -453,14 +452,17 @@ public sealed partial class MainWindow : Window
             if (amountText is null) return;
             if (!decimal.TryParse(amountText.Trim().Replace(" ", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
                 throw new InvalidOperationException("Сумма оплаты должна быть больше нуля.");
-            // The amount is limited by this invoice's remaining debt, but the payment call takes
-            // only the supplier id.
+            // The amount is limited by this invoice's remaining debt.
             var remainingAmount = payable.RemainingAmount.Amount;
             if (amount > remainingAmount)
                 throw new InvalidOperationException($"Сумма больше остатка долга: {remainingAmount:0.00} TJS.");
-            await saleService.PaySupplierDebtAsync(storeId, payable.SupplierId, amount, $"Оплата поставщику по нак. {invoiceText}", currentUser.Id, AccountPaymentMethod.Mixed, CancellationToken.None);
+            // The payable is brought down first, then the payment is kept for the supplier card and
+            // booked as an expense.
+            var payment = new SupplierPayment(Guid.NewGuid(), storeId, payable.SupplierId, payable.PurchaseInvoiceId, Money.Somoni(amount), DateTimeOffset.UtcNow, currentUser.Id, $"Оплата поставщику по нак. {invoiceText}");
+            await operationalStore.UpsertSupplierPayableAsync(payable.ApplyPayment(payment.Amount));
+            await operationalStore.AddSupplierPaymentAsync(payment);
+            await operationalStore.AddFinanceEntryAsync(new FinanceEntry(Guid.NewGuid(), storeId, FinanceEntryKind.Expense, $"Оплата поставщику: {supplierText}", payment.Amount, payment.Note, payment.OccurredAtUtc, currentUser.Id));
             await LoadFinanceAsync();
-            await LoadUsersSettingsAsync();
             ShowAction($"Оплата поставщику принята: {amount:0.00} TJS. {supplierText}; {invoiceText}.");
         }
         catch (Exception ex)

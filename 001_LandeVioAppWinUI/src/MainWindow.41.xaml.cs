@@ -90,6 +90,8 @@ public sealed partial class MainWindow : Window
         var validationText = new TextBlock { Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 212, 73, 73)), TextWrapping = TextWrapping.WrapWholeWords, Visibility = Visibility.Collapsed };
         var lineList = new ListView { ItemsSource = invoiceLines, DisplayMemberPath = nameof(InvoiceDraftLineRow.DisplayText), Height = 160 };
         var lastAutoPiecePriceText = string.Empty;
+        // The product picked from the shared catalog; it stays at the head of the product list.
+        Guid? selectedProductId = null;
         var formattingExpiryText = false;
 
         var grid = new Grid { ColumnSpacing = 10, RowSpacing = 8 };
@@ -144,7 +146,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var found = JoinCatalogResults(pendingCatalogQuery);
+            var found = await JoinCatalogResults(pendingCatalogQuery);
             catalogChoices.Clear();
             foreach (var item in found.OrderBy(x => x.Name))
             {
@@ -187,12 +189,16 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var suggestion = selected.Suggestion;
-            // A catalog pick builds a new Product with a fresh Id from the suggestion; a blank
-            // barcode is stored as null.
-            selectedProduct = new Product(Guid.NewGuid(), storeId, suggestion.Name, suggestion.Name, suggestion.Code, suggestion.TaxCategoryCode, string.IsNullOrWhiteSpace(suggestion.Barcode) ? null : suggestion.Barcode, suggestion.Unit, suggestion.MeasurementType, 1, null, null, 0);
+            var suggestion = selected.Item;
+            // Catalog items are matched to local products by normalized name only. If no product
+            // matches, one is created with the reference price rounded to 2 places, or 0 when
+            // there is no reference price.
+            selectedProduct = products.FirstOrDefault(p => LandeVio.Application.Catalog.CatalogNormalization.Normalize(p.NameRu) == LandeVio.Application.Catalog.CatalogNormalization.Normalize(suggestion.Name))
+                ?? FindOrCreateProductFromSupplierItem(suggestion.Name, null, "Штука", Money.Somoni(suggestion.ReferencePrice > 0m ? decimal.Round(suggestion.ReferencePrice, 2) : 0m), suggestion.Manufacturer ?? string.Empty);
             selectedProductId = selectedProduct.Id;
             searchBox.Text = selectedProduct.NameRu;
+            PopulateInvoiceProductChoices(productChoices, searchBox.Text, selectedProductId);
+            productList.SelectedIndex = 0;
             catalogHeader.Visibility = Visibility.Collapsed;
             catalogList.Visibility = Visibility.Collapsed;
         };

@@ -150,7 +150,7 @@ public sealed partial class MainWindow
             nameBox.Text = row.Name;
             barcodeBox.Text = row.Barcode;
             categoryBox.Text = row.Category;
-            measurementBox.Text = row.MeasurementUnit;
+            measurementBox.Text = row.Measurement;
             amountBox.Text = row.AmountText;
             expirationBox.Text = row.ExpirationText;
             salePriceBox.Text = row.SalePriceText;
@@ -169,41 +169,24 @@ public sealed partial class MainWindow
             {
                 return;
             }
-            var packageText = packageCountBox.Text.Trim();
-            // The unit is normalized using the row's current name, which is the name before this
-            // call's edits are applied, not the text in nameBox.
-            var unit = InventoryWritePolicy.NormalizeMeasurementUnit(measurementBox.Text, row.Name);
-            var expiration = RecognizeExpiration(expirationBox.Text);
-            // Keys are matched ignoring case. The expiration is stored as the recognized date key
-            // when parsing succeeds; otherwise the raw text is kept so the row's own validation
-            // can report it.
-            var edits = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase)
-            {
-                [nameof(ImportProductDraft.Name)] = nameBox.Text.Trim(),
-                [nameof(ImportProductDraft.Barcode)] = barcodeBox.Text.Trim(),
-                [nameof(ImportProductDraft.Category)] = categoryBox.Text.Trim(),
-                [nameof(ImportProductDraft.MeasurementUnit)] = unit,
-                ["AmountText"] = amountBox.Text.Trim(),
-                ["ExpirationText"] = expiration?.ExpirationDateKey ?? expirationBox.Text.Trim(),
-                [nameof(ImportProductDraft.SalePriceText)] = salePriceBox.Text.Trim(),
-                [nameof(ImportProductDraft.PurchasePriceText)] = purchasePriceBox.Text.Trim(),
-                [nameof(ImportProductDraft.PackageCountText)] = packageText
-            };
-            // The photo is written into the edits only when the row already has a Photo value. A
-            // row without an entry in rowPhotos gets an empty string, not null.
-            if (row.Photo.HasValue)
-            {
-                rowPhotos.TryGetValue(row, out var photoPath);
-                edits[nameof(ImportProductDraft.Photo)] = photoPath?.Trim() ?? string.Empty;
-            }
-            row.ApplyEdits(edits);
-            // ApplyEdits may store the pack size differently from what was typed. If the stored
-            // text no longer matches the input, the row is flagged so the user rechecks it rather
-            // than the value changing silently.
-            if (!packageText.Equals(row.PackageCountText, StringComparison.OrdinalIgnoreCase))
-            {
-                row.SetProblem(Localization.Text("Проверьте количество в упаковке"));
-            }
+            row.Name = nameBox.Text.Trim();
+            row.Barcode = barcodeBox.Text.Trim();
+            row.Category = (categoryBox.Text ?? string.Empty).Trim();
+            // An empty unit of measure falls back to "Штука", the same default that new rows get.
+            row.Measurement = DefaultIfEmpty(measurementBox.Text, "Штука");
+            row.AmountText = amountBox.Text.Trim();
+            row.ExpirationText = expirationBox.Text.Trim();
+            row.SalePriceText = salePriceBox.Text.Trim();
+            row.PurchasePriceText = purchasePriceBox.Text.Trim();
+            row.PackageCountText = packageCountBox.Text.Trim();
+            row.SupplierName = "Внести остатки";
+            // Any earlier product match is cleared because the row was edited by hand.
+            // RefreshRowStatus then works out IsReady again from the new text against the current
+            // product list.
+            row.MatchedProductId = null;
+            row.MatchKind = ImportMatchKind.NewProduct;
+            inventoryImportService.RefreshRowStatus(row, products);
+            summary.Text = $"Готовых строк: {rows.Count(x => x.IsReady)} из {rows.Count}.";
         }
 
         void ResetForm()
@@ -229,10 +212,10 @@ public sealed partial class MainWindow
 
             foreach (var row in rows)
             {
-                row.Validate();
+                inventoryImportService.RefreshRowStatus(row, products);
             }
 
-            var ready = rows.Count(row => row.Validation == ImportRowValidation.Ready);
+            var ready = rows.Count(row => row.IsReady);
             var problem = rows.Count - ready;
 
             // An empty list is rejected before the error count is reported, so the dialog stays

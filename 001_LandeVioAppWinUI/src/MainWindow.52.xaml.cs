@@ -128,8 +128,8 @@ public sealed partial class MainWindow : Window
         Supplier? selectedSupplier,
         bool requireIncomingSupply)
     {
-        // An ObservableCollection lets the list refresh when a row is replaced through the
-        // indexer. Rows are records and are swapped out, never mutated.
+        // An ObservableCollection lets the list refresh when an edited row is put back in its
+        // place.
         var reviewRows = new ObservableCollection<ImportReviewRow>(parsedRows);
         // The first entry has a null ProductId and means "create new product". Rows with no match,
         // or with a match not in products, fall back to it.
@@ -218,25 +218,39 @@ public sealed partial class MainWindow : Window
         {
             if (list.SelectedItem is not ImportReviewRow row) return;
             nameBox.Text = row.Name;
-            // A MatchedProductId missing from products shows as "create new". Saving the row then
-            // writes null, because the match is read back from this box.
-            matchBox.SelectedItem = matchChoices.FirstOrDefault(choice => choice.ProductId == row.MatchedProductId) ?? matchChoices[0];
-            salePriceBox.Text = row.SalePriceTjs.ToString(CultureInfo.InvariantCulture);
-            purchasePriceBox.Text = row.PurchasePriceTjs.ToString(CultureInfo.InvariantCulture);
-            amountBox.Text = row.Quantity.ToString(CultureInfo.InvariantCulture);
-            expirationBox.Text = row.ExpirationDate.ToString("yyyy-MM-dd");
+            salePriceBox.Text = row.SalePriceText;
+            purchasePriceBox.Text = row.PurchasePriceText;
+            amountBox.Text = row.AmountText;
+            expirationBox.Text = row.ExpirationText;
             supplierBox.Text = row.SupplierName;
-            measurementBox.Text = row.MeasurementUnit;
-            characteristicsBox.Text = row.UnitCharacteristics;
-            packageCountBox.Text = row.QuantityPerPackage?.ToString(CultureInfo.InvariantCulture) ?? "";
-            // The checkbox is recomputed on every selection and is not read back from
-            // row.AddToSupplier. It starts ticked only for a matched or grouped row while a
-            // supplier is selected.
-            addToSupplierBox.IsChecked = (row.MatchedProductId != null || row.SourceGroupIndex != null) && selectedSupplier != null;
+            measurementBox.Text = row.Measurement;
             barcodeBox.Text = row.Barcode;
             batchBox.Text = row.BatchNumber;
             manufacturerBox.Text = row.Manufacturer;
             categoryBox.Text = row.Category;
+            characteristicsBox.Text = row.Characteristics;
+            packageCountBox.Text = row.PackageCountText;
+            // The supplier checkbox and link text are only touched when a supplier is selected.
+            // Without one, they keep whatever the previous row left there.
+            if (selectedSupplier != null)
+            {
+                addToSupplierBox.IsChecked = row.ShouldAddToSupplierCatalog;
+                // The checkbox can only be changed on a ready row. Its checked state still mirrors
+                // the row's stored flag either way.
+                addToSupplierBox.IsEnabled = row.IsReady;
+                // There are three possible messages: the row is already linked to the supplier, an
+                // existing product is not yet in this supplier's catalog, or a new product will be
+                // created. A matched product with ForceCreateNewProduct set counts as a new
+                // product, not as the existing one.
+                supplierLinkText.Text = row.IsLinkedToSelectedSupplier
+                    ? "Товар уже есть у поставщика «" + selectedSupplier.Name + "». Можно обновить закупочную цену."
+                    : row.MatchedProductId.HasValue && !row.ForceCreateNewProduct
+                        ? "Товар найден в LANDEVIO, но не в каталоге «" + selectedSupplier.Name + "». Оставьте галочку, чтобы добавить его поставщику."
+                        : "Новый товар будет добавлен поставщику «" + selectedSupplier.Name + "».";
+            }
+            // A MatchedProductId missing from products shows as "create new". Saving the row then
+            // writes null, because the match is read back from this box.
+            matchBox.SelectedItem = matchChoices.FirstOrDefault(choice => choice.ProductId == row.MatchedProductId) ?? matchChoices[0];
         }
 
         list.SelectionChanged += (_, _) => ShowSelectedRow();
@@ -244,83 +258,55 @@ public sealed partial class MainWindow : Window
         saveButton.Click += (_, _) =>
         {
             if (list.SelectedItem is not ImportReviewRow row) return;
-            // Parsing uses the invariant culture, so the decimal separator is '.'. The date
-            // round-trips through the yyyy-MM-dd text written by ShowSelectedRow.
-            if (!decimal.TryParse(salePriceBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var salePrice)
-                || !decimal.TryParse(purchasePriceBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var purchasePrice)
-                || !decimal.TryParse(amountBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var quantity)
-                || !DateOnly.TryParse(expirationBox.Text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var expirationDate))
-            {
-                ShowMessage("Проверьте цены, количество и дату строки");
-                return;
-            }
-            // Sale price and quantity must be strictly positive. A purchase price of 0 is allowed.
-            if (salePrice <= 0 || purchasePrice < 0 || quantity <= 0)
-            {
-                ShowMessage("Цена продажи и количество должны быть положительными, закупочная цена не может быть отрицательной");
-                return;
-            }
-            // Empty text or text that is not an integer becomes null without a message. Only a
-            // parsed negative value is rejected below.
-            var validatedPackageCount = packageCountBox.Text.Trim() is { Length: > 0 } packageCountText
-                && int.TryParse(packageCountText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPackageCount)
-                    ? (int?)parsedPackageCount
-                    : null;
-            if (validatedPackageCount is < 0)
-            {
-                ShowMessage("В упаковке не может быть отрицательным");
-                return;
-            }
-            var matchedProductId = (matchBox.SelectedItem as ProductMatchChoice)?.ProductId;
-            var trimmedName = nameBox.Text.Trim();
-            var matchedProduct = matchedProductId == null ? null : products.FirstOrDefault(product => product.Id == matchedProductId.Value);
-            // The barcode used for the supplier lookup is the typed one when present, otherwise
-            // the matched product's barcode, otherwise "".
-            var supplierLinkBarcode = string.IsNullOrWhiteSpace(barcodeBox.Text) ? matchedProduct?.Barcode ?? "" : barcodeBox.Text.Trim();
-            // Lookup order: an explicit match by id; with no barcode, a name match ignoring case
-            // in the current culture; otherwise an ordinal, case-insensitive barcode match. When a
-            // barcode is present the name is not tried, even if the barcode finds nothing.
-            var supplierLinkedProduct = matchedProductId != null
-                ? products.FirstOrDefault(x => x.Id == matchedProductId.Value)
-                : supplierLinkBarcode == ""
-                    ? products.FirstOrDefault(x => string.Equals(x.NameRu, trimmedName, StringComparison.CurrentCultureIgnoreCase))
-                    : products.FirstOrDefault(x => string.Equals(x.Barcode, supplierLinkBarcode, StringComparison.OrdinalIgnoreCase));
-            // Only a product that already exists can be linked to the selected supplier, so an
-            // unresolved row blocks the save.
-            if (addToSupplierBox.IsChecked == true && selectedSupplier != null && supplierLinkedProduct == null)
-            {
-                ShowMessage("Можно добавить поставщику только уже существующий в программе товар. Сначала выберите, к какому товару относится строка.");
-                return;
-            }
+            row.Name = nameBox.Text.Trim();
+            row.SalePriceText = salePriceBox.Text.Trim();
+            row.PurchasePriceText = purchasePriceBox.Text.Trim();
+            row.AmountText = amountBox.Text.Trim();
+            row.ExpirationText = expirationBox.Text.Trim();
+            // A blank supplier becomes the "Excel импорт" default and a blank unit becomes
+            // "Штука", so these two fields are never stored empty.
+            row.SupplierName = DefaultIfEmpty(supplierBox.Text, "Excel импорт");
+            row.Measurement = DefaultIfEmpty(measurementBox.Text, "Штука");
+            row.Barcode = barcodeBox.Text.Trim();
+            row.BatchNumber = batchBox.Text.Trim();
+            row.Manufacturer = manufacturerBox.Text.Trim();
             // Accepts either the picked item or free text. A text equal to a known category,
             // ignoring case, takes the list's spelling, and an unknown text is kept as typed.
-            var categoryText = (categoryBox.SelectedItem as string ?? categoryBox.Text).Trim();
-            var category = ProductPresentationService.Categories.FirstOrDefault(x => string.Equals(x, categoryText, StringComparison.CurrentCultureIgnoreCase)) ?? categoryText;
-            // The index is taken before replacing, because the updated record is a new instance
-            // that IndexOf would not find.
-            var index = reviewRows.IndexOf(row);
-            // Fields not listed here, such as IsDuplicate, IsConflict and FieldIssues, carry over
-            // from the old row.
-            var updated = row with
+            var categoryText = (categoryBox.SelectedItem as string ?? categoryBox.Text ?? string.Empty).Trim();
+            row.Category = ProductPresentationService.Categories.FirstOrDefault(x => string.Equals(x, categoryText, StringComparison.CurrentCultureIgnoreCase)) ?? categoryText;
+            row.Characteristics = characteristicsBox.Text.Trim();
+            row.PackageCountText = packageCountBox.Text.Trim();
+            var choice = matchBox.SelectedItem as ProductMatchChoice;
+            // A missing selection and the choice without a product id both force a new product.
+            // Only a choice that carries an id keeps an existing match, so the id is null exactly
+            // when a new product is forced.
+            row.ForceCreateNewProduct = choice?.ProductId is null;
+            row.MatchedProductId = choice?.ProductId;
+            if (row.ForceCreateNewProduct)
             {
-                Name = trimmedName,
-                MatchedProductId = matchedProductId,
-                SalePriceTjs = salePrice,
-                PurchasePriceTjs = purchasePrice,
-                Quantity = quantity,
-                ExpirationDate = expirationDate,
-                SupplierName = supplierBox.Text.Trim(),
-                AddToSupplier = addToSupplierBox.IsChecked == true,
-                SupplierLookupProductId = supplierLinkedProduct?.Id,
-                Barcode = barcodeBox.Text.Trim(),
-                BatchNumber = batchBox.Text.Trim(),
-                MeasurementUnit = measurementBox.Text.Trim(),
-                Manufacturer = manufacturerBox.Text.Trim(),
-                UnitCharacteristics = characteristicsBox.Text.Trim(),
-                QuantityPerPackage = validatedPackageCount,
-                Category = category
-            };
-            reviewRows[index] = updated;
+                row.MatchKind = ImportMatchKind.NewProduct;
+                row.MatchText = "Новый товар";
+            }
+            else if (choice is not null)
+            {
+                row.MatchKind = ImportMatchKind.Manual;
+                row.MatchText = "Выбран вручную: " + choice.Label;
+            }
+            // The row status is recomputed from the edited fields before the supplier state is
+            // applied, so the supplier-specific state sees the row's current readiness.
+            inventoryImportService.RefreshRowStatus(row, products);
+            if (selectedSupplier != null)
+            {
+                // An unset checkbox counts as unchecked.
+                row.ShouldAddToSupplierCatalog = addToSupplierBox.IsChecked.GetValueOrDefault();
+                RefreshSupplierImportRowState(row, selectedSupplier, requireIncomingSupply ? SupplierImportMode.IncomingSupply : SupplierImportMode.CatalogOnly, false);
+            }
+            // Removing the row and inserting it back at the same index makes the list redraw it;
+            // the selection is restored because removal drops it.
+            var index = reviewRows.IndexOf(row);
+            reviewRows.RemoveAt(index);
+            reviewRows.Insert(index, row);
+            list.SelectedIndex = index;
             summaryText.Text = BuildImportReviewSummary(reviewRows, warnings);
         };
 
@@ -334,11 +320,18 @@ public sealed partial class MainWindow : Window
         };
         focusButton.Click += (_, _) =>
         {
-            // The search always starts from the top, not after the current row. Repeated clicks
-            // stay on the same row until it is fixed, and with no matching row the selection is
-            // left alone.
-            var nextIndex = reviewRows.ToList().FindIndex(row => row.FieldIssues.Count > 0 || row.IsDuplicate || row.IsConflict);
-            list.SelectedIndex = nextIndex < 0 ? list.SelectedIndex : nextIndex;
+            // Only the first row that is not ready is selected. Reaching the success text requires
+            // every row to be ready, which includes an empty list.
+            var firstNotReady = reviewRows.FirstOrDefault(row => !row.IsReady);
+            if (firstNotReady is not null)
+            {
+                list.SelectedItem = firstNotReady;
+                summaryText.Text = "Выбрана строка с ошибкой. Исправьте ее или удалите.";
+                return;
+            }
+            summaryText.Text = requireIncomingSupply
+                ? "Ошибок нет. Можно импортировать приходную накладную."
+                : "Ошибок нет. Можно добавлять товары в склад.";
         };
 
         var dialog = new ContentDialog
@@ -354,40 +347,23 @@ public sealed partial class MainWindow : Window
         // the user can correct rows.
         dialog.PrimaryButtonClick += (_, args) =>
         {
-            // Removal never empties the list, but the dialog can open with no parsed rows.
-            if (reviewRows.Count == 0)
+            var notReady = reviewRows.Where(row => !row.IsReady).ToList();
+            // Closing is cancelled and the first failing row is selected, so nothing is imported
+            // while any row is not ready.
+            if (notReady.Count > 0)
             {
-                ShowMessage("В лист нет товаров для добавления");
                 args.Cancel = true;
+                list.SelectedItem = notReady[0];
+                summaryText.Text = $"Не добавлено: исправьте или удалите {notReady.Count} строк(и) с ошибками. " +
+                    $"Причины: {InventoryImportService.DescribeNotReadyRows(notReady)}. Готовых строк: {reviewRows.Count - notReady.Count}.";
                 return;
             }
-            // Among rows with complete data, matched rows are grouped by product id in "N" form
-            // (32 hex digits) and new rows by DuplicateKey. The prefixes keep the two key spaces
-            // from colliding.
-            var importableDuplicateKeys = reviewRows
-                .Where(row => row.HasCompleteData)
-                .GroupBy(row => row.MatchedProductId != null ? "product:" + row.MatchedProductId.Value.ToString("N") : "new:" + row.DuplicateKey)
-                .Where(group => group.Count() > 1)
-                .Select(group => group.Key)
-                .ToHashSet(StringComparer.Ordinal);
-            // Every row whose key is shared is flagged, including incomplete rows with that key.
-            // This loop only sets the flag and never clears an earlier true.
-            for (var index = 0; index < reviewRows.Count; index++)
+            // An incoming supply needs at least one row with a positive quantity. A file with none
+            // is refused here, even when every row is ready.
+            if (requireIncomingSupply && !reviewRows.Any(inventoryImportService.HasPositiveQuantity))
             {
-                var row = reviewRows[index];
-                var key = row.MatchedProductId != null ? "product:" + row.MatchedProductId.Value.ToString("N") : "new:" + row.DuplicateKey;
-                if (importableDuplicateKeys.Contains(key))
-                {
-                    reviewRows[index] = row with { IsDuplicate = true };
-                }
-            }
-            summaryText.Text = BuildImportReviewSummary(reviewRows, warnings);
-            // Duplicates alone do not block confirmation; only field issues and conflicts do.
-            if (reviewRows.Any(row => row.FieldIssues.Count > 0 || row.IsConflict))
-            {
-                ShowMessage("Исправьте строки с ошибками и конфликтами перед добавлением");
                 args.Cancel = true;
-                return;
+                summaryText.Text = "Для прихода на склад нужна хотя бы одна строка с количеством. Похоже на прайс поставщика — импортируйте его во вкладке «Поставщики», чтобы обновить цены без склада.";
             }
         };
 

@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
         };
         dialog.PrimaryButtonClick += (_, args) =>
         {
-            if (!TryBuildPayable(out _, out var error))
+            if (!TryBuildPayable(out var _, out var error))
             {
                 // Keeps the dialog open and shows the error in place of the invoice hint.
                 args.Cancel = true;
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
 
         var rows = suppliers
             .OrderBy(x => x.Name)
-            .Select(x => ToSupplierRow(x))
+            .Select(x => new SupplierRow(x, supplierItems.Count(item => item.SupplierId == x.Id && item.IsActive)))
             .ToList();
         // Hide() from the Enter handler makes ShowAsync return None, the same as Cancel. This flag
         // is what tells the two apart.

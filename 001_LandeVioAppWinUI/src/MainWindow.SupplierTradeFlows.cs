@@ -18,16 +18,18 @@ public sealed partial class MainWindow
             foreach (var line in invoice.Lines) supplierProductIds.Add(line.ProductId);
         }
         var returnableLots = lots
-            .Where(x => x.SupplierId == supplier.Id)
-            .Select(x => new SupplierReturnLotRow(x, products.FirstOrDefault(p => p.Id == x.ProductId), supplierProductIds))
+            // Only lots with stock on hand whose product this supplier sells or delivered can be
+            // returned.
+            .Where(x => x.QuantityBase > 0m && supplierProductIds.Contains(x.ProductId))
+            .Select(x => new SupplierReturnLotRow(x, products.FirstOrDefault(p => p.Id == x.ProductId)))
             .Where(x => x.Product is not null)
             .OrderBy(x => x.ProductName)
             .ThenBy(x => x.ExpiryText)
             .ToList();
         if (returnableLots.Count == 0) { ShowAction($"Возврат поставщику невозможен: по {supplier.Name} нет доступных остатков."); return; }
         // Only debts with a positive remainder that are not marked Paid can be offset.
-        var payableRows = supplierPayables.Where(x => x.SupplierId == supplier.Id && x.RemainingAmount.Amount > 0 && x.Status != SupplierPayableStatus.Paid)
-            .Select(x => new SupplierPayableRow(x, storeState.StoreInfo.CurrencyCode)).ToList();
+        var payableRows = supplierPayables.Where(x => x.SupplierId == supplier.Id && x.RemainingAmount.Amount > 0 && x.Status != InvoicePaymentStatus.Paid)
+            .Select(ToSupplierPayableRow).ToList();
         var list = new ListView { Header = "Что вернуть поставщику", ItemsSource = returnableLots, DisplayMemberPath = nameof(SupplierReturnLotRow.DisplayText), SelectionMode = ListViewSelectionMode.Single, SelectedIndex = 0, Height = 180 };
         var quantity = new TextBox { Header = "Количество в базовых единицах", Text = "1" };
         var date = CreateSlashDateBox("Дата возврата");
@@ -45,7 +47,7 @@ public sealed partial class MainWindow
             validation.Visibility = Visibility.Collapsed;
             if (selected is null) return;
             if (!TryParseDecimalInput(quantity.Text, out var q) || q <= 0) { validation.Text = "Введите положительное количество."; validation.Visibility = Visibility.Visible; return; }
-            if (q > selected.Lot.QuantityBase) { validation.Text = $"Нельзя вернуть больше {QuantityLabel(selected.Lot.QuantityBase, selected.Product!.PurchaseUnit)}."; validation.Visibility = Visibility.Visible; return; }
+            if (q > selected.Lot.QuantityBase) { validation.Text = $"Нельзя вернуть больше {FormatStockBreakdown(selected.Product!, selected.Lot.QuantityBase)}."; validation.Visibility = Visibility.Visible; return; }
         }
         list.SelectionChanged += (_, _) => RefreshState(); quantity.TextChanged += (_, _) => RefreshState(); reduce.Checked += (_, _) => RefreshState(); reduce.Unchecked += (_, _) => RefreshState(); RefreshState();
         var panel = new StackPanel { Spacing = 10, Width = 620 };
@@ -64,7 +66,7 @@ public sealed partial class MainWindow
         {
             // Lots with zero or negative stock can be listed but are refused here.
             if (list.SelectedItem is not SupplierReturnLotRow selected || selected.Lot.QuantityBase <= 0) { validation.Text = "Выберите доступную партию."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
-            if (!TryParseDecimalInput(quantity.Text, out var q) || q <= 0 || q > selected.Lot.QuantityBase) { validation.Text = $"Укажите количество от 0,001 до {QuantityLabel(selected.Lot.QuantityBase, selected.Product!.PurchaseUnit)}."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
+            if (!TryParseDecimalInput(quantity.Text, out var q) || q <= 0 || q > selected.Lot.QuantityBase) { validation.Text = $"Укажите количество от 0,001 до {FormatStockBreakdown(selected.Product!, selected.Lot.QuantityBase)}."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
             if (reduce.IsChecked == true)
             {
                 if (payable.SelectedItem is not SupplierPayableRow selectedPayable) { validation.Text = "Выберите долг для зачета или отключите зачет."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }

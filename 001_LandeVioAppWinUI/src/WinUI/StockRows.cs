@@ -1,5 +1,6 @@
 using Microsoft.UI;
 using Microsoft.UI.Xaml.Media;
+using LandeVio.Domain;
 using LandeVio.Domain.Inventory;
 using LandeVio.Domain.Network;
 
@@ -77,3 +78,63 @@ public sealed record ComparisonMetricRow(
     double FirstPercent,
     double SecondPercent,
     string Recommendation);
+
+/// <summary>
+/// One unit of a product in the measurement editor. Unit is the product's own unit with these
+/// values, so removing it from the product's list removes that very unit.
+/// </summary>
+public sealed record MeasurementRow(
+    Product Product,
+    string Label,
+    Money Price,
+    string PriceLabel,
+    bool IsSellable,
+    string DisplayName,
+    string BaseUnitName,
+    string BaseUnitCode,
+    decimal ConversionToBase)
+{
+    public ProductUnit Unit => Product.Units.First(unit =>
+        unit.DisplayNameRu == DisplayName && unit.SalePrice == Price && unit.IsSellable == IsSellable && unit.ConversionToBase == ConversionToBase);
+
+    public string DisplayText => $"{Label} = {ConversionToBase:0.###} {BaseUnitName} · {PriceLabel}: {Price.Amount:0.00} {Price.Currency}{(IsSellable ? string.Empty : " · не на кассе")}";
+}
+
+/// <summary>A lot in stock that can go back to the supplier.</summary>
+public sealed record SupplierReturnLotRow(InventoryLot Lot, Product? Product)
+{
+    public string ProductName => Product?.NameRu ?? "Товар";
+    public string ExpiryText => MainWindow.FormatExpirationDate(Lot.ExpirationDate);
+    public string DisplayText => $"{ProductName} · партия {Lot.BatchNumber ?? "—"} · срок {ExpiryText} · остаток {Lot.QuantityBase:0.###} · {Lot.UnitCost.Amount:0.00} {Lot.UnitCost.Currency}";
+}
+
+/// <summary>A supplier's price for the product picked in the purchase-invoice dialog.</summary>
+public sealed record SupplierOfferChoice(Supplier Supplier, SupplierCatalogItem Item)
+{
+    public string DisplayText => $"{Supplier.Name} · {Item.PurchasePrice.Amount:0.00} {Item.PurchasePrice.Currency}";
+}
+
+/// <summary>A product the purchase-invoice dialog offers.</summary>
+public sealed record InvoiceProductChoice(Product Product)
+{
+    public string DisplayText => string.Join(" · ", new[] { Product.NameRu, Product.Barcode, Product.Manufacturer }.Where(x => !string.IsNullOrWhiteSpace(x)));
+}
+
+/// <summary>A draft line as the invoice dialog lists it.</summary>
+public sealed record InvoiceDraftLineRow(InvoiceDraftLine Line)
+{
+    public string DisplayText =>
+        $"{Line.Product.NameRu} · {Line.Supplier.Name} · {Line.PackageQuantity:0.###} × {Line.PurchasePackagePrice.Amount:0.00} = {Line.ExpectedAmount.Amount:0.00} {Line.ExpectedAmount.Currency} · партия {Line.BatchNumber}{(Line.ExpirationDate is { } date ? $" · до {date:dd.MM.yyyy}" : string.Empty)}";
+}
+
+/// <summary>
+/// A name the new-product dialog suggests: an entry of the shared catalog (CatalogItem set) or a
+/// product the store already has.
+/// </summary>
+public sealed record CatalogSuggestion(string Name, string PriceText, SupplierCatalogItem? CatalogItem = null)
+{
+    public override string ToString() => string.IsNullOrWhiteSpace(PriceText) ? Name : $"{Name} · {PriceText} TJS";
+}
+
+/// <summary>A picked product photo, copied into the local cache until the product is saved.</summary>
+public sealed record ProductImageRecord(string CachedPath);

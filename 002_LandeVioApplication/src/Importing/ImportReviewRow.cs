@@ -39,6 +39,8 @@ public sealed class ImportReviewRow
     public bool CanCommitAsIncomingSupply { get; set; }
     public string Status { get; set; } = string.Empty;
     public bool IsReady { get; set; }
+    /// <summary>Rows are imported unless the user leaves them out.</summary>
+    public bool SelectedForImport { get; set; } = true;
 
     /// <summary>
     /// One-line summary joining status, source file and row, match result, name, amount and the raw

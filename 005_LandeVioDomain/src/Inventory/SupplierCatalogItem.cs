@@ -13,4 +13,7 @@ public sealed record SupplierCatalogItem(
     public string Name => ProductNameRu;
 
     public DateTimeOffset? UpdatedAt { get; init; }
+
+    /// <summary>The sale price a shared-catalog entry suggests; none for a supplier's own price.</summary>
+    public Money? SalePrice { get; init; }
 }
