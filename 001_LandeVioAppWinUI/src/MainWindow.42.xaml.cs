@@ -361,6 +361,8 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot
         };
         await dialog.ShowAsync();
+        // The edited units and prices are kept with the rest of the reference data.
+        await PersistReferenceDataChangeAsync();
         // Focus goes back to the scan box so scanner input lands there after the dialog closes.
         ScanBox.Focus(FocusState.Programmatic);
     }

@@ -22,6 +22,7 @@ namespace LandeVio.App.WinUI;
 public sealed partial class MainWindow
 {
     private readonly StackPanel marketplaceOrdersPanel = new() { Spacing = 8 };
+    private bool populatingOfferChoices;
 
     private async Task<StorageFile?> PickSingleFileAsync(IEnumerable<string> extensions)
     {
@@ -200,32 +201,38 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// A new product lists its suppliers' offers, cheapest first, and selects the first; picking
-    /// an offer fills in its purchase price. With no offers the price is reset to 0.
+    /// A new product lists its suppliers' active offers, cheapest first, and selects the first;
+    /// the selected offer fills in its purchase price, and with no offers the price is reset to 0.
+    /// Clearing the list raises the list's SelectionChanged again, which the flag lets pass.
     /// </summary>
     private void PopulateOfferChoices(ListView productList, ListView offerList, ObservableCollection<SupplierOfferChoice> offerChoices, TextBox purchasePriceBox)
     {
+        if (populatingOfferChoices) return;
         var choice = productList.SelectedItem as InvoiceProductChoice;
-        if (offerList.SelectedItem is SupplierOfferChoice offer && offer.Item.ProductId == choice?.Product.Id)
+        var offer = offerList.SelectedItem as SupplierOfferChoice;
+        if (offer is null || offer.Item.ProductId != choice?.Product.Id)
         {
-            purchasePriceBox.Text = offer.Item.PurchasePrice.Amount.ToString("0.00", CultureInfo.InvariantCulture);
-            return;
+            populatingOfferChoices = true;
+            try
+            {
+                offerChoices.Clear();
+                // Offers whose supplier is not loaded are skipped.
+                foreach (var item in supplierItems.Where(x => x.ProductId == choice?.Product.Id && x.IsActive).OrderBy(x => x.PurchasePrice.Amount))
+                {
+                    var supplier = suppliers.FirstOrDefault(s => s.Id == item.SupplierId);
+                    if (supplier != null)
+                        offerChoices.Add(new SupplierOfferChoice(supplier, item));
+                }
+                offerList.SelectedIndex = offerChoices.Count > 0 ? 0 : -1;
+            }
+            finally
+            {
+                populatingOfferChoices = false;
+            }
+            offer = offerList.SelectedItem as SupplierOfferChoice;
         }
 
-        offerChoices.Clear();
-        if (choice is null) return;
-        // Offers whose supplier is not loaded are skipped.
-        foreach (var item in supplierItems.Where(x => x.ProductId == choice.Product.Id && x.IsActive).OrderBy(x => x.PurchasePrice.Amount))
-        {
-            var supplier = suppliers.FirstOrDefault(s => s.Id == item.SupplierId);
-            if (supplier != null)
-                offerChoices.Add(new SupplierOfferChoice(supplier, item));
-        }
-
-        if (offerChoices.Count > 0)
-            offerList.SelectedIndex = 0;
-        else
-            purchasePriceBox.Text = "0";
+        purchasePriceBox.Text = offer is null ? "0" : offer.Item.PurchasePrice.Amount.ToString("0.00", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -444,6 +451,8 @@ public sealed partial class MainWindow
             button.Click += async (_, _) => await ShowMarketplaceOrderDialogAsync(supplier);
             suggestions.Children.Add(button);
         }
+        // The orders panel is reused, so it leaves the block built on the page's previous visit.
+        (marketplaceOrdersPanel.Parent as Panel)?.Children.Remove(marketplaceOrdersPanel);
         MarketplaceSuggestionsHost.Content = Stack(
             Heading("Поставщики LANDEVIO"), suggestions,
             Heading("Мои заказы поставщикам LANDEVIO"), marketplaceOrdersPanel);
