@@ -88,12 +88,9 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            // Use the reminder's own lot if it still exists, otherwise the product's lot with the
-            // earliest expiry. Its unit becomes the selected unit, with the product's base unit
-            // when no lot is found.
-            var lot = lots.FirstOrDefault(x => x.Id == row.LotId) ?? lots.Where(x => x.ProductId == row.ProductId).OrderBy(x => x.ExpiryDate).FirstOrDefault();
+            // Lots are counted in the product's base unit, so that unit becomes the selected unit.
             selectedProduct = product;
-            selectedUnit = lot?.Unit ?? product.BaseUnit;
+            selectedUnit = product.BaseUnit;
             await ShowAddItemDialogAsync(product, SaleLineKind.OwnerWithdrawal);
         }
         catch (Exception ex)

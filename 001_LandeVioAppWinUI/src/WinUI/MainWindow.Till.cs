@@ -123,4 +123,7 @@ public sealed partial class MainWindow
         var wanted = Digits(phone);
         return wanted.Length > 0 && Digits(customer.Phone) == wanted;
     }
+
+    /// <summary>A receipt's basket is what the customer owed for it, after the discount.</summary>
+    private static decimal SaleBasketTotal(SaleTransaction sale) => sale.Total.Amount;
 }

@@ -12,7 +12,11 @@ public sealed record ChatThreadDto(
     string? LastMessagePreview,
     string? LastSenderName,
     int UnreadCount,
-    long LastSeq = 0);
+    long LastSeq = 0)
+{
+    /// <summary>Settable so a copy can show the unread count the window computed.</summary>
+    public int UnreadCount { get; set; } = UnreadCount;
+}
 
 /// <summary>One message; Seq numbers the thread's messages in order.</summary>
 public sealed record ChatMessageDto(

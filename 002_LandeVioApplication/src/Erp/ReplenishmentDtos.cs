@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 namespace LandeVio.Application.Erp;
 
-/// <summary>One suggested replenishment line. §7.4.3</summary>
+/// <summary>One suggested replenishment line; Price is the store's expected sale price, when known. §7.4.3</summary>
 public sealed record ReplenishmentLineDto(
     Guid ProductId, string Name,
     decimal SuggestQtyBase, decimal StoreStock, decimal WarehouseStock,
-    double Urgency, string Priority);
+    double Urgency, string Priority, decimal? Price = null);
 
 public sealed record ReplenishmentStoreDto(Guid StoreId, string Name, IReadOnlyList<ReplenishmentLineDto> Lines);
 
