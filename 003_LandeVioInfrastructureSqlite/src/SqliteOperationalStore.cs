@@ -36,9 +36,6 @@ public sealed class SqliteOperationalStore
 
     // Customers
 
-    public Task SaveCustomerAsync(Customer customer, CancellationToken cancellationToken = default)
-        => UpsertCustomerAsync(customer, cancellationToken);
-
     public Task UpsertCustomerAsync(Customer customer, CancellationToken cancellationToken = default)
         => ExecuteAsync(
             """
@@ -117,9 +114,6 @@ public sealed class SqliteOperationalStore
             cancellationToken, ("$store", storeId), ("$debt", debtId));
 
     // Finance entries
-
-    public Task SaveFinanceEntryAsync(FinanceEntry entry, CancellationToken cancellationToken = default)
-        => AddFinanceEntryAsync(entry, cancellationToken);
 
     public Task AddFinanceEntryAsync(FinanceEntry entry, CancellationToken cancellationToken = default)
         => ExecuteAsync(
@@ -249,13 +243,6 @@ public sealed class SqliteOperationalStore
         await using var transaction = connection.BeginTransaction();
         await WriteProductAsync(connection, product, cancellationToken);
         await transaction.CommitAsync(cancellationToken);
-    }
-
-    /// <summary>A supplier still without an id (Guid.Empty) is given one here.</summary>
-    public async Task SaveSupplierAsync(Supplier supplier, CancellationToken cancellationToken = default)
-    {
-        await using var connection = await SqliteRows.OpenAsync(_connectionString, cancellationToken);
-        await WriteSupplierAsync(connection, supplier.Id == Guid.Empty ? supplier with { Id = Guid.NewGuid() } : supplier, cancellationToken);
     }
 
     internal static Task WriteSupplierAsync(SqliteConnection connection, Supplier s, CancellationToken cancellationToken)

@@ -105,14 +105,11 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
     // The supplier marketplace and the store's contacts.
     public Task<IReadOnlyList<MarketplaceSupplierDto>> ListMarketplaceSuppliersAsync(CancellationToken cancellationToken = default) => GetAsync<IReadOnlyList<MarketplaceSupplierDto>>("/api/marketplace/suppliers", cancellationToken);
     public Task<IReadOnlyList<SupplierCatalogOfferDto>> ListMarketplaceSupplierOffersAsync(Guid supplierId, CancellationToken cancellationToken = default) => GetAsync<IReadOnlyList<SupplierCatalogOfferDto>>($"/api/marketplace/suppliers/{supplierId}/offers", cancellationToken);
-    public Task<IReadOnlyList<SupplierCountryDto>> GetSupplierCountriesAsync(SupplierCountriesQuery query, CancellationToken cancellationToken = default) => GetAsync<IReadOnlyList<SupplierCountryDto>>("/api/marketplace/suppliers/countries", cancellationToken);
-    public Task<IReadOnlyList<MarketplaceSupplierDto>> SearchSuppliersAsync(SupplierSearchQuery query, CancellationToken cancellationToken = default) => GetAsync<IReadOnlyList<MarketplaceSupplierDto>>($"/api/marketplace/suppliers/search?search={Uri.EscapeDataString(query.Search ?? "")}&city={Uri.EscapeDataString(query.City ?? "")}&country={Uri.EscapeDataString(query.Country ?? "")}", cancellationToken);
     public Task CreateMarketplaceOrderAsync(CreateMarketplaceOrderRequest request, CancellationToken cancellationToken = default) => PostAsync<JsonElement?>("/api/marketplace/orders", request, cancellationToken);
     public Task<IReadOnlyList<MarketplaceOrderDto>> ListMarketplaceOrdersAsync(int limit, CancellationToken cancellationToken = default) => GetAsync<IReadOnlyList<MarketplaceOrderDto>>($"/api/marketplace/orders?limit={limit}", cancellationToken);
     public Task CancelMarketplaceOrderAsync(Guid orderId, CancellationToken cancellationToken = default) => PostAsync<JsonElement?>($"/api/marketplace/orders/{orderId}/cancel", null, cancellationToken);
     public Task<StoreContactDto> GetStoreContactAsync(Guid storeId, CancellationToken cancellationToken = default) => GetAsync<StoreContactDto>($"/api/stores/{storeId}/contact", cancellationToken);
     public Task SaveStoreContactAsync(StoreContactDto contact, CancellationToken cancellationToken = default) => SendAsync<JsonElement?>(HttpMethod.Put, $"/api/stores/{contact.StoreId}/contact", Json(contact), cancellationToken);
-    public Task UpdateStoreContactAsync(Guid storeId, UpdateStoreContactRequest request, CancellationToken cancellationToken = default) => SendAsync<JsonElement?>(HttpMethod.Put, $"/api/stores/{storeId}/contact", Json(request), cancellationToken);
 
     // The AI assistant's pairing key and the store's cameras.
     public Task<AiPairingGenerateResult> CreateAiPairingCodeAsync(Guid storeId, CancellationToken cancellationToken = default) => PostAsync<AiPairingGenerateResult>("/api/ai/pairing/generate", new { StoreId = storeId }, cancellationToken);

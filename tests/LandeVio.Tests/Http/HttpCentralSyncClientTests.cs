@@ -121,12 +121,12 @@ public class HttpCentralSyncClientTests
             : Json(Array.Empty<object>()));
         var thread = Guid.NewGuid();
 
-        await client.SearchSuppliersAsync(new SupplierSearchQuery(Search: "сок & вода", Country: null));
+        await client.SearchCatalogAsync("сок & вода", 5);
         await client.ListChatMessagesAsync(thread, 41, 50);
         var analytics = await client.GetErpAnalyticsAsync(7);
 
         Assert.Null(analytics);
-        Assert.Equal("GET /store-api/api/marketplace/suppliers/search?search=%D1%81%D0%BE%D0%BA%20%26%20%D0%B2%D0%BE%D0%B4%D0%B0&city=&country=", handler.Sent[0].Line);
+        Assert.Equal("GET /store-api/api/mobile/catalog/search?q=%D1%81%D0%BE%D0%BA%20%26%20%D0%B2%D0%BE%D0%B4%D0%B0&limit=5", handler.Sent[0].Line);
         Assert.Equal($"GET /store-api/api/chat/threads/{thread}/messages?afterSeq=41&limit=50", handler.Sent[1].Line);
     }
 

@@ -103,17 +103,15 @@ public sealed class SqliteStoresTests : IDisposable
     }
 
     [Fact]
-    public async Task Product_edits_presentation_and_new_suppliers_reach_the_reference_lists()
+    public async Task Product_edits_and_presentation_reach_the_reference_lists()
     {
         var milk = T.Product("Молоко");
         await _local.SaveReferenceDataAsync(T.Snapshot([milk]));
         await _ops.SaveProductAsync(milk with { NameRu = "Молоко 3,2%", Units = [milk.Units[0] with { Price = Money.Somoni(13m) }] });
-        await _ops.SaveSupplierAsync(new Supplier(Guid.Empty, T.Store, "Новый поставщик"));
 
         var loaded = await _local.LoadReferenceDataAsync(T.Store);
         var product = Assert.Single(loaded.Products);
         Assert.Equal(("Молоко 3,2%", 13m), (product.NameRu, Assert.Single(product.Units).Price.Amount));
-        Assert.NotEqual(Guid.Empty, Assert.Single(loaded.Suppliers).Id);
 
         await _local.SetProductPresentationAsync(milk.Id, true, "C:/img/milk.png");
         product = Assert.Single((await _local.LoadReferenceDataAsync(T.Store)).Products);
@@ -179,7 +177,7 @@ public sealed class SqliteStoresTests : IDisposable
     {
         var ali = new Customer(Guid.NewGuid(), T.Store, "Али", "+992911", null, 0, T.Now);
         var bahrom = ali with { Id = Guid.NewGuid(), Name = "Бахром" };
-        await _ops.SaveCustomerAsync(ali);
+        await _ops.UpsertCustomerAsync(ali);
         await _ops.UpsertCustomerAsync(bahrom);
         await _ops.UpsertCustomerAsync(ali with { Phone = "+992922", Note = "опт" });
         Assert.Equal([ali with { Phone = "+992922", Note = "опт" }, bahrom], await _ops.ListCustomersAsync(T.Store));
@@ -231,7 +229,7 @@ public sealed class SqliteStoresTests : IDisposable
     {
         var rent = new FinanceEntry(Guid.NewGuid(), T.Store, FinanceEntryKind.Expense, "Аренда", Money.Somoni(500m), null, T.Now, User);
         var oldIncome = rent with { Id = Guid.NewGuid(), Kind = FinanceEntryKind.Income, OccurredAtUtc = T.Now.AddMonths(-1) };
-        await _ops.SaveFinanceEntryAsync(rent);
+        await _ops.AddFinanceEntryAsync(rent);
         await _ops.AddFinanceEntryAsync(oldIncome);
         Assert.Equal([rent], await _ops.ListFinanceEntriesAsync(T.Store, T.Now.AddDays(-1), T.Now));
         await _ops.DeleteFinanceEntryAsync(T.Store, rent.Id);
