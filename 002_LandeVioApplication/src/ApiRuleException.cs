@@ -6,10 +6,7 @@ namespace LandeVio.Application;
 /// </summary>
 public sealed class ApiRuleException : Exception
 {
-    public ApiRuleException(string message, ApiErrorKind kind = ApiErrorKind.RuleViolation) : base(message)
+    public ApiRuleException(string message) : base(message)
     {
-        Kind = kind;
     }
-
-    public ApiErrorKind Kind { get; }
 }

@@ -20,12 +20,6 @@ public sealed partial class MainWindow
     private ListView SaleHistoryList = new();
     private ListView CustomerList = new();
     private FrameworkElement RootElement => RootGrid;
-    private ElementTheme ActualTheme => RootGrid.ActualTheme;
-    private ListView ProductsGrid => ProductCatalogList;
-    private Button PayButton => PosCheckoutButton;
-    private TextBlock SubtotalText => TotalText;
-    private TextBlock ActionStatusText => ActionFeedbackText;
-    private static readonly Thickness RowPadding = new(8, 6, 8, 6);
 
     private void InitializeComponent()
     {

@@ -14,12 +14,11 @@ internal sealed record PhoneSaleDto(
     string PaymentMethod);
 
 /// <summary>
-/// The till's answer to a phone sale. Accepted and Persisted mean it is booked, Duplicate that it
+/// The till's answer to a phone sale. Persisted means it is booked, Duplicate that it
 /// was booked before, Reject that it must not be booked; on Failed the phone keeps it and resends.
 /// </summary>
 internal enum PhoneSaleAck
 {
-    Accepted,
     Persisted,
     Duplicate,
     Reject,

@@ -15,7 +15,6 @@ public sealed record DashboardTableRow(string? First, string? Second, string Thi
 public sealed record ExpiryReminderRow(Product Product, InventoryLot Lot, decimal FloorQuantity, int DaysLeft)
 {
     public Guid ProductId => Product.Id;
-    public Guid LotId => Lot.Id;
     public string ProductName => Product.NameRu;
     public string ExpiryText => MainWindow.FormatExpirationDate(Lot.ExpirationDate);
     public string QuantityText => $"в зале {FloorQuantity:0.###}";

@@ -21,7 +21,6 @@ public sealed class ImportReviewRow
     public decimal? PurchasePriceValue { get; set; }
     public string ExpirationText { get; set; } = string.Empty;
     public DateOnly? ExpirationValue { get; set; }
-    public DateOnly? ExpirationDate => ExpirationValue;
     public string AmountText { get; set; } = string.Empty;
     public decimal? QuantityValue { get; set; }
     public string SupplierName { get; set; } = "Excel импорт";

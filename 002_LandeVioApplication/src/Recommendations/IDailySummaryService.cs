@@ -11,16 +11,10 @@ public enum ReorderFlag
     TrendingUp,
     ExpiryCapped,
     // Names the window's recommendation panel uses for the same flags.
-    Stockout = StockoutImminent,
     NearStockout = StockoutImminent,
-    Critical = StockoutImminent,
-    DeadStock = Dead,
     SlowMoving = Dead,
     FastMoving = TrendingUp,
-    ExpirySellWindowLimited = ExpiryCapped,
     // Named by the panel's legend and summary; the planner does not set them.
-    Attention,
-    Overstock,
     LowStock,
     NormalStock
 }
@@ -36,6 +30,5 @@ public enum ReorderPriority
 public enum SummaryActionKind
 {
     Reorder,
-    Insight,
-    ReorderDraft = Reorder
+    Insight
 }

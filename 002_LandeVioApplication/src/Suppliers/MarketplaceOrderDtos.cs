@@ -6,11 +6,7 @@ public sealed record MarketplaceOrderLineDto(
     string ProductName,
     string? Barcode,
     decimal QuantityBase,
-    decimal UnitPrice,
-    string? UnitCode = null)
-{
-    public decimal Quantity => QuantityBase;
-}
+    decimal UnitPrice);
 
 /// <summary>
 /// StoreAddress and StorePhone default to null, so they must stay the last parameters because C#
@@ -33,13 +29,7 @@ public sealed record MarketplaceOrderDto(
     Guid? DistributionOrderId,
     IReadOnlyList<MarketplaceOrderLineDto> Lines,
     string? StoreAddress = null,
-    string? StorePhone = null)
-{
-    /// <summary>Short order number for cards: the first eight hex digits of the id.</summary>
-    public string OrderNumber => "№ " + Id.ToString("N")[..8].ToUpperInvariant();
-
-    public decimal TotalAmount => Total;
-}
+    string? StorePhone = null);
 
 /// <summary>Warehouses is free text listing the store's warehouse addresses.</summary>
 public sealed record StoreContactDto(

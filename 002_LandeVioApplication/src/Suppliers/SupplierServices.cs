@@ -39,15 +39,7 @@ public sealed record SupplierCatalogOfferDto(
     bool IsActive,
     DateTimeOffset CreatedAtUtc,
     DateTimeOffset UpdatedAtUtc,
-    decimal? Moq = null,
-    string? UnitCode = null,
-    decimal? StockQuantity = null,
-    decimal? MinOrderTotal = null)
-{
-    public string ProductName => Name;
-
-    public string? ProductBarcode => Barcode;
-}
+    decimal? Moq = null);
 
 /// <summary>
 /// Optional fields are nullable so a caller can leave them unset; IsActive and Moq in particular

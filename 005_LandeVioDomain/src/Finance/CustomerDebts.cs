@@ -19,21 +19,6 @@ public sealed record CustomerDebtAccount(
     Guid? UserId = null)
 {
     public string Title => $"{DebtorName} · {RemainingAmount}";
-
-    /// <summary>
-    /// The debt after a payment: a payment must be positive and may settle the debt exactly but
-    /// never overpay it; settling stamps SettledAtUtc.
-    /// </summary>
-    public CustomerDebtAccount ApplyPayment(Money amount, DateTimeOffset atUtc)
-    {
-        var remaining = PaymentRules.Remaining(RemainingAmount, amount);
-        return this with
-        {
-            PaidAmount = PaidAmount + amount,
-            RemainingAmount = remaining,
-            SettledAtUtc = remaining.Amount == 0m ? atUtc : SettledAtUtc
-        };
-    }
 }
 
 internal static class PaymentRules

@@ -2,14 +2,9 @@ using LandeVio.Domain.Network;
 
 namespace LandeVio.Domain.Inventory;
 
-/// <summary>AlwaysOverwrite replaces a known supplier price; OnlyIfNoHistory keeps it.</summary>
-public enum CatalogConflictPolicy { AlwaysOverwrite, OnlyIfNoHistory }
-
 public sealed class InventoryService
 {
     private readonly UnitConversionService _units;
-    // Last supplier (purchase) price set per product during this service's life.
-    private readonly Dictionary<Guid, Money> _supplierPrices = new();
 
     public InventoryService(UnitConversionService units)
     {
@@ -121,17 +116,5 @@ public sealed class InventoryService
                 DateTimeOffset.UtcNow,
                 location == StockLocation.Floor ? "Продажа с витрины" : "Продажа со склада")
         ];
-    }
-
-    /// <summary>
-    /// Records a product's supplier price; with OnlyIfNoHistory a price already known is kept.
-    /// Returns whether the price was set; a negative price is refused.
-    /// </summary>
-    public bool SetSupplierPrice(Guid productId, Money price, CatalogConflictPolicy policy)
-    {
-        if (price.Amount < 0) throw new LandeVioDomainException("Supplier price cannot be negative.");
-        if (policy == CatalogConflictPolicy.OnlyIfNoHistory && _supplierPrices.ContainsKey(productId)) return false;
-        _supplierPrices[productId] = price;
-        return true;
     }
 }

@@ -14,7 +14,4 @@ public sealed record SaleTransaction(
     Money Subtotal,
     Discount? Discount,
     Money Paid,
-    Money Total)
-{
-    public DateTimeOffset CompletedAt => CompletedAtUtc;
-}
+    Money Total);

@@ -7,7 +7,4 @@ public sealed record UserAccount(
     string DisplayName,
     UserRole Role,
     bool IsActive,
-    string PasswordHash)
-{
-    public string DisplayNameRu => DisplayName;
-}
+    string PasswordHash);

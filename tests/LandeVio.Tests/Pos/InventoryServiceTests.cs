@@ -26,15 +26,4 @@ public sealed class InventoryServiceTests
     {
         Assert.Throws<LandeVioDomainException>(() => _inventory.SaleStock(Guid.NewGuid(), 0m, StockLocation.Floor));
     }
-
-    [Fact]
-    public void A_known_supplier_price_is_kept_only_when_history_must_be_kept()
-    {
-        var productId = Guid.NewGuid();
-
-        Assert.True(_inventory.SetSupplierPrice(productId, Money.Somoni(12m), CatalogConflictPolicy.OnlyIfNoHistory));
-        Assert.False(_inventory.SetSupplierPrice(productId, Money.Somoni(13m), CatalogConflictPolicy.OnlyIfNoHistory));
-        Assert.True(_inventory.SetSupplierPrice(productId, Money.Somoni(14m), CatalogConflictPolicy.AlwaysOverwrite));
-        Assert.Throws<LandeVioDomainException>(() => _inventory.SetSupplierPrice(productId, Money.Somoni(-1m), CatalogConflictPolicy.AlwaysOverwrite));
-    }
 }
