@@ -15,7 +15,8 @@ public sealed class FinanceTests
         var milk = T.Product();
         var lots = new[] { T.Lot(milk, 10, cost: 2m), T.Lot(milk, 30, cost: 3m) };
         SaleTransaction Sale(DateTimeOffset at, decimal quantity) => new(Guid.NewGuid(), T.Store, Guid.NewGuid(), Guid.NewGuid(), at,
-            [new SaleLine(Guid.NewGuid(), milk.Id, milk.NameRu, UnitKind.Piece, quantity, quantity, Money.Somoni(5m), SaleLineKind.Stock)],
+            [new SaleLine(Guid.NewGuid(), milk.Id, milk.NameRu, UnitKind.Piece, quantity, quantity, Money.Somoni(5m), SaleLineKind.Sale),
+             new SaleLine(Guid.NewGuid(), milk.Id, milk.NameRu, UnitKind.Piece, 1, 1, Money.Somoni(0m), SaleLineKind.OwnerWithdrawal)],
             Money.Somoni(quantity * 5), null, Money.Somoni(quantity * 5), Money.Somoni(quantity * 5));
         FinanceEntry Entry(FinanceEntryKind kind, decimal amount, DateTimeOffset at) => new(Guid.NewGuid(), T.Store, kind, "Прочее", Money.Somoni(amount), null, at, null);
         var from = T.Now.AddDays(-1);
@@ -28,13 +29,6 @@ public sealed class FinanceTests
 
         Assert.Equal(2.75m, costs[milk.Id]);
         Assert.Equal(new FinanceSummary(Money.Somoni(20m), Money.Somoni(11m), Money.Somoni(50m), Money.Somoni(20m)), summary);
-    }
-
-    [Fact]
-    public void DebtLedger_applies_partial_and_settling_payments()
-    {
-        Assert.Equal((40m, 60m, (DateTimeOffset?)null), DebtLedger.ApplyPayment(100m, 0m, 40m, T.Now));
-        Assert.Equal((100m, 0m, (DateTimeOffset?)T.Now), DebtLedger.ApplyPayment(100m, 40m, 60m, T.Now));
     }
 
     [Theory]

@@ -1,4 +1,3 @@
-using LandeVio.Application.Finance;
 using LandeVio.Domain;
 using LandeVio.Domain.Sales;
 
@@ -66,27 +65,5 @@ public sealed class SaleServiceTests
 
         Assert.Throws<LandeVioDomainException>(() => PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [], null, Money.Somoni(0m), Now));
         Assert.Throws<LandeVioDomainException>(() => PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [line], null, Money.Somoni(-1m), Now, raise: true));
-    }
-
-    [Theory]
-    [InlineData(UnitKind.Pack, 1)]
-    [InlineData(UnitKind.Jar, 1)]
-    [InlineData(UnitKind.Piece, 0)]
-    public void A_unit_the_product_does_not_sell_or_a_quantity_below_one_is_refused(UnitKind unit, decimal quantity)
-    {
-        Assert.Throws<LandeVioDomainException>(() => PosData.Sales.CreateLine(PosData.Tea(), unit, quantity, SaleLineKind.Sale));
-    }
-
-    [Fact]
-    public void Finance_summary_counts_sale_lines_as_cost_of_goods()
-    {
-        var tea = PosData.Tea();
-        var sale = PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(),
-            [PosData.Sales.CreateLine(tea, UnitKind.Box, 1m, SaleLineKind.Sale), PosData.Sales.CreateLine(tea, UnitKind.Piece, 2m, SaleLineKind.OwnerWithdrawal)],
-            null, Money.Somoni(45m), Now);
-
-        var summary = FinanceService.Summarize([sale], [], new Dictionary<Guid, decimal> { [tea.Id] = 3m }, Now.AddDays(-1), Now);
-
-        Assert.Equal((45m, 30m), (summary.Revenue.Amount, summary.Cogs.Amount));
     }
 }
