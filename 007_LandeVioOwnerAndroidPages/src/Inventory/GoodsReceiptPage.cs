@@ -217,8 +217,8 @@ public sealed class GoodsReceiptPage : ContentPage
                 $"{(string.IsNullOrWhiteSpace(line.Line.BatchNumber) ? "" : $"Партия {line.Line.BatchNumber} · ")}" +
                 $"{(line.Line.ExpirationDate is { } ex ? $"до {ex:yyyy-MM-dd} · " : "")}" +
                 $"{line.Line.QuantityBase:0.###} × {line.Line.UnitCost:0.##}",
-                Trailing: trailing,
-                Avatar: new Avatar(line.ProductName)));
+                trailing: trailing,
+                leading: new Avatar(line.ProductName)));
         }
         totalLabel.Text = $"Сумма закупки: {lines.Sum(x => x.Line.QuantityBase * x.Line.UnitCost):0.##} TJS";
     }
@@ -242,7 +242,7 @@ public sealed class GoodsReceiptPage : ContentPage
         pendingReceiptId ??= Guid.NewGuid(); // retry-safe против двойного прихода
 
         var request = new GoodsReceiptRequest(session.StoreId, supplier.Id, invoice,
-            DateOnly.FromDateTime(invoiceDatePicker.Date), lines.Select(x => x.Line).ToList(),
+            DateOnly.FromDateTime(invoiceDatePicker.Date ?? DateTime.Today), lines.Select(x => x.Line).ToList(),
             payableSwitch.IsToggled, ReceiptId: pendingReceiptId);
 
         busy = true;

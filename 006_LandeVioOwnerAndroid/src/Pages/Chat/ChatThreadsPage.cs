@@ -1,17 +1,7 @@
-using ZXing.Net.Maui;
-using ZXing.Net.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Media;
 using System.Net.Http;
 using System.Net.Http.Json;
-using LandeVio.Contracts.Catalog;
-using LandeVio.Contracts.Sales;
-using LandeVio.Contracts.KITCHEN;
-using LandeVio.Contracts.BarcodeLabels;
-using LandeVio.Contracts.Stock;
-using LandeVio.Contracts.BRAGUZKA;
-using LandeVio.Contracts.Client;
-using LandeVio.Contracts.Errors;
 
 namespace LandeVio.Owner.Android.Pages.Chat;
 
