@@ -22,12 +22,12 @@ public sealed class HeadlessPlatform
     public required MauiApp MauiApp { get; init; }
     public required Window Window { get; init; }
 
-    public static HeadlessPlatform Start(string dataDirectory, string appVersion = "1.0.0")
+    public static HeadlessPlatform Start(string dataDirectory, string appVersion = "1.0.0", NetworkAccess network = NetworkAccess.Internet)
     {
         DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
-        var network = new HostConnectivity();
+        var connectivity = new HostConnectivity { NetworkAccess = network };
         Provide(typeof(DeviceInfo), new HostDeviceInfo());
-        Provide(typeof(Connectivity), network);
+        Provide(typeof(Connectivity), connectivity);
         Provide(typeof(FileSystem), new HostFileSystem(dataDirectory));
         Provide(typeof(AppInfo), new HostAppInfo(appVersion));
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
@@ -37,6 +37,10 @@ public sealed class HeadlessPlatform
         var dialogs = new HostDialogs();
         var context = new MauiContext(new HostServices(mauiApp.Services, dialogs));
         var application = (Microsoft.Maui.Controls.Application)mauiApp.Services.GetRequiredService<IApplication>();
+        // As on the device, the application has its handler before its window is made.
+        var applicationHandler = new HostHandler<IApplication>();
+        applicationHandler.SetMauiContext(context);
+        ((IElement)application).Handler = applicationHandler;
         // A page the platform shows gets a handler; the window's own page gets one once the window has its.
         application.PageAppearing += (_, page) => { if (page.Parent is not Microsoft.Maui.Controls.Window) Attach(page, context); };
         var window = (Window)((IApplication)application).CreateWindow(new ActivationState(context));
@@ -47,7 +51,7 @@ public sealed class HeadlessPlatform
         window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) Attach(window.Page, context); };
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
-        var platform = new HeadlessPlatform { MauiApp = mauiApp, Window = window, Network = network };
+        var platform = new HeadlessPlatform { MauiApp = mauiApp, Window = window, Network = connectivity };
         dialogs.Platform = platform;
         return platform;
     }
@@ -85,10 +89,18 @@ public sealed class HeadlessPlatform
     {
         public HeadlessPlatform? Platform;
 
-        public string? Answer(string title, string? message, string? fallback)
+        /// <summary>An alert is shown and taken with its accept button.</summary>
+        public bool Alert(string title, string? message)
         {
             Platform!.Dialogs.Add(title + ": " + message);
-            return Platform.Answers.Count > 0 ? Platform.Answers.Dequeue() : fallback;
+            return true;
+        }
+
+        /// <summary>A prompt or a choice takes the next answer; with none left it is cancelled.</summary>
+        public string? Answer(string title, string? message, string? cancel)
+        {
+            Platform!.Dialogs.Add(title + ": " + message);
+            return Platform.Answers.Count > 0 ? Platform.Answers.Dequeue() : cancel;
         }
     }
 
@@ -99,7 +111,7 @@ public sealed class HeadlessPlatform
         public object? GetKeyedService(Type serviceType, object? serviceKey) => serviceKey switch
         {
             "Microsoft.Maui.Controls.DisplayAlert" => new Func<Page, AlertArguments, Task<bool>>((_, a) =>
-                Task.FromResult(dialogs.Answer(a.Title, a.Message, a.Accept) is not null)),
+                Task.FromResult(dialogs.Alert(a.Title, a.Message))),
             "Microsoft.Maui.Controls.DisplayActionSheet" => new Func<Page, ActionSheetArguments, Task<string>>((_, a) =>
                 Task.FromResult(dialogs.Answer(a.Title, string.Join(" | ", a.Buttons), a.Cancel)!)),
             "Microsoft.Maui.Controls.DisplayPrompt" => new Func<Page, PromptArguments, Task<string>>((_, a) =>

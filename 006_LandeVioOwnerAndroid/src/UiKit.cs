@@ -96,12 +96,7 @@ public sealed class ListRow : ContentView
             BackgroundColor = Colors.White, StrokeThickness = 0, Padding = new Thickness(12, 10), MinimumHeightRequest = 56,
             StrokeShape = new RoundRectangle { CornerRadius = 16 }, Content = grid,
         };
-        if (onTap is not null)
-        {
-            var tap = new TapGestureRecognizer();
-            tap.Tapped += (_, _) => onTap();
-            GestureRecognizers.Add(tap);
-        }
+        if (onTap is not null) GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(onTap) });
     }
 }
 

@@ -22,8 +22,9 @@ public static class CloudApi
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
         var state = CloudState.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        builder.Services.AddSingleton(state);
+        var app = builder.Build();
 
         // One request at a time changes or reads the state; a domain rule's refusal is a 400 with its text.
         IResult Run(HttpContext http, Func<UserAccount, IResult> handler)
