@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using LandeVio.Owner.Android;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,7 +13,8 @@ namespace LandeVio.Owner.Example;
 /// platform would (device, network, files, app version, the main thread, a dispatcher, a window
 /// with handlers, and the system dialogs) and opens the app's window through MauiProgram and App.
 /// Dialogs are answered from <see cref="Answers"/> in order (none left: cancel; alerts: OK), and
-/// every dialog's title and message is written to <see cref="Dialogs"/>.
+/// every dialog's title and message is written to <see cref="Dialogs"/>. Start it, and touch its
+/// pages, on <see cref="MainLoop"/>'s thread, as the device does on its main thread.
 /// </summary>
 public sealed class HeadlessPlatform
 {
@@ -24,14 +26,14 @@ public sealed class HeadlessPlatform
 
     public static HeadlessPlatform Start(string dataDirectory, string appVersion = "1.0.0", NetworkAccess network = NetworkAccess.Internet)
     {
-        DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
+        DispatcherProvider.SetCurrent(new MainDispatcherProvider());
         var connectivity = new HostConnectivity { NetworkAccess = network };
         Provide(typeof(DeviceInfo), new HostDeviceInfo());
         Provide(typeof(Connectivity), connectivity);
         Provide(typeof(FileSystem), new HostFileSystem(dataDirectory));
         Provide(typeof(AppInfo), new HostAppInfo(appVersion));
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
+            .Invoke(null, [(Func<bool>)(() => MainLoop.IsMainThread), (Action<Action>)(action => MainLoop.Enqueue(action))]);
 
         var mauiApp = MauiProgram.CreateMauiApp();
         var dialogs = new HostDialogs();
@@ -141,27 +143,28 @@ public sealed class HeadlessPlatform
         public void PlatformArrange(Rect frame) { }
     }
 
-    private sealed class InlineDispatcherProvider : IDispatcherProvider
+    private sealed class MainDispatcherProvider : IDispatcherProvider
     {
-        private static readonly InlineDispatcher Dispatcher = new();
+        private static readonly MainDispatcher Dispatcher = new();
         public IDispatcher GetForCurrentThread() => Dispatcher;
     }
 
-    private sealed class InlineDispatcher : IDispatcher
+    private sealed class MainDispatcher : IDispatcher
     {
-        public bool IsDispatchRequired => false;
-        public bool Dispatch(Action action) { action(); return true; }
-        public bool DispatchDelayed(TimeSpan delay, Action action) { _ = Task.Delay(delay).ContinueWith(_ => action()); return true; }
-        public IDispatcherTimer CreateTimer() => new Timer();
+        public bool IsDispatchRequired => !MainLoop.IsMainThread;
+        public bool Dispatch(Action action) { MainLoop.Enqueue(action); return true; }
+        public bool DispatchDelayed(TimeSpan delay, Action action) { _ = Task.Delay(delay).ContinueWith(_ => Dispatch(action)); return true; }
+        public IDispatcherTimer CreateTimer() => new Timer(this);
 
-        private sealed class Timer : IDispatcherTimer
+        private sealed class Timer(MainDispatcher dispatcher) : IDispatcherTimer
         {
             private System.Threading.Timer? timer;
             public TimeSpan Interval { get; set; }
             public bool IsRepeating { get; set; } = true;
             public bool IsRunning => timer is not null;
             public event EventHandler? Tick;
-            public void Start() => timer ??= new System.Threading.Timer(_ => { Tick?.Invoke(this, EventArgs.Empty); if (!IsRepeating) Stop(); }, null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
+            public void Start() => timer ??= new System.Threading.Timer(_ => dispatcher.Dispatch(() => { Tick?.Invoke(this, EventArgs.Empty); if (!IsRepeating) Stop(); }),
+                null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
             public void Stop() { timer?.Dispose(); timer = null; }
         }
     }
@@ -206,4 +209,42 @@ public sealed class HostConnectivity : IConnectivity
     public NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
     public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.WiFi];
     public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
+}
+
+/// <summary>
+/// The device's main thread: one thread runs every UI callback and every continuation posted to it.
+/// </summary>
+public sealed class MainLoop : SynchronizationContext
+{
+    private static readonly MainLoop Instance = new();
+    private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> queue = new();
+    private readonly Thread thread;
+
+    private MainLoop()
+    {
+        thread = new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in queue.GetConsumingEnumerable()) callback(state);
+        }) { IsBackground = true, Name = "main" };
+        thread.Start();
+    }
+
+    public static bool IsMainThread => Thread.CurrentThread == Instance.thread;
+
+    public static void Enqueue(Action action) => Instance.Post(_ => action(), null);
+
+    public override void Post(SendOrPostCallback d, object? state) => queue.Add((d, state));
+
+    /// <summary>Runs <paramref name="work"/> on the main thread; its awaits come back there.</summary>
+    public static Task Run(Func<Task> work)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Instance.Post(async _ =>
+        {
+            try { await work(); done.SetResult(); }
+            catch (Exception ex) { done.SetException(ex); }
+        }, null);
+        return done.Task;
+    }
 }

@@ -9,22 +9,25 @@ if (Environment.GetEnvironmentVariable("LANDEVIO_API_URL") is null)
     return 1;
 }
 
-var platform = HeadlessPlatform.Start(Directory.CreateTempSubdirectory("landevio-owner-").FullName);
-Print("Первая страница");
-if (args.Length >= 2)
+await MainLoop.Run(async () =>
 {
-    var page = platform.CurrentPage;
-    var entries = page.GetVisualTreeDescendants().OfType<Entry>().ToList();
-    entries[0].Text = args[0];
-    entries[1].Text = args[1];
-    page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "Войти").SendClicked();
-    for (var i = 0; i < 100 && platform.CurrentPage == page; i++) await Task.Delay(100);
-    await Task.Delay(1000);
-    Print("После входа");
-}
+    var platform = HeadlessPlatform.Start(Directory.CreateTempSubdirectory("landevio-owner-").FullName);
+    Print(platform, "Первая страница");
+    if (args.Length >= 2)
+    {
+        var page = platform.CurrentPage;
+        var entries = page.GetVisualTreeDescendants().OfType<Entry>().ToList();
+        entries[0].Text = args[0];
+        entries[1].Text = args[1];
+        page.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "Войти").SendClicked();
+        for (var i = 0; i < 100 && platform.CurrentPage == page; i++) await Task.Delay(100);
+        await Task.Delay(1000);
+        Print(platform, "После входа");
+    }
+});
 return 0;
 
-void Print(string heading)
+static void Print(HeadlessPlatform platform, string heading)
 {
     var page = platform.CurrentPage;
     Console.WriteLine($"== {heading}: {page.GetType().Name} «{page.Title}»");

@@ -53,6 +53,9 @@ public sealed class OwnerHarness : IAsyncDisposable
 
     public async Task OpenTabAsync(string route) => await ((Shell)Platform.Window.Page!).GoToAsync("//" + route);
 
+    /// <summary>Waits until a page of this type is on top and shown, as a user would.</summary>
+    public Task UntilPage<T>() where T : Page => Until(() => Current is T && Current.Handler is not null);
+
     public Task UntilText(string part) => Until(() => Texts.Any(t => t.Contains(part)), () => $"no text with «{part}» in: " + string.Join(" | ", Texts));
 
     public static async Task Until(Func<bool> condition, Func<string>? because = null)

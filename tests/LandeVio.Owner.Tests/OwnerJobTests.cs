@@ -17,7 +17,7 @@ public sealed class OwnerJobTests
     [Theory]
     [InlineData("owner", "owner123", typeof(ChatThreadsPage), "owner")]
     [InlineData("kassa", "kassa123", typeof(PosRootPage), "pos")]
-    public async Task Login_opens_the_owner_shell_or_the_cashier_pos(string user, string password, Type root, string mode)
+    public Task Login_opens_the_owner_shell_or_the_cashier_pos(string user, string password, Type root, string mode) => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         Assert.IsType<LoginPage>(app.Current);
@@ -28,13 +28,13 @@ public sealed class OwnerJobTests
         Assert.Equal(mode, AppServices.Get<SessionState>().LastMode);
         // The device is registered with the cloud right after sign-in.
         await OwnerHarness.Until(() => app.Cloud.Devices.ContainsKey(AppServices.Get<SessionState>().DeviceId()));
-    }
+    });
 
     [Theory]
     [InlineData("owner", "wrong", "Неверный логин или пароль.", false)]
     [InlineData("lola", "lola123", "Аккаунт приостановлен", true)]
     [InlineData(" ", "x", "Введите логин и пароль.", false)]
-    public async Task Login_refusals_are_explained_on_the_login_page(string user, string password, string status, bool billingHint)
+    public Task Login_refusals_are_explained_on_the_login_page(string user, string password, string status, bool billingHint) => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
 
@@ -43,10 +43,10 @@ public sealed class OwnerJobTests
         Assert.IsType<LoginPage>(app.Current);
         await app.UntilText(status);
         Assert.Equal(billingHint, app.Texts.Any(t => t.StartsWith("Тариф и оплата")));
-    }
+    });
 
     [Fact]
-    public async Task A_restart_without_connection_opens_the_last_session_from_the_cache()
+    public Task A_restart_without_connection_opens_the_last_session_from_the_cache() => MainLoop.Run(async () =>
     {
         string data;
         await using (var first = await OwnerHarness.StartAsync())
@@ -63,10 +63,10 @@ public sealed class OwnerJobTests
         Assert.Contains("Общий чат", app.Texts);
         Assert.Contains("Нет сети — работаем с сохранёнными данными.", app.Texts);
         Assert.Equal(2, AppServices.Get<SnapshotStore>().Suppliers.Count());
-    }
+    });
 
     [Fact]
-    public async Task An_older_version_stops_at_the_update_gate()
+    public Task An_older_version_stops_at_the_update_gate() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync(appVersion: "0.9.0");
 
@@ -75,10 +75,10 @@ public sealed class OwnerJobTests
         Assert.IsType<UpdateGatePage>(app.Current);
         Assert.Contains("Доступна версия 1.0.0", app.Texts);
         Assert.DoesNotContain("[Позже]", app.Texts);
-    }
+    });
 
     [Fact]
-    public async Task An_expired_session_on_an_owner_screen_leads_back_to_login()
+    public Task An_expired_session_on_an_owner_screen_leads_back_to_login() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -91,10 +91,10 @@ public sealed class OwnerJobTests
         app.Button("Войти").SendClicked();
 
         Assert.IsType<LoginPage>(app.Current);
-    }
+    });
 
     [Fact]
-    public async Task Chat_topics_list_create_open_and_write()
+    public Task Chat_topics_list_create_open_and_write() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -107,15 +107,16 @@ public sealed class OwnerJobTests
         await app.UntilText("Сообщений пока нет");
         app.Find<Entry>()[0].Text = "Нужен сахар";
         app.Find<Button>().First(b => b.Text == Icons.Send).SendClicked();
-        await app.UntilText("Нужен сахар");
+        await app.UntilText("Сообщений: 1.");
+        Assert.Contains("Нужен сахар", app.Texts);
 
         await app.Current.Navigation.PopAsync();
         await app.UntilText("Фарход Саидов: Нужен сахар");
         Assert.NotNull(AppServices.Get<ChatUnreadPoller>().Latest);
-    }
+    });
 
     [Fact]
-    public async Task Price_push_sends_a_new_price_to_the_ticked_store()
+    public Task Price_push_sends_a_new_price_to_the_ticked_store() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -123,10 +124,10 @@ public sealed class OwnerJobTests
         await app.UntilText("Магазин на Рудаки");
 
         app.Button("+ Товар и цена").SendClicked();
-        await OwnerHarness.Until(() => app.Current is ProductPickerPage);
+        await app.UntilPage<ProductPickerPage>();
         app.Platform.Answers.Enqueue("14,5");
         app.Tap("Молоко 1 л");
-        await OwnerHarness.Until(() => app.Current is PricePushPage);
+        await app.UntilPage<PricePushPage>();
         await app.UntilText("Магазин на Рудаки");
         await app.UntilText("Отправить (1)");
         app.Find<ListRow>().First(r => HeadlessPlatform.Texts(r).Contains("Магазин на Рудаки")).GetVisualTreeDescendants().OfType<CheckBox>().Single().IsChecked = true;
@@ -135,10 +136,10 @@ public sealed class OwnerJobTests
         await app.UntilText("Цены обновлены: 1 позиций в 1 точках.");
         await AppServices.Get<SnapshotStore>().RefreshAsync(true);
         Assert.Equal(14.5m, Formats.PrimaryPrice(AppServices.Get<SnapshotStore>().Products.Single(p => p.NameRu == "Молоко 1 л")));
-    }
+    });
 
     [Fact]
-    public async Task Replenishment_plan_is_shown_and_applied()
+    public Task Replenishment_plan_is_shown_and_applied() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -151,10 +152,10 @@ public sealed class OwnerJobTests
         await OwnerHarness.Until(() => app.Platform.Dialogs.Any(d => d.StartsWith("Пополнение отправлено: Создано перемещений")));
         await app.UntilText("Данные обновлены.");
         Assert.DoesNotContain(app.Texts, t => t.Contains("в магазине 6 "));
-    }
+    });
 
     [Fact]
-    public async Task Debts_list_and_a_payment_shrinks_the_debt()
+    public Task Debts_list_and_a_payment_shrinks_the_debt() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -162,7 +163,7 @@ public sealed class OwnerJobTests
         await app.UntilText("Алишер Рахимов");
 
         app.Tap("Алишер Рахимов");
-        await OwnerHarness.Until(() => app.Current is DebtDetailPage);
+        await app.UntilPage<DebtDetailPage>();
         Assert.Contains("Остаток: 130 TJS", app.Texts);
         app.Find<Entry>()[0].Text = "500";
         app.Button("Принять оплату").SendClicked();
@@ -173,10 +174,10 @@ public sealed class OwnerJobTests
 
         await app.Current.Navigation.PopAsync();
         await OwnerHarness.Until(() => app.Texts.Contains("100 TJS"));
-    }
+    });
 
     [Fact]
-    public async Task Goods_receipt_raises_the_stock_the_next_plan_sees()
+    public Task Goods_receipt_raises_the_stock_the_next_plan_sees() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -189,10 +190,10 @@ public sealed class OwnerJobTests
         await app.UntilText("Отправить выбранное");
         Assert.DoesNotContain(app.Texts, t => t.Contains("в магазине 6 "));
         Assert.Equal(56m, app.Cloud.StockOf(AppServices.Get<SessionState>().StoreId, app.Cloud.Snapshots.Values.First().Products.First(p => p.NameRu == "Молоко 1 л").Id));
-    }
+    });
 
     [Fact]
-    public async Task An_offline_receipt_is_queued_and_the_flush_sends_it_once()
+    public Task An_offline_receipt_is_queued_and_the_flush_sends_it_once() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -216,10 +217,10 @@ public sealed class OwnerJobTests
         Assert.Empty(queue.PendingReceipts);
         Assert.Single(app.Cloud.Receipts);
         Assert.Equal(16m, app.Cloud.StockOf(receipt.Request.StoreId, receipt.Request.Lines[0].ProductId));
-    }
+    });
 
     [Fact]
-    public async Task Catalog_suggests_names_and_takes_a_new_one()
+    public Task Catalog_suggests_names_and_takes_a_new_one() => MainLoop.Run(async () =>
     {
         await using var app = await OwnerHarness.StartAsync();
         await app.LoginAsync();
@@ -236,18 +237,18 @@ public sealed class OwnerJobTests
         catalog.SubmitBestEffort("Молоко топлёное 1 л", 16m);
         await OwnerHarness.Until(() => app.Cloud.Catalog.Any(c => c.Name == "Молоко топлёное 1 л"));
         Assert.Equal(3, (await SearchAsync("молоко")).Count);
-    }
+    });
 
     private static async Task FillReceiptAsync(OwnerHarness app, string quantity)
     {
         await app.OpenTabAsync("more");
         app.Button("Приёмка товара").SendClicked();
-        await OwnerHarness.Until(() => app.Current is GoodsReceiptPage);
+        await app.UntilPage<GoodsReceiptPage>();
         app.Platform.Answers.Enqueue("ООО «Шир»");
         app.Button("Выбрать поставщика").SendClicked();
         await OwnerHarness.Until(() => app.Texts.Contains("[ООО «Шир»]"));
         app.Button("+ Добавить строку").SendClicked();
-        await OwnerHarness.Until(() => app.Current is ProductPickerPage);
+        await app.UntilPage<ProductPickerPage>();
         foreach (var answer in new[] { "B-7", "", quantity, "9", "12.5" }) app.Platform.Answers.Enqueue(answer);
         app.Tap("Молоко 1 л");
         await app.UntilText("Строка добавлена: Молоко 1 л.");
