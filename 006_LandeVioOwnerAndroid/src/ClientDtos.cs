@@ -6,29 +6,6 @@ namespace LandeVio.Owner.Android;
 public sealed record PricePushReq(List<Guid> StoreIds, List<PricePushItemReq> Items);
 
 /// <summary>
-/// A chat topic as the list shows it; UnreadCount counts messages after this user's read mark.
-/// </summary>
-public sealed record ChatThreadDto(
-    Guid Id,
-    string Title,
-    DateTimeOffset CreatedAtUtc,
-    DateTimeOffset? LastMessageAtUtc,
-    string? LastMessagePreview,
-    string? LastSenderName,
-    int UnreadCount);
-
-public sealed record CreateChatThreadRequest(string Title);
-
-/// <summary>
-/// One message of a topic; Seq grows by one per message within the topic.
-/// </summary>
-public sealed record ChatMessageDto(Guid Id, Guid ThreadId, long Seq, Guid SenderUserId, string SenderName, string Body, DateTimeOffset CreatedAtUtc);
-
-public sealed record SendChatMessageRequest(string Body);
-
-public sealed record MarkChatReadRequest(long LastSeq);
-
-/// <summary>
 /// A goods receipt kept on the device until the server has taken it; Id is the receipt's
 /// idempotency id, so a resend can never record it twice.
 /// </summary>

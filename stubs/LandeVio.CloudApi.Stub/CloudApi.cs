@@ -144,7 +144,7 @@ public static class CloudApi
         app.MapPost("/api/chat/threads/{id:guid}/read", (HttpContext http, Guid id, MarkChatReadRequest request) => Run(http, user =>
         {
             if (ThreadOf(user, id) is not { } thread) return Results.NotFound();
-            thread.ReadSeq[user.Id] = Math.Max(thread.ReadSeq.GetValueOrDefault(user.Id), Math.Min(ChatPolicy.ClampReadSeq(request.LastSeq), thread.Messages.Count));
+            thread.ReadSeq[user.Id] = Math.Max(thread.ReadSeq.GetValueOrDefault(user.Id), Math.Min(ChatPolicy.ClampReadSeq(request.LastReadSeq), thread.Messages.Count));
             return Results.NoContent();
         }));
 

@@ -5,6 +5,7 @@ using System.Text.Json.Serialization;
 using LandeVio.Application;
 using LandeVio.Application.Billing;
 using LandeVio.Application.Catalog;
+using LandeVio.Application.Chat;
 using LandeVio.Application.Erp;
 using LandeVio.Application.Mobile;
 using LandeVio.Application.Security;
@@ -15,13 +16,6 @@ using LandeVio.Domain.Security;
 using LandeVio.Domain.Sync;
 
 namespace LandeVio.CloudApi.Stub;
-
-public sealed record ChatThreadDto(Guid Id, string Title, DateTimeOffset CreatedAtUtc, DateTimeOffset? LastMessageAtUtc,
-    string? LastMessagePreview, string? LastSenderName, int UnreadCount);
-public sealed record ChatMessageDto(Guid Id, Guid ThreadId, long Seq, Guid SenderUserId, string SenderName, string Body, DateTimeOffset CreatedAtUtc);
-public sealed record CreateChatThreadRequest(string Title);
-public sealed record SendChatMessageRequest(string Body);
-public sealed record MarkChatReadRequest(long LastSeq);
 
 public sealed class ChatThread(Guid id, Guid businessId, string title, DateTimeOffset createdAtUtc)
 {
