@@ -27,15 +27,12 @@ public sealed class SqliteLocalLandeVioStore : ILocalLandeVioStore
     /// </summary>
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
-        await using var connection = new SqliteConnection(_connectionString);
-        await connection.OpenAsync(cancellationToken);
+        await using var connection = await SqliteRows.OpenAsync(_connectionString, cancellationToken);
         foreach (var sql in SqliteSchema.Commands)
         {
-            await using var command = connection.CreateCommand();
-            command.CommandText = sql;
             try
             {
-                await command.ExecuteNonQueryAsync(cancellationToken);
+                await connection.ExecuteAsync(sql, cancellationToken);
             }
             catch (SqliteException ex) when (ex.Message.Contains("duplicate column name", StringComparison.OrdinalIgnoreCase))
             {
