@@ -456,10 +456,9 @@ public sealed partial class MainWindow : Window
             var remainingAmount = payable.RemainingAmount.Amount;
             if (amount > remainingAmount)
                 throw new InvalidOperationException($"Сумма больше остатка долга: {remainingAmount:0.00} TJS.");
-            // The payable is brought down first, then the payment is kept for the supplier card and
-            // booked as an expense.
+            // The payment is kept for the supplier card (the store brings the invoice's payable down
+            // with it) and booked as an expense.
             var payment = new SupplierPayment(Guid.NewGuid(), storeId, payable.SupplierId, payable.PurchaseInvoiceId, Money.Somoni(amount), DateTimeOffset.UtcNow, currentUser.Id, $"Оплата поставщику по нак. {invoiceText}");
-            await operationalStore.UpsertSupplierPayableAsync(payable.ApplyPayment(payment.Amount));
             await operationalStore.AddSupplierPaymentAsync(payment);
             await operationalStore.AddFinanceEntryAsync(new FinanceEntry(Guid.NewGuid(), storeId, FinanceEntryKind.Expense, $"Оплата поставщику: {supplierText}", payment.Amount, payment.Note, payment.OccurredAtUtc, currentUser.Id));
             await LoadFinanceAsync();

@@ -21,17 +21,6 @@ public sealed record CustomerDebtAccount(
     public string Title => $"{DebtorName} · {RemainingAmount}";
 }
 
-internal static class PaymentRules
-{
-    public static Money Remaining(Money remaining, Money payment)
-    {
-        if (payment.Amount <= 0m) throw new LandeVioDomainException("Сумма оплаты должна быть больше нуля.");
-        var left = remaining - payment;
-        if (left.Amount < 0m) throw new LandeVioDomainException("Сумма оплаты больше остатка долга.");
-        return left;
-    }
-}
-
 /// <summary>One payment against a customer debt.</summary>
 public sealed record CustomerDebtPayment(
     Guid Id,

@@ -16,23 +16,7 @@ public sealed record SupplierPayable(
     Money RemainingAmount,
     InvoicePaymentStatus Status,
     DateTimeOffset CreatedAtUtc,
-    string? Note)
-{
-    /// <summary>
-    /// The payable after a payment, with the same limits as a customer debt: Paid once nothing
-    /// remains, Partial while something does.
-    /// </summary>
-    public SupplierPayable ApplyPayment(Money amount)
-    {
-        var remaining = PaymentRules.Remaining(RemainingAmount, amount);
-        return this with
-        {
-            PaidAmount = PaidAmount + amount,
-            RemainingAmount = remaining,
-            Status = remaining.Amount == 0m ? InvoicePaymentStatus.Paid : InvoicePaymentStatus.Partial
-        };
-    }
-}
+    string? Note);
 
 /// <summary>One payment to a supplier against a purchase invoice.</summary>
 public sealed record SupplierPayment(
