@@ -6,6 +6,7 @@ using LandeVio.Domain.Network;
 using LandeVio.Domain.Sales;
 using LandeVio.Domain.Security;
 using LandeVio.Domain.Sync;
+using Microsoft.Data.Sqlite;
 
 namespace LandeVio.Infrastructure.Sqlite;
 
@@ -81,6 +82,7 @@ public sealed class SqliteSalesJournal : ILocalSalesJournal
                 ("$location", line.StockLocation));
         }
 
+        movements = await LotMovementsAsync(connection, sale, movements, cancellationToken);
         foreach (var movement in movements)
         {
             await connection.ExecuteAsync(
@@ -107,6 +109,76 @@ public sealed class SqliteSalesJournal : ILocalSalesJournal
             Guid.NewGuid(), sale.StoreId, sale.SessionId, SyncEventType.InventoryChanged, nameof(SaleTransaction), sale.Id,
             JsonSerializer.Serialize(new { sale.StoreId, Sale = sale, Movements = movements }), $"sale-{sale.Id:N}", SyncEventStatus.Pending, DateTimeOffset.UtcNow), cancellationToken);
         await transaction.CommitAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// The till's checkout hands one movement per line with no lot or store, in the line's unit
+    /// (InventoryService.SaleStock). The cart has already taken that line from the product's lots
+    /// first to expire, or put a return back into its latest lot; the same lots are taken here, in
+    /// base units, for the sale's store. Movements that name their lot stay as they are.
+    /// </summary>
+    private static async Task<IReadOnlyCollection<InventoryMovement>> LotMovementsAsync(
+        SqliteConnection connection, SaleTransaction sale, IReadOnlyCollection<InventoryMovement> movements, CancellationToken cancellationToken)
+    {
+        if (movements.All(movement => movement.LotId is not null)) return movements;
+        var lots = await connection.QueryAsync(
+            "select id, product_id, expiration_date, quantity_base, received_at_utc from inventory_lots where store_id = $store;",
+            r => (Id: r.Id(0), ProductId: r.Id(1), Expires: r.Day(2), Quantity: r.Amount(3), Received: r.Time(4)), cancellationToken, ("$store", sale.StoreId));
+        var left = lots.ToDictionary(lot => lot.Id, lot => lot.Quantity);
+        var today = DateOnly.FromDateTime(sale.CompletedAtUtc.UtcDateTime);
+        var lines = sale.Lines.Where(line => line.IsNetworkCompatible).ToList();
+        var result = new List<InventoryMovement>();
+        foreach (var movement in movements)
+        {
+            var line = movement.LotId is null ? lines.FirstOrDefault(x => x.ProductId == movement.ProductId) : null;
+            if (line is null)
+            {
+                result.Add(movement);
+                continue;
+            }
+
+            lines.Remove(line);
+            var productLots = lots.Where(lot => lot.ProductId == line.ProductId).ToList();
+            var taken = new List<(Guid Lot, decimal Quantity)>();
+            if (line.Kind == SaleLineKind.Return)
+            {
+                taken.AddRange(productLots.OrderByDescending(lot => lot.Received).Take(1).Select(lot => (lot.Id, line.QuantityBase)));
+            }
+            else
+            {
+                var remaining = line.QuantityBase;
+                foreach (var lot in productLots.Where(lot => left[lot.Id] > 0 && !(lot.Expires < today)).OrderBy(lot => lot.Expires ?? DateOnly.MaxValue).ThenBy(lot => lot.Received))
+                {
+                    if (remaining <= 0) break;
+                    var take = Math.Min(left[lot.Id], remaining);
+                    remaining -= take;
+                    taken.Add((lot.Id, -take));
+                }
+            }
+
+            foreach (var (lotId, quantity) in taken)
+            {
+                left[lotId] += quantity;
+                result.Add(movement with
+                {
+                    Id = Guid.NewGuid(),
+                    StoreId = sale.StoreId,
+                    LotId = lotId,
+                    QuantityBase = quantity,
+                    Reason = line.Kind switch
+                    {
+                        SaleLineKind.Return => InventoryMovementReason.CustomerReturn,
+                        SaleLineKind.OwnerWithdrawal => InventoryMovementReason.OwnerWithdrawal,
+                        _ => movement.Reason
+                    },
+                    SaleId = sale.Id,
+                    UserId = sale.CashierId,
+                    Note = line.Kind == SaleLineKind.Return ? "Customer return" : movement.Note
+                });
+            }
+        }
+
+        return result;
     }
 
     /// <summary>Drops the store's synced outbox events that were synced before the given time.</summary>

@@ -95,9 +95,10 @@ public sealed class InventoryService
     }
 
     /// <summary>
-    /// The movement of a sale of quantity of a product out of one place of the store (sales floor
-    /// or warehouse). Lots are not touched here, DeductFifo does that; the movement carries no
-    /// store or sale until the journal records it with its sale.
+    /// The movement of one line of the till's sale, quantity of a product in the line's unit, out of
+    /// one place of the store (sales floor or warehouse). Lots are not touched here, the cart has
+    /// done that; the journal records the movement with its sale and line, on those lots, in base
+    /// units, for the sale's store.
     /// </summary>
     public IReadOnlyList<InventoryMovement> SaleStock(Guid productId, decimal quantity, StockLocation location)
     {

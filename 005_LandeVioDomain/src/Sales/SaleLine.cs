@@ -33,6 +33,6 @@ public sealed record SaleLine(
 
     public Money Total => LineTotal;
 
-    /// <summary>Lines of a known product that take goods out of stock.</summary>
-    public bool IsNetworkCompatible => ProductId != Guid.Empty && Kind != SaleLineKind.Return;
+    /// <summary>Lines of a known product, whose goods leave stock or, for a return, come back.</summary>
+    public bool IsNetworkCompatible => ProductId != Guid.Empty;
 }

@@ -148,6 +148,37 @@ public sealed class SqliteStoresTests : IDisposable
     }
 
     [Fact]
+    public async Task A_till_sale_takes_the_cart_lots_in_base_units_and_its_return_puts_them_back()
+    {
+        var units = new UnitConversionService();
+        var (sales, inventory) = (new SaleService(units), new InventoryService(units));
+        var water = T.Product("Вода", null, 2m, (UnitKind.Box, 12m));
+        var lot = T.Lot(water, 30m);
+        await _local.SaveReferenceDataAsync(T.Snapshot([water], [lot]));
+        // As HandleCheckout records the cart: one SaleStock movement per line, stamped with the sale.
+        async Task<SaleTransaction> CheckoutAsync(SaleLine line)
+        {
+            var sale = sales.Checkout(T.Store, User, Session, [line], null, Money.Somoni(24m), T.Now);
+            var movements = sale.Lines.Where(x => x.IsNetworkCompatible)
+                .SelectMany(x => inventory.SaleStock(x.ProductId, x.Quantity, StockLocation.Floor))
+                .Select(movement => movement with { DocumentId = sale.Id }).ToList();
+            await _journal.RecordSaleAsync(sale, movements, []);
+            return sale;
+        }
+
+        var shown = inventory.DeductFifo(water, [lot], UnitKind.Box, 1m, InventoryMovementReason.Sale, null, User, T.Now, true).UpdatedLots;
+        var sale = await CheckoutAsync(sales.CreateLine(water, UnitKind.Box, 1m, SaleLineKind.Sale));
+        Assert.Equal(shown, (await _local.LoadReferenceDataAsync(T.Store)).Lots);
+        var movement = Assert.Single((await _local.GetPendingOutboxEventsForStoreAsync(T.Store)).Select(e => System.Text.Json.JsonDocument.Parse(e.PayloadJson).RootElement.GetProperty("Movements")).Single().EnumerateArray());
+        Assert.Equal((T.Store, lot.Id, -12m, sale.Id), (movement.GetProperty("StoreId").GetGuid(), movement.GetProperty("LotId").GetGuid(), movement.GetProperty("QuantityBase").GetDecimal(), movement.GetProperty("SaleId").GetGuid()));
+        Assert.Equal(1, Count($"inventory_movements where store_id = '{T.Store}' and lot_id = '{lot.Id}' and quantity_base = '-12' and sale_id = '{sale.Id}'"));
+
+        await CheckoutAsync(sales.CreateLine(water, UnitKind.Box, 1m, SaleLineKind.Return) with { SourceSaleLineId = sale.Lines[0].Id });
+        Assert.Equal(30m, Assert.Single((await _local.LoadReferenceDataAsync(T.Store)).Lots).QuantityBase);
+        Assert.Equal(1, Count($"inventory_movements where lot_id = '{lot.Id}' and quantity_base = '12' and reason = 'CustomerReturn'"));
+    }
+
+    [Fact]
     public async Task Outbox_counts_pending_and_failed_events_marks_them_by_key_and_prunes_old_synced_ones()
     {
         var otherSession = Guid.NewGuid();
