@@ -103,10 +103,10 @@ public sealed partial class MainWindow
 
         // --- Сроки годности: партии с остатком, скорое — первыми ---
         var nearExpiryCutoff = asOf.AddDays(60);
-        // Takes at most the 200 earliest-expiring lots that still have stock, already expired
-        // ones included.
+        // Takes at most the 200 earliest-expiring lots that still have stock and expire on or
+        // before the cutoff, already expired ones included.
         var nearExpiry = lots
-            .Where(l => l.ExpirationDate is not null && l.QuantityBase > 0)
+            .Where(l => l.ExpirationDate <= nearExpiryCutoff && l.QuantityBase > 0)
             .OrderBy(l => l.ExpirationDate!.Value)
             .Take(200)
             .Select(l => new NearExpiryItem(

@@ -161,13 +161,12 @@ public sealed partial class MainWindow : Window
         var today = DateOnly.FromDateTime(now.Date);
         var snapshot = reportService.DailySales(today, completedSales);
         var cashierCount = users.Count(x => x.StoreId == storeId && x.IsActive && x.Role == UserRole.Cashier);
-        // Zero and negative stock also count as low. Take(8) caps the dashboard low-stock count at
-        // 8.
+        // Zero and negative stock also count as low. The card counts every low product; the table
+        // below shows the first 8.
         var lowStock = products
             .Select(product => new { Product = product, Stock = lots.Where(lot => lot.ProductId == product.Id).Sum(lot => lot.QuantityBase) })
             .Where(x => x.Stock <= 5m)
             .OrderBy(x => x.Stock)
-            .Take(8)
             .ToList();
 
         DashboardMetrics.Clear();
@@ -189,7 +188,7 @@ public sealed partial class MainWindow : Window
             DashboardRecentSales.Add(new DashboardTableRow("-", "Продаж пока нет", "0", "0.00 TJS"));
 
         DashboardLowStock.Clear();
-        foreach (var item in lowStock)
+        foreach (var item in lowStock.Take(8))
             DashboardLowStock.Add(new DashboardTableRow(item.Product.Sku, item.Product.NameRu, $"{item.Stock:0.###}", NextExpiration(item.Product.Id)?.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) ?? "нет партии"));
         if (DashboardLowStock.Count == 0)
             DashboardLowStock.Add(new DashboardTableRow("-", "Критичных остатков нет", "-", "-"));

@@ -62,13 +62,10 @@ public sealed partial class MainWindow : Window {
         MonthlySalesReport month = reportService.MonthlySales(now.Year, now.Month, completedSales, 0.25m);
         var yearSales = completedSales.Where(x => x.CompletedAtUtc.Year == now.Year).ToList();
         Money yearTotal = yearSales.Aggregate(Money.Zero("TJS"), (sum, sale) => sum.Add(sale.Total));
-        decimal estimatedProfit = EstimateProfit(completedSales);
-        // The year row and card label estimatedProfit as yearly, but it covers every completed
-        // sale, not only this year's.
+        decimal estimatedProfit = EstimateProfit(yearSales);
         decimal monthlyProfit = EstimateProfit(completedSales.Where(x => x.CompletedAtUtc.Year == now.Year && x.CompletedAtUtc.Month == now.Month));
-        // Guarded because Average throws on an empty sequence. This is the average over all sales
-        // ever, not just this month.
-        decimal averageTicket = completedSales.Count == 0 ? 0 : completedSales.Average(x => x.Total.Amount);
+        // The month's net sales over its receipt count, 0 with no receipts.
+        decimal averageTicket = month.ReceiptCount == 0 ? 0 : month.NetSales.Amount / month.ReceiptCount;
         // Holds the top 10 for the analytics rows; the chart takes 8 of them and the report list
         // calls again for 5.
         var topProducts = TopSellingProducts(10).ToList();
@@ -146,17 +143,17 @@ public sealed partial class MainWindow : Window {
     }
 
     /// <summary>
-    /// Estimated profit counts only Sale lines, so returns and owner take-backs never reduce it.
+    /// Estimated profit counts Sale lines and takes Return lines off; owner take-backs don't count.
     /// Each line is priced against the cheapest active supplier price; a product with no active
     /// supplier item gets a reference cost of 0, so its whole revenue counts as profit. Per-line
     /// results are not clamped and can be negative.
     /// </summary>
     private decimal EstimateProfit(IEnumerable<SaleTransaction> sales) =>
         sales.SelectMany(x => x.Lines)
-            .Where(x => x.Kind == SaleLineKind.Sale)
+            .Where(x => x.Kind is SaleLineKind.Sale or SaleLineKind.Return)
             .Sum(line => {
                 decimal reference = ReferencePurchasePrice(line.ProductId);
-                return (line.UnitPrice.Amount - reference) * line.Quantity;
+                return (line.UnitPrice.Amount - reference) * (line.Kind == SaleLineKind.Return ? -line.Quantity : line.Quantity);
             });
 
     /// <summary>
