@@ -129,11 +129,10 @@ public sealed partial class MainWindow : Window
 
     private void ClearCartCore(string message)
     {
-        // The discount, per-line stock movements and audit events belong to the open receipt and
-        // are dropped together with its lines.
-        currentLines.Clear();
+        // The lines are removed with their stock movements undone, as RemoveCartLines does; the
+        // discount and audit events belong to the open receipt and are dropped with them.
+        RemoveCartLines(currentLines);
         currentDiscount = null;
-        currentLineMovements.Clear();
         currentCartAuditEvents.Clear();
         RefreshAll();
         ShowAction(message);
@@ -261,11 +260,12 @@ public sealed partial class MainWindow : Window
 
     private void RevertLineMovements(SaleLine line)
     {
-        // Removing the entry means a second call for the same line does nothing. Only deductions
-        // (negative delta) are put back into lots, and a lot that is no longer in the list is
+        // Removing the entry means a second call for the same line does nothing. Every movement but
+        // TransferOut is taken back off its lot, as RemoveCartLines does (a sale's deduction is
+        // put back, a return's addition taken away), and a lot that is no longer in the list is
         // skipped.
         if (!currentLineMovements.Remove(line.Id, out var movements)) return;
-        foreach (var movement in movements.Where(m => m.QuantityBaseDelta < 0))
+        foreach (var movement in movements.Where(m => m.Type != InventoryMovementType.TransferOut))
         {
             var lotIndex = lots.FindIndex(l => l.Id == movement.LotId);
             if (lotIndex >= 0)
