@@ -459,8 +459,11 @@ public sealed partial class MainWindow : Window
             || string.Equals(product.NameRu, name, StringComparison.OrdinalIgnoreCase));
         if (existing is not null)
         {
-            // An existing product only gains or updates this measurement with factor 1.
-            return AddOrUpdateProductMeasurement(existing, measurementName, salePrice, decimal.One);
+            // An existing product gains or updates this measurement. An existing unit keeps its
+            // factor, and a zero sale price (left blank) keeps its price; a new unit starts at
+            // factor 1 and, with no price given, at the product's primary price.
+            var unit = existing.Units.FirstOrDefault(x => string.Equals(x.DisplayNameRu, measurementName, StringComparison.OrdinalIgnoreCase));
+            return AddOrUpdateProductMeasurement(existing, measurementName, salePrice.Amount > 0 ? salePrice : unit?.Price ?? Money.Somoni(PrimarySellPrice(existing)), unit?.FactorToBase ?? decimal.One);
         }
         var productId = Guid.NewGuid();
         var created = new Product(

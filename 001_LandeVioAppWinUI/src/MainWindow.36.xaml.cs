@@ -200,8 +200,8 @@ public sealed partial class MainWindow
             ShowAction("Товар поставщика не сохранен: проверьте товар, единицу и закупочную цену.");
             return;
         }
-        // Sale price is optional. An unparsable or negative value becomes 0 and does not block the
-        // save.
+        // Sale price is optional. A blank, unparsable or negative value becomes 0 and does not
+        // block the save: a new product starts at 0, an existing one keeps its price.
         if (!TryParseDecimalInput(salePriceBox.Text, out var salePrice) || salePrice < 0)
             salePrice = 0m;
 

@@ -213,14 +213,15 @@ public sealed partial class MainWindow : Window
             {
                 supplierItems.Add(supplierItem);
             }
-            // The row amount is converted to base units by the package factor. A zero or negative
+            // The row amount is converted to base units by the package factor, and the package's
+            // purchase price is divided by it for the lot's cost per base unit. A zero or negative
             // result adds no lot and no transfer.
             var incomingBase = amount * ImportPackageFactor(row);
             if (incomingBase > 0)
             {
                 // When no batch number is given, one is built from the local time plus a running
                 // counter, which keeps lots from the same minute distinct.
-                lots.Add(new InventoryLot(Guid.NewGuid(), storeId, product.Id, DefaultIfEmpty(row.BatchNumber, $"IMP-{DateTimeOffset.Now:MMddHHmm}-{importedLots + 1}"), expiration, incomingBase, Money.Somoni(decimal.Round(Math.Max(0, purchasePrice), 2)), DateTimeOffset.UtcNow));
+                lots.Add(new InventoryLot(Guid.NewGuid(), storeId, product.Id, DefaultIfEmpty(row.BatchNumber, $"IMP-{DateTimeOffset.Now:MMddHHmm}-{importedLots + 1}"), expiration, incomingBase, Money.Somoni(decimal.Round(Math.Max(0, purchasePrice) / ImportPackageFactor(row), 2)), DateTimeOffset.UtcNow));
                 importedLots++;
                 if (moveToSalesFloor)
                 {

@@ -100,9 +100,10 @@ public sealed partial class MainWindow : Window
         if (TryParseDecimalInput(sellBox.Text, out var sellPrice) && sellPrice >= 0)
         {
             // An empty unit field falls back to the first sellable unit of the product picked in
-            // the dialog, not the one linked before, then to "Штука".
+            // the dialog, not the one linked before, then to "Штука". An existing unit keeps its
+            // factor; a new one starts at 1.
             var displayName = DefaultIfEmpty(unitBox.Text, selectedProduct.Units.FirstOrDefault(unit => unit.IsSellable)?.DisplayNameRu ?? "Штука");
-            selectedProduct = AddOrUpdateProductMeasurement(selectedProduct, displayName, Money.Somoni(decimal.Round(sellPrice, 2)), 1m);
+            selectedProduct = AddOrUpdateProductMeasurement(selectedProduct, displayName, Money.Somoni(decimal.Round(sellPrice, 2)), selectedProduct.Units.FirstOrDefault(unit => string.Equals(unit.DisplayNameRu, displayName, StringComparison.OrdinalIgnoreCase))?.FactorToBase ?? 1m);
         }
 
         // The dialog was awaited, so the record is looked up again by Id rather than trusting the
@@ -266,7 +267,7 @@ public sealed partial class MainWindow : Window
             }
 
             var displayName = DefaultIfEmpty(displayNameBox.Text, currentProduct.NameRu);
-            currentProduct = AddOrUpdateProductMeasurement(currentProduct, displayName, Money.Somoni(decimal.Round(price, 2)), 1m);
+            currentProduct = AddOrUpdateProductMeasurement(currentProduct, displayName, Money.Somoni(decimal.Round(price, 2)), currentProduct.Units.FirstOrDefault(unit => string.Equals(unit.DisplayNameRu, displayName, StringComparison.OrdinalIgnoreCase))?.FactorToBase ?? 1m);
             Reload();
             ShowAction("Цена единицы товара обновлена.");
         };
@@ -282,8 +283,8 @@ public sealed partial class MainWindow : Window
             // A new unit with no name is called "Упаковка". Saving with no name uses the product's
             // own name instead.
             var unitName = DefaultIfEmpty(displayNameBox.Text, "Упаковка");
-            // Both save and add use a conversion factor of 1 to the base unit.
-            currentProduct = AddOrUpdateProductMeasurement(currentProduct, unitName, Money.Somoni(decimal.Round(price, 2)), 1m);
+            // Save and add keep an existing unit's conversion factor; a new unit starts at 1.
+            currentProduct = AddOrUpdateProductMeasurement(currentProduct, unitName, Money.Somoni(decimal.Round(price, 2)), currentProduct.Units.FirstOrDefault(unit => string.Equals(unit.DisplayNameRu, unitName, StringComparison.OrdinalIgnoreCase))?.FactorToBase ?? 1m);
             Reload();
             // The form is cleared after adding, ready for the next unit.
             displayNameBox.Text = "";
