@@ -447,10 +447,10 @@ public sealed partial class MainWindow : Window
         try
         {
             // The prompt is prefilled with the invoice's remaining amount in invariant format, for
-            // example "1250.00".
+            // example "1250.00"; spaces are dropped and a comma is read as the decimal point.
             var amountText = await PromptTextAsync("Оплата поставщику", "Сумма оплаты TJS" + Environment.NewLine + supplierText + Environment.NewLine + invoiceText, payable.RemainingAmount.Amount.ToString("0.00", CultureInfo.InvariantCulture));
             if (amountText is null) return;
-            if (!decimal.TryParse(amountText.Trim().Replace(" ", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
+            if (!TryParseDecimalInput(amountText.Trim().Replace(" ", ""), out var amount) || amount <= 0)
                 throw new InvalidOperationException("Сумма оплаты должна быть больше нуля.");
             // The amount is limited by this invoice's remaining debt.
             var remainingAmount = payable.RemainingAmount.Amount;

@@ -71,8 +71,8 @@ public sealed partial class MainWindow : Window
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = Content.XamlRoot
         };
-        // A blank category discards the entry silently. An unparsable amount surfaces through the
-        // catch below.
+        // A blank category discards the entry silently. An amount that is not a positive number
+        // ("1 500" and "10,5" are read) surfaces through the catch below.
         if (await dialog.ShowAsync() != ContentDialogResult.Primary || string.IsNullOrWhiteSpace(category.Text))
         {
             return;
@@ -81,12 +81,14 @@ public sealed partial class MainWindow : Window
         {
             // Any selection other than index 1 is booked as income.
             var entryKind = kind.SelectedIndex == 1 ? FinanceEntryKind.Expense : FinanceEntryKind.Income;
+            if (!decimal.TryParse(NormalizeDecimalInput(amount.Text), NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out var entryAmount) || entryAmount <= 0)
+                throw new InvalidOperationException("Укажите положительную сумму.");
             var entry = new FinanceEntry(
                 Guid.NewGuid(),
                 storeId,
                 entryKind,
                 category.Text.Trim(),
-                Money.Somoni(ParseDecimal(amount.Text)),
+                Money.Somoni(entryAmount),
                 string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim(),
                 DateTimeOffset.UtcNow,
                 currentUser.Id);

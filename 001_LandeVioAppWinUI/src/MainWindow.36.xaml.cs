@@ -296,12 +296,16 @@ public sealed partial class MainWindow
             var from = fromBox.SelectedIndex == 1 ? StockLocation.Floor : StockLocation.Warehouse;
             var to = toBox.SelectedIndex == 1 ? StockLocation.Floor : StockLocation.Warehouse;
             var now = DateTimeOffset.UtcNow;
+            // A quantity that is not a positive number ("1 500" and "2,5" are read) lands in the
+            // catch below.
+            if (!decimal.TryParse(NormalizeDecimalInput(qtyBox.Text), NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out var quantity) || quantity <= 0)
+                throw new InvalidOperationException("Укажите положительное количество.");
             // A new transfer starts as Draft, and its creation and update times are the same
             // instant.
             var transfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, from, to,
-                ParseDecimal(qtyBox.Text), TransferStatus.Draft, now, currentUser.Id, now);
+                quantity, TransferStatus.Draft, now, currentUser.Id, now);
             // The upsert comes first so the reload and the persisted data include the new
-            // transfer. Any failure here or in parsing lands in the catch below.
+            // transfer. Any failure here lands in the catch below.
             await operationalStore.UpsertTransferAsync(transfer);
             await LoadTransfersAsync();
             await PersistReferenceDataChangeAsync();

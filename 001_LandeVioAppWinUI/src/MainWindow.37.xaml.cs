@@ -94,10 +94,10 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // Parsed with the invariant culture to match how the box is prefilled, so the decimal
-        // separator is a dot. The cap keeps the total from going below zero: with a 120.00
-        // subtotal, 120 is accepted and 120.01 is rejected.
-        if (!decimal.TryParse(amountBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var discountAmount)
+        // A comma or a dot is the decimal separator, so the box's invariant prefill parses too.
+        // The cap keeps the total from going below zero: with a 120.00 subtotal, 120 is accepted
+        // and 120.01 is rejected.
+        if (!TryParseDecimalInput(amountBox.Text, out var discountAmount)
             || discountAmount < 0
             || discountAmount > subtotal.Amount)
         {

@@ -172,10 +172,10 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot
         };
 
-        // The invariant culture makes the dot the decimal separator whatever the system locale.
-        // Zero and negative quantities are refused.
+        // A comma or a dot is the decimal separator whatever the system locale. Zero and negative
+        // quantities are refused.
         if (await dialog.ShowAsync() == ContentDialogResult.Primary
-            && decimal.TryParse(quantityBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var quantity)
+            && TryParseDecimalInput(quantityBox.Text, out var quantity)
             && quantity > 0)
         {
             selectedQuantity = quantity;

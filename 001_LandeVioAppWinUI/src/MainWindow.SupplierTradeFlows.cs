@@ -90,10 +90,11 @@ public sealed partial class MainWindow
         SupplierPayment? creditPayment = null;
         if (reduce.IsChecked == true && payable.SelectedItem is SupplierPayableRow selectedPayable)
         {
-            // The credit is rounded to 2 decimals and capped at the remaining debt, e.g. 150.456
-            // against 120 owed gives 120. If it rounds to 0 (such as 0.004), no payment is
-            // recorded.
-            var amount = Math.Min(decimal.Round(ParseDecimal(creditAmount.Text), 2), selectedPayable.Payable.RemainingAmount.Amount);
+            // The credit is read as the dialog checked it ("1 500" is 1500), rounded to 2 decimals
+            // and capped at the remaining debt, e.g. 150.456 against 120 owed gives 120. If it
+            // rounds to 0 (such as 0.004), no payment is recorded.
+            decimal.TryParse(NormalizeDecimalInput(creditAmount.Text), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out var credit);
+            var amount = Math.Min(decimal.Round(credit, 2), selectedPayable.Payable.RemainingAmount.Amount);
             if (amount > 0)
             {
                 creditPayment = new SupplierPayment(Guid.NewGuid(), storeId, supplier.Id, selectedPayable.Payable.PurchaseInvoiceId, Money.Somoni(amount), when, currentUser.Id, $"Возврат поставщику: {reason.Text.Trim()}");
