@@ -324,22 +324,23 @@ public sealed partial class MainWindow : Window
 
     private IReadOnlyList<string> SupplierHistoryFor(Supplier supplier, IReadOnlyList<SupplierPayment> payments)
     {
-        var lines = new List<string>();
+        var lines = new List<(DateTimeOffset At, string Text)>();
         // Audit entries match when their payload mentions the supplier's Id or name, ignoring
         // case. The count is limited to RecoInsightsWindowDays.
         lines.AddRange(auditEvents
             .Where(audit => audit.PayloadJson.Contains(supplier.Id.ToString(), StringComparison.OrdinalIgnoreCase) || audit.PayloadJson.Contains(supplier.Name, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(audit => audit.OccurredAtUtc)
             .Take(RecoInsightsWindowDays)
-            .Select(audit => $"{audit.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · {audit.Action} · {ShortJson(audit.PayloadJson)}"));
+            .Select(audit => (audit.OccurredAtUtc, $"{audit.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · {audit.Action} · {ShortJson(audit.PayloadJson)}")));
         lines.AddRange(payments
             .OrderByDescending(x => x.OccurredAtUtc)
             .Take(20)
-            .Select(payment => $"{payment.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · оплата/зачет · {payment.Amount.Amount:0.00} {payment.Amount.Currency} · {payment.Note ?? "без заметки"}"));
-        // With no audit or payment lines, a single placeholder line is returned.
+            .Select(payment => (payment.OccurredAtUtc, $"{payment.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · оплата/зачет · {payment.Amount.Amount:0.00} {payment.Amount.Currency} · {payment.Note ?? "без заметки"}")));
+        // The lines are sorted by their entries' time, newest first. With no audit or payment
+        // lines, a single placeholder line is returned.
         return lines.Count == 0
             ? new[] { "Истории пока нет." }
-            : lines.OrderByDescending(x => x).ToList();
+            : lines.OrderByDescending(x => x.At).Select(x => x.Text).ToList();
     }
 
     private static string ShortJson(string value)

@@ -479,10 +479,10 @@ public sealed partial class MainWindow : Window
             ShowAction("Нет открытых долгов для оплаты.");
             return null;
         }
-        var selected = await PromptTextAsync("Оплата долга", "Выберите долг", openDebts.First().Title);
-        // An answer that is not a debt Id in "D" form falls back to the first open debt, which is
-        // the one with the largest remaining amount.
-        return openDebts.FirstOrDefault(x => x.Id.ToString("D") == selected) ?? openDebts.First();
+        var selected = (await PromptTextAsync("Оплата долга", "Выберите долг", openDebts.First().Title))?.Trim();
+        // The answer picks the first open debt whose Id in "D" form, title or debtor name (case
+        // ignored) it matches; no answer or no match cancels.
+        return openDebts.FirstOrDefault(x => x.Id.ToString("D") == selected || string.Equals(x.Title, selected, StringComparison.OrdinalIgnoreCase) || string.Equals(x.DebtorName, selected, StringComparison.OrdinalIgnoreCase));
     }
 
     private async Task LoadTransfersAsync()

@@ -346,11 +346,11 @@ namespace LandeVio.App.WinUI
                 HideChatComposeError();
 
                 // The bubble is added only if the user is still on the same thread and the
-                // sequence was not already shown by a concurrent poll.
+                // sequence was not already shown by a concurrent poll. chatMaxSeenSeq is left to
+                // the poll, so a colleague's message posted just before this one is still fetched.
                 if (chatSelectedThreadId == threadId && chatSeenSeqs.Add(sent.Seq) && chatMessagesPanel is not null)
                 {
                     chatMessagesPanel.Children.Add(BuildChatBubble(sent));
-                    chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, sent.Seq);
                     ScrollChatToBottom();
                 }
 

@@ -262,6 +262,7 @@ public sealed partial class MainWindow : Window
 
         // Сохраняем текущий выбор между обновлениями панели
         var selected = erpPriceStoreChecks.Where(x => x.Check.IsChecked == true).Select(x => x.StoreId).ToHashSet();
+        var shown = erpPriceStoreChecks.Select(x => x.StoreId).ToHashSet();
         erpPriceStoresPanel.Children.Clear();
         erpPriceStoreChecks.Clear();
 
@@ -275,9 +276,9 @@ public sealed partial class MainWindow : Window
 
         foreach (var s in stores)
         {
-            // A store stays checked if it was checked before the rebuild; otherwise every
-            // non-warehouse store starts checked and warehouses start unchecked.
-            var check = new CheckBox { Content = s.Name + " (" + (IsWarehouse(s.Type) ? "склад" : "магазин") + ")", IsChecked = selected.Contains(s.StoreId) || !IsWarehouse(s.Type) };
+            // A store shown before the rebuild keeps its tick, checked or unchecked; a new store
+            // starts checked unless it is a warehouse.
+            var check = new CheckBox { Content = s.Name + " (" + (IsWarehouse(s.Type) ? "склад" : "магазин") + ")", IsChecked = shown.Contains(s.StoreId) ? selected.Contains(s.StoreId) : !IsWarehouse(s.Type) };
             erpPriceStoreChecks.Add((check, s.StoreId));
             erpPriceStoresPanel.Children.Add(check);
         }
