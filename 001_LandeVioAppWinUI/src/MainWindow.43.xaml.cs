@@ -151,6 +151,9 @@ public sealed partial class MainWindow : Window
         {
             var address = addressBox.Text?.Trim() ?? string.Empty;
             var phone = phoneBox.Text?.Trim() ?? string.Empty;
+            // The deferral keeps the dialog open until the save ends, so a failure stays shown and
+            // saved is set before ShowAsync returns.
+            var deferral = args.GetDeferral();
             try
             {
                 // Carries over the fetched warehouses value so saving the address and phone does
@@ -170,6 +173,7 @@ public sealed partial class MainWindow : Window
                 errorText.Visibility = Visibility.Visible;
                 args.Cancel = true;
             }
+            finally { deferral.Complete(); }
         };
         await dialog.ShowAsync();
         // True only if the save call succeeded; closing with Cancel returns false.
