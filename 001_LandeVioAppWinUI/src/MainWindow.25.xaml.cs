@@ -129,11 +129,10 @@ public sealed partial class MainWindow : Window
 
     private void ClearCartCore(string message)
     {
-        // The discount, per-line stock movements and audit events belong to the open receipt and
-        // are dropped together with its lines.
-        currentLines.Clear();
+        // The lines are removed with their stock movements undone, as RemoveCartLines does; the
+        // discount and audit events belong to the open receipt and are dropped with them.
+        RemoveCartLines(currentLines);
         currentDiscount = null;
-        currentLineMovements.Clear();
         currentCartAuditEvents.Clear();
         RefreshAll();
         ShowAction(message);
@@ -261,11 +260,12 @@ public sealed partial class MainWindow : Window
 
     private void RevertLineMovements(SaleLine line)
     {
-        // Removing the entry means a second call for the same line does nothing. Only deductions
-        // (negative delta) are put back into lots, and a lot that is no longer in the list is
+        // Removing the entry means a second call for the same line does nothing. Every movement but
+        // TransferOut is taken back off its lot, as RemoveCartLines does (a sale's deduction is
+        // put back, a return's addition taken away), and a lot that is no longer in the list is
         // skipped.
         if (!currentLineMovements.Remove(line.Id, out var movements)) return;
-        foreach (var movement in movements.Where(m => m.QuantityBaseDelta < 0))
+        foreach (var movement in movements.Where(m => m.Type != InventoryMovementType.TransferOut))
         {
             var lotIndex = lots.FindIndex(l => l.Id == movement.LotId);
             if (lotIndex >= 0)
@@ -447,10 +447,10 @@ public sealed partial class MainWindow : Window
         try
         {
             // The prompt is prefilled with the invoice's remaining amount in invariant format, for
-            // example "1250.00".
+            // example "1250.00"; spaces are dropped and a comma is read as the decimal point.
             var amountText = await PromptTextAsync("Оплата поставщику", "Сумма оплаты TJS" + Environment.NewLine + supplierText + Environment.NewLine + invoiceText, payable.RemainingAmount.Amount.ToString("0.00", CultureInfo.InvariantCulture));
             if (amountText is null) return;
-            if (!decimal.TryParse(amountText.Trim().Replace(" ", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
+            if (!TryParseDecimalInput(amountText.Trim().Replace(" ", ""), out var amount) || amount <= 0)
                 throw new InvalidOperationException("Сумма оплаты должна быть больше нуля.");
             // The amount is limited by this invoice's remaining debt.
             var remainingAmount = payable.RemainingAmount.Amount;
@@ -479,10 +479,10 @@ public sealed partial class MainWindow : Window
             ShowAction("Нет открытых долгов для оплаты.");
             return null;
         }
-        var selected = await PromptTextAsync("Оплата долга", "Выберите долг", openDebts.First().Title);
-        // An answer that is not a debt Id in "D" form falls back to the first open debt, which is
-        // the one with the largest remaining amount.
-        return openDebts.FirstOrDefault(x => x.Id.ToString("D") == selected) ?? openDebts.First();
+        var selected = (await PromptTextAsync("Оплата долга", "Выберите долг", openDebts.First().Title))?.Trim();
+        // The answer picks the first open debt whose Id in "D" form, title or debtor name (case
+        // ignored) it matches; no answer or no match cancels.
+        return openDebts.FirstOrDefault(x => x.Id.ToString("D") == selected || string.Equals(x.Title, selected, StringComparison.OrdinalIgnoreCase) || string.Equals(x.DebtorName, selected, StringComparison.OrdinalIgnoreCase));
     }
 
     private async Task LoadTransfersAsync()
