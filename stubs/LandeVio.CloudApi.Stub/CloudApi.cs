@@ -272,9 +272,7 @@ public static class CloudApi
             if (state.Stores.FirstOrDefault(s => s.Id == request.StoreId && s.BusinessId == state.BusinessOf(user).Id) is null)
                 return Results.Text("Точка не найдена.", statusCode: 400);
             var response = MobileSnapshotOperations.RecordGoodsReceipt(state.Snapshots[request.StoreId], request, DateTimeOffset.UtcNow);
-            // The recorded copy of a merged lot replaces the one it merged with.
-            var lots = response.Snapshot.Lots.GroupBy(l => l.Id).Select(g => g.Last()).ToList();
-            state.Snapshots[request.StoreId] = response.Snapshot with { Lots = lots };
+            state.Snapshots[request.StoreId] = response.Snapshot;
             var result = new MobileGoodsReceiptResult(response.PurchaseInvoiceId, request.Lines.Count,
                 $"Приёмка проведена: {request.Lines.Count} поз. на {request.Lines.Sum(l => l.QuantityBase * l.UnitCost):0.##} TJS.");
             if (request.ReceiptId is { } id) state.Receipts[id] = result;

@@ -126,8 +126,8 @@ public static class MobileSnapshotOperations
 
     /// <summary>
     /// Validates everything before building anything, so a bad line throws without a partial
-    /// result. Each line yields one invoice line and one lot entry; landed cost, when requested,
-    /// then overwrites unit costs on invoice lines, lots, products and catalogue items.
+    /// result. Each line yields one invoice line and goes into its lot; landed cost, when requested,
+    /// then overwrites unit costs on invoice lines, this receipt's lots, products and catalogue items.
     /// </summary>
     public static MobileGoodsReceiptResponse RecordGoodsReceipt(
         ReferenceDataSnapshot snapshot,
@@ -192,20 +192,22 @@ public static class MobileSnapshotOperations
                 expirationDate == DateOnly.MaxValue ? null : expirationDate,
                 line.QuantityBase,
                 unitCost,
-                unitCost,
+                new Money(line.SalePrice, "TJS"),
                 Received: line.Received ? line.ReceivedQuantity ?? line.QuantityBase : null,
                 Difference: line.Received ? (line.ReceivedQuantity ?? line.QuantityBase) - line.QuantityBase : null));
 
-            // RULE-06: one supply = one lot per distinct (product, batch, expiration date).
-            var existingLot = snapshot.Lots.FirstOrDefault(l =>
+            // RULE-06: one supply = one lot per distinct (product, batch, expiration date); the lots
+            // this receipt already built are looked at first.
+            var existingLot = lots.Concat(snapshot.Lots).FirstOrDefault(l =>
                 l.ProductId == line.ProductId
                 && l.ExpirationDate == line.ExpirationDate
                 && string.Equals(l.BatchNumber, batch, StringComparison.OrdinalIgnoreCase));
 
             // The merged lot is a weighted average: 10 at 5.00 plus 30 at 7.00 gives 40 at 6.5000.
-            // The updated copy replaces the lot already in the snapshot.
+            // The updated copy replaces the lot already in the snapshot or built by this receipt.
             if (existingLot is not null)
             {
+                lots.Remove(existingLot);
                 var existingSum = existingLot.QuantityBase * existingLot.UnitCost.Amount;
                 var newSum = line.QuantityBase * unitCost.Amount;
                 var totalQty = existingLot.QuantityBase + line.QuantityBase;
@@ -262,7 +264,7 @@ public static class MobileSnapshotOperations
                 request.FreightDistribution ?? PurchaseInvoiceLandedCost.Distribution.ByValue);
 
             // Key is product, batch and expiry, compared case-insensitively to match how lots were
-            // merged; a later line with the same key overwrites the earlier cost.
+            // merged; the lines of one key add up their landed value.
             var adjustedUnitCosts = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < invoice.Lines.Count; i++)
             {
@@ -278,20 +280,22 @@ public static class MobileSnapshotOperations
                 };
 
                 var batch = invoiceLine.BatchNumber;
-                adjustedUnitCosts[$"{invoiceLine.ProductId}|{batch}|{invoiceLine.ExpirationDate}"] = adjusted;
+                var key = $"{invoiceLine.ProductId}|{batch}|{invoiceLine.ExpirationDate}";
+                adjustedUnitCosts[key] = adjustedUnitCosts.GetValueOrDefault(key) + invoiceLine.QuantityBase * adjusted;
             }
 
-            // Every lot with a matching key gets the landed cost, including older lots of the same
-            // batch.
+            // This receipt's lots are re-averaged with the landed value; stock already held keeps its
+            // own cost in the weighted merge: 10 at 5.00 plus 30 landed at 8.00 gives 40 at 7.2500.
             var adjustedLots = resultSnapshot.Lots
-                .Select(l => adjustedUnitCosts.TryGetValue($"{l.ProductId}|{l.BatchNumber}|{l.ExpirationDate}", out var cost)
-                    ? l with { UnitCost = new Money(cost, "TJS") }
+                .Select(l => lots.Any(n => n.Id == l.Id) && adjustedUnitCosts.TryGetValue($"{l.ProductId}|{l.BatchNumber}|{l.ExpirationDate}", out var landed)
+                    ? l with { UnitCost = new Money(decimal.Round((landed + snapshot.Lots.Where(s => s.Id == l.Id).Sum(s => s.QuantityBase * s.UnitCost.Amount)) / l.QuantityBase, 4, MidpointRounding.AwayFromZero), "TJS") }
                     : l)
                 .ToList();
 
-            // ToDictionary throws on a duplicate key, so two invoice lines for the same product
-            // make the whole receipt fail here.
-            var byProduct = invoice.Lines.ToDictionary(l => l.ProductId, l => l.UnitCost.Amount);
+            // A product on several lines takes their quantity-weighted landed cost.
+            var byProduct = invoice.Lines.GroupBy(l => l.ProductId).ToDictionary(
+                g => g.Key,
+                g => decimal.Round(g.Sum(l => l.QuantityBase * l.UnitCost.Amount) / g.Sum(l => l.QuantityBase), 4, MidpointRounding.AwayFromZero));
             var recalculatedProducts = resultSnapshot.Products
                 .Select(product => byProduct.TryGetValue(product.Id, out var cost)
                     ? product with { PurchasePrice = new Money(cost, "TJS") }

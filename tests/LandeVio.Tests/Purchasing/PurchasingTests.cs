@@ -68,6 +68,25 @@ public sealed class PurchasingTests
         Assert.Null(response.TotalEstimatedSellingValue);
     }
 
+    [Fact]
+    public void RecordGoodsReceipt_with_landed_cost_merges_lines_of_one_batch_and_keeps_the_held_cost()
+    {
+        var milk = T.Product();
+        var expires = new DateOnly(2025, 12, 31);
+        var lot = T.Lot(milk, 10m, expires, cost: 5m, batch: "B1");
+        var request = new MobileGoodsReceiptRequest(T.Store, Supplier.Id, "19", T.Today,
+            [new(milk.Id, "B1", expires, 10m, 6m, 9m), new(milk.Id, "B1", expires, 20m, 7.5m, 9.5m), new(milk.Id, "B2", null, 10m, 14m, 18m)],
+            ApplyLandedCost: true, TotalFreight: 35m);
+
+        var response = MobileSnapshotOperations.RecordGoodsReceipt(T.Snapshot([milk], [lot], [Supplier]), request, T.Now);
+
+        // Landed 6.60, 8.25 and 15.40: held 10 at 5.00 plus 30 landed gives 40 at 7.025.
+        Assert.Equal([("B1", 40m, 7.025m), ("B2", 10m, 15.4m)], response.Snapshot.Lots.Select(l => (l.BatchNumber, l.QuantityBase, l.UnitCost.Amount)));
+        Assert.Equal(lot.Id, response.Snapshot.Lots[0].Id);
+        Assert.Equal(9.625m, response.Snapshot.Products[0].PurchasePrice.Amount);
+        Assert.Equal([9m, 9.5m, 18m], response.Snapshot.PurchaseInvoices[0].Lines.Select(l => l.SalePrice.Amount));
+    }
+
     [Theory]
     [InlineData("number")]
     [InlineData("lines")]
