@@ -25,11 +25,9 @@ public static class SyncPushAuthorizer
     public static IReadOnlyCollection<Guid> ResolveTargetStores(SyncOutboxEvent evt)
     {
         var ids = new HashSet<Guid>();
-        // Guid.Empty means the envelope carries no store, so it adds nothing to the set.
-        if (evt.StoreId != Guid.Empty)
-        {
-            ids.Add(evt.StoreId);
-        }
+        // The envelope store always counts; Guid.Empty (no store) stays in the set, so the event is
+        // rejected.
+        ids.Add(evt.StoreId);
 
         if (string.IsNullOrWhiteSpace(evt.PayloadJson))
         {

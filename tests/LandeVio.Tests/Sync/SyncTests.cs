@@ -16,7 +16,7 @@ public sealed class SyncTests
         => new(Guid.NewGuid(), store, Guid.NewGuid(), SyncEventType.ProductUpsert, "Product", Guid.NewGuid(), payload, "key-" + payload.Length, SyncEventStatus.Pending, T.Now);
 
     [Fact]
-    public void SyncPushAuthorizer_rejects_events_that_touch_a_store_of_another_business()
+    public void SyncPushAuthorizer_rejects_events_that_touch_a_store_of_another_business_or_no_store()
     {
         var events = new[]
         {
@@ -28,8 +28,7 @@ public sealed class SyncTests
 
         var rejected = SyncPushAuthorizer.FindUnauthorizedEvents(events, new SyncPushAuthorization(Business, Own, UserRole.Owner), BusinessOf);
 
-        var rejection = Assert.Single(rejected);
-        Assert.Equal((events[1].Id, Foreign), (rejection.EventId, rejection.StoreId));
+        Assert.Equal([(events[1].Id, Foreign), (events[2].Id, Guid.Empty)], rejected.Select(r => (r.EventId, r.StoreId)));
         Assert.Equal(3, SyncPushAuthorizer.DistinctTargetStores(events).Count);
     }
 
