@@ -157,14 +157,14 @@ public static class ErpAnalyticsBuilder
         // Totals are summed from the per-store figures already rounded to two places.
         var totalRevenue = perStore.Sum(s => s.Revenue);
         var totalReceipts = perStore.Sum(s => s.Receipts);
-        // Stores with unknown traffic add 0 here, so the overall conversion counts their receipts
-        // but not any of their visitors.
+        // Stores with unknown traffic add 0 here; the overall conversion counts only stores with
+        // traffic data, receipts and visitors alike.
         var totalVisitors = perStore.Sum(s => s.Visitors ?? 0);
         var totals = new ErpAnalyticsTotalsDto(
             decimal.Round(totalRevenue, 2), totalReceipts,
             totalReceipts > 0 ? decimal.Round(totalRevenue / totalReceipts, 2) : 0m,
             totalVisitors,
-            ConversionPct(totalReceipts, totalVisitors));
+            ConversionPct(perStore.Where(s => s.Visitors is not null).Sum(s => s.Receipts), totalVisitors));
 
         // Measured from the oldest sale, so a new tenant's summary carries a collection notice
         // while data is still being gathered.

@@ -50,6 +50,22 @@ public sealed class ErpTests
         Assert.Equal(4, summary.Collection.DayN);
     }
 
+    [Fact]
+    public void ErpAnalyticsBuilder_chain_conversion_counts_only_stores_with_traffic_data()
+    {
+        Guid counted = Guid.NewGuid(), noCamera = Guid.NewGuid();
+        var at = DateTimeOffset.Parse("2025-06-15T04:00Z");
+
+        var summary = ErpAnalyticsBuilder.Build(3, T.Now, T.Now.AddDays(-3),
+            [new(counted, "Центр", "store"), new(noCamera, "Рынок", "store")],
+            [new(counted, Guid.NewGuid(), at, 10m), new(noCamera, Guid.NewGuid(), at, 10m), new(noCamera, Guid.NewGuid(), at, 10m)],
+            [],
+            [new(counted, at, 10)],
+            new Dictionary<Guid, string>());
+
+        Assert.Equal((3, 10, (decimal?)10.0m), (summary.Totals.Receipts, summary.Totals.Visitors, summary.Totals.ConversionPct));
+    }
+
     [Theory]
     [InlineData(null, 7, "2025-06-08T19:00Z")]
     [InlineData(0, 1, "2025-06-14T19:00Z")]
