@@ -46,6 +46,13 @@ public static class MobileStockMoveOperations
         var product = snapshot.Products.FirstOrDefault(p => p.Id == productId)
             ?? throw new LandeVioDomainException("Товар не найден.");
 
+        // A repeat of a recorded move id gives the recorded row and changes nothing.
+        var transferId = DeterministicMoveId(moveId);
+        if (snapshot.StockTransfers?.FirstOrDefault(t => t.Id == transferId) is { } recorded)
+        {
+            return new Outcome(snapshot, recorded);
+        }
+
         // Витрина — часть общего остатка (витрина ≤ остаток всего). Перемещение ограничивается
         // доступным количеством в исходном месте; если ничего не доступно — ошибка.
         var onHand = snapshot.Lots
@@ -66,7 +73,7 @@ public static class MobileStockMoveOperations
         // returned Transfer shows the applied amount.
         var applied = Math.Min(quantity, available);
         var transfer = new StockTransfer(
-            DeterministicMoveId(moveId),
+            transferId,
             storeId,
             productId,
             product.NameRu,
@@ -78,8 +85,6 @@ public static class MobileStockMoveOperations
             userId,
             nowUtc);
 
-        // Transfers are appended even when the same moveId was already recorded; the repeated id
-        // is the only link between them.
         var transfers = new List<StockTransfer>(snapshot.StockTransfers ?? [])
         {
             transfer

@@ -161,18 +161,19 @@ public sealed class MobileOperationsTests
     }
 
     [Fact]
-    public void MobileStockMoveOperations_moves_only_what_stands_at_the_source()
+    public void MobileStockMoveOperations_moves_only_what_stands_at_the_source_and_records_a_repeat_once()
     {
         var milk = T.Product();
         var moveId = Guid.NewGuid();
         var snapshot = T.Snapshot([milk], [T.Lot(milk, 6m), T.Lot(milk, 4m)]);
 
         var toFloor = MobileStockMoveOperations.Apply(snapshot, T.Store, milk.Id, 4m, StockLocation.Warehouse, StockLocation.Floor, T.Now, moveId: moveId);
-        var back = MobileStockMoveOperations.Apply(toFloor.Snapshot, T.Store, milk.Id, 10m, StockLocation.Floor, StockLocation.Warehouse, T.Now);
+        var repeat = MobileStockMoveOperations.Apply(toFloor.Snapshot, T.Store, milk.Id, 4m, StockLocation.Warehouse, StockLocation.Floor, T.Now, moveId: moveId);
+        var back = MobileStockMoveOperations.Apply(repeat.Snapshot, T.Store, milk.Id, 10m, StockLocation.Floor, StockLocation.Warehouse, T.Now);
 
         Assert.Equal((4m, TransferStatus.Confirmed), (toFloor.Transfer.QuantityBase, toFloor.Transfer.Status));
         Assert.NotEqual(moveId, toFloor.Transfer.Id);
-        Assert.Equal(toFloor.Transfer.Id, MobileStockMoveOperations.Apply(snapshot, T.Store, milk.Id, 1m, StockLocation.Warehouse, StockLocation.Floor, T.Now, moveId: moveId).Transfer.Id);
+        Assert.Equal(toFloor.Transfer, repeat.Transfer);
         Assert.Equal(4m, back.Transfer.QuantityBase);
         Assert.Equal(2, back.Snapshot.StockTransfers!.Count);
         Assert.Throws<LandeVioDomainException>(() => MobileStockMoveOperations.Apply(back.Snapshot, T.Store, milk.Id, 1m, StockLocation.Floor, StockLocation.Warehouse, T.Now));
