@@ -308,7 +308,9 @@ public sealed partial class InventoryImportService
             "d.M.yy",
             // Месяц и год («01.2030», «05/2029») — срок годности до последнего дня месяца.
             "MM.yyyy",
-            "M.yyyy"
+            "M.yyyy",
+            "MM/yyyy",
+            "M/yyyy"
         };
 
         if (DateOnly.TryParseExact(value, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result))

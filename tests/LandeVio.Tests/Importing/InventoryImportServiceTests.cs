@@ -159,6 +159,7 @@ public sealed class InventoryImportServiceTests
     [InlineData("2030-05-31", "2030-05-31")]
     [InlineData("31.12.2025", "2025-12-31")]
     [InlineData("02.2028", "2028-02-29")]
+    [InlineData("05/2029", "2029-05-31")]
     [InlineData("45658", "2025-01-01")]
     [InlineData("12.5", null)]
     [InlineData("1999-01-01", null)]
