@@ -40,12 +40,14 @@ public sealed record VisitorHourlySample(
                 return false;
             }
 
-            // An offset in the text is honoured; a time with no offset is read in the machine's
-            // local zone before conversion to UTC.
+            // An offset in the text is honoured; a time with no offset is read as UTC, as the name
+            // says.
             if (!TryReadProperty(root, "HourUtc", out var hourElement) ||
                 hourElement.ValueKind != JsonValueKind.String ||
                 !DateTimeOffset.TryParse(
                     hourElement.GetString(),
+                    System.Globalization.CultureInfo.CurrentCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal,
                     out var hourUtc))
             {
                 return false;

@@ -124,3 +124,27 @@ public sealed class SyncTests
         Assert.Equal((clampedLimit, clampedOffset), (ListPaging.ClampLimit(limit), ListPaging.ClampOffset(offset)));
     }
 }
+
+// Changes the process's local zone, so it runs alone, after the parallel tests.
+[CollectionDefinition(nameof(LocalZoneTests), DisableParallelization = true)]
+[Collection(nameof(LocalZoneTests))]
+public sealed class LocalZoneTests
+{
+    [Fact]
+    public void VisitorHourlySample_reads_an_hour_without_offset_as_utc_in_any_local_zone()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Dushanbe");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.True(VisitorHourlySample.TryParse($$"""{"storeId":"{{Guid.NewGuid()}}","hourUtc":"2025-06-15T10:00:00","visitorsIn":1}""", out var sample));
+            Assert.Equal(DateTimeOffset.Parse("2025-06-15T10:00Z"), sample!.HourUtc);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+}
