@@ -244,7 +244,7 @@ public sealed class OwnerJobTests
         await app.OpenTabAsync("more");
         app.Button("Приёмка товара").SendClicked();
         await app.UntilPage<GoodsReceiptPage>();
-        app.Platform.Answers.Enqueue("ООО «Шир»");
+        app.Platform.Answers.Enqueue("2. ООО «Шир»");
         app.Button("Выбрать поставщика").SendClicked();
         await OwnerHarness.Until(() => app.Texts.Contains("[ООО «Шир»]"));
         app.Button("+ Добавить строку").SendClicked();

@@ -105,11 +105,11 @@ public sealed class GoodsReceiptPage : ContentPage
     {
         var suppliers = snapshots.Suppliers.OrderBy(x => x.Name).ToList();
         if (suppliers.Count == 0) { SetStatus("Сначала создайте поставщика: Склад → Поставщики."); return; }
-        var choice = await DisplayActionSheet("Поставщик", "Отмена", null, suppliers.Select(x => x.Name).ToArray());
+        var names = suppliers.Select((x, i) => $"{i + 1}. {x.Name}").ToArray();
+        var choice = await DisplayActionSheet("Поставщик", "Отмена", null, names);
         if (string.IsNullOrWhiteSpace(choice) || choice == "Отмена") return;
-        // Matches by name, so if two suppliers share a name, the first one after sorting is
-        // picked.
-        supplier = suppliers.FirstOrDefault(x => x.Name == choice);
+        // Entries are numbered, so of two suppliers that share a name the tapped one is picked.
+        supplier = suppliers.ElementAtOrDefault(Array.IndexOf(names, choice));
         supplierButton.Text = supplier?.Name ?? "Выбрать поставщика";
         // A different supplier makes a different receipt, so the idempotency id is dropped and the
         // next submit creates a new one.
