@@ -262,8 +262,9 @@ namespace LandeVio.Launcher.WinUI
                     }
                 }
             };
-            // The dialog result is ignored, so both buttons only close the dialog here.
-            _ = await dialog.ShowAsync();
+            // "Проверить обновление" runs the check the settings' update button runs.
+            if (await dialog.ShowAsync() == ContentDialogResult.None)
+                await AutoCheckForUpdatesAsync(verbose: true);
         }
 
         private static async Task<string> Sha256Async(string path)
