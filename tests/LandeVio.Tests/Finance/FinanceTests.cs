@@ -56,7 +56,7 @@ public sealed class FinanceTests
     [InlineData(1000, 200)]
     public void DebtLimitPolicy_allows_debt_up_to_the_limit(int? limit, decimal added)
     {
-        DebtLimitPolicy.EnsureWithinLimit("Али", limit, 800m, added);
+        Assert.Null(Record.Exception(() => DebtLimitPolicy.EnsureWithinLimit("Али", limit, 800m, added)));
     }
 
     [Fact]
