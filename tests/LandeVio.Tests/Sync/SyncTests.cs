@@ -16,7 +16,7 @@ public sealed class SyncTests
         => new(Guid.NewGuid(), store, Guid.NewGuid(), SyncEventType.ProductUpsert, "Product", Guid.NewGuid(), payload, "key-" + payload.Length, SyncEventStatus.Pending, T.Now);
 
     [Fact]
-    public void SyncPushAuthorizer_rejects_events_that_touch_a_store_of_another_business()
+    public void SyncPushAuthorizer_rejects_events_that_touch_a_store_of_another_business_or_no_store()
     {
         var events = new[]
         {
@@ -28,8 +28,7 @@ public sealed class SyncTests
 
         var rejected = SyncPushAuthorizer.FindUnauthorizedEvents(events, new SyncPushAuthorization(Business, Own, UserRole.Owner), BusinessOf);
 
-        var rejection = Assert.Single(rejected);
-        Assert.Equal((events[1].Id, Foreign), (rejection.EventId, rejection.StoreId));
+        Assert.Equal([(events[1].Id, Foreign), (events[2].Id, Guid.Empty)], rejected.Select(r => (r.EventId, r.StoreId)));
         Assert.Equal(3, SyncPushAuthorizer.DistinctTargetStores(events).Count);
     }
 
@@ -123,5 +122,29 @@ public sealed class SyncTests
     public void ListPaging_clamps_limits_and_offsets(int? limit, int? offset, int clampedLimit, int clampedOffset)
     {
         Assert.Equal((clampedLimit, clampedOffset), (ListPaging.ClampLimit(limit), ListPaging.ClampOffset(offset)));
+    }
+}
+
+// Changes the process's local zone, so it runs alone, after the parallel tests.
+[CollectionDefinition(nameof(LocalZoneTests), DisableParallelization = true)]
+[Collection(nameof(LocalZoneTests))]
+public sealed class LocalZoneTests
+{
+    [Fact]
+    public void VisitorHourlySample_reads_an_hour_without_offset_as_utc_in_any_local_zone()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Dushanbe");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.True(VisitorHourlySample.TryParse($$"""{"storeId":"{{Guid.NewGuid()}}","hourUtc":"2025-06-15T10:00:00","visitorsIn":1}""", out var sample));
+            Assert.Equal(DateTimeOffset.Parse("2025-06-15T10:00Z"), sample!.HourUtc);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }
