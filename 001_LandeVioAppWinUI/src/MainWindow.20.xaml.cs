@@ -464,7 +464,7 @@ public sealed partial class MainWindow : Window
             // factor, and a zero sale price (left blank) keeps its price; a new unit starts at
             // factor 1 and, with no price given, at the product's primary price.
             var unit = existing.Units.FirstOrDefault(x => string.Equals(x.DisplayNameRu, measurementName, StringComparison.OrdinalIgnoreCase));
-            return AddOrUpdateProductMeasurement(existing, measurementName, salePrice.Amount > 0 ? salePrice : unit?.Price ?? Money.Somoni(PrimarySellPrice(existing)), unit?.FactorToBase ?? decimal.One);
+            return AddOrUpdateProductMeasurement(existing, measurementName, salePrice.Amount > 0 ? salePrice : unit?.Price ?? Money.Somoni(PrimarySellPrice(existing)));
         }
         var productId = Guid.NewGuid();
         var created = new Product(
@@ -482,26 +482,28 @@ public sealed partial class MainWindow : Window
         return created;
     }
 
-    private Product AddOrUpdateProductMeasurement(Product product, string measurementName, Money salePrice, decimal factorToBase = 1m)
+    private Product AddOrUpdateProductMeasurement(Product product, string measurementName, Money salePrice, decimal? factorToBase = null)
     {
         if (string.IsNullOrWhiteSpace(measurementName))
         {
             throw new InvalidOperationException("Введите название единицы.");
         }
-        // A zero or negative factor is stored as 1.
-        factorToBase = factorToBase <= decimal.Zero ? decimal.One : factorToBase;
         var units = NormalizeProductMeasurementSlots(product).Units.ToList();
         // Units are matched by display name, ignoring case. A match is updated in place and keeps
         // its Id.
         var index = units.FindIndex(x => string.Equals(x.DisplayNameRu, measurementName, StringComparison.OrdinalIgnoreCase));
-        var slot = ChooseMeasurementSlot(units, index, measurementName, factorToBase);
+        // With no factor given, a matched unit keeps its own and a new one starts at 1. A zero or
+        // negative factor is stored as 1.
+        var factor = factorToBase ?? (index >= 0 ? units[index].FactorToBase : decimal.One);
+        factor = factor <= decimal.Zero ? decimal.One : factor;
+        var slot = ChooseMeasurementSlot(units, index, measurementName, factor);
         if (index >= 0)
         {
-            units[index] = units[index] with { Unit = slot, DisplayNameRu = measurementName.Trim(), FactorToBase = factorToBase, IsSellable = true, Price = salePrice };
+            units[index] = units[index] with { Unit = slot, DisplayNameRu = measurementName.Trim(), FactorToBase = factor, IsSellable = true, Price = salePrice };
         }
         else
         {
-            units.Add(new ProductUnit(Guid.NewGuid(), product.Id, slot, measurementName.Trim(), factorToBase, true, salePrice));
+            units.Add(new ProductUnit(Guid.NewGuid(), product.Id, slot, measurementName.Trim(), factor, true, salePrice));
         }
         var updated = product with
         {

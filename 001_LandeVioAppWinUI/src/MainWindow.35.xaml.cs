@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
         {
             // Any selection other than index 1 is booked as income.
             var entryKind = kind.SelectedIndex == 1 ? FinanceEntryKind.Expense : FinanceEntryKind.Income;
-            if (!decimal.TryParse(NormalizeDecimalInput(amount.Text), NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out var entryAmount) || entryAmount <= 0)
+            if (!TryParseTypedAmount(amount.Text, out var entryAmount) || entryAmount <= 0)
                 throw new InvalidOperationException("Укажите положительную сумму.");
             var entry = new FinanceEntry(
                 Guid.NewGuid(),

@@ -299,7 +299,7 @@ public sealed partial class MainWindow
             var now = DateTimeOffset.UtcNow;
             // A quantity that is not a positive number ("1 500" and "2,5" are read) lands in the
             // catch below.
-            if (!decimal.TryParse(NormalizeDecimalInput(qtyBox.Text), NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out var quantity) || quantity <= 0)
+            if (!TryParseTypedAmount(qtyBox.Text, out var quantity) || quantity <= 0)
                 throw new InvalidOperationException("Укажите положительное количество.");
             // A new transfer starts as Draft, and its creation and update times are the same
             // instant.

@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
             // the dialog, not the one linked before, then to "Штука". An existing unit keeps its
             // factor; a new one starts at 1.
             var displayName = DefaultIfEmpty(unitBox.Text, selectedProduct.Units.FirstOrDefault(unit => unit.IsSellable)?.DisplayNameRu ?? "Штука");
-            selectedProduct = AddOrUpdateProductMeasurement(selectedProduct, displayName, Money.Somoni(decimal.Round(sellPrice, 2)), selectedProduct.Units.FirstOrDefault(unit => string.Equals(unit.DisplayNameRu, displayName, StringComparison.OrdinalIgnoreCase))?.FactorToBase ?? 1m);
+            selectedProduct = AddOrUpdateProductMeasurement(selectedProduct, displayName, Money.Somoni(decimal.Round(sellPrice, 2)));
         }
 
         // The dialog was awaited, so the record is looked up again by Id rather than trusting the
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
             }
 
             var displayName = DefaultIfEmpty(displayNameBox.Text, currentProduct.NameRu);
-            currentProduct = AddOrUpdateProductMeasurement(currentProduct, displayName, Money.Somoni(decimal.Round(price, 2)), currentProduct.Units.FirstOrDefault(unit => string.Equals(unit.DisplayNameRu, displayName, StringComparison.OrdinalIgnoreCase))?.FactorToBase ?? 1m);
+            currentProduct = AddOrUpdateProductMeasurement(currentProduct, displayName, Money.Somoni(decimal.Round(price, 2)));
             Reload();
             ShowAction("Цена единицы товара обновлена.");
         };
@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
             // own name instead.
             var unitName = DefaultIfEmpty(displayNameBox.Text, "Упаковка");
             // Save and add keep an existing unit's conversion factor; a new unit starts at 1.
-            currentProduct = AddOrUpdateProductMeasurement(currentProduct, unitName, Money.Somoni(decimal.Round(price, 2)), currentProduct.Units.FirstOrDefault(unit => string.Equals(unit.DisplayNameRu, unitName, StringComparison.OrdinalIgnoreCase))?.FactorToBase ?? 1m);
+            currentProduct = AddOrUpdateProductMeasurement(currentProduct, unitName, Money.Somoni(decimal.Round(price, 2)));
             Reload();
             // The form is cleared after adding, ready for the next unit.
             displayNameBox.Text = "";

@@ -71,7 +71,7 @@ public sealed partial class MainWindow
             {
                 if (payable.SelectedItem is not SupplierPayableRow selectedPayable) { validation.Text = "Выберите долг для зачета или отключите зачет."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
                 // The amount is parsed with ru-RU number rules after NormalizeDecimalInput.
-                if (!decimal.TryParse(NormalizeDecimalInput(creditAmount.Text), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out var amount) || amount <= 0) { validation.Text = "Укажите положительную сумму зачета."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
+                if (!TryParseTypedAmount(creditAmount.Text, out var amount) || amount <= 0) { validation.Text = "Укажите положительную сумму зачета."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
                 if (amount > selectedPayable.Payable.RemainingAmount.Amount) { validation.Text = $"Сумма зачета не может быть больше оставшегося долга {selectedPayable.Payable.RemainingAmount}."; validation.Visibility = Visibility.Visible; args.Cancel = true; return; }
             }
         };
@@ -93,7 +93,7 @@ public sealed partial class MainWindow
             // The credit is read as the dialog checked it ("1 500" is 1500), rounded to 2 decimals
             // and capped at the remaining debt, e.g. 150.456 against 120 owed gives 120. If it
             // rounds to 0 (such as 0.004), no payment is recorded.
-            decimal.TryParse(NormalizeDecimalInput(creditAmount.Text), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), out var credit);
+            TryParseTypedAmount(creditAmount.Text, out var credit);
             var amount = Math.Min(decimal.Round(credit, 2), selectedPayable.Payable.RemainingAmount.Amount);
             if (amount > 0)
             {

@@ -48,6 +48,10 @@ public sealed partial class MainWindow
     private static string NormalizeDecimalInput(string? value)
         => (value ?? string.Empty).Replace(" ", string.Empty).Replace("\u00A0", string.Empty).Replace('.', ',').Trim();
 
+    /// <summary>A typed amount read with ru-RU number rules after NormalizeDecimalInput: "1 500" is 1500, "10,5" is 10.5.</summary>
+    private static bool TryParseTypedAmount(string? value, out decimal result)
+        => decimal.TryParse(NormalizeDecimalInput(value), NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out result);
+
     /// <summary>A new row of the "Внести остатки" list, in pieces until edited.</summary>
     private static ImportReviewRow BuildInventoryRow(string name) => new()
     {
