@@ -1,6 +1,10 @@
-// Stand-in for the LandeVio cloud API: the endpoints the owner app calls, each answered from the
+// Stand-in for the LandeVio cloud API: the endpoints the owner app and the POS window call, each answered from the
 // in-memory CloudState and the request, with the Application library's own rules doing the work.
+using System.Security.Cryptography;
+using System.Text.Json;
 using LandeVio.Application;
+using LandeVio.Application.AiOnboarding;
+using LandeVio.Application.Billing;
 using LandeVio.Application.Catalog;
 using LandeVio.Application.Chat;
 using LandeVio.Application.Erp;
@@ -9,15 +13,26 @@ using LandeVio.Application.Mobile;
 using LandeVio.Application.Recommendations;
 using LandeVio.Application.Security;
 using LandeVio.Application.Sessions;
+using LandeVio.Application.Suppliers;
+using LandeVio.Application.Sync;
 using LandeVio.Domain;
+using LandeVio.Domain.Billing;
 using LandeVio.Domain.Inventory;
 using LandeVio.Domain.Network;
+using LandeVio.Domain.Sales;
 using LandeVio.Domain.Security;
+using LandeVio.Domain.Sync;
 
 namespace LandeVio.CloudApi.Stub;
 
 public static class CloudApi
 {
+    /// <summary>The till's outbox payloads are its own PascalCase JSON.</summary>
+    private static readonly JsonSerializerOptions PayloadJson = new(JsonSerializerDefaults.Web);
+
+    private sealed record SalePayload(Guid StoreId, SaleTransaction Sale, List<InventoryMovement> Movements);
+    private sealed record AiPairingRequest(Guid StoreId);
+
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -27,13 +42,16 @@ public static class CloudApi
         var app = builder.Build();
 
         // One request at a time changes or reads the state; a domain rule's refusal is a 400 with its text.
+        string TokenOf(HttpContext http)
+        {
+            var header = http.Request.Headers.Authorization.ToString();
+            return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
+        }
         IResult Run(HttpContext http, Func<UserAccount, IResult> handler)
         {
             lock (state)
             {
-                var header = http.Request.Headers.Authorization.ToString();
-                var token = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
-                if (!state.Tokens.TryGetValue(token, out var userId)) return Results.Unauthorized();
+                if (!state.Tokens.TryGetValue(TokenOf(http), out var userId)) return Results.Unauthorized();
                 try { return handler(state.Users.First(u => u.Id == userId)); }
                 catch (LandeVioDomainException ex) { return Results.Text(ex.Message, statusCode: 400); }
             }
@@ -184,28 +202,60 @@ public static class CloudApi
             return Results.Ok(new PricePushResult(results.Sum(r => r.AppliedCount), results));
         }));
 
+        // A store's reorder suggestions from its sales of the last days (seeded and pushed, one point a day).
+        IReadOnlyList<ReorderSuggestion> Reorder(Guid storeId, int days)
+        {
+            var asOf = DateOnly.FromDateTime(DateTime.UtcNow);
+            var from = asOf.AddDays(-Math.Clamp(days, 7, 365));
+            var snapshot = state.Snapshots[storeId];
+            var sales = state.Sales.Where(x => x.StoreId == storeId && x.Day >= from)
+                .GroupBy(x => x.ProductId)
+                .ToDictionary(g => g.Key, g => (IReadOnlyList<DailySalesPoint>)g.GroupBy(x => x.Day)
+                    .Select(d => new DailySalesPoint(d.Key, d.Sum(x => x.Units))).OrderBy(p => p.Date).ToList());
+            return ReorderEngine.Build(snapshot.Products, snapshot.Suppliers, snapshot.SupplierItems, snapshot.Lots, sales, ReorderPolicy.Default, asOf);
+        }
+
         app.MapGet("/api/erp/replenishment", (HttpContext http, Guid warehouseId, int? days) => Run(http, user =>
         {
             var business = state.BusinessOf(user);
             if (state.Stores.FirstOrDefault(s => s.Id == warehouseId && s.BusinessId == business.Id && s.Kind == StoreNodeKind.Warehouse) is null)
                 return Results.Text("Склад не найден.", statusCode: 404);
-            var asOf = DateOnly.FromDateTime(DateTime.UtcNow);
-            var from = asOf.AddDays(-Math.Clamp(days ?? 90, 7, 365));
-            var inputs = new List<StoreReplenishmentInput>();
-            foreach (var store in state.Stores.Where(s => s.BusinessId == business.Id && s.Kind == StoreNodeKind.Store && s.IsEnabled))
-            {
-                var snapshot = state.Snapshots[store.Id];
-                var sales = state.Sales.Where(x => x.StoreId == store.Id && x.Day >= from)
-                    .GroupBy(x => x.ProductId)
-                    .ToDictionary(g => g.Key, g => (IReadOnlyList<DailySalesPoint>)g.Select(x => new DailySalesPoint(x.Day, x.Units)).OrderBy(p => p.Date).ToList());
-                inputs.Add(new StoreReplenishmentInput(store.Id, store.Name, ReorderEngine.Build(snapshot.Products, snapshot.Suppliers,
-                    snapshot.SupplierItems, snapshot.Lots, sales, ReorderPolicy.Default, asOf)));
-            }
+            var inputs = state.Stores.Where(s => s.BusinessId == business.Id && s.Kind == StoreNodeKind.Store && s.IsEnabled)
+                .Select(store => new StoreReplenishmentInput(store.Id, store.Name, Reorder(store.Id, days ?? 90))).ToList();
             var warehouseStock = state.Snapshots[warehouseId].Lots.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.QuantityBase));
             return Results.Ok(ReplenishmentPlanner.Plan(warehouseId, inputs, warehouseStock));
         }));
 
-        app.MapPost("/api/erp/replenishment/apply", (HttpContext http, ApplyReplenishmentRequest request) => Run(http, user =>
+        // Takes the lines from a store's lots, first to expire first (FefoDepletionPlanner), and answers each
+        // line's goods as the lots they came from; null, with nothing taken, when the store lacks stock.
+        List<InventoryLot>[]? TakeStock(Guid storeId, IReadOnlyList<(Guid ProductId, decimal Quantity)> lines)
+        {
+            var snapshot = state.Snapshots[storeId];
+            var lineIds = lines.Select(_ => Guid.NewGuid()).ToList();
+            var plan = FefoDepletionPlanner.Plan(
+                lines.Select((t, i) => new FefoSaleLine(lineIds[i], t.ProductId, t.Quantity, false)),
+                snapshot.Lots.Select(l => new FefoLotView(l.Id, l.ProductId, l.ExpirationDate, l.ReceivedAtUtc, l.QuantityBase)));
+            if (plan.Shortfalls.Count > 0) return null;
+            var lots = snapshot.Lots.ToList();
+            var taken = lines.Select(_ => new List<InventoryLot>()).ToArray();
+            foreach (var change in plan.Changes)
+            {
+                var index = lots.FindIndex(l => l.Id == change.LotId);
+                taken[lineIds.IndexOf(change.LineId)].Add(lots[index] with { QuantityBase = Math.Abs(change.Delta) });
+                lots[index] = lots[index] with { QuantityBase = lots[index].QuantityBase - Math.Abs(change.Delta) };
+            }
+            state.Snapshots[storeId] = snapshot with { Lots = lots.Where(l => l.QuantityBase > 0).ToList() };
+            return taken;
+        }
+
+        // Goods arrive at a store as new lots of their batch, expiry and cost.
+        void Arrive(Guid storeId, IEnumerable<InventoryLot> lots, DateTimeOffset now) =>
+            state.Snapshots[storeId] = state.Snapshots[storeId] with
+            {
+                Lots = state.Snapshots[storeId].Lots.Concat(lots.Select(l => l with { Id = Guid.NewGuid(), StoreId = storeId, ReceivedAtUtc = now })).ToList()
+            };
+
+        IResult ApplyReplenishment(UserAccount user, ApplyReplenishmentRequest request)
         {
             var business = state.BusinessOf(user);
             if (state.Stores.FirstOrDefault(s => s.Id == request.WarehouseId && s.BusinessId == business.Id && s.Kind == StoreNodeKind.Warehouse) is null)
@@ -214,31 +264,14 @@ public static class CloudApi
             if (lines.Count == 0) return Results.Text("Нет позиций для перемещения.", statusCode: 400);
             if (lines.Any(t => state.Stores.FirstOrDefault(s => s.Id == t.ToStoreId && s.BusinessId == business.Id && s.Kind == StoreNodeKind.Store) is null))
                 return Results.Text("Магазин не найден.", statusCode: 400);
-            var warehouse = state.Snapshots[request.WarehouseId];
             // Earliest expiry leaves the warehouse first.
-            var lineIds = lines.Select(_ => Guid.NewGuid()).ToList();
-            var plan = FefoDepletionPlanner.Plan(
-                lines.Select((t, i) => new FefoSaleLine(lineIds[i], t.ProductId, t.QuantityBase, false)),
-                warehouse.Lots.Select(l => new FefoLotView(l.Id, l.ProductId, l.ExpirationDate, l.ReceivedAtUtc, l.QuantityBase)));
-            if (plan.Shortfalls.Count > 0) return Results.Text("Недостаточно товара на складе.", statusCode: 400);
+            if (TakeStock(request.WarehouseId, lines.Select(t => (t.ProductId, t.QuantityBase)).ToList()) is not { } taken)
+                return Results.Text("Недостаточно товара на складе.", statusCode: 400);
             var now = DateTimeOffset.UtcNow;
-            var movedLots = new List<(int Line, InventoryLot Lot, decimal Qty)>();
-            var warehouseLots = warehouse.Lots.ToList();
-            foreach (var change in plan.Changes)
-            {
-                var index = warehouseLots.FindIndex(l => l.Id == change.LotId);
-                var lot = warehouseLots[index];
-                warehouseLots[index] = lot with { QuantityBase = lot.QuantityBase - Math.Abs(change.Delta) };
-                movedLots.Add((lineIds.IndexOf(change.LineId), lot, Math.Abs(change.Delta)));
-            }
-            state.Snapshots[request.WarehouseId] = warehouse with { Lots = warehouseLots.Where(l => l.QuantityBase > 0).ToList() };
             var transferIds = new List<Guid>();
             foreach (var group in lines.Select((t, i) => (t, i)).GroupBy(x => x.t.ToStoreId))
             {
-                var store = state.Snapshots[group.Key];
-                var arrived = movedLots.Where(m => group.Any(x => x.i == m.Line))
-                    .Select(m => m.Lot with { Id = Guid.NewGuid(), StoreId = group.Key, QuantityBase = m.Qty, ReceivedAtUtc = now });
-                state.Snapshots[group.Key] = store with { Lots = store.Lots.Concat(arrived).ToList() };
+                Arrive(group.Key, group.SelectMany(x => taken[x.i]), now);
                 var transfer = new TransferRequest(Guid.NewGuid(), business.Id, request.WarehouseId, group.Key, TransferStatus.Completed, now, user.Id,
                     now, user.Id, group.Select(x => new TransferLine(x.t.ProductId, x.t.QuantityBase, null)).ToList());
                 state.Transfers.Add(transfer);
@@ -246,7 +279,384 @@ public static class CloudApi
             }
             return Results.Ok(new ApplyReplenishmentResult(transferIds.Count, lines.Count, transferIds,
                 $"Создано перемещений: {transferIds.Count}, позиций: {lines.Count}."));
+        }
+
+        app.MapPost("/api/erp/replenishment/apply", (HttpContext http, ApplyReplenishmentRequest request) => Run(http, user => ApplyReplenishment(user, request)));
+
+        // The POS window's calls. The token remembers the store it signed in to, for the calls that name none.
+        StoreDto LoginStore(HttpContext http, UserAccount user) =>
+            state.Stores.FirstOrDefault(s => s.Id == state.TokenStores.GetValueOrDefault(TokenOf(http))) ?? state.StoreOf(user);
+        StoreDto? OwnStore(UserAccount user, Guid storeId) =>
+            state.Stores.FirstOrDefault(s => s.Id == storeId && s.BusinessId == state.BusinessOf(user).Id);
+        IResult NoStore() => Results.Text("Точка не найдена.", statusCode: 404);
+        string NameOf(Guid userId) => state.Users.FirstOrDefault(u => u.Id == userId)?.DisplayName ?? "Кассир";
+        UserManagementDto UserDto(UserAccount u) => new(u.Id, u.StoreId, u.UserName, u.DisplayName, u.Role, u.IsActive);
+        DateTimeOffset Since(int? days) => DateTimeOffset.UtcNow.AddDays(-Math.Clamp(days ?? 30, 1, 365));
+        List<CashierSessionDto> SessionsOf(Guid storeId, DateTimeOffset since) =>
+            state.Sessions.Where(s => s.StoreId == storeId && (s.ClosedAtUtc ?? DateTimeOffset.UtcNow) >= since).ToList();
+        List<SaleTransaction> SalesOf(Guid storeId, DateTimeOffset since) =>
+            state.PushedSales.Where(s => s.StoreId == storeId && s.CompletedAtUtc >= since).ToList();
+
+        app.MapPost("/api/auth/login", (LoginRequest request) =>
+        {
+            lock (state)
+            {
+                // The till signs in a user of its store's business.
+                var store = state.Stores.FirstOrDefault(s => s.Id == request.StoreId);
+                var user = state.Users.FirstOrDefault(u => state.StoreOf(u).BusinessId == store?.BusinessId
+                    && string.Equals(u.UserName, request.UserName?.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (store is null || user is null || !user.IsActive || !PasswordHasher.Verify(request.Password, user.PasswordHash))
+                    return Results.Text("Неверное имя пользователя или пароль.", statusCode: 401);
+                if (state.BusinessOf(user).IsSuspended) return Results.Text("Business is suspended.", statusCode: 403);
+                if (LoginRules.PosLoginRefusal(user.Role) is { } refusal) return Results.Text(refusal, statusCode: 403);
+                var token = Guid.NewGuid().ToString("N");
+                state.Tokens[token] = user.Id;
+                state.TokenStores[token] = store.Id;
+                return Results.Ok(new LoginResult(token, user with { PasswordHash = "" }, SnapshotFor(store.Id)));
+            }
+        });
+
+        // Billing answers unpaid: no period was ever paid, so the subscription stands expired and no licence is issued.
+        app.MapGet("/api/account/status", (HttpContext http) => Run(http, user =>
+        {
+            var business = state.BusinessOf(user);
+            return Results.Ok(new AccountStatusResult(business, LoginStore(http, user).Id, new SubscriptionDto(Guid.Empty, business.Id, Guid.Empty, "",
+                SubscriptionStatus.Expired, business.CreatedAtUtc, business.CreatedAtUtc), null!));
         }));
+
+        app.MapPost("/api/sessions/start", (HttpContext http, StartCashierSessionRequest request) => Run(http, user =>
+        {
+            if (OwnStore(user, request.StoreId) is not { } store) return NoStore();
+            if (LoginRules.PosLoginRefusal(user.Role) is { } refusal) return Results.Text(refusal, statusCode: 403);
+            var now = DateTimeOffset.UtcNow;
+            // The till keeps one session id while it runs: a repeated start is the same session, a start after its end opens it again.
+            var index = state.Sessions.FindIndex(s => s.Id == request.SessionId);
+            var session = index >= 0
+                ? state.Sessions[index] with { LastSeenAtUtc = now, ClosedAtUtc = null, Status = CashierSessionStatus.Active, CloseError = null }
+                : new CashierSessionDto(request.SessionId, store.BusinessId, store.Id, user.Id, user.DisplayName, request.DeviceId, request.DeviceName,
+                    now, now, null, CashierSessionStatus.Active, state.Snapshots[store.Id].Checkpoint.ServerTimeUtc.ToUnixTimeSeconds(), 0, null);
+            if (index >= 0) state.Sessions[index] = session;
+            else state.Sessions.Add(session);
+            return Results.Ok(new StartCashierSessionResult(session, SnapshotFor(store.Id)));
+        }));
+
+        app.MapPost("/api/sessions/end", (HttpContext http, EndCashierSessionRequest request) => Run(http, user =>
+        {
+            var index = state.Sessions.FindIndex(s => s.Id == request.SessionId && s.BusinessId == state.BusinessOf(user).Id);
+            if (index < 0) return Results.NotFound();
+            var now = DateTimeOffset.UtcNow;
+            state.Sessions[index] = state.Sessions[index] with
+            {
+                LastSeenAtUtc = now, ClosedAtUtc = now, PendingEventCount = request.PendingEventCount, CloseError = request.CloseError,
+                Status = request.CloseError is null ? CashierSessionStatus.Closed : CashierSessionStatus.FailedClose,
+            };
+            return Results.NoContent();
+        }));
+
+        // A till's sale moves the lots its movements name and joins the sales that analytics and replenishment read;
+        // its reference snapshot becomes the store's snapshot.
+        void ApplyEvent(SyncOutboxEvent evt, DateTimeOffset now)
+        {
+            switch (evt.AggregateType)
+            {
+                case nameof(SaleTransaction):
+                    var payload = JsonSerializer.Deserialize<SalePayload>(evt.PayloadJson, PayloadJson)!;
+                    var sale = payload.Sale with { StoreId = payload.StoreId, CompletedAtUtc = SyncClockSkewPolicy.ClampToServerNow(payload.Sale.CompletedAtUtc, now) };
+                    var lots = state.Snapshots[sale.StoreId].Lots.ToList();
+                    foreach (var movement in payload.Movements)
+                        if (lots.FindIndex(l => l.Id == movement.LotId) is var index and >= 0)
+                            lots[index] = lots[index] with { QuantityBase = lots[index].QuantityBase + movement.QuantityBase };
+                    state.Snapshots[sale.StoreId] = state.Snapshots[sale.StoreId] with { Lots = lots };
+                    state.PushedSales.Add(sale);
+                    state.Sales.AddRange(sale.Lines.Where(l => l.Kind == SaleLineKind.Sale && l.IsNetworkCompatible)
+                        .Select(l => (sale.StoreId, l.ProductId, DateOnly.FromDateTime(sale.CompletedAtUtc.UtcDateTime), (double)l.QuantityBase)));
+                    break;
+                case nameof(ReferenceDataSnapshot):
+                    state.Snapshots[evt.StoreId] = JsonSerializer.Deserialize<ReferenceDataSnapshot>(evt.PayloadJson, PayloadJson)!;
+                    break;
+                default:
+                    throw new LandeVioDomainException($"Неизвестное событие {evt.AggregateType}.");
+            }
+        }
+
+        app.MapPost("/api/sync/push", (HttpContext http, SyncPushRequest request) => Run(http, user =>
+        {
+            var now = DateTimeOffset.UtcNow;
+            var events = request.Events ?? [];
+            var rejected = SyncPushAuthorizer.FindUnauthorizedEvents(events,
+                new SyncPushAuthorization(state.BusinessOf(user).Id, LoginStore(http, user).Id, user.Role),
+                id => state.Stores.FirstOrDefault(s => s.Id == id)?.BusinessId);
+            var errors = rejected.Select(r => r.Describe()).ToList();
+            var accepted = new List<string>();
+            foreach (var evt in events.Where(e => rejected.All(r => r.EventId != e.Id)))
+            {
+                // An event applied once is accepted again and changes nothing; one that failed is tried again.
+                var seen = state.SyncKeys.TryGetValue(evt.IdempotencyKey, out var storedError);
+                try
+                {
+                    if (SyncEventProcessingPolicy.Decide(!seen, storedError) != SyncEventDisposition.SkipAlreadyProcessed) ApplyEvent(evt, now);
+                    state.SyncKeys[evt.IdempotencyKey] = null;
+                    accepted.Add(evt.IdempotencyKey);
+                }
+                catch (Exception ex) when (ex is LandeVioDomainException or JsonException)
+                {
+                    state.SyncKeys[evt.IdempotencyKey] = SyncEventProcessingPolicy.TruncateError(ex.Message);
+                    errors.Add(SyncEventProcessingPolicy.DescribeFailure(evt.IdempotencyKey, evt.Type, ex.Message));
+                }
+            }
+            return Results.Ok(new SyncPushResult(errors.Count == 0, now, accepted, errors));
+        }));
+
+        app.MapGet("/api/stores/{storeId:guid}/cashier-sessions", (HttpContext http, Guid storeId, int? days) => Run(http, user =>
+            OwnStore(user, storeId) is null ? NoStore() : Results.Ok(SessionsOf(storeId, Since(days)).OrderByDescending(s => s.StartedAtUtc).ToList())));
+
+        // The cloud's shift norm is not in this repository: the stand-in counts overtime and early closes against 8 hours.
+        var shift = TimeSpan.FromHours(8);
+        app.MapGet("/api/stores/{storeId:guid}/cashier-analytics", (HttpContext http, Guid storeId, int? days) => Run(http, user =>
+        {
+            if (OwnStore(user, storeId) is null) return NoStore();
+            var now = DateTimeOffset.UtcNow;
+            var sessions = SessionsOf(storeId, Since(days));
+            var sales = SalesOf(storeId, Since(days));
+            return Results.Ok(sessions.Select(s => s.CashierId).Concat(sales.Select(s => s.CashierId)).Distinct().Select(id =>
+            {
+                var own = sessions.Where(s => s.CashierId == id).ToList();
+                var receipts = sales.Where(s => s.CashierId == id).ToList();
+                var worked = own.Select(s => (s.ClosedAtUtc ?? now) - s.StartedAtUtc).ToList();
+                var revenue = receipts.Sum(s => s.Total.Amount);
+                decimal Lines(SaleLineKind kind) => receipts.SelectMany(s => s.Lines).Where(l => l.Kind == kind).Sum(l => l.UnitPrice.Amount * l.Quantity);
+                return new CashierAnalyticsDto(id, NameOf(id), own.Count, own.Count(s => s.Status == CashierSessionStatus.Active),
+                    worked.Aggregate(TimeSpan.Zero, (a, w) => a + w), worked.Where(w => w > shift).Aggregate(TimeSpan.Zero, (a, w) => a + w - shift),
+                    own.Count(s => s.ClosedAtUtc - s.StartedAtUtc < shift), own.Count(s => s.Status == CashierSessionStatus.FailedClose),
+                    receipts.Count, revenue, receipts.Sum(s => s.Discount?.Amount ?? 0m), Lines(SaleLineKind.Return), Lines(SaleLineKind.OwnerWithdrawal),
+                    receipts.Count > 0 ? decimal.Round(revenue / receipts.Count, 2) : 0m,
+                    own.Select(s => s.LastSeenAtUtc).Concat(receipts.Select(s => s.CompletedAtUtc)).Max());
+            }).OrderByDescending(a => a.Revenue).ToList());
+        }));
+
+        app.MapGet("/api/stores/{storeId:guid}/special-operations", (HttpContext http, Guid storeId, int? days) => Run(http, user =>
+            OwnStore(user, storeId) is null ? NoStore() : Results.Ok(SalesOf(storeId, Since(days)).SelectMany(s => s.Lines
+                .Where(l => l.Kind != SaleLineKind.Sale)
+                .Select(l => new SpecialOperationDto(s.CompletedAtUtc, s.CashierId, NameOf(s.CashierId), l.Kind switch
+                {
+                    SaleLineKind.Return => "Возврат",
+                    SaleLineKind.OwnerWithdrawal => "Взятие владельцем",
+                    SaleLineKind.WriteOff => "Списание",
+                    _ => "Подарок",
+                }, l.ProductNameRu, l.Quantity, l.UnitPrice.Amount * l.Quantity, "", s.SessionId, s.Id))
+                .Concat(s.Discount is { } d
+                    ? [new SpecialOperationDto(s.CompletedAtUtc, d.UserId, NameOf(d.UserId), "Скидка", "Чек", 1, d.Amount, d.Reason, s.SessionId, s.Id)]
+                    : []))
+                .OrderByDescending(o => o.OccurredAtUtc).ToList())));
+
+        app.MapGet("/api/stores/{storeId:guid}/users", (HttpContext http, Guid storeId) => Run(http, user =>
+            OwnStore(user, storeId) is null ? NoStore() : Results.Ok(state.Users.Where(u => u.StoreId == storeId).Select(UserDto).ToList())));
+
+        app.MapPost("/api/stores/{storeId:guid}/users", (HttpContext http, Guid storeId, CreateStoreUserRequest request) => Run(http, user =>
+        {
+            if (OwnStore(user, storeId) is null) return NoStore();
+            var name = request.UserName?.Trim() ?? "";
+            if (name.Length == 0 || string.IsNullOrWhiteSpace(request.Password)) return Results.Text("Укажите логин и пароль.", statusCode: 400);
+            // The phone signs in by user name alone, so a name is taken once across every business.
+            if (state.Users.Any(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase)))
+                return Results.Text($"Логин «{name}» уже занят.", statusCode: 400);
+            var created = new UserAccount(Guid.NewGuid(), storeId, name, string.IsNullOrWhiteSpace(request.DisplayName) ? name : request.DisplayName.Trim(),
+                request.Role, true, PasswordHasher.Hash(request.Password));
+            state.Users.Add(created);
+            return Results.Ok(UserDto(created));
+        }));
+
+        app.MapPut("/api/users/{userId:guid}", (HttpContext http, Guid userId, UpdateStoreUserRequest request) => Run(http, user =>
+        {
+            var index = state.Users.FindIndex(u => u.Id == userId && state.BusinessOf(u).Id == state.BusinessOf(user).Id);
+            if (index < 0) return Results.NotFound();
+            var target = state.Users[index];
+            state.Users[index] = target with
+            {
+                IsActive = request.IsActive,
+                PasswordHash = string.IsNullOrEmpty(request.NewPassword) ? target.PasswordHash : PasswordHasher.Hash(request.NewPassword),
+            };
+            return Results.Ok(UserDto(state.Users[index]));
+        }));
+
+        app.MapPost("/api/erp/stores", (HttpContext http, CreateStoreRequest request) => Run(http, user =>
+        {
+            var name = request.Name?.Trim() ?? "";
+            if (name.Length == 0) return Results.Text("Введите название магазина.", statusCode: 400);
+            var now = DateTimeOffset.UtcNow;
+            var store = new StoreDto(Guid.NewGuid(), state.BusinessOf(user).Id, request.RegionId, request.CityId, name, request.Kind, true, now,
+                request.Type ?? (request.Kind == StoreNodeKind.Warehouse ? "warehouse" : "store"));
+            state.Stores.Add(store);
+            state.Snapshots[store.Id] = new ReferenceDataSnapshot([], [], [], [], [], [], new SyncCheckpoint(store.Id, now, now), []);
+            return Results.Ok(store);
+        }));
+
+        app.MapPost("/api/erp/stores/{storeId:guid}/state", (HttpContext http, Guid storeId, SetStoreStateRequest request) => Run(http, user =>
+        {
+            if (OwnStore(user, storeId) is not { } store) return NoStore();
+            state.Stores[state.Stores.IndexOf(store)] = store with { IsEnabled = request.IsEnabled };
+            return Results.NoContent();
+        }));
+
+        app.MapGet("/api/erp/chain-summary", (HttpContext http, int? days) => Run(http, user =>
+        {
+            var now = DateTimeOffset.UtcNow;
+            var period = Math.Clamp(days ?? 30, 1, 365);
+            var since = ErpAnalyticsBuilder.WindowStartUtc(now, period);
+            var rows = state.Stores.Where(s => s.BusinessId == state.BusinessOf(user).Id && s.IsEnabled).Select(store =>
+            {
+                var sales = SalesOf(store.Id, since);
+                var flags = Reorder(store.Id, 90).SelectMany(r => r.Flags).ToList();
+                return new ChainStoreSummaryDto(store.Id, store.Name, store.Type,
+                    sales.Where(s => TajikistanTime.LocalDate(s.CompletedAtUtc) == TajikistanTime.LocalDate(now)).Sum(s => s.Total.Amount),
+                    sales.Sum(s => s.Total.Amount), sales.Count, flags.Count(f => f == ReorderFlag.StockoutImminent), flags.Count(f => f == ReorderFlag.NearExpiry),
+                    state.Users.Count(u => u.StoreId == store.Id && u.IsActive));
+            }).ToList();
+            return Results.Ok(ChainSummaryBuilder.Build(rows, period));
+        }));
+
+        app.MapGet("/api/erp/analytics", (HttpContext http, int? days) => Run(http, user =>
+        {
+            var now = DateTimeOffset.UtcNow;
+            var span = ErpAnalyticsBuilder.ClampDays(days);
+            var stores = state.Stores.Where(s => s.BusinessId == state.BusinessOf(user).Id && s.IsEnabled).ToList();
+            var all = state.PushedSales.Where(s => stores.Any(x => x.Id == s.StoreId)).ToList();
+            var sales = all.Where(s => s.CompletedAtUtc >= ErpAnalyticsBuilder.WindowStartUtc(now, span)).ToList();
+            return Results.Ok(ErpAnalyticsBuilder.Build(span, now, all.Count > 0 ? all.Min(s => s.CompletedAtUtc) : null,
+                stores.Select(s => new ErpAnalyticsStoreRow(s.Id, s.Name, s.Type)).ToList(),
+                sales.Select(s => new ErpAnalyticsSaleRow(s.StoreId, s.CashierId, s.CompletedAtUtc, s.Total.Amount)).ToList(),
+                sales.SelectMany(s => s.Lines.Where(l => l.Kind == SaleLineKind.Sale).Select(l => (s.StoreId, Line: l)))
+                    .GroupBy(x => (x.StoreId, x.Line.ProductId))
+                    .Select(g => new ErpAnalyticsProductRow(g.Key.StoreId, g.Key.ProductId, g.First().Line.ProductNameRu,
+                        g.Sum(x => x.Line.QuantityBase), g.Sum(x => x.Line.LineTotal.Amount))).ToList(),
+                [], state.Users.ToDictionary(u => u.Id, u => u.DisplayName)));
+        }));
+
+        // The window names no warehouse: the business's warehouse sends the lines to the store, as the phone's apply does.
+        app.MapPost("/api/erp/stores/{storeId:guid}/replenishment", (HttpContext http, Guid storeId, List<ReplenishmentApplyLine> lines) => Run(http, user =>
+            state.Stores.FirstOrDefault(s => s.BusinessId == state.BusinessOf(user).Id && s.Kind == StoreNodeKind.Warehouse && s.IsEnabled) is { } warehouse
+                ? ApplyReplenishment(user, new ApplyReplenishmentRequest(warehouse.Id,
+                    lines.Select(l => new ApplyReplenishmentTransferLine(storeId, l.ProductId, l.Quantity)).ToList()))
+                : Results.Text("Склад не найден.", statusCode: 404)));
+
+        app.MapGet("/api/erp/stock/search", (HttpContext http, string? q, int? limit) => Run(http, user =>
+            Results.Ok(CrossStoreStockSearch.Shape(state.Stores.Where(s => s.BusinessId == state.BusinessOf(user).Id && s.IsEnabled).SelectMany(store =>
+            {
+                var lots = state.Snapshots[store.Id].Lots.Where(l => l.QuantityBase > 0).ToList();
+                return state.Snapshots[store.Id].Products.Where(p => p.NameRu.Contains(q?.Trim() ?? "", StringComparison.OrdinalIgnoreCase))
+                    .Select(p => new StockSearchItemDto(p.Id, p.NameRu, store.Id, store.Name, store.Type,
+                        lots.Where(l => l.ProductId == p.Id).Sum(l => l.QuantityBase), lots.Where(l => l.ProductId == p.Id).Min(l => l.ExpirationDate)));
+            }), CrossStoreStockSearch.NormalizeLimit(limit)))));
+
+        app.MapGet("/api/erp/transfers", (HttpContext http) => Run(http, user =>
+            Results.Ok(state.Transfers.Where(t => t.BusinessId == state.BusinessOf(user).Id).OrderByDescending(t => t.RequestedAtUtc).Select(t =>
+                new TransferDto(t.Id, t.BusinessId, t.SourceStoreId, state.Stores.First(s => s.Id == t.SourceStoreId).Name,
+                    t.DestinationStoreId, state.Stores.First(s => s.Id == t.DestinationStoreId).Name, t.Status, t.RequestedAtUtc, t.RequestedByUserId,
+                    t.AcceptedAtUtc, t.AcceptedByUserId, t.Lines.Select(l => new TransferLineDto(Guid.NewGuid(), l.ProductId, l.DestinationLotId, l.QuantityBase)).ToList()))
+                .ToList())));
+
+        // The store the goods go to accepts or rejects a requested transfer; accepted goods leave the sender's lots for its own.
+        app.MapPost("/api/erp/transfers/{transferId:guid}/resolve", (HttpContext http, Guid transferId, AcceptTransferRequest request) => Run(http, user =>
+        {
+            var index = state.Transfers.FindIndex(t => t.Id == transferId && t.DestinationStoreId == LoginStore(http, user).Id);
+            if (index < 0) return Results.NotFound();
+            var transfer = state.Transfers[index];
+            if (transfer.Status != TransferStatus.Requested) return Results.Text("Перемещение уже обработано.", statusCode: 400);
+            var now = DateTimeOffset.UtcNow;
+            if (request.Accept)
+            {
+                if (TakeStock(transfer.SourceStoreId, transfer.Lines.Select(l => (l.ProductId, l.QuantityBase)).ToList()) is not { } taken)
+                    return Results.Text("Недостаточно товара у отправителя.", statusCode: 400);
+                Arrive(transfer.DestinationStoreId, taken.SelectMany(x => x), now);
+            }
+            state.Transfers[index] = transfer with
+            {
+                Status = request.Accept ? TransferStatus.Accepted : TransferStatus.Rejected, AcceptedAtUtc = now, AcceptedByUserId = user.Id,
+            };
+            return Results.NoContent();
+        }));
+
+        app.MapGet("/api/marketplace/suppliers", (HttpContext http) => Run(http, _ => Results.Ok(state.MarketplaceSuppliers)));
+
+        app.MapGet("/api/marketplace/suppliers/{supplierId:guid}/offers", (HttpContext http, Guid supplierId) => Run(http, _ =>
+            state.Offers.TryGetValue(supplierId, out var offers) ? Results.Ok(offers.Where(o => o.IsActive).ToList()) : Results.NotFound()));
+
+        // An order is kept as requested, at the offers' prices of the moment.
+        app.MapPost("/api/marketplace/orders", (HttpContext http, CreateMarketplaceOrderRequest request) => Run(http, user =>
+        {
+            if (OwnStore(user, request.StoreId) is not { } store) return NoStore();
+            if (state.MarketplaceSuppliers.FirstOrDefault(s => s.Id == request.SupplierId) is not { } supplier)
+                return Results.Text("Поставщик не найден.", statusCode: 404);
+            MarketplaceOrderRules.ValidateLines(request.Lines);
+            var lines = request.Lines.Select(line =>
+            {
+                var offer = state.Offers[supplier.Id].FirstOrDefault(o => o.Id == line.OfferId && o.IsActive)
+                    ?? throw new LandeVioDomainException("Позиция каталога поставщика не найдена.");
+                MarketplaceOrderRules.EnforceMoq(offer.Name, offer.Moq, line.QuantityBase);
+                return new MarketplaceOrderLineDto(Guid.NewGuid(), offer.Id, offer.Name, offer.Barcode, line.QuantityBase, offer.UnitPrice);
+            }).ToList();
+            var total = lines.Sum(l => l.QuantityBase * l.UnitPrice);
+            MarketplaceOrderRules.EnforceMinOrderTotal(supplier.MinOrderTotal, total);
+            var contact = state.Contacts.GetValueOrDefault(store.Id);
+            MarketplaceOrderRules.EnforceStoreContact(contact?.Address, contact?.Phone);
+            var order = new MarketplaceOrderDto(Guid.NewGuid(), supplier.Id, supplier.Name, store.Id, state.BusinessOf(user).Name, store.Name,
+                MarketplaceOrderStatuses.Requested, MarketplaceOrderRules.NormalizeNote(request.Note), null, "TJS", total, DateTimeOffset.UtcNow,
+                null, null, lines, contact!.Address, contact.Phone);
+            state.Orders.Add(order);
+            return Results.Ok(order);
+        }));
+
+        app.MapGet("/api/marketplace/orders", (HttpContext http, int? limit) => Run(http, user =>
+            Results.Ok(state.Orders.Where(o => o.StoreId == LoginStore(http, user).Id).OrderByDescending(o => o.CreatedAtUtc)
+                .Take(Math.Clamp(limit ?? 50, 1, 200)).ToList())));
+
+        app.MapPost("/api/marketplace/orders/{orderId:guid}/cancel", (HttpContext http, Guid orderId) => Run(http, user =>
+        {
+            var index = state.Orders.FindIndex(o => o.Id == orderId && o.StoreId == LoginStore(http, user).Id);
+            if (index < 0) return Results.NotFound();
+            if (!MarketplaceOrderStatuses.CanCancel(state.Orders[index].Status))
+                return Results.Text("Заказ уже обработан поставщиком, отменить его нельзя.", statusCode: 400);
+            state.Orders[index] = state.Orders[index] with { Status = MarketplaceOrderStatuses.Cancelled, ResolvedAtUtc = DateTimeOffset.UtcNow };
+            return Results.NoContent();
+        }));
+
+        app.MapGet("/api/stores/{storeId:guid}/contact", (HttpContext http, Guid storeId) => Run(http, user =>
+            OwnStore(user, storeId) is null ? NoStore() : Results.Ok(state.Contacts.GetValueOrDefault(storeId) ?? new StoreContactDto(storeId, null, null))));
+
+        app.MapPut("/api/stores/{storeId:guid}/contact", (HttpContext http, Guid storeId, StoreContactDto contact) => Run(http, user =>
+        {
+            if (OwnStore(user, storeId) is null) return NoStore();
+            MarketplaceOrderRules.EnforceStoreContact(contact.Address, contact.Phone);
+            state.Contacts[storeId] = contact with { StoreId = storeId, Address = contact.Address!.Trim(), Phone = contact.Phone!.Trim() };
+            return Results.NoContent();
+        }));
+
+        // A new single-use code per call, valid for 5 minutes; it replaces the store's last one.
+        app.MapPost("/api/ai/pairing/generate", (HttpContext http, AiPairingRequest request) => Run(http, user =>
+        {
+            if (OwnStore(user, request.StoreId) is null) return NoStore();
+            var code = new AiPairingGenerateResult(RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 8), DateTimeOffset.UtcNow.AddMinutes(5));
+            state.PairingCodes[request.StoreId] = code;
+            return Results.Ok(code);
+        }));
+
+        app.MapPost("/api/stores/{storeId:guid}/cameras", (HttpContext http, Guid storeId, CameraRegistryRequest request) => Run(http, user =>
+        {
+            if (OwnStore(user, storeId) is null) return NoStore();
+            if (request.Cameras is null) return Results.Text("Список камер не передан.", statusCode: 400);
+            state.Cameras.SetRegistry(storeId, request.Cameras
+                .Select(c => new LandeVio.Application.Mobile.CameraRegistryEntry(c.CameraId.ToString(), c.Name, c.Brand, c.Channel)).ToList());
+            return Results.NoContent();
+        }));
+
+        app.MapPost("/api/stores/{storeId:guid}/cameras/{cameraId:guid}/frame", async (HttpContext http, Guid storeId, Guid cameraId) =>
+        {
+            using var jpeg = new MemoryStream();
+            await http.Request.Body.CopyToAsync(jpeg);
+            return Run(http, user => OwnStore(user, storeId) is null ? NoStore()
+                : state.Cameras.SetFrame(storeId, cameraId.ToString(), jpeg.ToArray()) ? Results.NoContent()
+                : Results.Text($"Кадр не принят: он пуст, больше {CameraRelayStore.MaxFrameBytes / 1048576} МБ или у точки уже {CameraRelayStore.MaxCamerasPerStore} камер.", statusCode: 400));
+        });
 
         app.MapGet("/api/mobile/finance/debts", (HttpContext http) => Run(http, user =>
         {

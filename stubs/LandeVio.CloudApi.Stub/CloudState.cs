@@ -3,15 +3,19 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LandeVio.Application;
+using LandeVio.Application.AiOnboarding;
 using LandeVio.Application.Billing;
 using LandeVio.Application.Catalog;
 using LandeVio.Application.Chat;
 using LandeVio.Application.Erp;
 using LandeVio.Application.Mobile;
 using LandeVio.Application.Security;
+using LandeVio.Application.Sessions;
+using LandeVio.Application.Suppliers;
 using LandeVio.Domain;
 using LandeVio.Domain.Inventory;
 using LandeVio.Domain.Network;
+using LandeVio.Domain.Sales;
 using LandeVio.Domain.Security;
 using LandeVio.Domain.Sync;
 
@@ -43,6 +47,19 @@ public sealed class CloudState
     public List<AppReleaseDto> Releases { get; } = [];
     public List<CatalogSearchItemDto> Catalog { get; } = [];
     public Dictionary<string, Guid> Tokens { get; } = [];
+    /// <summary>The store a token signed in to, for calls that name no store; else the user's own store.</summary>
+    public Dictionary<string, Guid> TokenStores { get; } = [];
+    public List<CashierSessionDto> Sessions { get; } = [];
+    /// <summary>Receipts the tills pushed, and each pushed idempotency key with its processing error (null when applied).</summary>
+    public List<SaleTransaction> PushedSales { get; } = [];
+    public Dictionary<string, string?> SyncKeys { get; } = [];
+    public List<MarketplaceSupplierDto> MarketplaceSuppliers { get; } = [];
+    public Dictionary<Guid, List<SupplierCatalogOfferDto>> Offers { get; } = [];
+    public List<MarketplaceOrderDto> Orders { get; } = [];
+    public Dictionary<Guid, StoreContactDto> Contacts { get; } = [];
+    /// <summary>The AI assistant's pairing code per store; a new one replaces the last.</summary>
+    public Dictionary<Guid, AiPairingGenerateResult> PairingCodes { get; } = [];
+    public CameraRelayStore Cameras { get; } = new();
     /// <summary>Goods receipts already recorded, by the client's idempotency id.</summary>
     public Dictionary<Guid, MobileGoodsReceiptResult> Receipts { get; } = [];
 
@@ -106,14 +123,25 @@ public sealed class CloudState
                 }
                 state.Threads.Add(thread);
             }
+            var owner = state.Users.First(u => u.Role == UserRole.Owner && state.StoreOf(u).BusinessId == b.Id);
+            foreach (var t in b.Transfers)
+                state.Transfers.Add(new TransferRequest(Guid.NewGuid(), b.Id, t.From, t.To, TransferStatus.Requested, now.AddHours(-2), owner.Id,
+                    null, null, t.Lines.Select(l => new TransferLine(l.Product, l.Qty, null)).ToList()));
+        }
+        foreach (var m in seed.Marketplace)
+        {
+            state.MarketplaceSuppliers.Add(new MarketplaceSupplierDto(m.Id, m.Name, m.Region, m.Offers.Count, m.MinOrderTotal));
+            state.Offers[m.Id] = m.Offers.Select(o => new SupplierCatalogOfferDto(o.Id, o.Name, o.Barcode, o.Manufacturer, o.UnitPrice,
+                o.PackSize, true, now.AddDays(-30), now.AddDays(-30), o.Moq)).ToList();
         }
         return state;
     }
 
-    private sealed record Seed(List<SeedBusiness> Businesses, List<AppReleaseDto> Releases, List<CatalogSubmitRequest> Catalog);
+    private sealed record Seed(List<SeedBusiness> Businesses, List<AppReleaseDto> Releases, List<CatalogSubmitRequest> Catalog,
+        List<SeedMarketSupplier> Marketplace);
     private sealed record SeedBusiness(Guid Id, string Name, string OwnerName, string OwnerEmail, bool IsSuspended,
         List<SeedStore> Stores, List<SeedUser> Users, List<SeedProduct> Products, List<SeedSupplier> Suppliers,
-        List<SeedStock> Stock, List<SeedSales> Sales, List<SeedDebt> Debts, List<SeedThread> Chat);
+        List<SeedStock> Stock, List<SeedSales> Sales, List<SeedDebt> Debts, List<SeedThread> Chat, List<SeedTransfer> Transfers);
     private sealed record SeedStore(Guid Id, string Name, string Type);
     private sealed record SeedUser(Guid Id, Guid StoreId, string UserName, string DisplayName, UserRole Role, string Password);
     private sealed record SeedProduct(Guid Id, string Sku, string Name, string? Barcode, string? Manufacturer, decimal Price, decimal Cost);
@@ -123,4 +151,8 @@ public sealed class CloudState
     private sealed record SeedDebt(Guid Id, Guid Store, string Debtor, string? Phone, decimal Amount, decimal Paid, int DaysAgo);
     private sealed record SeedThread(string Title, List<SeedMessage> Messages);
     private sealed record SeedMessage(string From, string Body);
+    private sealed record SeedTransfer(Guid From, Guid To, List<SeedTransferLine> Lines);
+    private sealed record SeedTransferLine(Guid Product, decimal Qty);
+    private sealed record SeedMarketSupplier(Guid Id, string Name, string Region, decimal? MinOrderTotal, List<SeedOffer> Offers);
+    private sealed record SeedOffer(Guid Id, string Name, string? Barcode, string? Manufacturer, decimal UnitPrice, int? PackSize, decimal? Moq);
 }
