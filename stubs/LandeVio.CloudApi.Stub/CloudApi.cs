@@ -279,6 +279,7 @@ public static class CloudApi
             return Results.Ok(result);
         }));
 
+        LauncherApi.Map(app, state);
         return app;
     }
 }

@@ -45,6 +45,10 @@ public sealed class CloudState
     public Dictionary<string, Guid> Tokens { get; } = [];
     /// <summary>Goods receipts already recorded, by the client's idempotency id.</summary>
     public Dictionary<Guid, MobileGoodsReceiptResult> Receipts { get; } = [];
+    /// <summary>The launcher's manual payment requests; all stay Pending, none is ever approved.</summary>
+    public List<ManualPaymentRequestDto> ManualPayments { get; } = [];
+    /// <summary>The launcher's checkouts with their time; none is ever paid.</summary>
+    public List<(CheckoutRequest Request, DateTimeOffset AtUtc)> Checkouts { get; } = [];
 
     public StoreDto StoreOf(UserAccount user) => Stores.First(s => s.Id == user.StoreId);
     public BusinessDto BusinessOf(UserAccount user) => Businesses.First(b => b.Id == StoreOf(user).BusinessId);
