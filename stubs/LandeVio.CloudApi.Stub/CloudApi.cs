@@ -689,6 +689,7 @@ public static class CloudApi
             return Results.Ok(result);
         }));
 
+        LauncherApi.Map(app, state);
         return app;
     }
 }
