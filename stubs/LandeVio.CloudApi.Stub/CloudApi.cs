@@ -102,8 +102,7 @@ public static class CloudApi
         {
             lock (state)
             {
-                var release = state.Releases.Where(r => r.Channel == (channel ?? "android"))
-                    .OrderByDescending(r => Version.TryParse(r.Version, out var v) ? v : new Version()).FirstOrDefault();
+                var release = state.LatestRelease(channel ?? "android");
                 return release is null ? Results.NotFound() : Results.Ok(release);
             }
         });

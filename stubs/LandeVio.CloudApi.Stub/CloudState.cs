@@ -70,6 +70,10 @@ public sealed class CloudState
     public StoreDto StoreOf(UserAccount user) => Stores.First(s => s.Id == user.StoreId);
     public BusinessDto BusinessOf(UserAccount user) => Businesses.First(b => b.Id == StoreOf(user).BusinessId);
 
+    /// <summary>The highest release of a channel, or null when it has none.</summary>
+    public AppReleaseDto? LatestRelease(string channel) =>
+        Releases.Where(r => r.Channel == channel).OrderByDescending(r => Version.TryParse(r.Version, out var v) ? v : new Version()).FirstOrDefault();
+
     public decimal StockOf(Guid storeId, Guid productId) =>
         Snapshots[storeId].Lots.Where(l => l.ProductId == productId).Sum(l => l.QuantityBase);
 

@@ -102,8 +102,7 @@ public static class LauncherApi
         {
             lock (state)
             {
-                var release = state.Releases.Where(r => r.Channel == (channel ?? "store-win"))
-                    .OrderByDescending(r => Version.TryParse(r.Version, out var v) ? v : new Version()).FirstOrDefault();
+                var release = state.LatestRelease(channel ?? "store-win");
                 return release is null ? Results.NotFound() : Results.Ok(release);
             }
         });
