@@ -33,6 +33,13 @@ public static class CloudApi
     private sealed record SalePayload(Guid StoreId, SaleTransaction Sale, List<InventoryMovement> Movements);
     private sealed record AiPairingRequest(Guid StoreId);
 
+    /// <summary>The request's bearer token, or "" without one.</summary>
+    internal static string TokenOf(HttpContext http)
+    {
+        var header = http.Request.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
+    }
+
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -42,11 +49,6 @@ public static class CloudApi
         var app = builder.Build();
 
         // One request at a time changes or reads the state; a domain rule's refusal is a 400 with its text.
-        string TokenOf(HttpContext http)
-        {
-            var header = http.Request.Headers.Authorization.ToString();
-            return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
-        }
         IResult Run(HttpContext http, Func<UserAccount, IResult> handler)
         {
             lock (state)
@@ -177,14 +179,13 @@ public static class CloudApi
 
         app.MapPost("/api/erp/price-push", (HttpContext http, PricePushRequest request) => Run(http, user =>
         {
-            var business = state.BusinessOf(user);
             if (request.Items is not { Count: > 0 } || request.StoreIds is not { Count: > 0 })
                 return Results.Text("Укажите точки и товары.", statusCode: 400);
             if (request.Items.Any(i => i.SalePrice <= 0)) return Results.Text("Цена должна быть больше нуля.", statusCode: 400);
             var results = new List<PricePushStoreResult>();
             foreach (var storeId in request.StoreIds.Distinct())
             {
-                if (state.Stores.FirstOrDefault(s => s.Id == storeId && s.BusinessId == business.Id) is null)
+                if (OwnStore(user, storeId) is null)
                     return Results.Text("Точка не найдена.", statusCode: 400);
                 var snapshot = state.Snapshots[storeId];
                 var applied = 0;
@@ -415,8 +416,9 @@ public static class CloudApi
         {
             if (OwnStore(user, storeId) is null) return NoStore();
             var now = DateTimeOffset.UtcNow;
-            var sessions = SessionsOf(storeId, Since(days));
-            var sales = SalesOf(storeId, Since(days));
+            var since = Since(days);
+            var sessions = SessionsOf(storeId, since);
+            var sales = SalesOf(storeId, since);
             return Results.Ok(sessions.Select(s => s.CashierId).Concat(sales.Select(s => s.CashierId)).Distinct().Select(id =>
             {
                 var own = sessions.Where(s => s.CashierId == id).ToList();
@@ -678,7 +680,7 @@ public static class CloudApi
         {
             // A resend of a receipt already recorded answers with the first result and changes nothing.
             if (request.ReceiptId is { } receiptId && state.Receipts.TryGetValue(receiptId, out var earlier)) return Results.Ok(earlier);
-            if (state.Stores.FirstOrDefault(s => s.Id == request.StoreId && s.BusinessId == state.BusinessOf(user).Id) is null)
+            if (OwnStore(user, request.StoreId) is null)
                 return Results.Text("Точка не найдена.", statusCode: 400);
             var response = MobileSnapshotOperations.RecordGoodsReceipt(state.Snapshots[request.StoreId], request, DateTimeOffset.UtcNow);
             state.Snapshots[request.StoreId] = response.Snapshot;

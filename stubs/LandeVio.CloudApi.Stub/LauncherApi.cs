@@ -31,9 +31,7 @@ public static class LauncherApi
         {
             lock (state)
             {
-                var header = http.Request.Headers.Authorization.ToString();
-                var token = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
-                var user = state.Tokens.TryGetValue(token, out var userId) ? state.Users.First(u => u.Id == userId) : null;
+                var user = state.Tokens.TryGetValue(CloudApi.TokenOf(http), out var userId) ? state.Users.First(u => u.Id == userId) : null;
                 return LauncherAccessPolicy.Evaluate(user is not null, user is null ? null : state.BusinessOf(user).Id.ToString(), businessId) switch
                 {
                     LauncherAccessDecision.Unauthenticated => Results.Unauthorized(),
