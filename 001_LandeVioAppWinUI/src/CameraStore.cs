@@ -25,9 +25,12 @@ internal static class CameraStore
 
     /// <summary>
     /// Any read or parse failure yields an empty list, so a corrupt file looks like no cameras and
-    /// the next save overwrites it.
+    /// the next save overwrites it. The mutators' load lets a locked or unreadable file's error
+    /// through instead, so they never save over cameras they could not read.
     /// </summary>
-    public static List<StoreCamera> Load()
+    public static List<StoreCamera> Load() => Load(rethrowIoErrors: false);
+
+    private static List<StoreCamera> Load(bool rethrowIoErrors)
     {
         try
         {
@@ -47,7 +50,7 @@ internal static class CameraStore
 
             return list;
         }
-        catch
+        catch (Exception ex) when (!rethrowIoErrors || ex is not (IOException or UnauthorizedAccessException))
         {
             return new List<StoreCamera>();
         }
@@ -73,7 +76,7 @@ internal static class CameraStore
     /// </summary>
     public static List<StoreCamera> Add(StoreCamera camera)
     {
-        var list = Load();
+        var list = Load(rethrowIoErrors: true);
         list.Add(camera);
         Save(list);
         return list;
@@ -84,7 +87,7 @@ internal static class CameraStore
     /// </summary>
     public static List<StoreCamera> Update(StoreCamera camera)
     {
-        var list = Load();
+        var list = Load(rethrowIoErrors: true);
         var index = list.FindIndex(c => c.Id == camera.Id);
         if (index >= 0)
         {
@@ -101,7 +104,7 @@ internal static class CameraStore
 
     public static List<StoreCamera> Remove(Guid id)
     {
-        var list = Load();
+        var list = Load(rethrowIoErrors: true);
         list.RemoveAll(c => c.Id == id);
         Save(list);
         return list;
@@ -113,14 +116,14 @@ internal static class CameraStore
     /// </summary>
     public static List<StoreCamera> SetAnalyticsCamera(Guid id)
     {
-        var list = Load().Select(c => c with { AnalyticsEnabled = c.Id == id }).ToList();
+        var list = Load(rethrowIoErrors: true).Select(c => c with { AnalyticsEnabled = c.Id == id }).ToList();
         Save(list);
         return list;
     }
 
     public static List<StoreCamera> SetFaceTrackingCamera(Guid id)
     {
-        var list = Load().Select(c => c with { FaceTrackingEnabled = c.Id == id }).ToList();
+        var list = Load(rethrowIoErrors: true).Select(c => c with { FaceTrackingEnabled = c.Id == id }).ToList();
         Save(list);
         return list;
     }
