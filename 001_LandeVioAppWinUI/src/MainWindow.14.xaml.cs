@@ -359,7 +359,7 @@ public sealed partial class MainWindow : Window
 
         var user = users[index];
         // A user is rewritten only if the name, role or active flag differ, or the hash is legacy
-        // or empty. A rewrite also resets the password hash.
+        // or empty. A rewrite resets the password hash only when it is legacy or empty.
         if (user.UserName.Equals(userName, StringComparison.OrdinalIgnoreCase)
             && user.Role == role
             && user.IsActive
@@ -377,7 +377,9 @@ public sealed partial class MainWindow : Window
             DisplayName = displayName,
             Role = role,
             IsActive = true,
-            PasswordHash = PasswordHasher.Hash(defaultPassword)
+            PasswordHash = PasswordHasher.NeedsRehash(user.PasswordHash)
+                ? PasswordHasher.Hash(defaultPassword)
+                : user.PasswordHash
         };
         return true;
     }
