@@ -226,7 +226,8 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                if (await TryUseLocalUserAsync(userName, password, reason: $"Сервер недоступен: {ex.Message}"))
+                var serverRejected = ex is UnauthorizedAccessException || ex.Message.Contains("401");
+                if (!serverRejected && await TryUseLocalUserAsync(userName, password, reason: $"Сервер недоступен: {ex.Message}"))
                     return;
 
                 SessionText.Text = "Офлайн-сессия активна";
@@ -312,9 +313,7 @@ public sealed partial class MainWindow : Window
         if (user is null)
             return false;
 
-        // Verify the hash; rows holding the password in plain text fall back to a direct comparison.
-        var passwordOk = PasswordHasher.Verify(password, user.PasswordHash)
-            || string.Equals(password, user.PasswordHash, StringComparison.Ordinal);
+        var passwordOk = PasswordHasher.Verify(password, user.PasswordHash);
 
         if (!passwordOk)
             return false;
