@@ -51,9 +51,10 @@ public sealed partial class MainWindow : Window
 
     private async void AddFinanceEntryAsync()
     {
-        var kind = new ComboBox { Header = "Тип", SelectedIndex = 0 };
+        var kind = new ComboBox { Header = "Тип" };
         kind.Items.Add("Доход");
         kind.Items.Add("Расход");
+        kind.SelectedIndex = 0;
         var category = new TextBox { Header = "Категория", PlaceholderText = "Аренда, зарплата, прочее" };
         var amount = new TextBox { Header = "Сумма (TJS)", Text = "0" };
         var note = new TextBox { Header = "Заметка" };

@@ -267,12 +267,14 @@ public sealed partial class MainWindow
         productBox.ItemsSource = products.OrderBy(p => p.NameRu).ToList();
         productBox.DisplayMemberPath = nameof(Product.NameRu);
         productBox.SelectedIndex = 0;
-        var fromBox = new ComboBox { Header = "Откуда", SelectedIndex = 0 };
+        var fromBox = new ComboBox { Header = "Откуда" };
         fromBox.Items.Add("Склад");
         fromBox.Items.Add("Витрина");
-        var toBox = new ComboBox { Header = "Куда", SelectedIndex = 1 };
+        fromBox.SelectedIndex = 0;
+        var toBox = new ComboBox { Header = "Куда" };
         toBox.Items.Add("Склад");
         toBox.Items.Add("Витрина");
+        toBox.SelectedIndex = 1;
         var qtyBox = new TextBox { Header = "Количество (баз. ед.)", Text = "1" };
         var panel = new StackPanel { Spacing = 10 };
         panel.Children.Add(productBox);

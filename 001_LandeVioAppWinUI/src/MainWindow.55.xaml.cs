@@ -56,12 +56,12 @@ public sealed partial class MainWindow : Window
     {
         var modeBox = new ComboBox
         {
-            Header = "Тип оплаты",
-            SelectedIndex = 0
+            Header = "Тип оплаты"
         };
         modeBox.Items.Add("Оплата полностью");
         modeBox.Items.Add("В долг");
         modeBox.Items.Add("Частично");
+        modeBox.SelectedIndex = 0;
 
         var paidBox = new TextBox
         {

@@ -41,10 +41,11 @@ public sealed partial class MainWindow : Window
         var paid = supplierPayables.Where(x => IsSupplierPayable(x, supplier)).Sum(x => x.PaidAmount.Amount);
         var debt = supplierPayables.Where(x => IsSupplierPayable(x, supplier)).Sum(x => x.RemainingAmount.Amount);
 
-        var sortBox = new ComboBox { Header = "Сортировка истории", SelectedIndex = 0 };
+        var sortBox = new ComboBox { Header = "Сортировка истории" };
         sortBox.Items.Add("Сначала новые");
         sortBox.Items.Add("Остаток долга");
         sortBox.Items.Add("Сумма накладной");
+        sortBox.SelectedIndex = 0;
 
         var payableList = new ListView
         {
@@ -132,10 +133,11 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task<SupplierPayable?> AskSupplierPayableAsync(Supplier supplier, Money invoiceTotal)
     {
-        var stateBox = new ComboBox { Header = "Оплата накладной", SelectedIndex = 0 };
+        var stateBox = new ComboBox { Header = "Оплата накладной" };
         stateBox.Items.Add("Не оплачено");
         stateBox.Items.Add("Частично оплачено");
         stateBox.Items.Add("Оплачено полностью");
+        stateBox.SelectedIndex = 0;
         var paidBox = new TextBox { Header = "Оплачено сейчас (TJS)", Text = "0" };
         var noteBox = new TextBox { Header = "Заметка" };
         var hint = new TextBlock
