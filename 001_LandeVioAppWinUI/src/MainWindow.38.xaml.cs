@@ -158,8 +158,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        if (!PasswordHasher.Verify(currentBox.Password, currentUser.PasswordHash)
-            && !string.Equals(currentBox.Password, currentUser.PasswordHash, StringComparison.Ordinal))
+        if (!PasswordHasher.Verify(currentBox.Password, currentUser.PasswordHash))
         {
             ShowAction("Пароль не изменен: текущий пароль указан неверно.");
             return;
