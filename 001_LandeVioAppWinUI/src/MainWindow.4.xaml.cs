@@ -139,7 +139,7 @@ public sealed partial class MainWindow
         stack.Children.Add(erpNetworkStatus);
         stack.Children.Add(erpCardGrid);
 
-        erpNetworkSection = new Microsoft.UI.Xaml.Controls.StackPanel();
+        erpNetworkSection = new Microsoft.UI.Xaml.Controls.Grid();
         // Each section wraps its content in its own ScrollViewer, so switching tabs keeps each
         // section's scroll position separately.
         erpNetworkSection.Children.Add(WrapScroll(stack));
@@ -190,7 +190,7 @@ public sealed partial class MainWindow
 
         // Built collapsed. Only the tab switch reveals it, so its status text is what the user
         // sees first.
-        erpReplenishSection = new Microsoft.UI.Xaml.Controls.StackPanel { Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
+        erpReplenishSection = new Microsoft.UI.Xaml.Controls.Grid { Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
         erpReplenishSection.Children.Add(WrapScroll(stack));
         return erpReplenishSection;
     }
@@ -225,7 +225,7 @@ public sealed partial class MainWindow
         stack.Children.Add(erpSearchStatus);
         stack.Children.Add(erpSearchResults);
 
-        erpSearchSection = new Microsoft.UI.Xaml.Controls.StackPanel { Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
+        erpSearchSection = new Microsoft.UI.Xaml.Controls.Grid { Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
         erpSearchSection.Children.Add(WrapScroll(stack));
         return erpSearchSection;
     }
@@ -271,7 +271,7 @@ public sealed partial class MainWindow
         stack.Children.Add(erpPriceStoresPanel);
         stack.Children.Add(applyBtn);
 
-        erpPricesSection = new Microsoft.UI.Xaml.Controls.StackPanel { Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
+        erpPricesSection = new Microsoft.UI.Xaml.Controls.Grid { Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
         erpPricesSection.Children.Add(WrapScroll(stack));
         return erpPricesSection;
     }

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         inner.Children.Add(erpDashboardStatus);
         inner.Children.Add(erpDashboardContent);
 
-        erpDashboardSection = new StackPanel { Visibility = Visibility.Collapsed };
+        erpDashboardSection = new Grid { Visibility = Visibility.Collapsed };
         erpDashboardSection.Children.Add(WrapScroll(inner));
         return erpDashboardSection;
     }

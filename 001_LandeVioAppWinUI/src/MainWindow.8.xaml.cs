@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window
         content.Children.Add(refreshRow);
         content.Children.Add(erpTransfersStatus);
         content.Children.Add(erpTransfersList);
-        erpTransfersSection = new StackPanel { Visibility = Visibility.Collapsed };
+        erpTransfersSection = new Grid { Visibility = Visibility.Collapsed };
         erpTransfersSection.Children.Add(WrapScroll(content));
         return erpTransfersSection;
     }

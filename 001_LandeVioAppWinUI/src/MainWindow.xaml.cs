@@ -171,12 +171,12 @@ public sealed partial class MainWindow : Window
     private ToggleButton? erpTabSearchButton;
     private ToggleButton? erpTabPricesButton;
     private ToggleButton? erpTabTransfersButton;
-    private StackPanel? erpDashboardSection;
-    private StackPanel? erpNetworkSection;
-    private StackPanel? erpReplenishSection;
-    private StackPanel? erpSearchSection;
-    private StackPanel? erpPricesSection;
-    private StackPanel? erpTransfersSection;
+    private Grid? erpDashboardSection;
+    private Grid? erpNetworkSection;
+    private Grid? erpReplenishSection;
+    private Grid? erpSearchSection;
+    private Grid? erpPricesSection;
+    private Grid? erpTransfersSection;
 
     private bool erpTransfersLoading;
     private TextBlock? erpTransfersStatus;
