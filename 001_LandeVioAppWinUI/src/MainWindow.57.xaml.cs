@@ -220,7 +220,7 @@ public sealed partial class MainWindow
         panel.Children.Add(new TextBlock
         {
             Text = AlphaMode.IsEnabled
-                ? "Введите логин и пароль. Для beta по умолчанию доступны admin / admin123 и cashier / cashier123."
+                ? "Введите логин и пароль. Для beta используйте выданные вам учетные данные."
                 : "Введите логин и пароль. LANDEVIO откроет разделы по роли пользователя.",
             TextWrapping = TextWrapping.Wrap
         });
