@@ -69,6 +69,7 @@ public sealed partial class MainWindow : Window
         erpDashboardStatus.Visibility = Visibility.Visible;
         erpDashboardStatus.Foreground = Res("LandeVioMutedTextBrush");
         erpDashboardStatus.Text = "Загружаем аналитику сети…";
+        var requestedDays = erpDashboardDays;
         try
         {
             if (!await EnsureErpAuthAsync())
@@ -78,7 +79,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var data = await syncClient.GetErpAnalyticsAsync(erpDashboardDays);
+            var data = await syncClient.GetErpAnalyticsAsync(requestedDays);
             // The result is cached so store chips and repeated period clicks can re-render without
             // another request.
             erpDashboardData = data;
@@ -96,6 +97,10 @@ public sealed partial class MainWindow : Window
             // The flag is cleared on success, auth failure and exception alike. If it stayed set,
             // every later load would be skipped.
             erpDashboardLoading = false;
+            if (erpDashboardDays != requestedDays)
+            {
+                _ = LoadErpDashboardAsync();
+            }
         }
     }
 
