@@ -269,8 +269,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Quantity entry dialog. The text is parsed with the invariant culture, so the decimal
-    /// separator is '.', and only values above 0 are accepted.
+    /// Quantity entry dialog. The text is parsed with the invariant culture after ',' is read as
+    /// '.', so either serves as the decimal separator, and only values above 0 are accepted.
     /// </summary>
     private sealed class QuantityPrompt
     {
@@ -292,7 +292,7 @@ public partial class MainWindow
         private bool TryAccept()
         {
             if (!decimal.TryParse(
-                    quantityBox.Text,
+                    quantityBox.Text.Replace(',', '.'),
                     System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out decimal value)
