@@ -263,7 +263,7 @@ public partial class MainWindow
             Children =
             {
                 new TextBlock { Text = $"{dto.OrderNumber} · {dto.StoreName}", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold },
-                StatusBadge(StatusToken(dto.Status))
+                InGridColumn(StatusBadge(StatusToken(dto.Status)), 1)
             }
         });
 
@@ -292,7 +292,7 @@ public partial class MainWindow
                         : $"Сумма: {RetailMoney.Format(dto.TotalAmount)}",
                     FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
                 },
-                new TextBlock { Text = dto.Status.ToString(), Opacity = 0.75, VerticalAlignment = VerticalAlignment.Center }
+                InGridColumn(new TextBlock { Text = dto.Status.ToString(), Opacity = 0.75, VerticalAlignment = VerticalAlignment.Center }, 1)
             }
         });
 
@@ -327,5 +327,12 @@ public partial class MainWindow
             Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CardBorderStyle"],
             Child = card
         };
+    }
+
+    /// <summary>Places an element in the given grid column and returns it.</summary>
+    private static T InGridColumn<T>(T element, int column) where T : UIElement
+    {
+        element.SetValue(Grid.ColumnProperty, column);
+        return element;
     }
 }
