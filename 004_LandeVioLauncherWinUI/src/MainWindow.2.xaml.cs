@@ -427,6 +427,7 @@ public sealed partial class MainWindow
         // copies the extracted package in its place and restores the previous directory if copying fails.
         // Afterwards it starts the launcher (or the cashier app) from the install directory.
         var helperSource = $"@echo off\n" +
+                           $"chcp 65001 >nul\n" +
                            $"setlocal\n" +
                            $":waitloop\n" +
                            $"tasklist /FI \"PID eq {processId}\" 2>nul | find \"{processId}\" >nul\n" +
