@@ -104,7 +104,7 @@ namespace LandeVio.Launcher.WinUI
             {
                 panel.Children.Add(new TextBlock
                 {
-                    Text = "Пароль launcher еще не меняли. Временный пароль для выхода из режима кассира: admin123",
+                    Text = "Пароль launcher еще не меняли. Для выхода из режима кассира введите стандартный пароль администратора.",
                     TextWrapping = TextWrapping.Wrap,
                     Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 82, 97, 116))
                 });
@@ -132,7 +132,7 @@ namespace LandeVio.Launcher.WinUI
 
             SetStatus(HasCustomLauncherPassword()
                 ? "Настройки не открыты: неверный пароль администратора."
-                : "Настройки не открыты: неверный пароль. Если его еще не меняли, используйте admin123.");
+                : "Настройки не открыты: неверный пароль. Если его еще не меняли, используйте стандартный пароль администратора.");
             return false;
         }
 
