@@ -25,8 +25,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private readonly string launcherModePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANDEVIO", "launcher-mode.txt");
     /// <summary>
-    /// The launcher password is checked against this file by LauncherPasswordMatches;
-    /// DefaultLauncherPassword is the value offered in the prompt placeholder.
+    /// The launcher password is checked against this file by LauncherPasswordMatches.
     /// </summary>
     private readonly string launcherPasswordPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANDEVIO", "launcher-password.hash");
     private List<PlanChoice> plans = new();
@@ -195,7 +194,7 @@ public sealed partial class MainWindow : Window
             Content = new PasswordBox
             {
                 Header = "Пароль launcher",
-                PlaceholderText = "admin123",
+                PlaceholderText = "Введите пароль",
                 MinWidth = 320
             }
         };
