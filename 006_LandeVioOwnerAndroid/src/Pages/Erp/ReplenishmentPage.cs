@@ -180,6 +180,7 @@ public sealed class ReplenishmentPage : OwnerSectionPage
 
     private void RenderPlan(Guid warehouseId, ReplenishmentPlanRow plan, VerticalStackLayout host)
     {
+        if (warehouseId != selectedWarehouseId) return;
         lineRows.Clear();
         host.Children.Clear();
 
