@@ -11,8 +11,9 @@ namespace LandeVio.App.WinUI;
 /// <summary>
 /// The window's layout, built in code where the XAML compiler would have built it from
 /// MainWindow.xaml: the login card and the shift gate, the sidebar, header and footer around the
-/// content host, and every panel with the controls that MainWindow.27 and .29 declare. Lists get
-/// their rows from the window's collections, and each nameless action button sits in its panel.
+/// content host, and every panel with the controls that MainWindow.LayoutElements and
+/// MainWindow.BoundLists declare. Lists get their rows from the window's collections, and each
+/// nameless action button sits in its panel.
 /// </summary>
 public sealed partial class MainWindow
 {

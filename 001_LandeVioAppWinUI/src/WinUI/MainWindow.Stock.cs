@@ -99,7 +99,7 @@ public sealed partial class MainWindow
         return suggestions;
     }
 
-    // Supplier card (MainWindow.56)
+    // Supplier card (MainWindow.SupplierCard)
 
     private static bool IsSupplierInvoice(PurchaseInvoice x, Supplier supplier) => x.SupplierId == supplier.Id;
 
@@ -139,7 +139,7 @@ public sealed partial class MainWindow
         purchaseInvoices.FirstOrDefault(invoice => invoice.Id == invoiceId)?.Number
         ?? invoiceId.ToString("N").Substring(0, 8);
 
-    // Payment state of a supplier invoice (MainWindow.56 AskSupplierPayableAsync)
+    // Payment state of a supplier invoice (MainWindow.SupplierCard AskSupplierPayableAsync)
 
     private static void ApplySupplierPaymentState(ComboBox stateBox, TextBox paidBox, Money invoiceTotal)
     {
@@ -185,7 +185,7 @@ public sealed partial class MainWindow
         return true;
     }
 
-    // Purchase-invoice dialog (MainWindow.41)
+    // Purchase-invoice dialog (MainWindow.PurchaseInvoice)
 
     /// <summary>
     /// Lists up to 80 products matching the search by name. The product picked from the shared
