@@ -4,13 +4,13 @@ using System.Text;
 namespace LandeVio.Application;
 
 /// <summary>
-/// The server mirror of the mobile streamed FEFO depletion (streamed-pos plan §4.N.2) — pure,
+/// The server mirror of the mobile streamed FEFO depletion — pure,
 /// so the drain and its stock effect are testable without a database.
 ///
 /// A sale line depletes its product's available lots in FEFO order (soonest expiration
 /// first, lots without an expiration dated like the mobile's far-future sentinel,
 /// ties broken oldest-receipt then lot id). A void return restores the first lot in FEFO
-/// order. Returns a plan; it never throws and its ids are the FIELD-13 payload ids.
+/// order. Returns a plan; it never throws and its ids are the payload ids.
 /// </summary>
 public static class FefoDepletionPlanner
 {
@@ -78,7 +78,7 @@ public static class FefoDepletionPlanner
     }
 
     /// <summary>
-    /// The FIELD-13 deterministic lot-movement id for a client lot adjustment (§4.N.2): the
+    /// The deterministic lot-movement id for a client lot adjustment: the
     /// same adjustment on a retry maps to the same id, so an already-stored movement turns the
     /// retry into an idempotent duplicate instead of corrupting stock.
     /// </summary>

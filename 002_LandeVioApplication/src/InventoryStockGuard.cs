@@ -1,8 +1,8 @@
 namespace LandeVio.Application;
 
 /// <summary>
-/// The clamped inventory-stock adjustment used by every report drain and POS void
-/// (streamed-pos plan §4.N.1, high-09). A signed delta must never drive a stock row below
+/// The clamped inventory-stock adjustment used by every report drain and POS void.
+/// A signed delta must never drive a stock row below
 /// zero: a return against a deleted product/movement, or replayed non-monotonic local
 /// history, would otherwise corrupt (or fail) the whole mixed sync batch at the
 /// <c>chk_inventory_product_qty_nonneg</c> CHECK. Insufficient stock is surfaced as a few

@@ -2,7 +2,7 @@ namespace LandeVio.Application;
 
 /// <summary>
 /// Explicit limit/offset handling for reference list endpoints (GET /sync/products,
-/// GET /sync/customers) — streamed POS plan section 4.J. Pure and shared so the limit
+/// GET /sync/customers). Pure and shared so the limit
 /// rules pinned by the contract tests are the exact ones the API applies.
 /// </summary>
 public static class ListPaging

@@ -23,7 +23,7 @@ public sealed record LotQuantityDelta(Guid LotId, Guid ProductId,
 }
 
 /// <summary>
-/// The full lot reconciliation plan for one pushed snapshot (streamed-pos plan section §4.N.2):
+/// The full lot reconciliation plan for one pushed snapshot:
 /// lots to insert, lots whose immutable metadata changed, and quantity movements that must
 /// be recorded as inventory movements.
 /// </summary>
@@ -33,7 +33,7 @@ public sealed record LotReconciliationPlan(
     IReadOnlyList<LotQuantityDelta> QuantityDeltas);
 
 /// <summary>
-/// Server mirror of the mobile lot-id reconciliation (streamed-pos plan section §4.N.2): the
+/// Server mirror of the mobile lot-id reconciliation: the
 /// pushed snapshot is authoritative when an id matches, so a changed expiration/batch/cost
 /// must reach stock state. Pure logic so the drain's merge rules are testable without a
 /// database; the drain executes the plan. GREATEST-clamped lot quantities silently dropped

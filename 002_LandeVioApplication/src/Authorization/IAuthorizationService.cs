@@ -5,7 +5,7 @@ namespace LandeVio.Application.Authorization;
 /// <para>
 /// Authorization resolves through role inheritance. Ownership lives on the
 /// Business (a platform organization), never on a Workspace — Owner is the
-/// owner, not one role among several (master spec R29–R32).
+/// owner, not one role among several.
 /// </para>
 /// </summary>
 public interface IAuthorizationService

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace LandeVio.Application.Erp;
 
-/// <summary>One suggested replenishment line; Price is the store's expected sale price, when known. §7.4.3</summary>
+/// <summary>One suggested replenishment line; Price is the store's expected sale price, when known.</summary>
 public sealed record ReplenishmentLineDto(
     Guid ProductId, string Name,
     decimal SuggestQtyBase, decimal StoreStock, decimal WarehouseStock,

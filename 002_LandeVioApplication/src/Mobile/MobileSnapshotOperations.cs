@@ -196,7 +196,7 @@ public static class MobileSnapshotOperations
                 Received: line.Received ? line.ReceivedQuantity ?? line.QuantityBase : null,
                 Difference: line.Received ? (line.ReceivedQuantity ?? line.QuantityBase) - line.QuantityBase : null));
 
-            // RULE-06: one supply = one lot per distinct (product, batch, expiration date); the lots
+            // One supply = one lot per distinct (product, batch, expiration date); the lots
             // this receipt already built are looked at first.
             var existingLot = lots.Concat(snapshot.Lots).FirstOrDefault(l =>
                 l.ProductId == line.ProductId
