@@ -24,16 +24,14 @@ namespace LandeVio.Application.Mobile
             ArgumentNullException.ThrowIfNull(cameras, "cameras");
             // A list over 40 entries is cut to its first 40 in a new list. A shorter list is
             // stored as the same reference the caller passed.
-            IReadOnlyList<CameraRegistryEntry> readOnlyList = ((cameras.Count <= 40) ? cameras : ((IReadOnlyList<CameraRegistryEntry>)Enumerable.ToList(Enumerable.Take<CameraRegistryEntry>(cameras, 40))));
-            _registries[storeId] = readOnlyList;
+            _registries[storeId] = cameras.Count <= MaxCamerasPerStore ? cameras : cameras.Take(MaxCamerasPerStore).ToList();
         }
 
         public IReadOnlyList<CameraRegistryEntry> GetRegistry(Guid storeId)
         {
             if (!_registries.TryGetValue(storeId, out var value))
             {
-                IReadOnlyList<CameraRegistryEntry> readOnlyList = Array.Empty<CameraRegistryEntry>();
-                return readOnlyList;
+                return Array.Empty<CameraRegistryEntry>();
             }
 
             return value;
@@ -43,7 +41,7 @@ namespace LandeVio.Application.Mobile
         {
             // Rejects blank ids, and null, empty or over-2 MiB payloads, by returning false rather
             // than throwing.
-            if (string.IsNullOrWhiteSpace(cameraId) || jpeg == null || jpeg.Length == 0 || jpeg.Length > 2097152)
+            if (string.IsNullOrWhiteSpace(cameraId) || jpeg == null || jpeg.Length == 0 || jpeg.Length > MaxFrameBytes)
             {
                 return false;
             }
@@ -52,7 +50,7 @@ namespace LandeVio.Application.Mobile
             // The cap counts only new cameras, so replacing an existing frame always succeeds. The
             // check and the write are separate steps, so concurrent callers can push a store past
             // 40.
-            if (!_frames.ContainsKey(key) && CountFramesForStore(storeId) >= 40)
+            if (!_frames.ContainsKey(key) && CountFramesForStore(storeId) >= MaxCamerasPerStore)
             {
                 return false;
             }
@@ -68,15 +66,15 @@ namespace LandeVio.Application.Mobile
             // memory.
             if (!string.IsNullOrWhiteSpace(cameraId) && _frames.TryGetValue((storeId, cameraId), out var value))
             {
-                TimeSpan timeSpan = _clock() - value.CapturedAtUtc;
-                if (timeSpan > FrameStaleness)
+                TimeSpan age = _clock() - value.CapturedAtUtc;
+                if (age > FrameStaleness)
                 {
                     _frames.TryRemove((storeId, cameraId), out var _);
                     return null;
                 }
 
                 // Clamped at zero so a clock that moves backwards never yields a negative age.
-                return (value.Bytes, Math.Max(0.0, timeSpan.TotalSeconds));
+                return (value.Bytes, Math.Max(0.0, age.TotalSeconds));
             }
 
             return null;
@@ -88,16 +86,16 @@ namespace LandeVio.Application.Mobile
         /// </summary>
         private int CountFramesForStore(Guid storeId)
         {
-            int num = 0;
+            int count = 0;
             foreach (KeyValuePair<(Guid StoreId, string CameraId), Frame> frame in _frames)
             {
                 if (frame.Key.StoreId == storeId)
                 {
-                    num++;
+                    count++;
                 }
             }
 
-            return num;
+            return count;
         }
 
         private sealed record Frame(byte[] Bytes, DateTimeOffset CapturedAtUtc);
