@@ -41,18 +41,18 @@ public static class FefoDepletionPlanner
             if (line.IsReturn)
             {
                 // A return restores the first lot in FEFO order.
-                var newest = candidates.FirstOrDefault();
-                if (newest is null)
+                var firstLot = candidates.FirstOrDefault();
+                if (firstLot is null)
                 {
                     // A return for a product with no lots is reported as a shortfall with nothing
                     // applied.
                     shortfalls.Add(new FefoShortfall(line.LineId, line.ProductId, line.QuantityBase, 0m));
                     continue;
                 }
-                changes.Add(new FefoLotChange(line.LineId, line.ProductId, newest.LotId, line.QuantityBase));
+                changes.Add(new FefoLotChange(line.LineId, line.ProductId, firstLot.LotId, line.QuantityBase));
                 // The restored quantity counts toward this lot for later sale lines in the same
                 // plan.
-                remaining[newest.LotId] += line.QuantityBase;
+                remaining[firstLot.LotId] += line.QuantityBase;
                 continue;
             }
 

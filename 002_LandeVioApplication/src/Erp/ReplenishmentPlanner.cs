@@ -4,7 +4,7 @@ using LandeVio.Application.Recommendations;
 
 public static class ReplenishmentPlanner
 {
-    private sealed record Candidate(Guid StoreId, string BusinessName, Guid ProductId, string ProductName,
+    private sealed record Candidate(Guid StoreId, string StoreName, Guid ProductId, string ProductName,
         decimal Want, decimal StoreStock, decimal WarehouseStock, double Urgency, ReorderPriority Priority);
 
     /// <summary>
@@ -49,7 +49,7 @@ public static class ReplenishmentPlanner
 
         // Greedy: most-urgent first; decrement the shared pool so competing stores
         // split a constrained product by who needs it most.
-        var lines = new List<(Guid StoreId, string BusinessName, ReplenishmentLineDto Line)>();
+        var lines = new List<(Guid StoreId, string StoreName, ReplenishmentLineDto Line)>();
         // Ties on urgency go to the larger want; OrderBy is stable, so equal keys keep input order
         // and re-runs give the same plan.
         foreach (var c in flat.OrderByDescending(c => c.Urgency).ThenByDescending(c => c.Want))
@@ -64,7 +64,7 @@ public static class ReplenishmentPlanner
             // The shared pool shrinks so later, less urgent candidates for the same product only
             // see what is left.
             remaining[c.ProductId] = avail - take;
-            lines.Add((c.StoreId, c.BusinessName, new ReplenishmentLineDto(
+            lines.Add((c.StoreId, c.StoreName, new ReplenishmentLineDto(
                 c.ProductId, c.ProductName, take,
                 decimal.Round(c.StoreStock, 2), decimal.Round(c.WarehouseStock, 2),
                 Math.Round(c.Urgency, 1), c.Priority.ToString())));
@@ -76,7 +76,7 @@ public static class ReplenishmentPlanner
             .GroupBy(x => x.StoreId)
             .Select(g => new ReplenishmentStoreDto(
                 g.Key,
-                g.First().BusinessName,
+                g.First().StoreName,
                 g.Select(x => x.Line).OrderByDescending(l => l.Urgency).ToList()))
             .OrderByDescending(p => p.Lines.Count > 0 ? p.Lines.Max(l => l.Urgency) : 0)
             .ToList();

@@ -62,9 +62,9 @@ public static class GrayFace
                 var xA = Math.Clamp(x0i, 0, width - 1);
                 var xB = Math.Clamp(x0i + 1, 0, width - 1);
 
-                var top2 = gray[yA * width + xA] * (1 - fx) + gray[yA * width + xB] * fx;
-                var bottom = gray[yB * width + xA] * (1 - fx) + gray[yB * width + xB] * fx;
-                var value = top2 * (1 - fy) + bottom * fy;
+                var topRow = gray[yA * width + xA] * (1 - fx) + gray[yA * width + xB] * fx;
+                var bottomRow = gray[yB * width + xA] * (1 - fx) + gray[yB * width + xB] * fx;
+                var value = topRow * (1 - fy) + bottomRow * fy;
 
                 // Rounding plus clamping keeps values in 0..255 despite floating-point drift.
                 result[row * Size + col] = (byte)Math.Clamp((int)Math.Round(value), 0, 255);

@@ -24,7 +24,7 @@ public static class SupplierPriceIntelligence
             .Select(productGroup =>
             {
                 // The displayed name comes from the newest row, keeping its original casing.
-                var first = productGroup.OrderByDescending(r => r.InvoiceCreatedAtUtc).First().ProductName.Trim();
+                var displayName = productGroup.OrderByDescending(r => r.InvoiceCreatedAtUtc).First().ProductName.Trim();
                 var suppliers = productGroup
                     .GroupBy(r => r.SupplierName.Trim(), StringComparer.OrdinalIgnoreCase)
                     .Select(supplierGroup =>
@@ -46,7 +46,7 @@ public static class SupplierPriceIntelligence
                 // Takes the first non-blank barcode in input order rather than the trimmed
                 // grouping key.
                 var barcode = productGroup.Select(r => r.Barcode).FirstOrDefault(b => !string.IsNullOrWhiteSpace(b));
-                return new PriceCompareProductDto(first, barcode, suppliers);
+                return new PriceCompareProductDto(displayName, barcode, suppliers);
             })
             .OrderBy(p => p.ProductName, StringComparer.OrdinalIgnoreCase)
             .Take(Math.Max(1, maxProducts))

@@ -185,11 +185,11 @@ public static class BusinessInsights
         var top = frozen.OrderByDescending(x => x.StockValue).First();
         // The smallest idle time among the frozen items is the lower bound behind "N+ days", so it
         // holds for every listed item.
-        var maxIdle = frozen.Min(x => x.DaysSinceLastSale);
+        var minIdle = frozen.Min(x => x.DaysSinceLastSale);
 
         yield return new InsightRecommendation(
             "Заморожены деньги в неликвиде",
-            $"{frozen.Count} позиций на {Money(frozenValue, inputs)} не продавались {maxIdle}+ дн " +
+            $"{frozen.Count} позиций на {Money(frozenValue, inputs)} не продавались {minIdle}+ дн " +
             $"(например, {top.Name}). Верните поставщику или распродайте со скидкой, чтобы высвободить деньги.",
             Math.Round(frozenValue, 2),
             InsightSeverity.Warning,

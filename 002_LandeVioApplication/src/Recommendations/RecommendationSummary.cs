@@ -39,20 +39,20 @@ public static class RecommendationSummary
                 .ToList();
             // Critical and High items are summarized when present; otherwise all items to order,
             // so one reorder action always appears when anything is to be ordered.
-            var sourceCount = urgent.Count > 0 ? urgent : toOrder.OrderByDescending(s => s.UrgencyScore).ToList();
+            var selected = urgent.Count > 0 ? urgent : toOrder.OrderByDescending(s => s.UrgencyScore).ToList();
 
-            var amount = sourceCount.Sum(s => s.EstimatedCost);
+            var amount = selected.Sum(s => s.EstimatedCost);
             // Max relies on the enum order of ReorderPriority; the title and wording switch only
             // on Critical.
-            var top = sourceCount.Max(s => s.Priority);
+            var top = selected.Max(s => s.Priority);
 
             // At most three names are listed; " и др." marks that more exist.
-            var topNames = string.Join(", ", sourceCount.Take(3).Select(s => s.Name));
-            var continuation = sourceCount.Count > 3 ? " и др." : string.Empty;
+            var topNames = string.Join(", ", selected.Take(3).Select(s => s.Name));
+            var continuation = selected.Count > 3 ? " и др." : string.Empty;
 
             var title = top == ReorderPriority.Critical
-                ? $"Срочно пополните {sourceCount.Count} товаров"
-                : $"Пополните запасы: {sourceCount.Count} товаров";
+                ? $"Срочно пополните {selected.Count} товаров"
+                : $"Пополните запасы: {selected.Count} товаров";
 
             var description = top == ReorderPriority.Critical
                 ? $"Заканчиваются: {topNames}{continuation}. Закупка примерно на {Money(amount, currency)}, чтобы не потерять продажи."
