@@ -24,7 +24,7 @@ public sealed record TransferTaskDto(
     DateTimeOffset? DeliveredAtUtc,
     DateTimeOffset? CompletedAtUtc,
     Guid? CreatedByUserId,
-    IReadOnlyList<LandeVio.Application.Erp.TransferTaskLineDto> Lines)
+    IReadOnlyList<TransferTaskLineDto> Lines)
 {
     /// <summary>
     /// Recomputed on every access by summing all lines; an empty Lines list gives 0. Assumes Lines

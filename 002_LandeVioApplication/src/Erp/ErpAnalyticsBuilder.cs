@@ -170,7 +170,7 @@ public static class ErpAnalyticsBuilder
         // while data is still being gathered.
         var observedDays = DataCollectionPolicy.ObservedDays(oldestSaleUtc, nowUtc);
         var collection = DataCollectionPolicy.IsCollecting(observedDays)
-            ? new ErpAnalyticsCollectionDto(DataCollectionPolicy.DayN(observedDays), 7)
+            ? new ErpAnalyticsCollectionDto(DataCollectionPolicy.DayN(observedDays), DataCollectionPolicy.RequiredObservationDays)
             : null;
 
         return new ErpAnalyticsSummaryDto(days, collection, totals, perStore);

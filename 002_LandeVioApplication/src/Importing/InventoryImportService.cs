@@ -454,7 +454,7 @@ public sealed partial class InventoryImportService
         return result;
     }
 
-    private static System.Nullable<int> FindRoleColumn(System.Collections.Generic.IReadOnlyList<string> header, int startInclusive, int endExclusive, ImportColumnRole role)
+    private static int? FindRoleColumn(IReadOnlyList<string> header, int startInclusive, int endExclusive, ImportColumnRole role)
     {
         for (var index = startInclusive; index < endExclusive && index < header.Count; index++)
         {
@@ -740,14 +740,14 @@ public sealed partial class InventoryImportService
             var confidence = ConfidenceScore(columns, score);
             // The data starts on the row after the header. A candidate must be strictly better to
             // replace the best one, so the earliest header row wins ties.
-            var candidate = new DetectedColumnMap(sheet.Name, BuildColumnChoices(sheet.Rows, r), columns, Math.Min(r + 1, sheet.Rows.Count), confidence, confidence < 0.68m);
+            var candidate = new DetectedColumnMap(sheet.Name, BuildColumnChoices(sheet.Rows, r), columns, Math.Min(r + 1, sheet.Rows.Count), confidence, confidence < HighConfidence);
             if (best is null || candidate.Confidence > best.Confidence)
                 best = candidate;
         }
 
         // Uses the same 0.68 threshold as HighConfidence. A confident header without a name column
         // still falls through to value inference.
-        if (best is not null && best.Confidence >= 0.68m && best.Column(ImportColumnRole.ProductName) is not null)
+        if (best is not null && best.Confidence >= HighConfidence && best.Column(ImportColumnRole.ProductName) is not null)
             return best;
 
         var inferredColumns = InferColumnsFromValues(sheet.Rows);
