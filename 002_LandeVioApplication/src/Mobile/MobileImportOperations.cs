@@ -88,8 +88,8 @@ public static class MobileImportOperations
                         continue;
                     }
 
-                    var pb = (products[i].Barcode ?? string.Empty).Trim();
-                    if (barcode is null || pb.Length == 0 || string.Equals(pb, barcode, StringComparison.OrdinalIgnoreCase))
+                    var existingBarcode = (products[i].Barcode ?? string.Empty).Trim();
+                    if (barcode is null || existingBarcode.Length == 0 || string.Equals(existingBarcode, barcode, StringComparison.OrdinalIgnoreCase))
                     {
                         matched = i;
                         break;
@@ -175,7 +175,6 @@ public static class MobileImportOperations
                     suppliers.Add(supplier);
                 }
 
-                _ = supplier.Id;
                 // supplierId stays the one supplier shared by every row so far and becomes
                 // Guid.Empty once two rows name different suppliers, so a mixed import files its
                 // invoice under the "Excel импорт" supplier and reports a null SupplierId.

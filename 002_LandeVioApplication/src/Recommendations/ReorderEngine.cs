@@ -95,8 +95,7 @@ public static class ReorderEngine
                 UnitPrice: offer is null ? 0 : (double)offer.PurchasePrice.Amount,
                 PackSizeBase: 1);
 
-            var plan = ReorderPlanner.Plan(input, policy, asOf);
-            result.Add(plan);
+            result.Add(ReorderPlanner.Plan(input, policy, asOf));
         }
 
         return result;
