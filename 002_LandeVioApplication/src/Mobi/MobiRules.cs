@@ -76,12 +76,12 @@ public static class MobiSearchRules
             return false;
         }
 
-        var a = lat.Value;
-        var b = lng.Value;
-        return !double.IsNaN(a) && !double.IsInfinity(a)
-               && !double.IsNaN(b) && !double.IsInfinity(b)
-               && a is >= -90 and <= 90
-               && b is >= -180 and <= 180;
+        var latitude = lat.Value;
+        var longitude = lng.Value;
+        return !double.IsNaN(latitude) && !double.IsInfinity(latitude)
+               && !double.IsNaN(longitude) && !double.IsInfinity(longitude)
+               && latitude is >= -90 and <= 90
+               && longitude is >= -180 and <= 180;
     }
 }
 
