@@ -279,8 +279,7 @@ public static class MobileSnapshotOperations
                         .ToList()
                 };
 
-                var batch = invoiceLine.BatchNumber;
-                var key = $"{invoiceLine.ProductId}|{batch}|{invoiceLine.ExpirationDate}";
+                var key = $"{invoiceLine.ProductId}|{invoiceLine.BatchNumber}|{invoiceLine.ExpirationDate}";
                 adjustedUnitCosts[key] = adjustedUnitCosts.GetValueOrDefault(key) + invoiceLine.QuantityBase * adjusted;
             }
 
