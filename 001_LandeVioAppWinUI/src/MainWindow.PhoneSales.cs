@@ -158,7 +158,7 @@ public sealed partial class MainWindow
                 : null;
             var rawTransaction = saleService.Checkout(
                 storeId, currentUser.Id, sessionId, posted, discount,
-                Money.Somoni(decimal.Round(sale.Paid, 2)), paidDate, raise: true);
+                Money.Somoni(decimal.Round(sale.Paid, 2)), paidDate, allowDebt: true);
             // The Id is swapped after Checkout, so the movements must be re-stamped with it.
             var transaction = rawTransaction with { Id = sale.Id };
             movements = movements.Select(m => m with { ReferenceId = transaction.Id }).ToList();

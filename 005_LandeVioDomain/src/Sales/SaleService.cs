@@ -26,7 +26,7 @@ public sealed class SaleService
     /// <summary>
     /// Closes the cart: the discount is capped at the subtotal and only applies to a positive one,
     /// so Total is the subtotal less the discount (negative when returns outweigh sales). A payment
-    /// below Total is refused unless raise is set, in which case the rest is left as a debt.
+    /// below Total is refused unless allowDebt is set, in which case the rest is left as a debt.
     /// </summary>
     public SaleTransaction Checkout(
         Guid storeId,
@@ -36,7 +36,7 @@ public sealed class SaleService
         Discount? discount,
         Money paid,
         DateTimeOffset completedAtUtc,
-        bool raise = false)
+        bool allowDebt = false)
     {
         if (lines.Count == 0) throw new LandeVioDomainException("Чек пустой.");
         if (paid.Amount < 0) throw new LandeVioDomainException("Оплата не может быть отрицательной.");
@@ -44,7 +44,7 @@ public sealed class SaleService
         var discountAmount = discount is null ? 0m : Math.Clamp(discount.Amount, 0m, Math.Max(0m, subtotal.Amount));
         var appliedDiscount = discount is null ? null : discount with { Amount = discountAmount };
         var total = subtotal - new Money(discountAmount, subtotal.Currency);
-        if (!raise && paid.Amount < total.Amount)
+        if (!allowDebt && paid.Amount < total.Amount)
             throw new LandeVioDomainException($"Оплачено {paid.Amount:0.00} из {total.Amount:0.00} {total.Currency}.");
         return new SaleTransaction(Guid.NewGuid(), storeId, cashierId, sessionId, completedAtUtc, lines.ToList(), subtotal, appliedDiscount, paid, total);
     }

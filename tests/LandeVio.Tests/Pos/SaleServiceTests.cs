@@ -53,7 +53,7 @@ public sealed class SaleServiceTests
         var line = PosData.Sales.CreateLine(PosData.Tea(), UnitKind.Piece, 4m, SaleLineKind.Sale);
 
         Assert.Throws<LandeVioDomainException>(() => PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [line], null, Money.Somoni(15m), Now));
-        var onCredit = PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [line], null, Money.Somoni(15m), Now, raise: true);
+        var onCredit = PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [line], null, Money.Somoni(15m), Now, allowDebt: true);
 
         Assert.Equal((20m, 15m), (onCredit.Total.Amount, onCredit.Paid.Amount));
     }
@@ -64,6 +64,6 @@ public sealed class SaleServiceTests
         var line = PosData.Sales.CreateLine(PosData.Tea(), UnitKind.Piece, 1m, SaleLineKind.Sale);
 
         Assert.Throws<LandeVioDomainException>(() => PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [], null, Money.Somoni(0m), Now));
-        Assert.Throws<LandeVioDomainException>(() => PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [line], null, Money.Somoni(-1m), Now, raise: true));
+        Assert.Throws<LandeVioDomainException>(() => PosData.Sales.Checkout(PosData.Store, PosData.Cashier, Guid.NewGuid(), [line], null, Money.Somoni(-1m), Now, allowDebt: true));
     }
 }
