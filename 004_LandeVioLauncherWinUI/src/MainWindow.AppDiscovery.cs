@@ -218,7 +218,7 @@ namespace LandeVio.Launcher.WinUI
         }
         private static string LandeVioAppSearchDiagnostics()
         {
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             builder.AppendLine("Проверенные пути:");
             // Output is capped at 25 paths. Because enumeration is lazy, later candidates are
             // never generated. The check marks reflect File.Exists at the time the report is
@@ -231,7 +231,7 @@ namespace LandeVio.Launcher.WinUI
         }
         private static string LandeVioErpSearchDiagnostics()
         {
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             builder.AppendLine("Проверенные пути ERP:");
             // This report uses ASCII markers instead of the symbols used in the app report.
             foreach (var candidate in LandeVioErpExecutableCandidates().Take(25))

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         Title = "LANDEVIO by MELVIVIK - Launcher " + CurrentLauncherVersion();
         LauncherVersionText.Text = "Версия: " + CurrentLauncherVersion();
         PaymentInstructionsText.Text = $"Оплатите в Dushanbe City Bank на номер {CommercialBillingRules.PaymentNumber}. После оплаты звоните {CommercialBillingRules.SetupPhone} для установки и настройки.";
-        AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "landevio.ico"));
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "landevio.ico"));
         ConfigureWindowSizing();
         CleanupOldUpdateFolders();
         cashierLauncherMode = LoadCashierMode();
