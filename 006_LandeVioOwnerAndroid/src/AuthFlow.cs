@@ -42,8 +42,8 @@ public static class AuthFlow
             var request = new MobileLoginRequest(
                 userName.Trim(),
                 password,
-                System.Guid.TryParse(storeValue, out var store) ? store : null,
-                Microsoft.Maui.Devices.DeviceInfo.Current.Name,
+                Guid.TryParse(storeValue, out var store) ? store : null,
+                DeviceInfo.Current.Name,
                 session.DeviceId(),
                 null);
 
@@ -173,7 +173,7 @@ public static class AuthFlow
         var proceeded = 0;
         // Interlocked guards against the gate calling back and also throwing, or calling back
         // twice, which would set the root twice.
-        void ProceedOnce() { if (System.Threading.Interlocked.Exchange(ref proceeded, 1) == 0) setRoot(); }
+        void ProceedOnce() { if (Interlocked.Exchange(ref proceeded, 1) == 0) setRoot(); }
 
         try
         {

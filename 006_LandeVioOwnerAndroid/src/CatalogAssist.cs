@@ -59,7 +59,7 @@ public sealed class CatalogAssist(ApiClient api)
             // finish; this check drops its result.
             if (!cts.IsCancellationRequested)
             {
-                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => onResult(results ?? []));
+                MainThread.BeginInvokeOnMainThread(() => onResult(results ?? []));
             }
         }
         catch
@@ -68,7 +68,7 @@ public sealed class CatalogAssist(ApiClient api)
             // empty list.
             if (!cts.IsCancellationRequested)
             {
-                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => onResult([]));
+                MainThread.BeginInvokeOnMainThread(() => onResult([]));
             }
         }
     }
