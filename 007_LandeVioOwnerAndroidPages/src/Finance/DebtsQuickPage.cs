@@ -82,7 +82,7 @@ public sealed class DebtsQuickPage : ContentPage
             // been rendered yet.
             if (rendered || TryRenderCache(DebtsCacheKey, d => { rendered = true; listHost.Children.Clear(); RenderDebts(d); }))
                 SetStatus("Не удалось обновить — показаны сохранённые данные.");
-            else { string detail = await response.ReadErrorAsync("Не удалось загрузить долги."); SetStatus(detail); }
+            else SetStatus(await response.ReadErrorAsync("Не удалось загрузить долги."));
         }
         }
         catch (Exception)

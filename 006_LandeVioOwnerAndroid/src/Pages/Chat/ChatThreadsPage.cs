@@ -145,8 +145,7 @@ public sealed class ChatThreadsPage : OwnerSectionPage
             using var response = await api.PostAsJsonRawAsync("/api/chat/threads", new CreateChatThreadRequest(title));
             if (!response.IsSuccessStatusCode)
             {
-                var message = await Formats.ReadErrorAsync(response, "Чат не создан.");
-                SetStatus(message);
+                SetStatus(await Formats.ReadErrorAsync(response, "Чат не создан."));
                 return;
             }
             // Read before reloading so the new topic can be opened once the list is refreshed.
