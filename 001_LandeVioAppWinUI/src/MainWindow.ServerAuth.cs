@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
     private async Task FaceTrackingLoopAsync(CancellationToken token)
     {
         // Reused for every frame: 640 * 480 = 307,200 bytes.
-        var gray = new byte[640 * 480];
+        var gray = new byte[FaceFrameWidth * FaceFrameHeight];
         var lastSeen = new Dictionary<Guid, DateTimeOffset>();
         CameraRelaySession? relaySession = null;
         Guid relayCameraId = Guid.Empty;
@@ -250,7 +250,7 @@ public sealed partial class MainWindow : Window
                         if (localDetector is null && detectorAllocateBackoff <= 0)
                         {
                             try { localDetector = await FaceDetector.CreateAsync(); }
-                            catch { detectorAllocateBackoff = AnalyticsFrameHeight; }
+                            catch { detectorAllocateBackoff = 120; }
                         }
                         if (detectorAllocateBackoff > 0) detectorAllocateBackoff--;
 
@@ -288,7 +288,7 @@ public sealed partial class MainWindow : Window
                             // failures give 18 ticks, 10 or more give 60. Each tick is one loop
                             // pass with a 1000 ms delay while a camera is set, so 18 ticks is
                             // about 18 s.
-                            backoffTicks = Math.Min(relayFailures, 10) * 6;
+                            backoffTicks = Math.Min(relayFailures, FaceTrackingMaxBackoffSteps) * FaceTrackingBackoffUnitTicks;
                             pinnedEnrollment?.ReportProgress("Камера не отвечает — проверьте подключение.");
                         }
                     }
