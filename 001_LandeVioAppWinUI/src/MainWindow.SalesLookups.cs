@@ -113,7 +113,7 @@ public partial class MainWindow
         }
 
         int daysLeft = expiration.DayNumber - today.DayNumber;
-        if (daysLeft > 90)
+        if (daysLeft > PosExpiryWarningDays)
         {
             return null;
         }
