@@ -100,7 +100,7 @@ namespace LandeVio.App.WinUI
 
             private HttpClient http;
             private string workingUrl;
-            private bool useExplicitBasic;
+            private bool useDigest;
 
             /// <summary>
             /// The cached URL and auth flag are tried first. Any failed or empty fetch clears them
@@ -122,7 +122,7 @@ namespace LandeVio.App.WinUI
                 {
                     if (workingUrl != null)
                     {
-                        var direct = await CameraPoller.FetchAsync(http, workingUrl, camera.UserName, password, useExplicitBasic, token);
+                        var direct = await CameraPoller.FetchAsync(http, workingUrl, camera.UserName, password, useDigest, token);
                         if (direct.Outcome == FetchOutcome.Ok && direct.Bytes is { Length: > 0 })
                         {
                             return direct.Bytes;
@@ -133,7 +133,7 @@ namespace LandeVio.App.WinUI
                     foreach (var candidate in CameraStore.SnapshotCandidates(camera))
                     {
                         token.ThrowIfCancellationRequested();
-                        // Each candidate is first fetched with the explicit flag off. Only an
+                        // Each candidate is first fetched with the digest flag off. Only an
                         // Unauthorized answer leads to a second fetch with the flag on. Any other
                         // failure moves straight to the next candidate.
                         var basic = await CameraPoller.FetchAsync(http, candidate, camera.UserName, password, false, token);
@@ -142,7 +142,7 @@ namespace LandeVio.App.WinUI
                             // The flag that worked is cached together with the URL, so the cached
                             // path repeats the same auth mode.
                             workingUrl = candidate;
-                            useExplicitBasic = false;
+                            useDigest = false;
                             return basic.Bytes;
                         }
                         if (basic.Outcome != FetchOutcome.Unauthorized)
@@ -153,7 +153,7 @@ namespace LandeVio.App.WinUI
                         if (digest.Outcome == FetchOutcome.Ok && digest.Bytes is { Length: > 0 })
                         {
                             workingUrl = candidate;
-                            useExplicitBasic = true;
+                            useDigest = true;
                             return digest.Bytes;
                         }
                     }
