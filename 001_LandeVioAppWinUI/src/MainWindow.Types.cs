@@ -77,7 +77,7 @@ namespace LandeVio.App.WinUI
             return new ProductSalesMetric(product?.NameRu ?? group.First().ProductNameRu, group.Key, qty, revenue, margin);
         }
         private decimal SaleLineMargin(SaleLine x) => (x.UnitPrice.Amount - ReferencePurchasePrice(x.ProductId)) * x.Quantity;
-        private bool CameraHasRecentFaceSighting(SaleLine line) => currentLineMovements.ContainsKey(line.Id);
+        private bool HasCurrentLineMoves(SaleLine line) => currentLineMovements.ContainsKey(line.Id);
         /// <summary>
         /// The indexer throws for a line with no entry, so callers check with the method above
         /// first.
@@ -86,8 +86,8 @@ namespace LandeVio.App.WinUI
         // Product filter matches name, SKU, barcode, manufacturer or category.
         internal static bool MatchesProduct(Product product, string filter)
             => string.IsNullOrWhiteSpace(filter) || new[] { product.NameRu, product.Sku, product.Barcode, product.Manufacturer, product.Category }.Any(value => SearchMatches(value, filter));
-        private bool IsDemoSeedAccount(UserAccount x) => x.StoreId == storeId;
-        private bool IsCurrentAccountOrDemoSeed(UserAccount x) => x.Id == currentUser.Id || (x.StoreId == storeId && x.UserName.Equals(currentUser.UserName, StringComparison.OrdinalIgnoreCase));
+        private bool IsThisStoreAccount(UserAccount x) => x.StoreId == storeId;
+        private bool IsCurrentUserAccount(UserAccount x) => x.Id == currentUser.Id || (x.StoreId == storeId && x.UserName.Equals(currentUser.UserName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
         /// Сессия опроса снимков одной камеры: запоминает рабочий URL и способ
