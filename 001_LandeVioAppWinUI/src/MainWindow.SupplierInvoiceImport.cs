@@ -80,7 +80,7 @@ return;
 
 var reviewedRows = reviewOutcome.Rows;
 // Review can edit rows, so readiness and mode-specific flags are recomputed before partitioning;
-// the annotation at 60 reflects only the pre-review rows.
+// the annotation above reflects only the pre-review rows.
 AnnotateSupplierImportRows(reviewedRows, supplier, mode);
 var partition = inventoryImportService.PartitionSupplierImportRows(reviewedRows);
 var readyRows = partition.Ready;
@@ -99,12 +99,12 @@ return;
 
 // Moving to the sales floor is offered only for incoming supply, so it is ignored in the other
 // mode even if set.
-var whIsIncoming = mode == SupplierImportMode.IncomingSupply && reviewOutcome.MoveToSalesFloor;
+var moveToSalesFloor = mode == SupplierImportMode.IncomingSupply && reviewOutcome.MoveToSalesFloor;
 var catalogResult = catalogRows.Count > 0
 ? await CommitReferenceImportRowsAsync(supplier, catalogRows, file.Name)
 : new SupplierCatalogImportCommitResult(0, 0, 0);
 var result = warehouseRows.Count > 0
-? await CommitInvoiceImportRowsAsync(supplier, warehouseRows, whIsIncoming, file.Name)
+? await CommitInvoiceImportRowsAsync(supplier, warehouseRows, moveToSalesFloor, file.Name)
 : new SupplierInvoiceImportCommitResult(0, 0, 0, 0, reviewedRows.Count - readyRows.Count);
 PlaySuccessAnimation(warehouseRows.Count > 0 ? "Накладная импортирована" : "Прайс импортирован");
 RefreshAll(null);
@@ -114,13 +114,13 @@ ShowAction($"Прайс поставщика импортирован: {supplier
 }
 else
 {
-var wfSuffix = whIsIncoming ? " Товар сразу поставлен на витрину." : string.Empty;
+var salesFloorSuffix = moveToSalesFloor ? " Товар сразу поставлен на витрину." : string.Empty;
 var catalogSupplierPart = catalogResult.SupplierItemsTouched > 0
 ? $" Также обновлено цен поставщика без остатков: {catalogResult.SupplierItemsTouched}."
 : string.Empty;
 // Skipped total sums both commit results plus rows that never passed readiness.
 var skipped = result.SkippedRows + catalogResult.SkippedRows + partition.NotReady.Count;
-ShowAction($"Накладная импортирована: {supplier.Name}, строк {result.InvoiceLines}, партий {result.LotsAdded}, товаров {result.ProductsTouched}.{catalogSupplierPart}{wfSuffix} Пропущено строк: {skipped}.");
+ShowAction($"Накладная импортирована: {supplier.Name}, строк {result.InvoiceLines}, партий {result.LotsAdded}, товаров {result.ProductsTouched}.{catalogSupplierPart}{salesFloorSuffix} Пропущено строк: {skipped}.");
 }
 }
 catch (Exception ex)
