@@ -250,7 +250,7 @@ public sealed partial class MainWindow : Window
             return null;
         }
 
-        var picker = new TextBox
+        var quantityBox = new TextBox
         {
             Width = 130,
             Text = StoreSettings.FormatQuantity(remaining),
@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         var countRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        countRow.Children.Add(picker);
+        countRow.Children.Add(quantityBox);
         countRow.Children.Add(unitLabel);
         var quickButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         // Quick-pick buttons for 1, half and all of the remaining quantity. Distinct drops
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
         foreach (var value in new decimal?[] { 1, remaining / 2, remaining }.Distinct())
         {
             var button = new Button { Content = value is null ? $"Все {StoreSettings.FormatQuantity(remaining)} {UnitLabel(sourceLine.Unit)}" : $"{StoreSettings.FormatQuantity(value.Value)} {UnitLabel(sourceLine.Unit)}" };
-            if (value is not null) button.Click += (_, _) => picker.Text = StoreSettings.FormatQuantity(value.Value);
+            if (value is not null) button.Click += (_, _) => quantityBox.Text = StoreSettings.FormatQuantity(value.Value);
             quickButtons.Children.Add(button);
         }
 
@@ -301,11 +301,11 @@ public sealed partial class MainWindow : Window
         };
 
         if (await dialog.ShowAsync() != ContentDialogResult.Primary ||
-            !decimal.TryParse(picker.Text.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var quantity) ||
+            !decimal.TryParse(quantityBox.Text.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var quantity) ||
             quantity <= 0)
         {
             // Empty input is treated as a silent cancel, with no message.
-            if (!string.IsNullOrWhiteSpace(picker.Text))
+            if (!string.IsNullOrWhiteSpace(quantityBox.Text))
             {
                 ShowAction("Возврат не выполнен: укажите количество больше нуля.");
             }
