@@ -59,11 +59,11 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            var loginResult = await syncClient.LoginAsync(new LandeVio.Application.LoginRequest(
+            var loginResult = await syncClient.LoginAsync(new LoginRequest(
                 usernameBox.Text.Trim(),
                 passwordBox.Password,
                 storeId,
-                System.Environment.MachineName));
+                Environment.MachineName));
             currentUser = loginResult.User;
             userLoggedIn = true;
             // Non-cashier roles count as having a started session; a cashier keeps the earlier

@@ -355,7 +355,7 @@ public sealed partial class MainWindow
         {
             // ProcessPath can be null, so it is checked before launching; a failed check shows a
             // message instead of throwing.
-            var exePath = System.Environment.ProcessPath;
+            var exePath = Environment.ProcessPath;
             if (string.IsNullOrWhiteSpace(exePath) || !System.IO.File.Exists(exePath))
             {
                 ShowAction("Не удалось определить путь к LANDEVIO для открытия магазина.");
@@ -366,7 +366,7 @@ public sealed partial class MainWindow
             {
                 FileName = exePath,
                 UseShellExecute = false,
-                WorkingDirectory = System.IO.Path.GetDirectoryName(exePath) ?? System.Environment.CurrentDirectory
+                WorkingDirectory = System.IO.Path.GetDirectoryName(exePath) ?? Environment.CurrentDirectory
             };
             startInfo.Environment["LANDEVIO_BUSINESS_ID"] = businessId.ToString();
             startInfo.Environment["LANDEVIO_STORE_ID"] = targetStoreId.ToString();
@@ -379,7 +379,7 @@ public sealed partial class MainWindow
             System.Diagnostics.Process.Start(startInfo);
             ShowAction($"Открываю магазин «{storeName}» в новом окне LANDEVIO…");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             ShowAction($"Не удалось открыть магазин: {ex.Message}");
         }
