@@ -77,7 +77,7 @@ namespace LandeVio.App.WinUI
             return new ProductSalesMetric(product?.NameRu ?? group.First().ProductNameRu, group.Key, qty, revenue, margin);
         }
         private decimal SaleLineMargin(SaleLine x) => (x.UnitPrice.Amount - ReferencePurchasePrice(x.ProductId)) * x.Quantity;
-        private bool CameraHasRecentFaceSighting(SaleLine line) => currentLineMovements.ContainsKey(line.Id);
+        private bool HasCurrentLineMoves(SaleLine line) => currentLineMovements.ContainsKey(line.Id);
         /// <summary>
         /// The indexer throws for a line with no entry, so callers check with the method above
         /// first.
@@ -86,8 +86,8 @@ namespace LandeVio.App.WinUI
         // Product filter matches name, SKU, barcode, manufacturer or category.
         internal static bool MatchesProduct(Product product, string filter)
             => string.IsNullOrWhiteSpace(filter) || new[] { product.NameRu, product.Sku, product.Barcode, product.Manufacturer, product.Category }.Any(value => SearchMatches(value, filter));
-        private bool IsDemoSeedAccount(UserAccount x) => x.StoreId == storeId;
-        private bool IsCurrentAccountOrDemoSeed(UserAccount x) => x.Id == currentUser.Id || (x.StoreId == storeId && x.UserName.Equals(currentUser.UserName, StringComparison.OrdinalIgnoreCase));
+        private bool IsThisStoreAccount(UserAccount x) => x.StoreId == storeId;
+        private bool IsCurrentUserAccount(UserAccount x) => x.Id == currentUser.Id || (x.StoreId == storeId && x.UserName.Equals(currentUser.UserName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
         /// Сессия опроса снимков одной камеры: запоминает рабочий URL и способ
@@ -100,7 +100,7 @@ namespace LandeVio.App.WinUI
 
             private HttpClient http;
             private string workingUrl;
-            private bool useExplicitBasic;
+            private bool useDigest;
 
             /// <summary>
             /// The cached URL and auth flag are tried first. Any failed or empty fetch clears them
@@ -122,7 +122,7 @@ namespace LandeVio.App.WinUI
                 {
                     if (workingUrl != null)
                     {
-                        var direct = await CameraPoller.FetchAsync(http, workingUrl, camera.UserName, password, useExplicitBasic, token);
+                        var direct = await CameraPoller.FetchAsync(http, workingUrl, camera.UserName, password, useDigest, token);
                         if (direct.Outcome == FetchOutcome.Ok && direct.Bytes is { Length: > 0 })
                         {
                             return direct.Bytes;
@@ -133,7 +133,7 @@ namespace LandeVio.App.WinUI
                     foreach (var candidate in CameraStore.SnapshotCandidates(camera))
                     {
                         token.ThrowIfCancellationRequested();
-                        // Each candidate is first fetched with the explicit flag off. Only an
+                        // Each candidate is first fetched with the digest flag off. Only an
                         // Unauthorized answer leads to a second fetch with the flag on. Any other
                         // failure moves straight to the next candidate.
                         var basic = await CameraPoller.FetchAsync(http, candidate, camera.UserName, password, false, token);
@@ -142,7 +142,7 @@ namespace LandeVio.App.WinUI
                             // The flag that worked is cached together with the URL, so the cached
                             // path repeats the same auth mode.
                             workingUrl = candidate;
-                            useExplicitBasic = false;
+                            useDigest = false;
                             return basic.Bytes;
                         }
                         if (basic.Outcome != FetchOutcome.Unauthorized)
@@ -153,7 +153,7 @@ namespace LandeVio.App.WinUI
                         if (digest.Outcome == FetchOutcome.Ok && digest.Bytes is { Length: > 0 })
                         {
                             workingUrl = candidate;
-                            useExplicitBasic = true;
+                            useDigest = true;
                             return digest.Bytes;
                         }
                     }
