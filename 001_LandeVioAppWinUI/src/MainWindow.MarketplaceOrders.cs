@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
         var noteBox = new TextBox
         {
             PlaceholderText = "Комментарий поставщику (необязательно)",
-            MaxLength = FaceTrackingTickMs,
+            MaxLength = MarketplaceOrderRules.MaxNoteLength,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             Height = 64

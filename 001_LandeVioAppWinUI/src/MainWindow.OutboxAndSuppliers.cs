@@ -326,11 +326,11 @@ public sealed partial class MainWindow : Window
     {
         var lines = new List<(DateTimeOffset At, string Text)>();
         // Audit entries match when their payload mentions the supplier's Id or name, ignoring
-        // case. The count is limited to RecoInsightsWindowDays.
+        // case. The count is limited to 30.
         lines.AddRange(auditEvents
             .Where(audit => audit.PayloadJson.Contains(supplier.Id.ToString(), StringComparison.OrdinalIgnoreCase) || audit.PayloadJson.Contains(supplier.Name, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(audit => audit.OccurredAtUtc)
-            .Take(RecoInsightsWindowDays)
+            .Take(30)
             .Select(audit => (audit.OccurredAtUtc, $"{audit.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · {audit.Action} · {ShortJson(audit.PayloadJson)}")));
         lines.AddRange(payments
             .OrderByDescending(x => x.OccurredAtUtc)

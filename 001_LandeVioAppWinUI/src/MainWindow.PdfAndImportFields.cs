@@ -90,9 +90,9 @@ public sealed partial class MainWindow : Window
         content.Append("BT\n/F1 10 Tf\n50 800 Td\n14 TL\n");
         foreach (var line in lines)
         {
-            // Lines longer than AnalyticsFrameHeight characters are cut to that length. The slice
+            // Lines longer than 120 characters are cut to that length. The slice
             // counts UTF-16 code units, so it can split a surrogate pair.
-            content.Append(ToPdfHex(line.Length > AnalyticsFrameHeight ? line[..AnalyticsFrameHeight] : line));
+            content.Append(ToPdfHex(line.Length > 120 ? line[..120] : line));
             // T* advances to the next line using the TL leading set above.
             content.Append(" Tj\nT*\n");
         }

@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
                 if (existing.Length >= 8) return existing;
             }
 
-            var token = Guid.NewGuid().ToString("N").Substring(0, CatalogPageSize);
+            var token = Guid.NewGuid().ToString("N").Substring(0, 12);
             File.WriteAllText(tokenPath, token);
             return token;
         }
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
         {
             // If the file cannot be read or written, the token lives only for this run, so the
             // phone has to pair again after a restart.
-            return Guid.NewGuid().ToString("N").Substring(0, CatalogPageSize);
+            return Guid.NewGuid().ToString("N").Substring(0, 12);
         }
     }
 

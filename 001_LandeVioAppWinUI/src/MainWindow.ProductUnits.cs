@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        return $"SUP-{Guid.NewGuid():N}"[..CatalogPageSize].ToUpperInvariant();
+        return $"SUP-{Guid.NewGuid():N}"[..12].ToUpperInvariant();
     }
 
     /// <summary>
