@@ -76,7 +76,7 @@ public sealed partial class MainWindow
             {
                 recoStatusText.Foreground = Res("LandeVioWarnBrush");
                 recoStatusText.Text =
-                    $"Собираем данные: день {DataCollectionPolicy.DayN(observed)} из {7} — рекомендации появятся после недели наблюдений";
+                    $"Собираем данные: день {DataCollectionPolicy.DayN(observed)} из {DataCollectionPolicy.RequiredObservationDays} — рекомендации появятся после недели наблюдений";
                 // The summary card is not cleared at the start, so it is emptied here to avoid
                 // showing a previous plan.
                 if (recoOrderSummaryCard is not null)
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
         IReadOnlyList<VisitorHourPoint> visitorHours)
     {
         // Minus 89 days gives a 90-day window that includes asOf itself.
-        var reorderFrom = asOf.AddDays(-89);
+        var reorderFrom = asOf.AddDays(-(RecoReorderWindowDays - 1));
         // Only Sale lines count. Quantities are summed per product per local calendar day. Days
         // with no sales get no point, and products with no sales in the window have no entry at
         // all.
