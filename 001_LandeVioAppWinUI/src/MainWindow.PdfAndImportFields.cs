@@ -197,10 +197,10 @@ public sealed partial class MainWindow : Window
             var purchaseMeasurement = ImportMeasurementName(row, purchaseFactor);
             // The name is overwritten only for rows matched to an existing item, and a blank name
             // keeps the old one.
-            var updatedBase = row.MatchKind != ImportMatchKind.NewProduct ? DefaultIfEmpty(row.Name, existingProduct.NameRu) : existingProduct.NameRu;
+            var updatedName = row.MatchKind != ImportMatchKind.NewProduct ? DefaultIfEmpty(row.Name, existingProduct.NameRu) : existingProduct.NameRu;
             var updatedProduct = existingProduct with
             {
-                NameRu = updatedBase,
+                NameRu = updatedName,
                 Barcode = NullIfWhiteSpace(row.Barcode) ?? existingProduct.Barcode,
                 Manufacturer = DefaultIfEmpty(row.Manufacturer, existingProduct.Manufacturer),
                 Category = NullIfWhiteSpace(row.Category) ?? existingProduct.Category

@@ -279,9 +279,9 @@ public sealed partial class MainWindow : Window
         await CreateLocalBackupAsync("before-purchase-invoice");
         // One invoice, payable and audit entry per supplier. With no draft lines the loop does
         // nothing, but the save and reload below still run.
-        var suppliersBySupplier = invoiceLines.Select(x => x.Line).GroupBy(x => x.Supplier.Id);
+        var linesBySupplier = invoiceLines.Select(x => x.Line).GroupBy(x => x.Supplier.Id);
         var createdInvoiceCount = 0;
-        foreach (var group in suppliersBySupplier)
+        foreach (var group in linesBySupplier)
         {
             var supplier = group.First().Supplier;
             var invoiceLinesForPayable = group.Select(line => new PurchaseInvoiceLine(

@@ -74,7 +74,7 @@ public sealed partial class MainWindow
             // Unit cost prefers the cheapest active supplier price and falls back to the lot
             // average. So COGS can differ from the cost recorded in the lots.
             var avgCost = ourPriceByProduct.TryGetValue(p.Id, out var price) ? price
-                : lotByProduct.TryGetValue(p.Id, out var lot2) ? lot2.AvgCost : 0d;
+                : lotByProduct.TryGetValue(p.Id, out var lotStats) ? lotStats.AvgCost : 0d;
             var cogsSold = sold.UnitsSoldBase * avgCost;
             int daysSince;
             if (!salesByProduct.ContainsKey(p.Id))
@@ -151,9 +151,9 @@ public sealed partial class MainWindow
             var supplierName = suppliers.FirstOrDefault(s => s.Id == cheapest.SupplierId)?.Name ?? "Поставщик";
             // Window units are scaled to a year, e.g. 60 units in 30 days gives 60 × 365 / 30 =
             // 730.
-            var avgPerDay = (soldUnitsByProduct.TryGetValue(g.Key, out var u) ? u : 0d) * 365d / windowDays;
+            var annualUnits = (soldUnitsByProduct.TryGetValue(g.Key, out var u) ? u : 0d) * 365d / windowDays;
             supplierDeltas.Add(new SupplierPriceDelta(g.Key, ProductNameFor(g.Key), avgPrice,
-                (double)cheapest.PurchasePrice.Amount, supplierName, avgPerDay));
+                (double)cheapest.PurchasePrice.Amount, supplierName, annualUnits));
         }
 
         // --- Просроченные долги клиентов от 30 дней ---
