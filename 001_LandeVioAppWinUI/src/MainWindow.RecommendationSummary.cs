@@ -15,7 +15,7 @@ namespace LandeVio.App.WinUI;
 
 public sealed partial class MainWindow
 {
-    // P30 §4.2: фаза 1 — локальная сборка входов по уже загруженным данным (без новых
+    // Локальная сборка входов по уже загруженным данным (без новых
     // отчётов).
     private static InsightsInputs BuildInsightsInputs(
         DateOnly asOf,
