@@ -89,10 +89,8 @@ public sealed partial class MainWindow : Window
         var totalText = new TextBlock { FontWeight = FontWeights.SemiBold };
         var validationText = new TextBlock { Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 212, 73, 73)), TextWrapping = TextWrapping.WrapWholeWords, Visibility = Visibility.Collapsed };
         var lineList = new ListView { ItemsSource = invoiceLines, DisplayMemberPath = nameof(InvoiceDraftLineRow.DisplayText), Height = 160 };
-        var lastAutoPiecePriceText = string.Empty;
         // The product picked from the shared catalog; it stays at the head of the product list.
         Guid? selectedProductId = null;
-        var formattingExpiryText = false;
 
         var grid = new Grid { ColumnSpacing = 10, RowSpacing = 8 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
