@@ -67,7 +67,7 @@ public sealed partial class MainWindow
             var product = ResolveImportedProduct(row, salePrice, productIndex);
             // This counts every product the row resolved to, whether it was found or created.
             createdProductIds.Add(product.Id);
-            var cost = LandeVio.Domain.Money.Somoni(decimal.Round(purchasePrice, 2));
+            var cost = Money.Somoni(decimal.Round(purchasePrice, 2));
             // A supplier has at most one catalog entry per store and product. A match keeps its
             // Id, so a re-import replaces the cost instead of adding a duplicate entry.
             var existingSupplierItemIndex = supplierItems.FindIndex(item =>
@@ -165,10 +165,10 @@ public sealed partial class MainWindow
             touchedProductIds.Add(product.Id);
             // Negative costs are clamped to zero. Unlike the price-list import, a zero-cost row is
             // still booked.
-            var cost = LandeVio.Domain.Money.Somoni(decimal.Round(Math.Max(0m, purchasePrice), 2));
+            var cost = Money.Somoni(decimal.Round(Math.Max(0m, purchasePrice), 2));
             // With no sale price in the row, the line uses the product's current primary sell
             // price.
-            var resolvedSalePrice = LandeVio.Domain.Money.Somoni(decimal.Round(salePrice > 0 ? salePrice : PrimarySellPrice(product), 2));
+            var resolvedSalePrice = Money.Somoni(decimal.Round(salePrice > 0 ? salePrice : PrimarySellPrice(product), 2));
             var existingSupplierItemIndex = supplierItems.FindIndex(item =>
                 item.StoreId == storeId &&
                 item.SupplierId == supplier.Id &&
@@ -206,7 +206,7 @@ public sealed partial class MainWindow
             var retailUnits = quantity * packageFactor;
             // The package cost is spread over its units at 6 decimals. For example, 50.00 / 10
             // gives 5.000000 per unit.
-            var packageCost = LandeVio.Domain.Money.Somoni(decimal.Round(cost.Amount / packageFactor, 6));
+            var packageCost = Money.Somoni(decimal.Round(cost.Amount / packageFactor, 6));
             invoiceLines.Add(new PurchaseInvoiceLine(
                 Guid.NewGuid(),
                 product.Id,
@@ -265,7 +265,7 @@ public sealed partial class MainWindow
         purchaseInvoices.Add(invoice);
 
         // The total is units times per-unit cost. For example, 20 × 5.000000 gives 100.
-        var purchaseTotal = LandeVio.Domain.Money.Somoni(invoiceLines.Sum(line => line.QuantityBase * line.UnitCost.Amount));
+        var purchaseTotal = Money.Somoni(invoiceLines.Sum(line => line.QuantityBase * line.UnitCost.Amount));
         // The payable starts unpaid, with nothing paid and the whole total outstanding.
         var payable = new SupplierPayable(
             Guid.NewGuid(),
@@ -273,7 +273,7 @@ public sealed partial class MainWindow
             supplier.Id,
             invoice.Id,
             purchaseTotal,
-            LandeVio.Domain.Money.Zero(purchaseTotal.Currency),
+            Money.Zero(purchaseTotal.Currency),
             purchaseTotal,
             InvoicePaymentStatus.Unpaid,
             DateTimeOffset.UtcNow,

@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
         // the dot stays as the decimal point.
         if (text.Count(x => x == '.') == 1 && text.Count(x => x == ',') > 1) text = text.Replace(",", string.Empty);
         text = text.Replace(',', '.');
-        return decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out result);
+        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
     }
 
     /// <summary>
@@ -159,12 +159,12 @@ public sealed partial class MainWindow : Window
         // 3 April. Month-first only applies when the day-first reading is impossible, as in
         // "12/31/2025".
         string[] formats = ["yyyy-MM-dd", "dd.MM.yyyy", "d.M.yyyy", "dd/MM/yyyy", "d/M/yyyy", "MM/dd/yyyy", "M/d/yyyy"];
-        if (DateOnly.TryParseExact(value, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out result)) return true;
+        if (DateOnly.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out result)) return true;
         // The free parse is the last resort and uses local time. Only the date part is kept, so
         // the time zone cannot move the day.
         foreach (var culture in ImportCultures())
         {
-            if (DateTime.TryParse(value, culture, System.Globalization.DateTimeStyles.AssumeLocal, out var parsed))
+            if (DateTime.TryParse(value, culture, DateTimeStyles.AssumeLocal, out var parsed))
             {
                 result = DateOnly.FromDateTime(parsed);
                 return true;

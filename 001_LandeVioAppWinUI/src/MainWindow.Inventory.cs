@@ -147,7 +147,7 @@ public sealed partial class MainWindow : Window
             BatchNumber = NullIfWhiteSpace(batchBox.Text),
             ExpirationDate = expiry,
             QuantityBase = decimal.Round(quantity, 3),
-            UnitCost = LandeVio.Domain.Money.Somoni(decimal.Round(purchasePrice, 2))
+            UnitCost = Money.Somoni(decimal.Round(purchasePrice, 2))
         };
 
         products[productIndex] = updatedProduct;

@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
     {
         var pendingEvents = await localStore.GetPendingOutboxEventsForStoreAsync(storeId);
         var now = DateTimeOffset.UtcNow;
-        return pendingEvents.Any(e => e.Status != LandeVio.Domain.SyncEventStatus.Failed
+        return pendingEvents.Any(e => e.Status != SyncEventStatus.Failed
                                       || e.CreatedAtUtc >= now - PoisonOutboxAge);
     }
 

@@ -38,7 +38,7 @@ namespace LandeVio.App.WinUI;
 public sealed partial class MainWindow : Window
 {
 
-    private async System.Threading.Tasks.Task ShowMarketplaceOrderDialogAsync(MarketplaceSupplierDto supplier)
+    private async Task ShowMarketplaceOrderDialogAsync(MarketplaceSupplierDto supplier)
     {
         // Without a store contact, no catalog is loaded and no dialog opens.
         if (!await EnsureSupplierStoreContactsAsync())
@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
-    private async System.Threading.Tasks.Task ShowMarketplaceOrdersDialogAsync()
+    private async Task ShowMarketplaceOrdersDialogAsync()
     {
         var ordersPanel = new StackPanel { Spacing = 8, Width = 540 };
         var dialog = new ContentDialog

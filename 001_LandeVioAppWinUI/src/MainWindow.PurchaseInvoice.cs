@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
     /// prices, POS sale prices and stock lots. It optionally moves goods to the showcase, then
     /// records a supplier payable and an audit entry.
     /// </summary>
-    private async System.Threading.Tasks.Task CreatePurchaseInvoiceAsync()
+    private async Task CreatePurchaseInvoiceAsync()
     {
         if (!RequireDirectInventoryEdit())
         {

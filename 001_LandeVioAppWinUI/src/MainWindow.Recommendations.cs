@@ -30,7 +30,7 @@ public sealed partial class MainWindow
 {
     // ---------- Рекомендации: план дозаказа (снимок на момент входа на вкладку) ----------
 
-    private async System.Threading.Tasks.Task LoadRecommendationsAsync()
+    private async Task LoadRecommendationsAsync()
     {
         // Guards against re-entry while a run is in progress and against running before the status
         // text exists.
@@ -94,9 +94,9 @@ public sealed partial class MainWindow
             {
                 // With a window of 30 days the start is asOf minus 29, so today is included. The
                 // local midnight is tagged as UTC, so the offset passed on is zero.
-                var fromLocal = System.DateTime.SpecifyKind(
+                var fromLocal = DateTime.SpecifyKind(
                     asOf.AddDays(-(RecoInsightsWindowDays - 1)).ToDateTime(TimeOnly.MinValue),
-                    System.DateTimeKind.Utc);
+                    DateTimeKind.Utc);
                 visitorHoursSnap = await operationalStore.ListVisitorHoursAsync(
                     storeId, new DateTimeOffset(fromLocal), CancellationToken.None);
             }
@@ -106,7 +106,7 @@ public sealed partial class MainWindow
             }
 
             // The await resumes on the UI thread, so the render calls below can touch controls.
-            var result = await System.Threading.Tasks.Task.Run(() => ComputeRecommendations(
+            var result = await Task.Run(() => ComputeRecommendations(
                 asOf, productsSnap, suppliersSnap, supplierItemsSnap, lotsSnap, salesSnap, usersSnap,
                 debtsSnap, visitorHoursSnap));
 
