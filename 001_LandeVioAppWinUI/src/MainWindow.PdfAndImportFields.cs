@@ -90,9 +90,9 @@ public sealed partial class MainWindow : Window
         content.Append("BT\n/F1 10 Tf\n50 800 Td\n14 TL\n");
         foreach (var line in lines)
         {
-            // Lines longer than AnalyticsFrameHeight characters are cut to that length. The slice
+            // Lines longer than 120 characters are cut to that length. The slice
             // counts UTF-16 code units, so it can split a surrogate pair.
-            content.Append(ToPdfHex(line.Length > AnalyticsFrameHeight ? line[..AnalyticsFrameHeight] : line));
+            content.Append(ToPdfHex(line.Length > 120 ? line[..120] : line));
             // T* advances to the next line using the TL leading set above.
             content.Append(" Tj\nT*\n");
         }
@@ -197,10 +197,10 @@ public sealed partial class MainWindow : Window
             var purchaseMeasurement = ImportMeasurementName(row, purchaseFactor);
             // The name is overwritten only for rows matched to an existing item, and a blank name
             // keeps the old one.
-            var updatedBase = row.MatchKind != ImportMatchKind.NewProduct ? DefaultIfEmpty(row.Name, existingProduct.NameRu) : existingProduct.NameRu;
+            var updatedName = row.MatchKind != ImportMatchKind.NewProduct ? DefaultIfEmpty(row.Name, existingProduct.NameRu) : existingProduct.NameRu;
             var updatedProduct = existingProduct with
             {
-                NameRu = updatedBase,
+                NameRu = updatedName,
                 Barcode = NullIfWhiteSpace(row.Barcode) ?? existingProduct.Barcode,
                 Manufacturer = DefaultIfEmpty(row.Manufacturer, existingProduct.Manufacturer),
                 Category = NullIfWhiteSpace(row.Category) ?? existingProduct.Category

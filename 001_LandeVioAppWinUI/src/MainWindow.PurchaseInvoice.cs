@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
     /// prices, POS sale prices and stock lots. It optionally moves goods to the showcase, then
     /// records a supplier payable and an audit entry.
     /// </summary>
-    private async System.Threading.Tasks.Task CreatePurchaseInvoiceAsync()
+    private async Task CreatePurchaseInvoiceAsync()
     {
         if (!RequireDirectInventoryEdit())
         {
@@ -89,10 +89,8 @@ public sealed partial class MainWindow : Window
         var totalText = new TextBlock { FontWeight = FontWeights.SemiBold };
         var validationText = new TextBlock { Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 212, 73, 73)), TextWrapping = TextWrapping.WrapWholeWords, Visibility = Visibility.Collapsed };
         var lineList = new ListView { ItemsSource = invoiceLines, DisplayMemberPath = nameof(InvoiceDraftLineRow.DisplayText), Height = 160 };
-        var lastAutoPiecePriceText = string.Empty;
         // The product picked from the shared catalog; it stays at the head of the product list.
         Guid? selectedProductId = null;
-        var formattingExpiryText = false;
 
         var grid = new Grid { ColumnSpacing = 10, RowSpacing = 8 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -279,9 +277,9 @@ public sealed partial class MainWindow : Window
         await CreateLocalBackupAsync("before-purchase-invoice");
         // One invoice, payable and audit entry per supplier. With no draft lines the loop does
         // nothing, but the save and reload below still run.
-        var suppliersBySupplier = invoiceLines.Select(x => x.Line).GroupBy(x => x.Supplier.Id);
+        var linesBySupplier = invoiceLines.Select(x => x.Line).GroupBy(x => x.Supplier.Id);
         var createdInvoiceCount = 0;
-        foreach (var group in suppliersBySupplier)
+        foreach (var group in linesBySupplier)
         {
             var supplier = group.First().Supplier;
             var invoiceLinesForPayable = group.Select(line => new PurchaseInvoiceLine(

@@ -30,7 +30,7 @@ public sealed partial class MainWindow
 {
     // ---------- Рекомендации: план дозаказа (снимок на момент входа на вкладку) ----------
 
-    private async System.Threading.Tasks.Task LoadRecommendationsAsync()
+    private async Task LoadRecommendationsAsync()
     {
         // Guards against re-entry while a run is in progress and against running before the status
         // text exists.
@@ -76,7 +76,7 @@ public sealed partial class MainWindow
             {
                 recoStatusText.Foreground = Res("LandeVioWarnBrush");
                 recoStatusText.Text =
-                    $"Собираем данные: день {DataCollectionPolicy.DayN(observed)} из {7} — рекомендации появятся после недели наблюдений";
+                    $"Собираем данные: день {DataCollectionPolicy.DayN(observed)} из {DataCollectionPolicy.RequiredObservationDays} — рекомендации появятся после недели наблюдений";
                 // The summary card is not cleared at the start, so it is emptied here to avoid
                 // showing a previous plan.
                 if (recoOrderSummaryCard is not null)
@@ -94,9 +94,9 @@ public sealed partial class MainWindow
             {
                 // With a window of 30 days the start is asOf minus 29, so today is included. The
                 // local midnight is tagged as UTC, so the offset passed on is zero.
-                var fromLocal = System.DateTime.SpecifyKind(
+                var fromLocal = DateTime.SpecifyKind(
                     asOf.AddDays(-(RecoInsightsWindowDays - 1)).ToDateTime(TimeOnly.MinValue),
-                    System.DateTimeKind.Utc);
+                    DateTimeKind.Utc);
                 visitorHoursSnap = await operationalStore.ListVisitorHoursAsync(
                     storeId, new DateTimeOffset(fromLocal), CancellationToken.None);
             }
@@ -106,7 +106,7 @@ public sealed partial class MainWindow
             }
 
             // The await resumes on the UI thread, so the render calls below can touch controls.
-            var result = await System.Threading.Tasks.Task.Run(() => ComputeRecommendations(
+            var result = await Task.Run(() => ComputeRecommendations(
                 asOf, productsSnap, suppliersSnap, supplierItemsSnap, lotsSnap, salesSnap, usersSnap,
                 debtsSnap, visitorHoursSnap));
 
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
         IReadOnlyList<VisitorHourPoint> visitorHours)
     {
         // Minus 89 days gives a 90-day window that includes asOf itself.
-        var reorderFrom = asOf.AddDays(-89);
+        var reorderFrom = asOf.AddDays(-(RecoReorderWindowDays - 1));
         // Only Sale lines count. Quantities are summed per product per local calendar day. Days
         // with no sales get no point, and products with no sales in the window have no entry at
         // all.
