@@ -84,7 +84,7 @@ namespace LandeVio.Owner.Android.Pages;
             };
             root.Add(refresher, 0, 0);
             root.Add(BottomStatus(), 0, 1);
-            Button refreshFab = UI.IconButton("\uE5D5", Colors.White, Theme.Primary, 52, 26);
+            Button refreshFab = UI.IconButton(Icons.Refresh, Colors.White, Theme.Primary, 52, 26);
             refreshFab.Shadow = new Shadow
             {
                 Brush = new SolidColorBrush(Theme.Primary),
@@ -299,17 +299,17 @@ namespace LandeVio.Owner.Android.Pages;
             switch (outcome)
             {
                 case LoadOutcome.AuthRequired:
-                    return new EmptyStateView("\uE7FD",
+                    return new EmptyStateView(Icons.Person,
                         "Требуется вход. Сессия истекла — войдите заново.", "Войти",
                         () => AppRoot.SetRoot(RootKind.Login),
                         Theme.AccentAmber, Theme.AccentAmberSoft);
                 case LoadOutcome.ServerError:
-                    return new EmptyStateView("\uE627",
+                    return new EmptyStateView(Icons.Sync,
                         "Сервер недоступен, попробуйте позже.", "Повторить",
                         () => _ = LoadAsync(false),
                         Theme.AccentRose, Theme.AccentRoseSoft);
                 default:
-                    return new EmptyStateView("\uE627",
+                    return new EmptyStateView(Icons.Sync,
                         "Не удалось загрузить данные. Проверьте подключение.", "Повторить",
                         () => _ = LoadAsync(false),
                         Theme.AccentRose, Theme.AccentRoseSoft);

@@ -93,7 +93,7 @@ public sealed class DebtsQuickPage : ContentPage
         }
         // The retry view is reached only when neither the server nor the cache produced a list;
         // its action reloads without the cache-first step.
-        if (!rendered) { listHost.Children.Clear(); listHost.Children.Add(new EmptyStateView("\uE627", "Не удалось загрузить долги. Проверьте подключение.", "Повторить", () => LoadAsync(false), Theme.AccentRose, Theme.AccentRoseSoft)); }
+        if (!rendered) { listHost.Children.Clear(); listHost.Children.Add(new EmptyStateView(Icons.Sync, "Не удалось загрузить долги. Проверьте подключение.", "Повторить", () => LoadAsync(false), Theme.AccentRose, Theme.AccentRoseSoft)); }
     }
 
     private bool TryRenderCache(string cacheKey, Action<List<DebtDto>> render)
@@ -112,7 +112,7 @@ public sealed class DebtsQuickPage : ContentPage
         var open = debts.Where(x => x.ClosedAtUtc is null && x.RemainingAmount > 0).ToList();
         if (open.Count == 0)
         {
-            listHost.Children.Add(new EmptyStateView("\uE86C", "Открытых долгов нет.", null, null, Theme.AccentEmerald, Theme.AccentEmeraldSoft));
+            listHost.Children.Add(new EmptyStateView(Icons.CheckCircle, "Открытых долгов нет.", null, null, Theme.AccentEmerald, Theme.AccentEmeraldSoft));
             return;
         }
         // Dates are shown in the device's local time but sorted by the UTC instant, newest first.

@@ -64,11 +64,11 @@ public sealed class GoodsReceiptPage : ContentPage
                 Children =
                 {
                     UI.Card(new VerticalStackLayout { Spacing = 10, Children = {
-                        UI.TitleWithIcon("\uE873", Theme.AccentTeal, Theme.AccentTealSoft, "Накладная"),
+                        UI.TitleWithIcon(Icons.Description, Theme.AccentTeal, Theme.AccentTealSoft, "Накладная"),
                         supplierButton, invoiceEntry, invoiceDatePicker
                     }}),
                     UI.Card(new VerticalStackLayout { Spacing = 10, Children = {
-                        UI.TitleWithIcon("\uE179", Theme.AccentIndigo, Theme.AccentIndigoSoft, "Строки"),
+                        UI.TitleWithIcon(Icons.Inventory, Theme.AccentIndigo, Theme.AccentIndigoSoft, "Строки"),
                         linesHost,
                         addLine
                     }}),
@@ -184,7 +184,7 @@ public sealed class GoodsReceiptPage : ContentPage
         // views are thrown away each time.
         linesHost.Children.Clear();
         if (lines.Count == 0)
-            linesHost.Children.Add(new EmptyStateView("\uE1A1", "Добавьте строки накладной.", null, null, null, null));
+            linesHost.Children.Add(new EmptyStateView(Icons.Inventory2, "Добавьте строки накладной.", null, null, null, null));
         foreach (var line in lines)
         {
             // Copies the loop variable so each remove handler drops its own line.

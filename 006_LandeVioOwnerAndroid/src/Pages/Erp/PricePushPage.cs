@@ -28,7 +28,7 @@ public sealed class PricePushPage : OwnerSectionPage
     {
         BeginRestyledSection("Новая цена сразу в нескольких точках");
         body.Children.Add(draftHost);
-        body.Children.Add(UI.TitleWithIcon("\uE8D1", Theme.AccentTeal, Theme.AccentTealSoft, "Куда отправить"));
+        body.Children.Add(UI.TitleWithIcon(Icons.Store, Theme.AccentTeal, Theme.AccentTealSoft, "Куда отправить"));
         body.Children.Add(storesHost);
 
         RenderDraft();
@@ -80,7 +80,7 @@ public sealed class PricePushPage : OwnerSectionPage
         var source = (stores ?? new List<StoreRow>()).Where(x => x.IsEnabled).ToList();
         if (source.Count == 0)
         {
-            storesHost.Children.Add(new EmptyStateView("\uE8D1", "Точки не загружены. Проверьте подключение."));
+            storesHost.Children.Add(new EmptyStateView(Icons.Store, "Точки не загружены. Проверьте подключение."));
             return;
         }
 
@@ -91,7 +91,7 @@ public sealed class PricePushPage : OwnerSectionPage
             var warehouse = string.Equals(store.Type, "warehouse", StringComparison.OrdinalIgnoreCase);
             storesHost.Children.Add(new ListRow(store.Name, warehouse ? "Склад" : "Магазин",
                 badge: check,
-                trailing: new IconChip(warehouse ? "\uE558" : "\uE8D1", warehouse ? Theme.AccentIndigo : Theme.AccentTeal,
+                trailing: new IconChip(warehouse ? Icons.LocalShipping : Icons.Store, warehouse ? Theme.AccentIndigo : Theme.AccentTeal,
                     warehouse ? Theme.AccentIndigoSoft : Theme.AccentTealSoft, iconFontSize: 18)));
         }
     }

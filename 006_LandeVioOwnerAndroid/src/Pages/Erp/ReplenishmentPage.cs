@@ -58,7 +58,7 @@ public sealed class ReplenishmentPage : OwnerSectionPage
         planHost.Children.Clear();
         if (warehouses.Count == 0)
         {
-            planHost.Children.Add(new EmptyStateView("\uE558", "Склад не найден. Добавьте склад в разделе «Магазины и склады».", null, null, Theme.AccentIndigo, Theme.AccentIndigoSoft));
+            planHost.Children.Add(new EmptyStateView(Icons.LocalShipping, "Склад не найден. Добавьте склад в разделе «Магазины и склады».", null, null, Theme.AccentIndigo, Theme.AccentIndigoSoft));
             return;
         }
 
@@ -174,7 +174,7 @@ public sealed class ReplenishmentPage : OwnerSectionPage
         {
             resultHost.Children.Clear();
             // Retry reruns the full load without the cache.
-            resultHost.Children.Add(new EmptyStateView("\uE627", "Не удалось загрузить пополнение. Проверьте подключение.", "Повторить", () => LoadAsync(false), Theme.AccentRose, Theme.AccentRoseSoft));
+            resultHost.Children.Add(new EmptyStateView(Icons.Sync, "Не удалось загрузить пополнение. Проверьте подключение.", "Повторить", () => LoadAsync(false), Theme.AccentRose, Theme.AccentRoseSoft));
         }
     }
 
@@ -193,8 +193,8 @@ public sealed class ReplenishmentPage : OwnerSectionPage
             },
             ColumnSpacing = 10,
         };
-        grid.Add(new MetricTile("Магазинов в плане", plan.Summary.StoreCount.ToString(), symbol: "\uE8D1", accent: Theme.AccentTeal, softBack: Theme.AccentTealSoft), 0, 0);
-        grid.Add(new MetricTile("Позиций", plan.Summary.LineCount.ToString(), symbol: "\uE85D", accent: Theme.AccentIndigo, softBack: Theme.AccentIndigoSoft), 1, 0);
+        grid.Add(new MetricTile("Магазинов в плане", plan.Summary.StoreCount.ToString(), symbol: Icons.Store, accent: Theme.AccentTeal, softBack: Theme.AccentTealSoft), 0, 0);
+        grid.Add(new MetricTile("Позиций", plan.Summary.LineCount.ToString(), symbol: Icons.Assignment, accent: Theme.AccentIndigo, softBack: Theme.AccentIndigoSoft), 1, 0);
         host.Children.Add(grid);
 
         // Stores with no lines are hidden. The summary tiles above still show the server's counts,
@@ -202,7 +202,7 @@ public sealed class ReplenishmentPage : OwnerSectionPage
         var storeGroups = plan.Stores.Where(p => p.Lines.Count > 0).ToList();
         if (storeGroups.Count == 0)
         {
-            host.Children.Add(new EmptyStateView("\uE86C", "Все магазины обеспечены — пополнение пока не требуется.", null, null, Theme.AccentEmerald, Theme.AccentEmeraldSoft));
+            host.Children.Add(new EmptyStateView(Icons.CheckCircle, "Все магазины обеспечены — пополнение пока не требуется.", null, null, Theme.AccentEmerald, Theme.AccentEmeraldSoft));
             return;
         }
 
@@ -249,7 +249,7 @@ public sealed class ReplenishmentPage : OwnerSectionPage
             },
             ColumnSpacing = 8,
         };
-        header.Add(UI.TitleWithIcon("\uE8D1", Theme.AccentTeal, Theme.AccentTealSoft, store.Name), 0, 0);
+        header.Add(UI.TitleWithIcon(Icons.Store, Theme.AccentTeal, Theme.AccentTealSoft, store.Name), 0, 0);
         var countBadge = Badge.Neutral($"{store.Lines.Count} поз.");
         countBadge.VerticalOptions = LayoutOptions.Center;
         header.Add(countBadge, 1, 0);
