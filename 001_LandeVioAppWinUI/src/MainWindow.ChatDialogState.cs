@@ -30,7 +30,7 @@ namespace LandeVio.App.WinUI;
 public sealed partial class MainWindow : Window
 {
 
-    private sealed class cl
+    private sealed class AiPairingDialogState
     {
         public DateTimeOffset expiresAt;
 
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
 
         public DispatcherQueueTimer countdown;
 
-        public cl()
+        public AiPairingDialogState()
         {
         }
 

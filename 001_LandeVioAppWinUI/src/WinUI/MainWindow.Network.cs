@@ -60,12 +60,12 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The pairing dialog: the state object cl makes the key, counts it down and makes a new one on
-    /// "Новый ключ".
+    /// The pairing dialog: the state object AiPairingDialogState makes the key, counts it down and
+    /// makes a new one on "Новый ключ".
     /// </summary>
     private async void GenerateAiPairingKey_Click(object sender, RoutedEventArgs e)
     {
-        var state = new cl { bnb = this };
+        var state = new AiPairingDialogState { bnb = this };
         state.codeText = new TextBlock { Text = "…", FontSize = 44, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, IsTextSelectionEnabled = true };
         state.statusText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         state.countdown = DispatcherQueue.CreateTimer();
