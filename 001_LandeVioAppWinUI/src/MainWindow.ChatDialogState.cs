@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
 
         public TextBlock codeText;
 
-        public MainWindow bnb;
+        public MainWindow owner;
 
         public DispatcherQueueTimer countdown;
 
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
             {
                 codeText.Text = "…";
                 statusText.Text = "Создаём ключ…";
-                LandeVio.Application.AiOnboarding.AiPairingGenerateResult result = await bnb.syncClient.GenerateAiPairingKeyAsync(bnb.storeId);
+                LandeVio.Application.AiOnboarding.AiPairingGenerateResult result = await owner.syncClient.GenerateAiPairingKeyAsync(owner.storeId);
                 codeText.Text = result.Code;
                 expiresAt = result.ExpiresAtUtc;
                 // The countdown starts only after a key has arrived, so the status never counts

@@ -65,7 +65,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async void GenerateAiPairingKey_Click(object sender, RoutedEventArgs e)
     {
-        var state = new AiPairingDialogState { bnb = this };
+        var state = new AiPairingDialogState { owner = this };
         state.codeText = new TextBlock { Text = "…", FontSize = 44, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, IsTextSelectionEnabled = true };
         state.statusText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         state.countdown = DispatcherQueue.CreateTimer();
