@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         {
         }
 
-        internal void bnc(DispatcherQueueTimer a, object? b)
+        internal void OnCountdownTick(DispatcherQueueTimer a, object? b)
         {
             TimeSpan left = expiresAt - DateTimeOffset.UtcNow;
             // The format covers minutes and seconds only, so a key valid for an hour or more would

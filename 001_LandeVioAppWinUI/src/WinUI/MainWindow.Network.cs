@@ -70,7 +70,7 @@ public sealed partial class MainWindow
         state.statusText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         state.countdown = DispatcherQueue.CreateTimer();
         state.countdown.Interval = TimeSpan.FromSeconds(1);
-        state.countdown.Tick += state.bnc;
+        state.countdown.Tick += state.OnCountdownTick;
         var panel = new StackPanel { Spacing = 14, Width = 420 };
         panel.Children.Add(state.codeText);
         panel.Children.Add(state.statusText);
