@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
             statusText.Text = ((left > TimeSpan.Zero) ? $"Действует ещё {left:mm\\:ss}" : "Ключ истёк — создайте новый.");
         }
 
-        internal async Task bnd()
+        internal async Task GenerateKeyAsync()
         {
             try
             {
@@ -78,10 +78,10 @@ public sealed partial class MainWindow : Window
         internal void bne(ContentDialog sender2, ContentDialogButtonClickEventArgs args)
         {
             // Cancelling keeps the dialog open, so the button makes a fresh key in place instead
-            // of closing. The request runs without being awaited; bnd catches its own errors, so
-            // nothing is lost from the handler.
+            // of closing. The request runs without being awaited; GenerateKeyAsync catches its own
+            // errors, so nothing is lost from the handler.
             args.Cancel = true;
-            _ = bnd();
+            _ = GenerateKeyAsync();
         }
     }
 

@@ -85,7 +85,7 @@ public sealed partial class MainWindow
             XamlRoot = Content.XamlRoot,
         };
         dialog.PrimaryButtonClick += state.bne;
-        _ = state.bnd();
+        _ = state.GenerateKeyAsync();
         await dialog.ShowAsync();
         state.countdown.Stop();
     }
