@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void bne(ContentDialog sender2, ContentDialogButtonClickEventArgs args)
+        internal void OnPrimaryButtonClick(ContentDialog sender2, ContentDialogButtonClickEventArgs args)
         {
             // Cancelling keeps the dialog open, so the button makes a fresh key in place instead
             // of closing. The request runs without being awaited; GenerateKeyAsync catches its own

@@ -84,7 +84,7 @@ public sealed partial class MainWindow
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = Content.XamlRoot,
         };
-        dialog.PrimaryButtonClick += state.bne;
+        dialog.PrimaryButtonClick += state.OnPrimaryButtonClick;
         _ = state.GenerateKeyAsync();
         await dialog.ShowAsync();
         state.countdown.Stop();
