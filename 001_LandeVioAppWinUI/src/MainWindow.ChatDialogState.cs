@@ -85,13 +85,13 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class co
+    private sealed class ChatUnreadState
     {
         public MainWindow bnr;
 
         public Dictionary<Guid, int> perThread;
 
-        public co()
+        public ChatUnreadState()
         {
         }
 
