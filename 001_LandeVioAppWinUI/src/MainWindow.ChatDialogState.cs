@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
 
     private sealed class ChatUnreadState
     {
-        public MainWindow bnr;
+        public MainWindow owner;
 
         public Dictionary<Guid, int> perThread;
 
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
         {
             LandeVio.Application.Chat.ChatThreadDto copy = t with { };
             Guid id = t.Id;
-            Guid? chatSelectedThreadId = bnr.chatSelectedThreadId;
+            Guid? chatSelectedThreadId = owner.chatSelectedThreadId;
             // A copy is returned so the incoming thread list is left unchanged. The thread
             // currently open always shows zero unread, since its messages are on screen; any other
             // thread takes its count from perThread, and a thread missing from that map gets 0.

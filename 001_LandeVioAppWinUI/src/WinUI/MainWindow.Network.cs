@@ -340,7 +340,7 @@ public sealed partial class MainWindow
                 await LoadChatThreadsAsync();
             }
 
-            var apply = new ChatUnreadState { bnr = this, perThread = unread.Threads.ToDictionary(u => u.ThreadId, u => u.Unread) };
+            var apply = new ChatUnreadState { owner = this, perThread = unread.Threads.ToDictionary(u => u.ThreadId, u => u.Unread) };
             chatThreads = chatThreads.Select(t => apply.bns(t)).ToList();
             RenderChatThreads();
         }
