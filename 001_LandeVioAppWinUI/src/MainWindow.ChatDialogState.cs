@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
         {
         }
 
-        internal LandeVio.Application.Chat.ChatThreadDto bns(LandeVio.Application.Chat.ChatThreadDto t)
+        internal LandeVio.Application.Chat.ChatThreadDto WithUnreadCount(LandeVio.Application.Chat.ChatThreadDto t)
         {
             LandeVio.Application.Chat.ChatThreadDto copy = t with { };
             Guid id = t.Id;

@@ -341,7 +341,7 @@ public sealed partial class MainWindow
             }
 
             var apply = new ChatUnreadState { owner = this, perThread = unread.Threads.ToDictionary(u => u.ThreadId, u => u.Unread) };
-            chatThreads = chatThreads.Select(t => apply.bns(t)).ToList();
+            chatThreads = chatThreads.Select(t => apply.WithUnreadCount(t)).ToList();
             RenderChatThreads();
         }
         catch
