@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         {
         }
 
-        internal void OnCountdownTick(DispatcherQueueTimer a, object? b)
+        internal void OnCountdownTick(DispatcherQueueTimer sender, object? args)
         {
             TimeSpan left = expiresAt - DateTimeOffset.UtcNow;
             // The format covers minutes and seconds only, so a key valid for an hour or more would
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void OnPrimaryButtonClick(ContentDialog sender2, ContentDialogButtonClickEventArgs args)
+        internal void OnPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             // Cancelling keeps the dialog open, so the button makes a fresh key in place instead
             // of closing. The request runs without being awaited; GenerateKeyAsync catches its own
@@ -148,9 +148,9 @@ public sealed partial class MainWindow : Window
                     errorText.Visibility = Visibility.Visible;
                     args.Cancel = true;
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                        errorText.Text = "Не удалось создать чат: " + ex2.Message;
+                        errorText.Text = "Не удалось создать чат: " + ex.Message;
                         errorText.Visibility = Visibility.Visible;
                         args.Cancel = true;
                     }
