@@ -278,14 +278,14 @@ public sealed partial class MainWindow : Window
             var result = await CameraPoller.FetchAsync(http, url, user, pwd, useDigest: false, CancellationToken.None);
             if (result.Outcome == FetchOutcome.Ok)
             {
-                return ProbeCameraUrl(url);
+                return SuccessfulProbeResult(url);
             }
             if (result.Outcome == FetchOutcome.Unauthorized)
             {
                 var digest = await CameraPoller.FetchAsync(http, url, user, pwd, useDigest: true, CancellationToken.None);
                 if (digest.Outcome == FetchOutcome.Ok)
                 {
-                    return ProbeCameraUrl(url);
+                    return SuccessfulProbeResult(url);
                 }
                 // Keeps the worse of the basic and digest outcomes for this URL, so a digest 404
                 // or timeout is not hidden behind a 401.

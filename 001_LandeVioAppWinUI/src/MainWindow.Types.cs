@@ -56,7 +56,7 @@ namespace LandeVio.App.WinUI
         /// This only derives a brand from the URL text and makes no network request, so the result
         /// is always Ok.
         /// </summary>
-        private static CameraProbeResult ProbeCameraUrl(string url)
+        private static CameraProbeResult SuccessfulProbeResult(string url)
         { var brand = CameraStore.BrandFromSnapshotUrl(url); return new CameraProbeResult(true, brand, "Камера подключена (" + CameraStore.BrandLabel(brand) + ")"); }
         /// <summary>
         /// If Total throws, the subtotal is reported instead, so one bad transaction never aborts a
