@@ -175,10 +175,10 @@ public sealed partial class MainWindow : Window
         MainWindow.CameraProbeResult result = await MainWindow.ProbeCameraAsync(host, brand, channel, userName, password);
         // A brand detected by a successful probe overrides the user's choice. Otherwise the chosen
         // brand is kept.
-        string brand2 = (result.Ok && result.Brand != null) ? result.Brand : brand;
+        string savedBrand = (result.Ok && result.Brand != null) ? result.Brand : brand;
         // Editing keeps the existing Id. A blank name falls back to the host, and the port is
         // clamped to at least 1, like the channel.
-        StoreCamera storeCamera = new StoreCamera(existing?.Id ?? Guid.NewGuid(), string.IsNullOrWhiteSpace(nameBox.Text) ? host : nameBox.Text.Trim(), host, (int)Math.Max(1.0, portBox.Value), brand2, channel, userName, CameraStore.ProtectPassword(password), remoteCheck.IsChecked.GetValueOrDefault(), analyticsCheck.IsChecked.GetValueOrDefault(), faceTrackingCheck.IsChecked.GetValueOrDefault());
+        StoreCamera storeCamera = new StoreCamera(existing?.Id ?? Guid.NewGuid(), string.IsNullOrWhiteSpace(nameBox.Text) ? host : nameBox.Text.Trim(), host, (int)Math.Max(1.0, portBox.Value), savedBrand, channel, userName, CameraStore.ProtectPassword(password), remoteCheck.IsChecked.GetValueOrDefault(), analyticsCheck.IsChecked.GetValueOrDefault(), faceTrackingCheck.IsChecked.GetValueOrDefault());
         cameras = ((existing == null) ? CameraStore.Add(storeCamera) : CameraStore.Update(storeCamera));
         // Runs after Add/Update so the camera is already in the store. Each store call returns the
         // list that replaces cameras.
