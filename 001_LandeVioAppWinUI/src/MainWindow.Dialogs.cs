@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
         state.titleBox = new TextBox
         {
             Header = "Название чата",
-            MaxLength = AnalyticsFrameHeight
+            MaxLength = LandeVio.Application.Chat.ChatPolicy.MaxTitleLength
         };
         state.errorText = new TextBlock
         {
