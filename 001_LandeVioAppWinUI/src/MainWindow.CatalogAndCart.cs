@@ -90,8 +90,8 @@ public sealed partial class MainWindow : Window
     private void RefreshSalesHistory()
     {
         SalesHistoryRows.Clear();
-        // Only the newest PosChatPageLimit sales are listed, newest first.
-        foreach (var sale in completedSales.OrderByDescending(s => s.CompletedAtUtc).Take(PosChatPageLimit))
+        // Only the newest 200 sales are listed, newest first.
+        foreach (var sale in completedSales.OrderByDescending(s => s.CompletedAtUtc).Take(200))
             SalesHistoryRows.Add(new SaleSummaryRow(sale));
     }
 
