@@ -16,7 +16,7 @@ public sealed partial class MainWindow : Window
         // Cleared on each rebuild so SetDashboardPeriod does not sync buttons that have left the
         // tree.
         erpDashboardPeriodButtons.Clear();
-        foreach (var (label, days) in new[] { ("1 день", 1), ("7 дней", 7), ("30 дней", RecoInsightsWindowDays) })
+        foreach (var (label, days) in new[] { ("1 день", 1), ("7 дней", 7), ("30 дней", 30) })
         {
             // Marks the button for the current period as checked when the section is built.
             var btn = new ToggleButton { Content = label, MinWidth = 92, IsChecked = days == erpDashboardDays };

@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
                 erpNetworkStatus.Text = "Нужен вход на сервер, чтобы показать сеть магазинов.";
                 return;
             }
-            var summary = await syncClient.GetChainSummaryAsync(RecoInsightsWindowDays);
+            var summary = await syncClient.GetChainSummaryAsync(30);
             // erpChain is stored before the disabled list is fetched. A failure in the inner call
             // therefore never discards the summary.
             erpChain = summary;
