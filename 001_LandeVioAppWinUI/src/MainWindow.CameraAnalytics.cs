@@ -12,7 +12,7 @@ public sealed partial class MainWindow : Window
     private async Task RunCameraAnalyticsLoopAsync(CancellationToken token)
     {
         var counter = new VisitorCounter(null);
-        var frameBuffer = new byte[19200];
+        var frameBuffer = new byte[AnalyticsFrameWidth * AnalyticsFrameHeight];
         CameraRelaySession? session = null;
         var sessionCameraId = Guid.Empty;
         var failures = 0;
@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
                             // Камера не отдала кадр: пауза растёт с числом неудач.
                             failures++;
                             resetPending = true;
-                            backoffTicks = Math.Min(failures, 10) * 10;
+                            backoffTicks = Math.Min(failures, CameraAnalyticsMaxBackoffSteps) * CameraAnalyticsBackoffUnitTicks;
                         }
                     }
                     else if (backoffTicks > 0)
