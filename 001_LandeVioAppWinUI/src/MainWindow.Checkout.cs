@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
         // transaction id so the journal can tie stock changes to this sale.
         var movements = currentLines
             .Where(line => line.IsNetworkCompatible)
-            .SelectMany(line => inventoryService.SaleStock(line.ProductId, (decimal)line.Quantity, saleLocation))
+            .SelectMany(line => inventoryService.SaleStock(line.ProductId, line.Quantity, saleLocation))
             .Select(movement => movement with { DocumentId = transaction.Id } )
             .ToList();
         var auditEvent = AddAudit(AuditAction.Checkout, "SaleTransaction", transaction.Id, new { total = transaction.Total.Amount, lines = transaction.Lines.Count });
