@@ -215,8 +215,6 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task HandleEnrollmentFrameAsync(FaceEnrollmentCapture enrollment, IReadOnlyList<BitmapBounds> faces, byte[] grayFrame, CancellationToken token)
     {
-        const int requiredSamples = 10;
-
         // A cancelled capture clears the shared slot so later frames go back to recognition.
         if (enrollment.Cancelled)
         {
@@ -256,7 +254,7 @@ public sealed partial class MainWindow : Window
         // The spacing clock advances only when a descriptor was actually taken, so a failed crop
         // does not delay the next attempt.
         enrollment.LastSampleUtc = nowUtc;
-        if (enrollment.Samples.Count < requiredSamples)
+        if (enrollment.Samples.Count < FaceEnrollmentCapture.TargetSamples)
         {
             enrollment.ReportProgress("Смотрите в камеру, слегка поворачивайте голову…");
             return;
