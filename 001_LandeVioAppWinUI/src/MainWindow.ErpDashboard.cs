@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
             // Bar height is proportional to the period maximum. For example, revenue 50 with a
             // maximum of 200 gives 35 px out of 140. The 2 px floor keeps zero or negative days
             // visible as a stub.
-            var dot = new Border
+            var bar = new Border
             {
                 Background = Res("LandeVioAccentBrush"),
                 CornerRadius = new CornerRadius(3, 3, 0, 0),
@@ -360,10 +360,10 @@ public sealed partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(gapPx, 0, gapPx, 0),
             };
-            ToolTipService.SetToolTip(dot, $"{p.Day:dd.MM}: {FmtMoney((double)p.Revenue)} · чеков: {p.Receipts}");
-            Grid.SetColumn(dot, i);
-            Grid.SetRow(dot, 0);
-            chart.Children.Add(dot);
+            ToolTipService.SetToolTip(bar, $"{p.Day:dd.MM}: {FmtMoney((double)p.Revenue)} · чеков: {p.Receipts}");
+            Grid.SetColumn(bar, i);
+            Grid.SetRow(bar, 0);
+            chart.Children.Add(bar);
 
             // The last day always gets a label so the chart's end date is shown.
             if (i % every == 0 || i == days.Count - 1)
