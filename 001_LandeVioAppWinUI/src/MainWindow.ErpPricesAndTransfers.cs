@@ -29,7 +29,7 @@ namespace LandeVio.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    async System.Threading.Tasks.Task ApplyPricePushAsync()
+    async Task ApplyPricePushAsync()
     {
         if (erpPriceStatus is null) return;
         // Every row must validate before anything is sent: one bad price aborts the push, and no
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
             erpPriceStatus.Foreground = Res("LandeVioDangerBrush");
             erpPriceStatus.Text = ex.Message;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             erpPriceStatus.Foreground = Res("LandeVioDangerBrush");
             erpPriceStatus.Text = "Не удалось применить цены: " + ex.Message;
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         return erpTransfersSection;
     }
 
-    async System.Threading.Tasks.Task LoadErpTransfersAsync()
+    async Task LoadErpTransfersAsync()
     {
         // The loading flag keeps refresh clicks and post-resolve reloads from overlapping; a
         // second call while one is running returns at once and is not queued.
@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
             var transfers = await syncClient.GetTransfersAsync();
             RenderErpTransfers(transfers);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             erpTransfersStatus.Visibility = Visibility.Visible;
             erpTransfersStatus.Foreground = Res("LandeVioDangerBrush");
@@ -297,7 +297,7 @@ public sealed partial class MainWindow : Window
         _ => "LandeVioMutedTextBrush",
     };
 
-    async System.Threading.Tasks.Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
+    async Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
     {
         var body = new StackPanel { Spacing = 8 };
         body.Children.Add(new TextBlock { Text = $"Магазин: {storeName}", Foreground = Res("LandeVioMutedTextBrush") });
@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Window
             else
                 ShowAction("Открываю LANDEVIO ERP…");
         }
-        catch (System.Exception ex) { ShowAction("Не удалось открыть LANDEVIO ERP: " + ex.Message); }
+        catch (Exception ex) { ShowAction("Не удалось открыть LANDEVIO ERP: " + ex.Message); }
     }
 
     /// <summary>
