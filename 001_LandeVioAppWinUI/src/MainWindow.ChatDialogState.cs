@@ -30,7 +30,7 @@ namespace LandeVio.App.WinUI;
 public sealed partial class MainWindow : Window
 {
 
-    private sealed class cl
+    private sealed class AiPairingDialogState
     {
         public DateTimeOffset expiresAt;
 
@@ -38,15 +38,15 @@ public sealed partial class MainWindow : Window
 
         public TextBlock codeText;
 
-        public MainWindow bnb;
+        public MainWindow owner;
 
         public DispatcherQueueTimer countdown;
 
-        public cl()
+        public AiPairingDialogState()
         {
         }
 
-        internal void bnc(DispatcherQueueTimer a, object? b)
+        internal void OnCountdownTick(DispatcherQueueTimer sender, object? args)
         {
             TimeSpan left = expiresAt - DateTimeOffset.UtcNow;
             // The format covers minutes and seconds only, so a key valid for an hour or more would
@@ -55,13 +55,13 @@ public sealed partial class MainWindow : Window
             statusText.Text = ((left > TimeSpan.Zero) ? $"Действует ещё {left:mm\\:ss}" : "Ключ истёк — создайте новый.");
         }
 
-        internal async Task bnd()
+        internal async Task GenerateKeyAsync()
         {
             try
             {
                 codeText.Text = "…";
                 statusText.Text = "Создаём ключ…";
-                LandeVio.Application.AiOnboarding.AiPairingGenerateResult result = await bnb.syncClient.GenerateAiPairingKeyAsync(bnb.storeId);
+                LandeVio.Application.AiOnboarding.AiPairingGenerateResult result = await owner.syncClient.GenerateAiPairingKeyAsync(owner.storeId);
                 codeText.Text = result.Code;
                 expiresAt = result.ExpiresAtUtc;
                 // The countdown starts only after a key has arrived, so the status never counts
@@ -75,31 +75,31 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void bne(ContentDialog sender2, ContentDialogButtonClickEventArgs args)
+        internal void OnPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             // Cancelling keeps the dialog open, so the button makes a fresh key in place instead
-            // of closing. The request runs without being awaited; bnd catches its own errors, so
-            // nothing is lost from the handler.
+            // of closing. The request runs without being awaited; GenerateKeyAsync catches its own
+            // errors, so nothing is lost from the handler.
             args.Cancel = true;
-            _ = bnd();
+            _ = GenerateKeyAsync();
         }
     }
 
-    private sealed class co
+    private sealed class ChatUnreadState
     {
-        public MainWindow bnr;
+        public MainWindow owner;
 
         public Dictionary<Guid, int> perThread;
 
-        public co()
+        public ChatUnreadState()
         {
         }
 
-        internal LandeVio.Application.Chat.ChatThreadDto bns(LandeVio.Application.Chat.ChatThreadDto t)
+        internal LandeVio.Application.Chat.ChatThreadDto WithUnreadCount(LandeVio.Application.Chat.ChatThreadDto t)
         {
             LandeVio.Application.Chat.ChatThreadDto copy = t with { };
             Guid id = t.Id;
-            Guid? chatSelectedThreadId = bnr.chatSelectedThreadId;
+            Guid? chatSelectedThreadId = owner.chatSelectedThreadId;
             // A copy is returned so the incoming thread list is left unchanged. The thread
             // currently open always shows zero unread, since its messages are on screen; any other
             // thread takes its count from perThread, and a thread missing from that map gets 0.
@@ -148,9 +148,9 @@ public sealed partial class MainWindow : Window
                     errorText.Visibility = Visibility.Visible;
                     args.Cancel = true;
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                        errorText.Text = "Не удалось создать чат: " + ex2.Message;
+                        errorText.Text = "Не удалось создать чат: " + ex.Message;
                         errorText.Visibility = Visibility.Visible;
                         args.Cancel = true;
                     }

@@ -60,17 +60,17 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The pairing dialog: the state object cl makes the key, counts it down and makes a new one on
-    /// "Новый ключ".
+    /// The pairing dialog: the state object AiPairingDialogState makes the key, counts it down and
+    /// makes a new one on "Новый ключ".
     /// </summary>
     private async void GenerateAiPairingKey_Click(object sender, RoutedEventArgs e)
     {
-        var state = new cl { bnb = this };
+        var state = new AiPairingDialogState { owner = this };
         state.codeText = new TextBlock { Text = "…", FontSize = 44, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, IsTextSelectionEnabled = true };
         state.statusText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         state.countdown = DispatcherQueue.CreateTimer();
         state.countdown.Interval = TimeSpan.FromSeconds(1);
-        state.countdown.Tick += state.bnc;
+        state.countdown.Tick += state.OnCountdownTick;
         var panel = new StackPanel { Spacing = 14, Width = 420 };
         panel.Children.Add(state.codeText);
         panel.Children.Add(state.statusText);
@@ -84,8 +84,8 @@ public sealed partial class MainWindow
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = Content.XamlRoot,
         };
-        dialog.PrimaryButtonClick += state.bne;
-        _ = state.bnd();
+        dialog.PrimaryButtonClick += state.OnPrimaryButtonClick;
+        _ = state.GenerateKeyAsync();
         await dialog.ShowAsync();
         state.countdown.Stop();
     }
@@ -340,8 +340,8 @@ public sealed partial class MainWindow
                 await LoadChatThreadsAsync();
             }
 
-            var apply = new co { bnr = this, perThread = unread.Threads.ToDictionary(u => u.ThreadId, u => u.Unread) };
-            chatThreads = chatThreads.Select(t => apply.bns(t)).ToList();
+            var apply = new ChatUnreadState { owner = this, perThread = unread.Threads.ToDictionary(u => u.ThreadId, u => u.Unread) };
+            chatThreads = chatThreads.Select(t => apply.WithUnreadCount(t)).ToList();
             RenderChatThreads();
         }
         catch
