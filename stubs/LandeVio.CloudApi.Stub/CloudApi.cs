@@ -218,7 +218,7 @@ public static class CloudApi
         app.MapGet("/api/erp/replenishment", (HttpContext http, Guid warehouseId, int? days) => Run(http, user =>
         {
             var business = state.BusinessOf(user);
-            if (state.Stores.FirstOrDefault(s => s.Id == warehouseId && s.BusinessId == business.Id && s.Kind == StoreNodeKind.Warehouse) is null)
+            if (OwnStore(user, warehouseId) is not { Kind: StoreNodeKind.Warehouse })
                 return Results.Text("Склад не найден.", statusCode: 404);
             var inputs = state.Stores.Where(s => s.BusinessId == business.Id && s.Kind == StoreNodeKind.Store && s.IsEnabled)
                 .Select(store => new StoreReplenishmentInput(store.Id, store.Name, Reorder(store.Id, days ?? 90))).ToList();
@@ -258,11 +258,11 @@ public static class CloudApi
         IResult ApplyReplenishment(UserAccount user, ApplyReplenishmentRequest request)
         {
             var business = state.BusinessOf(user);
-            if (state.Stores.FirstOrDefault(s => s.Id == request.WarehouseId && s.BusinessId == business.Id && s.Kind == StoreNodeKind.Warehouse) is null)
+            if (OwnStore(user, request.WarehouseId) is not { Kind: StoreNodeKind.Warehouse })
                 return Results.Text("Склад не найден.", statusCode: 404);
             var lines = request.Transfers?.Where(t => t.QuantityBase > 0).ToList() ?? [];
             if (lines.Count == 0) return Results.Text("Нет позиций для перемещения.", statusCode: 400);
-            if (lines.Any(t => state.Stores.FirstOrDefault(s => s.Id == t.ToStoreId && s.BusinessId == business.Id && s.Kind == StoreNodeKind.Store) is null))
+            if (lines.Any(t => OwnStore(user, t.ToStoreId) is not { Kind: StoreNodeKind.Store }))
                 return Results.Text("Магазин не найден.", statusCode: 400);
             // Earliest expiry leaves the warehouse first.
             if (TakeStock(request.WarehouseId, lines.Select(t => (t.ProductId, t.QuantityBase)).ToList()) is not { } taken)
