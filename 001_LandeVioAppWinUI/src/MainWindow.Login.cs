@@ -226,8 +226,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                var serverRejected = ex is UnauthorizedAccessException || ex.Message.Contains("401");
-                if (!serverRejected && await TryUseLocalUserAsync(userName, password, reason: $"Сервер недоступен: {ex.Message}"))
+                if (!IsRejectedLogin(ex) && await TryUseLocalUserAsync(userName, password, reason: $"Сервер недоступен: {ex.Message}"))
                     return;
 
                 SessionText.Text = "Офлайн-сессия активна";
@@ -263,12 +262,15 @@ public sealed partial class MainWindow : Window
     private string DescribeLoginFailure(Exception ex)
     {
         var msg = ex.Message;
-        if (msg.Contains("401") || ex is UnauthorizedAccessException)
+        if (IsRejectedLogin(ex))
             return "Неверный логин или пароль для этого магазина. Если аккаунт новый — запустите LANDEVIO через лаунчер, войдя в него под своим email владельца.";
         if (ex is HttpRequestException || ex is TaskCanceledException)
             return $"Нет связи с сервером ({syncClient.BaseAddressText}). Проверьте интернет и повторите.";
         return $"Вход не выполнен: {msg}";
     }
+
+    /// <summary>The server answered the sign-in and refused the name or password.</summary>
+    private static bool IsRejectedLogin(Exception ex) => ex is UnauthorizedAccessException || ex.Message.Contains("401");
 
     private async void LoginSubmit_Click(object sender, RoutedEventArgs e)
     {
