@@ -257,8 +257,8 @@ public sealed partial class MainWindow : Window
                 }
 
                 // The password is always changed when saving. A blank field means a random
-                // temporary password is generated and its hash sent, so that the Windows account
-                // and the server share the same credential.
+                // temporary password is generated and sent, and Windows gets a local hash of it, so
+                // that the Windows account and the server share the same credential.
                 UserPasswordChangeResult? passwordUpdate = null;
                 string localCredentialHash;
                 if (!string.IsNullOrWhiteSpace(localPassword.Password))
@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
                 {
                     var temporaryPassword = WindowsLocalAccount.GeneratePassword();
                     var temporaryHash = new Pbkdf2PasswordHasher().Hash(temporaryPassword);
-                    passwordUpdate = await api.ChangeUserPasswordAsync(selected.Id, new ChangeUserPasswordRequest(temporaryHash));
+                    passwordUpdate = await api.ChangeUserPasswordAsync(selected.Id, new ChangeUserPasswordRequest(temporaryPassword));
                     if (!passwordUpdate.Success)
                     {
                         ShowMessage("Не удалось подготовить вход", FormatSyncMessage(passwordUpdate.Error));
@@ -289,21 +289,20 @@ public sealed partial class MainWindow : Window
                 var windowsResult = await WindowsLocalAccount.EnsureAccountAsync(localUserName.Text, password, role, localActive.IsOn, localCredentialHash);
                 if (!windowsResult.Success)
                 {
-                    await UnavailableWindowsAccountCleanup.DeleteIfSafeAsync(api, selected.Id, windowsResult.Message);
-                    if (UnavailableWindowsAccountCleanup.ShouldRemoveUnavailableStaffAccount(windowsResult.Message))
+                    // The employee already exists, so nothing is deleted. Where an old hash is
+                    // stored here, the server gets it back, so both sign-ins keep the old password.
+                    if (selected.PasswordHash != "server-managed")
                     {
-                        localStatus.Text = $"{windowsResult.Message} Неполная учётная запись удалена из каталога; для окончательного удаления оставьте это окно открытым, специалист выполнит HardDelete.bat и повторно синхронизацию с удалением входа на 127.0.0.1:5500.";
-                        localStatus.Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 213, 0, 50));
-                        return;
+                        await api.UpsertUserCredentialHashAsync(selected.Id, new UpsertUserCredentialHashRequest(selected.PasswordHash));
                     }
-                    await api.DeleteUserAsync(selected.Id);
-                    localStatus.Text = $"{windowsResult.Message} Сотрудник удалён из обеих площадок; для безопасного повтора синхронизируйте всё в этом же окне.";
+                    localStatus.Text = $"{windowsResult.Message} Сотрудник не удалён, профиль не изменён; для безопасного повтора синхронизируйте всё в этом же окне.";
                     localStatus.Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 213, 0, 50));
                     return;
                 }
                 // The profile fields are saved last. If this fails after the password has changed,
-                // the old hash is restored on the server and on Windows. Protected accounts are
-                // the exception: their password is left as it now is.
+                // the old hash is restored on the server and on Windows. Protected accounts and
+                // accounts stored here with the "server-managed" mark instead of a hash are the
+                // exception: their password is left as it now is.
                 var remote = await api.UpdateUserAsync(selected.Id, new(localUserName.Text, localDisplayName.Text, roleTag, localActive.IsOn));
                 if (!remote.Success && passwordUpdate is not null)
                 {
@@ -311,6 +310,11 @@ public sealed partial class MainWindow : Window
                     {
                         localStatus.Text = "Пароль Windows и открытых площадок синхронизирован, но защищённый профиль не был изменён";
                         localStatus.Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 213, 0, 50));
+                        return;
+                    }
+                    if (selected.PasswordHash == "server-managed")
+                    {
+                        ShowMessage("Изменения не сохранены", FormatSyncMessage(remote.Error));
                         return;
                     }
                     var rollback = await api.UpsertUserCredentialHashAsync(selected.Id, new UpsertUserCredentialHashRequest(selected.PasswordHash));
@@ -393,7 +397,6 @@ public sealed partial class MainWindow : Window
                 var temporaryWindows = await WindowsLocalAccount.EnsureAccountAsync(selected.UserName, password, selected.Role, selected.IsActive, temporaryHash);
                 if (!temporaryWindows.Success)
                 {
-                    await UnavailableWindowsAccountCleanup.DeleteIfSafeAsync(api, selected.Id, temporaryWindows.Message);
                     localStatus.Text = temporaryWindows.Message;
                     localStatus.Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 213, 0, 50));
                     return;
@@ -478,7 +481,11 @@ public sealed partial class MainWindow : Window
                     foreach (var host in hostCleanup.Items.Where(x => x.UserId == selected.Id))
                         await api.DeleteHostAsync(host.Id);
                 await dbLock.WaitAsync();
-                try { users = (await repository.ListUsersAsync(storeId)).ToList(); }
+                try
+                {
+                    await repository.DeleteUserAsync(selected.Id);
+                    users = (await repository.ListUsersAsync(storeId)).ToList();
+                }
                 finally { dbLock.Release(); }
                 RefreshLocalUsers();
                 UpdateDashboard();
