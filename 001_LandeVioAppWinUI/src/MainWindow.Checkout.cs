@@ -97,6 +97,14 @@ public sealed partial class MainWindow : Window
         // The sale, its movements and the cart audit trail are recorded in one journal call,
         // before any debt record is written.
         await salesJournal.RecordSaleAsync(transaction, movements, cartAuditEvents);
+        completedSales.Add(transaction);
+        // Cart state is cleared as soon as the sale is recorded. If an earlier step throws, the
+        // cart is kept so the cashier can retry; after this point a retry would record the sale
+        // twice.
+        currentLines.Clear();
+        currentLineMovements.Clear();
+        currentCartAuditEvents.Clear();
+        currentDiscount = null;
         // A debt account is created only when something remains unpaid. A fully paid sale leaves
         // the debt list untouched.
         if (paymentPlan.RemainingDebt.Amount > 0)
@@ -134,13 +142,6 @@ public sealed partial class MainWindow : Window
         }
         PlaySuccessAnimation(paymentPlan.RemainingDebt.Amount > 0 ? "Продано в долг" : "Оплачено");
 
-        completedSales.Add(transaction);
-        // Cart state is cleared only after the sale and any debt have been saved. If an exception
-        // occurs earlier, the cart is kept so the cashier can retry.
-        currentLines.Clear();
-        currentLineMovements.Clear();
-        currentCartAuditEvents.Clear();
-        currentDiscount = null;
         // After a sale that took goods from the sales floor, the in-memory sale list is replaced
         // with the persisted one before checking floor stock.
         if (movedLines.Count > 0)
@@ -158,7 +159,8 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowAction($"Оплата не выполнена: {ex.Message}");
+            // An emptied cart means the sale was recorded before the failure.
+            ShowAction(currentLines.Count == 0 ? $"Чек сохранен, но не все шаги выполнены: {ex.Message}" : $"Оплата не выполнена: {ex.Message}");
         }
         finally
         {
