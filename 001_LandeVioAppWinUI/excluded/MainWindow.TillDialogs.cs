@@ -477,6 +477,8 @@ public sealed partial class MainWindow : Window
         c24ColourButton.Click += (_, _) => Capture("colour");
         async void ApplyPaymentSplit()
         {
+            // Cash covers what the other means leave of the total.
+            cashDue = Math.Max(0m, totalDue - cardDue - loyaltyDue - bankTransferDue - sbpDue - creditDue);
             // Until a payment button is pressed, the split comes from PaymentSplitCalculator.
             // After that the hand-set amounts are used, each floored at zero.
             var split = !editingAmounts
@@ -596,6 +598,9 @@ public sealed partial class MainWindow : Window
             loyaltyDue = 0;
             loyaltyReceived = 0;
             changeDue = 0;
+            bankTransferDue = 0;
+            sbpDue = 0;
+            creditDue = 0;
             ApplyPaymentSplit();
         }
 
@@ -651,8 +656,9 @@ public sealed partial class MainWindow : Window
         // in the order they are added here.
         AddPayment(CashPaymentType.CashOnHand, cashDue);
         AddPayment(CashPaymentType.PaymentCard, cardDue);
+        AddPayment(CashPaymentType.BonusPoint, loyaltyDue);
         AddPayment(CashPaymentType.BankTransfer, bankTransferDue);
-        AddPayment(CashPaymentType.FreeSalePromo, sbpDue);
+        AddPayment(CashPaymentType.BankTransfer, sbpDue);
         AddPayment(CashPaymentType.Credit, creditDue);
         // With no positive amount the result is null, which the caller treats the same as cancel.
         return payments.Count == 0
