@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         // The first sellable row becomes the product's base unit; with no sellable row the old
         // BaseUnit stays.
         var unit = rows.FirstOrDefault(x => x.IsSellable)?.Unit ?? product.BaseUnit;
-        var salePrice = Money(decimal.Parse(PackPriceBox.Text.Trim(), System.Globalization.CultureInfo.InvariantCulture));
+        var salePrice = Money(decimal.Parse(PackPriceBox.Text.Trim().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture));
         var updated = product with
         {
             BaseUnit = unit,
@@ -619,7 +619,7 @@ public sealed partial class MainWindow : Window
             },
             (supplierItem, productName, measurement, sale, remark, packages, units, barcode) =>
             {
-                var item = supplierItems.FirstOrDefault(x => x.ProductId == supplierItem.ProductId) ?? supplierItem;
+                var item = supplierItems.FirstOrDefault(x => x.Id == supplierItem.Id) ?? supplierItem;
                 var index = supplierItems.FindIndex(x => x.Id == item.Id);
                 supplierItems[index] = item with
                 {
