@@ -42,7 +42,6 @@ public sealed partial class MainWindow : Window
         {
             ItemsSource = reviewRows,
             DisplayMemberPath = nameof(FlexibleImportReviewRow.DisplayText),
-            SelectedIndex = 0,
             Height = 300,
             Width = 900
         };
@@ -207,6 +206,8 @@ public sealed partial class MainWindow : Window
             applyOrderBox.IsChecked = row.ApplyToSelectedOrder;
             supplierChoiceBox.SelectedItem = supplierChoices.FirstOrDefault(choice => choice.SupplierId == row.SelectedSupplierId) ?? supplierChoices[0];
         };
+        // The first row is selected once the handler is attached, so its editors are filled.
+        list.SelectedIndex = 0;
 
         saveButton.Click += (_, _) =>
         {
