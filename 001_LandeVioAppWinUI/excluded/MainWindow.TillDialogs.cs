@@ -592,7 +592,6 @@ public sealed partial class MainWindow : Window
         void ResetPaymentSplit()
         {
             editingAmounts = false;
-            cashDue = 0;
             cardDue = 0;
             cashReceived = 0;
             loyaltyDue = 0;
